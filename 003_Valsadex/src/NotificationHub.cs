@@ -1,0 +1,24 @@
+using System;
+
+namespace Valsadex;
+
+public static class NotificationHub
+{
+	public static event Action<NotificationLevels, string, object> OnNotify;
+
+	public static void Debug((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Debug, pf, detail);
+
+	public static void Progress((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Progress, pf, detail);
+
+	public static void Inform((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Informational, pf, detail);
+
+	public static void Warn((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Warning, pf, detail);
+
+	public static void Fail((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Failure, pf, detail);
+
+	private static void Notify(NotificationLevels level, (string, object[]) pf, object detail)
+	{
+		var m = string.Format(pf.Item1, pf.Item2);
+		OnNotify?.Invoke(level, m, detail);
+	}
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Valsadex;
+
+public class Vault<V> : Container where V : Vault<V>, new()
+{
+    public new string Name { get => base.Name; }
+
+    [Serializer.Exclude]
+    private readonly List<PermissionExpression> hp;
+
+    protected Vault() {
+        base.Name = typeof(V).Name;
+        var field = GetType().GetTypeInfo().GetDeclaredField("Access");
+        var value = field?.GetValue(null);
+        if (field is null || value is null || field.FieldType != typeof(List<PermissionExpression>) || !field.IsStatic)
+            throw new NotImplementedException($"The vault, '{typeof(V).Name}', misses an initialized 'static List<PermissionExpression> Access' field.");
+        hp = (List<PermissionExpression>)value;
+    }
+
+    public override List<PermissionExpression> PermissionExpressions {
+        get => hp;
+        set => throw new NotSupportedException();
+    }
+}

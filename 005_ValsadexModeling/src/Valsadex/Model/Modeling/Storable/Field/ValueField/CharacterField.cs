@@ -1,0 +1,4 @@
+namespace Valsadex {
+  public sealed class CharacterField:ValueField<char> {
+  }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Valsadex.Modeling;
+
+internal interface IComplexModelAsync
+{
+    Task<IEnumerable<IMemberModel>> GetMembersAsync();
+    Task<IComplexModel> GetBaseAsync();
+}

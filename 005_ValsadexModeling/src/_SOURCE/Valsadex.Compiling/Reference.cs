@@ -1,0 +1,74 @@
+namespace Valsadex;
+
+public sealed class Reference : Item
+{
+    [Serializer.Exclude] public string? Origin;
+
+    [Serializer.Exclude] public string? Name;
+
+    [Serializer.Exclude] public SemanticVersion MinCompatibleVersion;
+
+    [Serializer.Exclude] public SemanticVersion? MaxCompatibleVersion;
+
+    public override string ToString() => nameof(Reference).ToLowerInvariant() + ' ' + Name;
+
+    public string UnversionedName => $"{Origin}:{Name}";
+
+    public override string Identity => $"{Origin}:{Name}[{CompatibleVersions}]";
+
+    public string CompatibleVersions
+    {
+        get 
+        {
+            if (MaxCompatibleVersion.HasValue && MinCompatibleVersion != MaxCompatibleVersion)
+                return $"{MinCompatibleVersion}..{MaxCompatibleVersion}";
+            else if (MinCompatibleVersion == Model.DefaultVersion) return string.Empty;
+            else return MinCompatibleVersion.ToString();
+        }
+    }
+
+    protected override void IdentityDeserialize(string identity)
+    {
+        var split = identity.Split(new[] { ":", "[", "..", "]" }, 
+            StringSplitOptions.TrimEntries);
+        if (split.Length < 3) throw new ArgumentException(identity + " is not a valid " + nameof(Reference).ToLowerInvariant() + ".");
+        Origin = split[0];
+        if (string.IsNullOrEmpty(Origin)) Origin = null;
+        Name = split[1];
+        MinCompatibleVersion = string.IsNullOrEmpty(split[2]) ? Model.DefaultVersion : SemanticVersion.Parse(split[2]);
+        if (split.Length > 3 && !string.IsNullOrEmpty(split[3])) MaxCompatibleVersion = SemanticVersion.Parse(split[3]);
+        else MaxCompatibleVersion = null;
+    }
+
+    [Serializer.Exclude] public Model? ResolvedTarget { get; private set; }
+
+    internal Model Resolve(IEnumerable<Model> candidates)
+    {
+        var target = TryResolve(candidates) 
+            ?? throw new InvalidOperationException($"Cannot resolve {this} among {string.Join(", ", candidates)}.");
+        if (target.Parent != Parent!.Parent)
+            throw new InvalidOperationException($"Best match, {target}, for {this} among {string.Join(", ", candidates)} " +
+                $"does not share parent with {Parent}.");
+        return ResolvedTarget = target;
+    }
+   
+    internal Model? TryResolve(IEnumerable<Model> candidates) => candidates
+        .Where(ReferencesModel)
+        .OrderByDescending(m => m.Version, SemanticVersionPrecedenceComparer.Instance)
+        .FirstOrDefault();
+
+    protected override Task OnAddedAsync(Item? clonedFrom)
+    {
+        if (clonedFrom != null) ResolvedTarget = null; //don't copy, mustn't refer to transaction clone
+        return base.OnAddedAsync(clonedFrom);
+    }
+
+    internal bool ReferencesModel(Model targetModel)
+    {
+        if (Origin == null || Origin == targetModel.Origin)
+            if (Name == targetModel.Name && targetModel.Version >= MinCompatibleVersion)
+                if (MaxCompatibleVersion != null) return targetModel.Version <= MaxCompatibleVersion;
+                else return MinCompatibleVersion.Major == 0 || targetModel.Version.Major == MinCompatibleVersion.Major;
+        return false;
+    }
+}

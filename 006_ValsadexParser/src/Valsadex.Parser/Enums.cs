@@ -1,0 +1,9 @@
+namespace Valsadex;
+
+internal enum Declarations
+{
+    None, 
+    PropertyValue,
+    FieldOverride,
+    Element
+}

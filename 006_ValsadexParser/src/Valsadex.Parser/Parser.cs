@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Valsadex;
+
+public partial class Parser : ParserBase
+{
+	protected internal Parser() { }
+
+	public static Parser Create(ParserOptions options = default)
+		=> new Parser() { Options = options };
+
+	public ParserOptions Options { get; private set; }
+
+	public async Task<(bool Succeeded, IEnumerable<Issue>, IEnumerable<Model>)>
+	TryParseAsync(Transaction tx, String sourceName, BlockingCollection<String> source, Action<IModelElement> visitor = null)
+	{
+		var context = new ParseContext
+		{
+			tx = tx,
+			sourceName = sourceName,
+			source = source,
+			visitor = visitor,
+			Owner = this,
+			sourceItem = new IssueItem(sourceName),
+			model = null,
+			parsingIssues = new List<Issue>(),
+			stack = new Stack<(Int32 Indent, Item Item)>(),
+		};
+		context.stack.Push((-1, tx.Items));
+		context.lineCount = 0;
+		context.models = new List<Model>();
+
+		while (!source.IsCompleted)
+		{
+			var line = await TakeSourceLineAsync(sourceName, source).NoSync();
+			await context.ProcessLineAsync(line).NoSync();
+		}
+
+		if (context.stack.Count < 2)
+			context.parsingIssues.Add(Issue.Warning("Nothing to parse", context.sourceItem));
+
+		while (context.stack.Count > 0)
+		{
+			if (context.stack.Pop().Item as IModelElement is IModelElement mel)
+				await context.EndElementParsingAsync(mel).NoSync();
+		}
+
+		return (!context.parsingIssues.Any(context.IsBlockingIssue), context.parsingIssues, context.models);
+	}
+
+	private sealed class ParserLambdas
+	{
+		public static readonly ParserLambdas Instance = new();
+
+		internal bool IsNotSpace(char c) => c != ' ';
+
+		internal bool IsSpace(char c) => c == ' ';
+
+		internal String ClassifierKey(Keywords.classifiers c) => $"|<{c} Name>";
+
+		internal String ClassifierKeyAlt(Keywords.classifiers c) => $"|<{c} Name>";
+
+		internal String ToLowerInvariantText(String i) => i.ToLowerInvariant();
+
+		internal String TrimText(String v) => v.Trim();
+
+		internal bool IsValidIdentifierText(String s) => s.IsValidIdentifier();
+
+		internal String TrimStrText(Str s) => s.Trim().ToString();
+	}
+
+	private sealed partial class ParseContext
+	{
+		public List<Issue> parsingIssues;
+		public IssueItem sourceItem;
+		public Int32 lineCount;
+		public Stack<(Int32 Indent, Item Item)> stack;
+		public Transaction tx;
+		public String sourceName;
+		public BlockingCollection<String> source;
+		public List<Model> models;
+		public Model model;
+		public Action<IModelElement> visitor;
+		public Parser Owner;
+
+		internal async Task EndElementParsingAsync(IModelElement mel)
+		{
+			try
+			{
+				await mel.OnEndParsingAsync().NoSync();
+			}
+			catch (Exception e)
+			{
+				parsingIssues.Err(e.Message, mel: (mel as Item));
+			}
+		}
+
+		internal void ReportError(String message, Int32 column)
+			=> parsingIssues.Add(Issue.Error(message, sourceItem, context: $" line:{lineCount}; column:{column + 1}"));
+
+		internal void ReportWarning(String message, Int32 column)
+			=> parsingIssues.Add(Issue.Warning(message, sourceItem, context: $" line:{lineCount}; column:{column + 1}"));
+
+		internal bool IsBlockingIssue(Issue i)
+			=> i.Level == Issue.Levels.Error || (Owner.Options.FailOnWarning && i.Level == Issue.Levels.Warning);
+	}
+
+	private sealed class LineContext
+	{
+		public (Int32 Indent, Item Item) current;
+		public String token;
+		public String rhs;
+		public Match match;
+		public String indent;
+		public String line;
+		public ParseContext Context;
+
+		internal bool IsValidScopeFor(Keywords.classifiers c)
+		{
+			if (c is Keywords.classifiers.Library or Keywords.classifiers.Site or Keywords.classifiers.Enumeration)
+				return current.Item2 == Context.tx.Items;
+			return IsValidIn(current.Item2)
+				|| current.Item2 is Modification mod && IsValidIn((Item)mod.Target);
+
+			bool IsValidIn(Item item)
+				=> c switch
+				{
+					Keywords.classifiers.Entity
+					or Keywords.classifiers.Item
+					or Keywords.classifiers.ValueType => item is (SiteModel or Library or EntityModel),
+					Keywords.classifiers.Property => item is (SiteModel or Library),
+					Keywords.classifiers.Action
+					or Keywords.classifiers.Function => item is (SiteModel or Library or ClassModel or EntityModel),
+					Keywords.classifiers.Filter => item is EntityModel,
+					Keywords.classifiers.Rule => item is (Patch),
+					_ => false
+				};
+		}
+
+		internal void ReportDeclarationFailure(Exception ex)
+		{
+			Context.ReportError($"Declaring '{token} {rhs}' failed:{Environment.NewLine}  {ex.Message}", match.Groups["token"].Index);
+			var currentIndentPlus = "".PadRight(indent.Length + 1);
+			while (!Context.source.IsCompleted && IsIndented(Context.source.FirstOrDefault()))
+			{
+				line = TakeSourceLineAsync(Context.sourceName, Context.source).Await();
+				Context.lineCount++;
+			}
+
+			bool IsIndented(String text)
+				=> text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text);
+		}
+
+		internal T LookupChild<T>() where T : class, IModelElement
+		{
+			try
+			{
+				return new ShallowLink<T>() { Identity = token }.Lookup(current.Item2);
+			}
+			catch (KeyNotFoundException)
+			{
+				return default;
+			}
+			catch (Exception e)
+			{
+				Context.ReportError(e.Message, match.Groups["token"].Index + 1);
+				return default;
+			}
+		}
+
+		internal bool MatchesFieldName(Field f) => f.Name == rhs;
+
+		internal bool MatchesFilterName(FilterModel f) => f.Name == rhs;
+
+		internal bool MatchesPropertyToken(Property p) => p.Name == token;
+
+		internal async Task<I> AddNamedItemAsync<I>(I item, String name) where I : Item
+		{
+			if (String.IsNullOrWhiteSpace(name))
+			{
+				Context.ReportError($"{token} must have a name", indent.Length);
+				return default;
+			}
+
+			try
+			{
+				((IModelElement)item).Name = name;
+				await current.Item2.AddAsync(item, false).NoSync();
+				Context.stack.Push((indent.Length, item));
+				Context.visitor?.Invoke((IModelElement)item);
+				return item;
+			}
+			catch (Exception e)
+			{
+				Context.ReportError($"Cannot add {item} under {DescribeCurrentItem()}. {e.Message}", indent.Length);
+				return default;
+			}
+		}
+
+		internal String DescribeCurrentItem()
+			=> current.Item2 != Context.tx.Items ? current.Item2.ToString() : "<root>";
+	}
+
+	private sealed class ExpressionReader
+	{
+		public Keywords.properties property;
+		public LineContext Line;
+
+		internal async Task<ExprI> ReadInstructionAsync(bool previouslyNonEmpty)
+		{
+			var lines = await ReadLinesAsync(false);
+			var l = new ExprI(lines);
+			if (!l && !previouslyNonEmpty)
+			{
+				Line.Context.ReportWarning("Empty expression", Line.line.Length);
+			}
+			else
+			{
+				if (l.Body.IndexOf('~') >= 0)
+					Line.Context.ReportError("Invalid expression", Line.line.Length);
+			}
+			if (l.Instruction.IndexOf('~') >= 0)
+				Line.Context.ReportError("Invalid instruction", Line.line.Length);
+			return new ExprI(lines);
+		}
+
+		internal async Task<Expr> ReadExpressionAsync(bool previouslyNonEmpty)
+		{
+			var lines = await ReadLinesAsync(false);
+			var l = new Expr(lines);
+			if (!l && !previouslyNonEmpty)
+			{
+				Line.Context.ReportWarning("Empty expression", Line.line.Length);
+			}
+			else
+			{
+				if (l.Body.IndexOf('~') >= 0)
+					Line.Context.ReportError("Invalid expression", Line.line.Length);
+			}
+			return new Expr(lines);
+		}
+
+		internal async Task<Str[]> ReadLinesAsync(bool includeEmptiesAndComments = false)
+		{
+			var lines = new List<Str>();
+			await ReadBlockAsync(part =>
+			{
+				lines.Add(part);
+				return true;
+			}, includeEmptiesAndComments).NoSync();
+			return lines.Count > 0 ? lines.ToArray() : null;
+		}
+
+		internal async Task ReadBlockAsync(Predicate<String> take, Boolean includeEmptiesAndComments = false)
+		{
+			var start = 0;
+			if (!String.IsNullOrWhiteSpace(Line.rhs))
+			{
+				if (!take(Line.rhs))
+				{
+					Line.Context.ReportError($"{Line.rhs} is not a valid {property} expression", Line.match.Groups["rhs"].Index + 1);
+				}
+				start = Line.match.Groups["rhs"].Index;
+			}
+
+			var currentIndentPlus = "".PadRight(Line.indent.Length + 1);
+			while (!Line.Context.source.IsCompleted && IsIndented(Line.Context.source.FirstOrDefault()))
+			{
+				Line.line = await TakeSourceLineAsync(Line.Context.sourceName, Line.Context.source).NoSync();
+				Line.Context.lineCount++;
+				if (start == 0)
+					start = Line.line.Length - Line.line.TrimStart().Length;
+				var l = Line.line;
+				var i = Math.Min(start, Line.line.TakeWhile(c => c == ' ').Count());
+				l = l[i..].TrimEnd();
+				var j = includeEmptiesAndComments ? -1 : l.IndexOf('#');
+				if (j >= 0)
+					l = l[..j].TrimEnd();
+				if (includeEmptiesAndComments || !String.IsNullOrWhiteSpace(l))
+				{
+					if (!take(l))
+					{
+						Line.Context.ReportError($"{Line.line.Trim()} is not a valid {property} line", Line.line.Length - Line.line.TrimStart().Length);
+					}
+				}
+			}
+
+			bool IsIndented(String text)
+				=> text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text);
+		}
+	}
+
+	private sealed class PermissionReader
+	{
+		public Modification modification;
+		public ContainerModel container;
+		public ExpressionReader Expressions;
+
+		internal bool TryAddPermission(String part)
+		{
+			PermissionExpression permission = default;
+			if (KeywordsExtensions.TryParse(part, ref permission))
+			{
+				container.Permissions.Add(permission);
+				return true;
+			}
+			return false;
+		}
+	}
+
+	private sealed class ReferenceReader
+	{
+		public List<Reference> references;
+
+		internal bool TryAddReference(String part)
+		{
+			try
+			{
+				references.Add(Reference.Parse(part));
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+	}
+
+	private sealed class ChangeReader
+	{
+		public Modification.Change change;
+		public bool isMultiLineBeforeArrow;
+		public PermissionReader ModificationScope;
+
+		internal bool TryReadChangeLine(String line)
+		{
+			if (!line.StartsWith(' '))
+			{
+				var match = singleLineChangeMatcher.Match(line);
+				if (match.Success)
+				{
+					var token = match.Groups["token"].Value.Trim();
+					var lookLeft = match.Groups["before"].Value.Trim();
+					var lookRight = match.Groups["after"].Value.Trim();
+					if (Char.IsLower(token[0]) && Enum.TryParse<Keywords.modifiers>(token, out var modifier))
+					{
+						if (lookLeft == "on" && lookRight == "off")
+							ModificationScope.modification.Changes.Add(new Modification.Change(modifier, true, null));
+						else if (lookLeft == "off" && lookRight == "on")
+							ModificationScope.modification.Changes.Add(new Modification.Change(modifier, null, true));
+						else
+							return false;
+						return true;
+					}
+					if (Char.IsLower(token[0]) && Enum.TryParse<Keywords.properties>(token, out var property))
+					{
+						ModificationScope.modification.Changes.Add(Modification.CreatePropertyChange(property, lookLeft, lookRight));
+						return true;
+					}
+				}
+				else
+				{
+					var multiMatch = multiLineChangeMatcher.Match(line);
+					if (multiMatch.Success && Char.IsLower(ModificationScope.Expressions.Line.token[0]) && Enum.TryParse<Keywords.properties>(multiMatch.Groups["property"].Value, out var property))
+					{
+						change = new Modification.Change()
+						{
+							Property = property,
+							Before = null,
+							After = null,
+						};
+						ModificationScope.modification.Changes.Add(change);
+						isMultiLineBeforeArrow = true;
+						return true;
+					}
+				}
+			}
+			else
+			{
+				line = line.Trim();
+				if (isMultiLineBeforeArrow)
+				{
+					if (line.Trim() == "->")
+					{
+						isMultiLineBeforeArrow = false;
+						return true;
+					}
+
+					change.Before ??= new List<String>();
+					((ICollection<String>)change.Before).Add(line);
+					return true;
+				}
+
+				change.After ??= new List<String>();
+				((ICollection<String>)change.After).Add(line);
+				return true;
+			}
+			return false;
+		}
+	}
+}

@@ -1,0 +1,40 @@
+using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
+
+namespace Valsadex
+{
+    public partial class ParserBase
+    {
+        protected static readonly Regex lineMatcher = GetLineMatcherRegex();
+        
+        protected static async Task<string> TakeSourceLineAsync(string sourceName, BlockingCollection<string> source)
+        {
+            var tries = 45;
+            while (!source.IsCompleted)
+            {
+                if (source.TryTake(out var line))
+                    return line;
+
+                if (--tries < 0)
+                    throw new TimeoutException($"Sourcelines not available from {sourceName}.");
+
+                await Task.Delay(TimeSpan.FromMilliseconds(100));
+            }
+            return null;
+        }
+
+        protected class IssueItem : NamedItem
+        {
+            public IssueItem(string name)
+            {
+                Name = name;
+                IsSynthesized = true;
+            }
+
+            public override string ToString() => Name;
+        }
+
+        [GeneratedRegex("(?<indent> *)(?<token>[_a-zA-Z][_0-9a-zA-Z\\\\]*)\\s*(?<declaration>:|->|)\\s*(?<rhs>[^#]*)((?<comment>#.*\\z)|\\s*\\z)")]
+        private static partial Regex GetLineMatcherRegex();
+    }
+}

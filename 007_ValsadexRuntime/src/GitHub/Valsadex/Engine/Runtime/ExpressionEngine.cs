@@ -1,0 +1,150 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Valsadex;
+
+public static partial class ExpressionEngine
+{
+    private sealed partial class FieldNameFilter
+    {
+        internal bool IsNamed(Field p) => p.Name == fieldName;
+    }
+
+    private sealed class TokenResolution
+    {
+        public IComplex? complex;
+        public Str token;
+        public Field? @field;
+        public Evaluation evaluation = null!;
+
+        internal bool IsNamedArea(Area a) =>
+            a.AreaModel.Name == token || a.AreaModel.FullName.EndsWith($"\\{token}");
+
+        internal bool IsNamedAncestorArea(Area a) =>
+            a.AreaModel.Name == token || a.AreaModel.FullName.EndsWith($"\\{token}");
+
+        internal void ResolveField(IComplex ipo, Field f)
+        {
+            if (complex != null || @field is not null) throw null!;
+            evaluation.frame.value = (complex = ipo).GetValue(@field = f, AdjustedRequest(evaluation.frame.request, ipo.FindOwningEntity()));
+        }
+    }
+
+    private sealed class ArgumentFunction
+    {
+        public Str argument;
+        public Str function;
+        public TokenResolution resolution = null!;
+
+        internal async Task<object?> ValueAsync(object? v)
+        {
+            var (name, rest) = argument.Separate(':', '?');
+            if (!rest.IsNull && name.ToString().IsValidIdentifier())
+            {
+                if (argument[name.Length] == '?' && resolution.evaluation.frame.scope.TryGetNamedValue((string)name, out v))
+                    return v;
+                v = await EvaluateAsync(v, rest, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, resolution.evaluation.frame.request, null).NoSync();
+                resolution.evaluation.frame.scope.SetNamedValue((string)name, v);
+                return v;
+            }
+            return await EvaluateAsync(v, argument, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, resolution.evaluation.frame.request, null).NoSync();
+        }
+
+        internal async Task<(Keywords.primitives primitive, IList<object?>? numericValues)> NumericValuesAsync(IEnumerable enumerable, Observation.Request? request)
+        {
+            List<object?>? numericValues = null;
+            var primitive = default(Keywords.primitives);
+            Transaction? txnInLoop = null;
+            foreach (object? next in enumerable)
+            {
+                object? f = next is Link link
+                    ? await ((LinkBase)link).LazyTargetAsync(txnInLoop ??= resolution.evaluation.frame.AsEnteredTransaction()).NoSync()
+                    : next;
+                IComplex? ipo = f as IComplex;
+                Observation.Request? sr = ipo != null && request != null
+                    ? await request.AggregateAsync(ipo.FindOwningEntity()).NoSync()
+                    : null;
+                if (request != null && sr == null && ipo != null) continue;
+                object? v = argument.IsNullOrEmpty
+                    ? f
+                    : await EvaluateAsync(f, argument, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, sr, null).NoSync();
+                object? numeric = AsNumericOrTime(v);
+                if (numeric == null) throw resolution.evaluation.Error<ArgumentException>($"Non-numeric value, '{v}', for {f}");
+                v = numeric;
+                if (v is Nil) continue;
+                primitive = primitive.CombineWithValue(v);
+                (numericValues ??= new()).Add(v);
+            }
+            return (primitive, numericValues);
+        }
+
+        internal Task<object?> EnumerationModelOptions(object? v) =>
+            v is EnumerationModel m
+                ? Task.FromResult<object?>(m.Options)
+                : throw new NotSupportedException($"Cannot call '{function}' on {v}");
+    }
+
+    private sealed class OperationResolution
+    {
+        public (IComplex, Function, IComplexModel) ofResult;
+        public ArgumentFunction argumentFunction = null!;
+    }
+
+    private sealed class OperationCall
+    {
+        public IComplexFront parameterContext = null!;
+        public OperationResolution resolution = null!;
+
+        internal async Task<object?> InvokeAsync(object? v)
+        {
+            var call = new Call(resolution.ofResult.Item1, resolution.ofResult.Item2, resolution.argumentFunction.resolution.evaluation.frame.context);
+            try
+            {
+                await call.SetParametersAsync(v, resolution.argumentFunction.argument, parameterContext
+                    , resolution.argumentFunction.resolution.evaluation.frame.scope, resolution.argumentFunction.resolution.evaluation.frame.request).NoSync();
+                return await EvaluateAsync(v, (Str)resolution.ofResult.Item2.Expression, call
+                    , resolution.argumentFunction.resolution.evaluation.frame.scope, resolution.argumentFunction.resolution.evaluation.frame.request
+                    , resolution.ofResult.Item3).NoSync();
+            }
+            catch (Exception e)
+            {
+                throw new ArgumentException($"{e.Message} in {call}");
+            }
+        }
+    }
+
+    private sealed class Promotion
+    {
+        public Keywords.primitives primitive;
+
+        internal int PromoteInt32A(object n) => (int)primitive.Promote(n)!;
+        internal decimal PromoteDecimalA(object d) => (decimal)primitive.Promote(d)!;
+        internal double PromoteDoubleA(object d) => (double)primitive.Promote(d)!;
+
+        internal int PromoteInt32B(object n) => (int)primitive.Promote(n)!;
+        internal decimal PromoteDecimalB(object d) => (decimal)primitive.Promote(d)!;
+        internal double PromoteDoubleB(object d) => (double)primitive.Promote(d)!;
+        internal DateOnly PromoteDateOnlyB(object d) => (DateOnly)primitive.Promote(d)!;
+        internal DateTimeOffset PromoteDateTimeOffsetB(object d) => (DateTimeOffset)primitive.Promote(d)!;
+        internal TimeSpan PromoteTimeSpanB(object d) => (TimeSpan)primitive.Promote(d)!;
+
+        internal int PromoteInt32C(object n) => (int)primitive.Promote(n)!;
+        internal decimal PromoteDecimalC(object d) => (decimal)primitive.Promote(d)!;
+        internal double PromoteDoubleC(object d) => (double)primitive.Promote(d)!;
+        internal DateOnly PromoteDateOnlyC(object d) => (DateOnly)primitive.Promote(d)!;
+        internal DateTimeOffset PromoteDateTimeOffsetC(object d) => (DateTimeOffset)primitive.Promote(d)!;
+        internal TimeSpan PromoteTimeSpanC(object d) => (TimeSpan)primitive.Promote(d)!;
+
+        internal int PromoteInt32D(object n) => (int)primitive.Promote(n)!;
+        internal decimal PromoteDecimalD(object d) => (decimal)primitive.Promote(d)!;
+        internal double PromoteDoubleD(object d) => (double)primitive.Promote(d)!;
+    }
+
+    private sealed partial class FunctionCall
+    {
+        public Funcs func;
+        public OperationResolution resolution = null!;
+    }
+}

@@ -1,0 +1,30 @@
+namespace Valsadex
+{
+    public partial class Acting: Orchestrating<BehaviourModel.ImperativeExecution>
+    {
+        private States s;
+
+        public override States State => s;
+
+        protected internal override async Task<Boolean> OnAdvanceAsync(Scope scope)
+        {
+            s = States.Active;
+            Boolean autoCommit;
+
+            try
+            {
+                autoCommit = await ExecuteAsync(Node.Expression, scope).NoSync();
+                s = States.Completed;
+            }
+
+            catch (Exception ex)
+            {
+                s = States.Failed;
+                throw new ArgumentException($"Executing '{Node.Expression}' of {Behaviour} failed: {ex.Message}");
+            }
+
+            await DeleteAsync().NoSync();
+            return await Conductor.OnChildAdvancedAsync(this, scope).NoSync() | autoCommit;
+        }
+    }
+}

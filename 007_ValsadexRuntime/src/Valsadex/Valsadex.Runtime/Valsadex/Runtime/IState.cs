@@ -1,0 +1,20 @@
+namespace Valsadex;
+
+public enum States
+{
+    Waiting,
+    Active,
+    Failed,
+    Completed
+}
+
+public enum StepStages
+{
+    Waiting,
+    NotReady,
+    Ready,
+    Executing,
+    Executed,
+    Failed,
+    Completed
+}

@@ -1,0 +1,14 @@
+using Valsadex.Json;
+using System;
+using System.Net;
+
+namespace Valsadex.UI
+{
+  public class AnalysisException : ApplicationException
+  {
+    public AnalysisException(Field field, Exception inner) : base($"Analysing {field.ComplexModel.Name}.{field.Name}.{Keywords.properties}.", inner)
+    {
+      HelpLink = $"http://model.example/expressionanalysis.html?{WebUtility.UrlEncode($"expression={field.Expression}&field={field.FullName}")}";
+    }
+  }
+}

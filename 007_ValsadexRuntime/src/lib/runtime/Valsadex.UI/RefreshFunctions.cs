@@ -1,0 +1,4 @@
+namespace Valsadex.UI;
+
+public delegate Task RefreshTask(CancellationToken token);
+public delegate Task RefreshTask<ContextT>(ContextT context, CancellationToken token);

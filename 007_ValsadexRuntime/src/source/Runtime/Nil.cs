@@ -1,0 +1,9 @@
+namespace Valsadex;
+
+using static ApplicationModel;
+using static Lexemes;
+
+internal struct Nil
+{
+    public static Nil Instance;
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Valsadex;
+public static class TypeExtensions {
+	private static readonly Type nullableInt = typeof(int?);
+
+	public static bool IsNullable(this Type type) {
+		return type.IsGenericType && type.Name == nullableInt.Name && type.Assembly == nullableInt.Assembly;
+	}
+}
