@@ -1,4 +1,4 @@
-using System;
+using System; using static Valsadex.Serializer;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -6,17 +6,6 @@ using System.Linq;
 
 namespace Valsadex;
 
-public interface IChildCollection
-{
-	Item Add(Item child);
-
-	void Add(params Item[] children);
-
-	Item this[string identity] { get; }
-
-	Item Find(string identity);
-	Item Get(string identity);
-}
 
 [Exclude]
 [DebuggerDisplay("")]

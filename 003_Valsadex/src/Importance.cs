@@ -27,7 +27,8 @@ namespace Valsadex
         /// <summary>
         /// Discourages the adoption of a type or property from the context this was set.
         /// </summary>
-        excluded = -2 
+        excluded = -2,
+        Common = 10, Default = 11, High = 12, Key = 13, Normal = 14, Restricted = 15
     }
 #pragma warning restore IDE1006
     /// <summary>
@@ -61,7 +62,8 @@ namespace Valsadex
         BalanceQuotes = 1 << 4,
         BalanceScopesAndQuotes = BalanceScopes | BalanceQuotes,
         SkipDelimiters = 1 << 5,
-        IncludeEmptySplits = 1 << 6
+        IncludeEmptySplits = 1 << 6,
+        BreakOnSeparator = 1 << 7, IncludeEscapes = 1 << 8, Nested = 1 << 9, Nesting = 1 << 10, SkipAll = 1 << 11, SkipComment = 1 << 12, SkipEmpty = 1 << 13, SkipWhitespace = 1 << 14, Spaces = 1 << 15
     }
 
     /// <summary>
@@ -83,7 +85,8 @@ namespace Valsadex
         eXecute = 1 << 6,
         RemoteLink = 1 << 9,
         Export = 1 << 10,
-        All = CRUD | Aggregate | View | eXecute | RemoteLink | Export
+        All = CRUD | Aggregate | View | eXecute | RemoteLink | Export,
+        Admin = 1 << 11, Append = 1 << 12, Instantiate = 1 << 13, Schema = 1 << 14, Write = 1 << 15
     }
 
     public enum NotificationLevels

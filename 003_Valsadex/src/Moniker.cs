@@ -1,4 +1,4 @@
-using System;
+using System; using static Valsadex.Serializer;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Valsadex;
 
-public class Moniker : Item
+public partial class Moniker : Item
 {
 	[Exclude]
 	[Interactivity(Importance.excluded)]
@@ -56,7 +56,7 @@ public class Moniker : Item
 
 	bool IsSingleReach => StorageType.IsAssignableTo(typeof(ISingleReachStorage));
 
-	public string Location => string.Join('>', Authorizee.Chain(PathSegments).Chain([Name.Separate('.').before + ReachAppendix]));
+	public string Location => string.Join('>', Authorizee.Chain(PathSegments).Chain([Name.Separate('.').Leading + ReachAppendix]));
 
 	public string ReachAppendix => IsSingleReach || Reach == Reaches.Shared? string.Empty : $"({Reach})";
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Valsadex;
 
-public static class NotificationHub
+public static partial class NotificationHub
 {
 	public static event Action<NotificationLevels, string, object> OnNotify;
 

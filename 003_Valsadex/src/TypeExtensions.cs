@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace Valsadex
 {
-    public static class TypeExtensions
+    public static partial class TypeExtensions
     {
         private static readonly HashSet<Type> excludedTypes = new HashSet<Type> {
             typeof(Delegate), typeof(MulticastDelegate),

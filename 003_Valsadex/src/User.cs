@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Valsadex
 {
-    public abstract class User : Item
+    public abstract partial class User : Item
     {
         public enum AuthenticationOutcomes { Unauthenticated, Authenticated, TimeToRenew }
 

@@ -10,7 +10,7 @@ namespace Valsadex
 {
     using static Keywords;
 
-    public abstract class Field : ModelItem, IMemberModel
+    public abstract partial class Field : ModelItem, IMemberModel
     {
         #region TRANSIENT FIELDS, PROPERTIES & METHODS
 
@@ -58,7 +58,7 @@ namespace Valsadex
                                             throw new InvalidOperationException( nameof(MapKey).ToLower() + " is already set.");                   
                                       isList = value ; }}
         /// <summary>Specifies whether the field is a map. Defaults to <c>false</c>.</summary>
-        public bool     IsMap   => mk!=null || mkc!=null || mkt!=null || mke!=null  ||  Fallback?.IsMap?? false;
+        public bool     IsMap   => mk!=null || mkc!=null || mkt!=null || mke!=null  ||  (Fallback?.IsMap?? false);
         /// <summary>Specifies whether the field is a scalar, i.e. neither a list nor a map.</summary>
         public bool     IsScalar => !IsList  &&  !IsMap;
         public virtual bool     FitsList => IsScalar;
@@ -249,7 +249,7 @@ namespace Valsadex
 		#endregion
         #region CACHE SUPPORT
 
-        protected override async Task OnReadAsync ()
+        protected internal override async Task OnReadAsync ()
         {
             await base.OnReadAsync ().NoSync ();
             if (IsCaching)
@@ -261,26 +261,26 @@ namespace Valsadex
         #endregion
         #region VALIDATION SUPPORT
 
-        protected override async Task OnCollectIssuesAsync (ICollection<Issue> issues)
+        protected internal override async Task OnCollectIssuesAsync (ICollection<Issue> issues)
         {
             await                base.OnCollectIssuesAsync (issues).NoSync ();
             await                this.CollectIssuesAsync   (issues).NoSync ();
             if (Parent is not IComplexModel &&  !(Parent is Modification m && m.Target is IComplexModel))
-                issues.Err (message: $"Cannot be defined in {Parent}.", element: this);
+                issues.Err (message: $"Cannot be defined in {Parent}.", item: this);
             if (     ! Expression)
             {
-                if (pg != null)                issues.Err (message: "Cannot be declared without expression.", element: this, membr: nameof(Propagation).ToLower());
+                if (pg != null)                issues.Err (message: "Cannot be declared without expression.", item: this, member: nameof(Propagation).ToLower());
             }
             else
             {
-                if (dex != null)               issues.Warn (message: $"Will be ignored, because {properties.expression}='{Expression.Body}' takes priority.", element: this, membr: properties.@default      .ToString ());
-                if (ix  != null)               issues.Warn (message: $"Will be ignored, because {properties.expression}='{Expression.Body}' takes priority.", element: this, membr: properties.initialization.ToString ());
+                if (dex != null)               issues.Warn (message: $"Will be ignored, because {properties.expression}='{Expression.Body}' takes priority.", item: this, member: properties.@default      .ToString ());
+                if (ix  != null)               issues.Warn (message: $"Will be ignored, because {properties.expression}='{Expression.Body}' takes priority.", item: this, member: properties.initialization.ToString ());
             }
             if (! DefinesDefaultValue)
-            {   if (dex != null)               issues.Warn (message: "Will be ignored."        , element: this, membr: properties.@default      .ToString ());
-                if (ix  != null)               issues.Warn (message: "Will be ignored."        , element: this, membr: properties.initialization.ToString ());
+            {   if (dex != null)               issues.Warn (message: "Will be ignored."        , item: this, member: properties.@default      .ToString ());
+                if (ix  != null)               issues.Warn (message: "Will be ignored."        , item: this, member: properties.initialization.ToString ());
             }
-            if (IsList  &&  IsMap)             issues.Err (message: "Cannot specify both"      , element: this, membr: modifiers.list.ToString (), auxmembr: properties.mapkey.ToString ());
+            if (IsList  &&  IsMap)             issues.Err (message: "Cannot specify both"      , item: this, member: modifiers.list.ToString (), otherMember: properties.mapkey.ToString ());
         }
         #endregion
         #region CHANGE SUPPORT

@@ -8,7 +8,7 @@ namespace Valsadex;
 /// </summary>
 public abstract class NumberField<V> : ValueField<V>, INumberField where V : struct
 {
-    protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+    protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
     {
         await base.OnCollectIssuesAsync (issues).NoSync ();
 

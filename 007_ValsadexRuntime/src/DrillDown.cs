@@ -99,7 +99,7 @@ namespace Valsadex.UI
 
 			if (row == null)
 			{
-				rows.Add(row = new Row((prevRow?.Key ?? -1) + 1));
+				rows.Add(row = new Row(((int?)prevRow?.Key ?? -1) + 1));
 			}
 
 			row[anchor] = observation;

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 using Valsadex;
 using Valsadex.Modeling;
-using Valsadex.Observation;
+using static Valsadex.Observation;
 
 namespace Valsadex.UI;
 

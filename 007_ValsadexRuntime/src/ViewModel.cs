@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex.UI;
 

@@ -8,12 +8,10 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 
-using Valsadex.Data;
 using Valsadex.Modeling;
 using Valsadex.NonAsyncApi;
-using Valsadex.Parser;
-using Valsadex.Runtime;
-using Valsadex.Serializer;
+using static Valsadex.Parser;
+using static Valsadex.Serializer;
 
 namespace Valsadex;
 
@@ -98,7 +96,7 @@ public static partial class Engine
     using var dest = destination.CreateTx();
 
     var deployed = dest.Types.FindItems<Model>(".*", depth: 1).ToList();
-    var toolingIndent = Indentation.Indent(indentation: "    ");
+    var toolingIndent = Indentation.Indent(s: "    ");
     var deployments = new HashSet<Deployment>();
     var issues = new List<Issue>();
     foreach (var model in source.Items.FindItems<Model>(".*", depth: 1))
@@ -116,7 +114,7 @@ public static partial class Engine
           continue;
         }
         Console.WriteLine(" done:");
-        Console.Write(new StringBuilder().AppendModel("    ", m, verbose: true));
+        Console.Write(new StringBuilder().AppendModel("    ", m, withProperties: true));
         Console.Write($"    {m}");
       }
 
@@ -179,7 +177,7 @@ public static partial class Engine
   {
     Console.Write($"Validating data in {tx.Connection.Moniker.Name}");
     var issues = new List<Issue>();
-    var second = Indentation.Indent(indentation: "    ");
+    var second = Indentation.Indent(s: "    ");
     using (var capturer = new Serializer.InvalidValueCapturer())
       foreach (var d in tx.Items.FindItems<Deployment>(".*", depth: 1))
       {
@@ -599,7 +597,7 @@ public static partial class Engine
           }
         }
         UsingCache(sources,
-          Issue.Levels.Info,
+          Issue.Levels.Information,
           Command == Commands.publish ? Publish : SpitSite,
           inTxAction: (Transaction tx) =>
           {
@@ -959,7 +957,7 @@ public static partial class Engine
 
   private static void OnNotify(NotificationLevels level, string __, object ___)
   {
-    Console.Write(level > NotificationLevels.Info ? '!' : '.');
+    Console.Write(level > NotificationLevels.Informational ? '!' : '.');
   }
 
   private static void ParseSettingsFile()

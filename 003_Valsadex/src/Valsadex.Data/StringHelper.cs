@@ -2,11 +2,11 @@ using System.Collections;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex
 {
-    public static class StringExtensions
+    public static partial class StringExtensions
     {
         static readonly SHA1 sha1 = SHA1.Create();
 

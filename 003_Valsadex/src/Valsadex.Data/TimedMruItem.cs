@@ -1,4 +1,4 @@
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System.Diagnostics;
 
 namespace Valsadex;

@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 
 namespace Valsadex
 {
-	public struct Issue
+	public partial struct Issue
 	{
-		public enum Levels { Information, Warning, Error }
+		public enum Levels { None = -1, Information, Warning, Error }
 		public Levels Level;
 		public string Message;
 		public object Item;
@@ -75,7 +75,7 @@ namespace Valsadex
 		}
 	}
 
-	public static class IssueExtensions
+	public static partial class IssueExtensions
 	{
 		public static void Report(this ICollection<Issue> issues, Issue.Levels level, string message, object item = null, string member = null, object otherItem = null, string otherMember = null, object detail = null)
 		{

@@ -40,7 +40,7 @@ namespace Valsadex
 			var profile = await (Profiles.FirstOrDefault()?.LazyTargetAsync(this.Transaction) ?? Task.FromResult<Profile>(null)).NoSync();
 			this.information = new Information
 			{
-				Account = this.Transaction.Connection.Authorizee.Account,
+				Account = this.Transaction.Connection.Authorizee.Item1,
 				Name = this.Transaction.Connection.Moniker.Name,
 				Path = this.Transaction.Connection.Moniker.Path,
 				Profile = profile?.Name,

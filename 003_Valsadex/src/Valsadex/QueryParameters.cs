@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex
 {

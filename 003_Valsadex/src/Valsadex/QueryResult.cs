@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex;
 

@@ -53,7 +53,7 @@ public sealed class ReadonlyStreamStorage : Storage, ISingleReachStorage
     protected internal override Task TxCommitAsync(uint tx, byte[] head) => throw new NotSupportedException();
     
     public override void Dispose() { }
-    public override (string add, string name) Authorizee => (Moniker.Account, Moniker.Name);
+    public override (string, string) Authorizee => (Moniker.Account, Moniker.Name);
 
     protected override Task<bool> OnExistsAsync() => throw new NotSupportedException();
     protected override Task OnCreateAsync(byte[] bytes) => throw new NotSupportedException();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.ComponentModel;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System.Runtime.CompilerServices;
 using System.Collections;
 using System.IO;

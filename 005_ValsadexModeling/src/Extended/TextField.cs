@@ -8,7 +8,7 @@ namespace Valsadex;
 /// </summary>
 public sealed class TextField : ReferenceTypeField<string>
 {
-    protected override Task OnCollectIssuesAsync(ICollection<Issue> issues)
+    protected internal override Task OnCollectIssuesAsync(ICollection<Issue> issues)
     {
         int i = (IsPassword ? 1 : 0) + (IsMultiline ? 1 : 0) + (IsEmail ? 1 : 0) + (IsPhone ? 1 : 0) + (IsUrl ? 1 : 0);
         if (i > 1)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Valsadex.Modeling;
-using Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex
 {
@@ -94,7 +94,7 @@ namespace Valsadex
 
 		public override string[] DiagramHint => (Fallback?.DiagramHint).Chain(dhx)?.ToArray();
 
-		protected override async Task OnReadAsync()
+		protected internal override async Task OnReadAsync()
 		{
 			await base.OnReadAsync().NoSync();
 
@@ -105,7 +105,7 @@ namespace Valsadex
 			}
 		}
 
-		protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+		protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
 		{
 			await base.OnCollectIssuesAsync(issues).NoSync();
 			await this.CollectIssuesAsync(issues).NoSync();

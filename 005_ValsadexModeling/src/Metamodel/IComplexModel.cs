@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Valsadex
 {
-	public interface IComplexModel : IClassifierModel
+	public partial interface IComplexModel : IClassifierModel
 	{
 		public IEnumerable<IMemberModel> Members => Children.OfType<IMemberModel>();
 		public IEnumerable<Field> AllFields => AllMembers.OfType<Field>();

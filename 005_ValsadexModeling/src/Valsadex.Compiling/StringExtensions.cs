@@ -1,6 +1,6 @@
 namespace Valsadex;
 
-public static class StringExtensions
+public static partial class StringExtensions
 {
     public static bool IsValidIdentifier(this string input)
     {

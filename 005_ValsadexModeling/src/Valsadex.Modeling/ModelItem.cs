@@ -1,4 +1,4 @@
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System.Text;
 using static Valsadex.Keywords;
 
@@ -47,9 +47,9 @@ namespace Valsadex
 
 		public Expr ModelUrl { get => mux ?? Fallback?.ModelUrl! ?? Str.Null; set => mux = value; }
 
-		protected override void IdentityDeserialize(string identity) => Name = identity;
+		protected internal override void IdentityDeserialize(string identity) => Name = identity;
 
-		protected override async Task OnReadAsync()
+		protected internal override async Task OnReadAsync()
 		{
 			if (IsCaching = IsUnderTypes)
 			{
@@ -58,13 +58,13 @@ namespace Valsadex
 			}
 		}
 
-		protected override Task OnUpdateAsync()
+		protected internal override Task OnUpdateAsync()
 		{
 			IModelElement.StopCaching(this);
 			return base.OnUpdateAsync();
 		}
 
-		protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+		protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
 		{
 			await base.OnCollectIssuesAsync(issues).NoSync();
 			if (!Name.IsValidIdentifier())
@@ -73,7 +73,7 @@ namespace Valsadex
 			}
 		}
 
-		protected override Task OnAddAsync(Item clonedFrom)
+		protected internal override Task OnAddAsync(Item clonedFrom)
 		{
 			AssertNameIsIdentifier();
 			return Task.CompletedTask;
@@ -87,7 +87,7 @@ namespace Valsadex
 			}
 		}
 
-		protected override Task OnAddedAsync(Item clonedFrom)
+		protected internal override Task OnAddedAsync(Item clonedFrom)
 		{
 			AssertNameIsIdentifier();
 			return Task.CompletedTask;

@@ -1,5 +1,5 @@
 namespace Valsadex;
-using Valsadex.Serializer;
+using static Valsadex.Serializer; using System.Text;
 
 using System.Diagnostics.CodeAnalysis;
 

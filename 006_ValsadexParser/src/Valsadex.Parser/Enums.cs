@@ -5,5 +5,6 @@ internal enum Declarations
     None, 
     PropertyValue,
     FieldOverride,
-    Element
-}
+    Element,
+        DefaultValue
+    }

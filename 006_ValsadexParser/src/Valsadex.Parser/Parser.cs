@@ -96,15 +96,15 @@ public partial class Parser : ParserBase
 			}
 			catch (Exception e)
 			{
-				parsingIssues.Err(e.Message, mel: (mel as Item));
+				parsingIssues.Err(e.Message, item: (mel as Item));
 			}
 		}
 
 		internal void ReportError(String message, Int32 column)
-			=> parsingIssues.Add(Issue.Error(message, sourceItem, context: $" line:{lineCount}; column:{column + 1}"));
+			=> parsingIssues.Add(Issue.Error(message, sourceItem, detail: $" line:{lineCount}; column:{column + 1}"));
 
 		internal void ReportWarning(String message, Int32 column)
-			=> parsingIssues.Add(Issue.Warning(message, sourceItem, context: $" line:{lineCount}; column:{column + 1}"));
+			=> parsingIssues.Add(Issue.Warning(message, sourceItem, detail: $" line:{lineCount}; column:{column + 1}"));
 
 		internal bool IsBlockingIssue(Issue i)
 			=> i.Level == Issue.Levels.Error || (Owner.Options.FailOnWarning && i.Level == Issue.Levels.Warning);
@@ -304,7 +304,7 @@ public partial class Parser : ParserBase
 		internal bool TryAddPermission(String part)
 		{
 			PermissionExpression permission = default;
-			if (KeywordsExtensions.TryParse(part, ref permission))
+			if (KeywordsExtensions.TryParse(part, out permission))
 			{
 				container.Permissions.Add(permission);
 				return true;

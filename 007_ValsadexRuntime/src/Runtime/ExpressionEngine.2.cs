@@ -110,7 +110,8 @@ namespace Valsadex
             reverse,
             take,
             select,
-        }
+        stdev, median
+    }
 
         internal enum EnumerationFuncs
         {

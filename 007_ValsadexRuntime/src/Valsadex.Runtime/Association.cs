@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Text;
-using Observation;
+using static Valsadex.Observation;
 
 namespace Valsadex
 {
@@ -132,7 +132,7 @@ namespace Valsadex
                 var syncTitle = new StringBuilder();
                 var first = true;
 
-                foreach (var field in AssociationModel.AllEnds.Where(f => !f.IsHidden))
+                foreach (var @field in AssociationModel.AllEnds.Where(f => !f.IsHidden))
                 {
                     if (!first)
                     {
@@ -143,7 +143,7 @@ namespace Valsadex
                         first = false;
                     }
 
-                    if (Values.TryGetValue(field.Name, out var value) && value is Link link)
+                    if (Values.TryGetValue(@field.Name, out var value) && value is Link link)
                     {
                         if (link.Target is Entity item)
                         {
@@ -195,7 +195,7 @@ namespace Valsadex
             }
         }
 
-        protected override void IdentityDeserialize(String identity)
+        protected internal override void IdentityDeserialize(String identity)
         {
         }
 
@@ -260,7 +260,7 @@ namespace Valsadex
             return await base.IsLockedAsync().NoSync();
         }
 
-        protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+        protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
         {
             foreach (var field in AssociationModel.AllEnds)
             {

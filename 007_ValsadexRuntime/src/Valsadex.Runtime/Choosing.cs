@@ -29,7 +29,7 @@ namespace Valsadex
             Conductor.OnChildAdvancing(this);
         }
 
-        protected override void OnChildDeleted(Item child)
+        protected internal override void OnChildDeleted(Item child)
         {
             if (c?.LinksTo(child) ?? false)
             {

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Runtime.CompilerServices;
-using Observation;
+using static Valsadex.Observation;
 
 namespace Valsadex
 {

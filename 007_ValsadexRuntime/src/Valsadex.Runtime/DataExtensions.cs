@@ -1,4 +1,3 @@
-using Valsadex.Data;
 using Valsadex.Modeling;
 using System;
 using System.Collections.Generic;

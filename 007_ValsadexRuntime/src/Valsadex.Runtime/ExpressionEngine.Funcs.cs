@@ -1,5 +1,3 @@
-using Valsadex.Objects;
-using Models;
 using System.Security.Cryptography;
 using System.Text;
 

@@ -3,7 +3,7 @@ namespace Valsadex;
 /// <summary>
 /// The common base for members of complex types.
 /// </summary>
-public abstract record MemberType : ElementType
+public abstract class MemberType : ElementType
 {
   public ComplexType Complex { get; init; }
 
@@ -11,7 +11,7 @@ public abstract record MemberType : ElementType
       : base(Name, Complex) =>
       this.Complex = Complex;
 
-  protected MemberType(MemberType original) : base(original) => Complex = original.Complex;
+  protected MemberType(MemberType original) : base(original) => Complex = original.Complex; public virtual bool Equals(MemberType other) => base.Equals(other);
 
   public void Deconstruct(out string Name, out ComplexType Complex) {
     Name = this.Name;
@@ -22,8 +22,8 @@ public abstract record MemberType : ElementType
 /// <summary>
 /// Declares a Valsadex function with a given complex and name.
 /// </summary>
-public record FunctionType : MemberType
-{
+public class FunctionType : MemberType
+{ public override FunctionType Clone() => new(this);
   public FunctionType(string Name, ComplexType Complex) : base(Name, Complex) { }
 
   protected FunctionType(FunctionType original) : base(original) { }
@@ -37,8 +37,8 @@ public record FunctionType : MemberType
 /// <summary>
 /// Declares a Valsadex function parameter with a given parent Valsadex function and name.
 /// </summary>
-public record ParameterType : ElementType
-{
+public class ParameterType : ElementType
+{ public override ParameterType Clone() => new(this);
   public FunctionType Function { get; init; }
   public ParameterType(string Name, FunctionType Function)
       : base(Name, Function)
@@ -55,7 +55,7 @@ public record ParameterType : ElementType
 /// <summary>
 /// The base declarer for field-like members of complex types.
 /// </summary>
-public abstract record FieldType : MemberType
+public abstract class FieldType : MemberType
 {
   protected FieldType(string Name, ComplexType Complex) : base(Name, Complex) { }
 
@@ -70,8 +70,8 @@ public abstract record FieldType : MemberType
 /// <summary>
 /// Declares a member of a complex type with a given execution and name.
 /// </summary>
-public record ActionType : MemberType
-{
+public class ActionType : MemberType
+{ public override ActionType Clone() => new(this);
   public Str Execution { get; init; }
 
   public ActionType(string Name, ComplexType Complex, Str Execution)
@@ -90,8 +90,8 @@ public record ActionType : MemberType
 /// <summary>
 /// Declares a member of a Valsadex entity type with a given name.
 /// </summary>
-public record StepType : MemberType
-{
+public class StepType : MemberType
+{ public override StepType Clone() => new(this);
   public EntityType Entity { get; init; }
 
   public StepType(string Name, EntityType Entity)
@@ -109,8 +109,8 @@ public record StepType : MemberType
 /// <summary>
 /// Declares a link member of a complex type with a given name.
 /// </summary>
-public record LinkType : FieldType
-{
+public class LinkType : FieldType
+{ public override LinkType Clone() => new(this);
   public LinkType(string Name, ComplexType Complex) : base(Name, Complex) { }
 
   protected LinkType(LinkType original) : base(original) { }
@@ -124,8 +124,8 @@ public record LinkType : FieldType
 /// <summary>
 /// Declares a member of a Valsadex association type with a given name and multiplicity.
 /// </summary>
-public record EndType : LinkType
-{
+public class EndType : LinkType
+{ public override EndType Clone() => new(this);
   public AssociationType Association { get; init; }
   public Multiplicity Multiplicity { get; init; }
 
@@ -150,8 +150,8 @@ public record EndType : LinkType
 /// <summary>
 /// Declares a site type with a given home location, name, and version.
 /// </summary>
-public record SiteType : ModelType
-{
+public class SiteType : ModelType
+{ public override SiteType Clone() => new(this);
   public SiteType(string Name, string Location, SemanticVersion Version)
       : base(Name, Location, Version) { }
 
@@ -167,8 +167,8 @@ public record SiteType : ModelType
 /// <summary>
 /// Declares a library type with a given home location, name, and version.
 /// </summary>
-public record LibraryType : ModelType
-{
+public class LibraryType : ModelType
+{ public override LibraryType Clone() => new(this);
   public LibraryType(string Name, string Location, SemanticVersion Version)
   : base(Name, Location, Version) { }
 

@@ -1,4 +1,3 @@
-using Valsadex.Data;
 using System;
 using System.Linq;
 

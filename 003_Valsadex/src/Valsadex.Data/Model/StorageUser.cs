@@ -1,4 +1,4 @@
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace Valsadex
 {
 	/**************************************************************/
-	public sealed class StorageUser : User
+	public sealed partial class StorageUser : User
 
 	{ /**********************************************************/
 		[Exclude]

@@ -1,4 +1,4 @@
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -108,7 +108,7 @@ public abstract partial class Storage: IDisposable
     {
         if(!string.IsNullOrWhiteSpace(identity) &&
             (Storage.registry.TryGetValue(identity, out storage) ||
-            Storage.registry.TryGetValue(identity.Separate(':', false).first, out storage))) // Assume initial portion is "StorageType:account".
+            Storage.registry.TryGetValue(identity.Separate(':', false).Leading, out storage))) // Assume initial portion is "StorageType:account".
             return true;
 
         storage = default;
@@ -159,11 +159,11 @@ public abstract partial class Storage: IDisposable
             if(storage is ILocalStorage)
             {
                 await foreach(var entry in storage!.EnumerateSitesAsync(
-                    new(storage.GetType(), account, "_", Moniker.Reaches.Shared)).NoSync())
+                    new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Shared)).NoSync())
                     yield return entry;
 
                 await foreach(var entry in storage!.EnumerateSitesAsync(
-                    new(storage.GetType(), account, "_", Moniker.Reaches.Private)).NoSync())
+                    new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Private)).NoSync())
                     yield return entry;
             }
             else

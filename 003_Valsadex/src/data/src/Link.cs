@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Valsadex
 {
     [Interactivity(Importance.excluded)]
-    public class Link : LinkBase, ICustomSerializable
+    public partial class Link : LinkBase, ICustomSerializable
     {
         public Link() { }
 
@@ -98,7 +98,7 @@ namespace Valsadex
         }
     }
 
-    public class Link<T> : Link where T : Item
+    public partial class Link<T> : Link where T : Item
     {
         public Link() { }
 

@@ -116,7 +116,7 @@ namespace Valsadex
             if (AllowedTypes != null)
             {
                 foreach (var t in AllowedTypes)
-                    foreach (var m in (await item.Transaction.Types.FindItemsAsync<StorableType>(".*", select: 1).NoSync()))
+                    foreach (var m in (await item.Transaction.Types.FindItemsAsync<StorableType>(".*", depth: 1).NoSync()))
                         if (m.RuntimeType.IsOrInheritsFrom(t))
                             allowedTypes.Add(m);
             }

@@ -27,7 +27,7 @@ public enum TimePrecision
 /// <summary>
 /// Enumerates keywords in Valsadex.
 /// </summary>
-public static class Keywords
+public static partial class Keywords
 {
     /// <summary>
     /// Enumerates all primitive types.
@@ -68,7 +68,8 @@ public static class Keywords
         area,
         association,
         blob,
-        modification
+        modification,
+        Action, Entity, Enumeration, Filter, Function, Item, Library, Property, Rule, Site, ValueType, model, relationship
     }
  
     /// <summary>
@@ -146,7 +147,8 @@ public static class Keywords
         renameto,
         moveto,
         replace,
-        changes
+        changes,
+        category, color, comment, culture, documentation, example, group, height, help, hint, icon, label, order, property, serializer, sortorder, style, tablename, tooltip, unit, width
     }
 
     /// <summary>
@@ -184,7 +186,8 @@ public static class Keywords
         delete,
         autoexecute,
         autocommit,
-        destructive
+        destructive,
+        isabstract
     }
 
     /// <summary>

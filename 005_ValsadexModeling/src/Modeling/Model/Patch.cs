@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-using Valsadex.Serialization;
 using Valsadex.Modeling;
 using System.Collections;
 
@@ -110,7 +109,7 @@ namespace Valsadex
             : null;
       }
 
-      protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+      protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
       {
          await base.OnCollectIssuesAsync(issues).NoSync();
 

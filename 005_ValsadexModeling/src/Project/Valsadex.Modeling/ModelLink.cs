@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valsadex.Data;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using Environment = System.Environment;
 using System.Reflection;
 

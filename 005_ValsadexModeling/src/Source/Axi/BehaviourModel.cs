@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Valsadex.Modeling;
-namespace Valsadex {public sealed class BehaviourModel : SingleChild {
+namespace Valsadex {public sealed partial class BehaviourModel : SingleChild {
    public static readonly Str Concurrence = "||", Sequence = ";", Choice = "|";
    public static readonly Str[] Operators = {Concurrence, Choice, Sequence};
    public override string ToString() => $"{Parent}.{"behaviour"}";
@@ -29,7 +29,7 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
       public override string ToString() => TxStatus + "with" + " " + 
          IndexName + " " + "in" + " " + IndexSequence + " "+ Operator; }
    public sealed class CombinedExecution : Operation {
-      List<Link<Node>> operands; public IEnumerable<Link<Node>> Operands => operands ?? Array.Empty<Link<Node>>();
+      List<Link<Node>> operands; public IEnumerable<Link<Node>> Operands => (IEnumerable<Link<Node>>)operands ?? Array.Empty<Link<Node>>();
       public override IEnumerable<Node> Children => Operands.Select(o => o.Target);
       public async Task<Node> AppendAsync(Node node) {
          (operands ??= new()).Add(Link.To(node));

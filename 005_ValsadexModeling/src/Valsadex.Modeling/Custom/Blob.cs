@@ -7,7 +7,7 @@ public class Blob: NamedItem, IBlob
 {
    public Stream BlobContent => File.Open(Name, FileMode.Open, FileAccess.Read);
 
-   protected override Task OnAddedAsync(Item clonedFrom)
+   protected internal override Task OnAddedAsync(Item clonedFrom)
    {
       using (BlobContent)
       {

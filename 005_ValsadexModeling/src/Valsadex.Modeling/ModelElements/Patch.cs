@@ -1,9 +1,8 @@
 namespace Valsadex;
-using Valsadex.Serializer;
-using static Valsadex.Modeling.InstanceQuery;
+using static Valsadex.Serializer;
 using Valsadex.Modeling;
 
-public sealed class Patch : Model
+public sealed partial class Patch : Model
 {
 	public override string ToString() => $"{Keywords.classifiers.patch} {Name}";
 

@@ -53,19 +53,19 @@ public abstract class Callable: ModelItem, ICallable
    public override bool Declares(Enum propertyOrModifier)
       => propertyOrModifier is Keywords.properties.guard ? gx != null : base.Declares(propertyOrModifier);
 
-   protected override async Task OnAddedAsync(Item clonedFrom)
+   protected internal override async Task OnAddedAsync(Item clonedFrom)
    {
       if (Parent is not IComplexModel
          and not Modification { Target: IComplexModel })
          throw new ArgumentException($"{this} cannot have {Parent} as parent.");
       await base.OnAddedAsync(clonedFrom).NoSync();
    }
-   protected override Task OnReadAsync()
+   protected internal override Task OnReadAsync()
    {
       fallback = this.GetFallbackMemberAsync().Await();
       return base.OnReadAsync();
    }
-   protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+   protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
    {
       await base.OnCollectIssuesAsync(issues).NoSync();
       await this.CollectIssuesAsync(issues).NoSync();

@@ -26,7 +26,7 @@ public sealed class Parameter: ModelItem
    }
    : base.Declares(propertyOrModifier);
 
-   protected override async Task OnAddedAsync(Item clonedFrom)
+   protected internal override async Task OnAddedAsync(Item clonedFrom)
    {
       if (Parent is not ICallable
          and not Modification { Target: ICallable })

@@ -109,7 +109,7 @@ public static class ShallowLinkExtensions
 
         if (!result.MoveNext())
         {
-            return await link.DoLookupFromModelItemAsync<I>(scope.Parent, avoid).NoSync() is var result3 and not Exception ? link.Target = (I)result3 : result3;
+            return await link.DoLookupFromModelItemAsync<I>(scope.Parent, avoid).NoSync() is var result3 && result3 is not Exception ? link.Target = (I)result3 : result3;
         }
 
         var res = (I)result.Current;

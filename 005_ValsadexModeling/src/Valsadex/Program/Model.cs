@@ -33,7 +33,7 @@ namespace Valsadex
 
         public override string Identity => $"{Origin}:{Name}:{Version}";
 
-        protected override void IdentityDeserialize(string identity)
+        protected internal override void IdentityDeserialize(string identity)
         {
             var splitted = identity.Split(':');
             if (splitted.Length == 3
@@ -154,13 +154,13 @@ namespace Valsadex
 
         protected override Task OnSynthesizeChildrenAsync() => AddAsync(new AnyModel());
 
-        protected override async Task OnReadAsync()
+        protected internal override async Task OnReadAsync()
         {
             if (IsCaching = IsUnderTypes)
             {
                 var referenceType = await Transaction!.Types.FindAsync<StorableType>(typeof(Reference).FullName!).NoSync();
                 references = referenceType is not null
-                        ? (await FindItemsAsync<Reference>(typeIds: referenceType).NoSync()).ToArray()
+                        ? (await FindItemsAsync<Reference>(itemTypes: new[] { referenceType }).NoSync()).ToArray()
                         : Array.Empty<Reference>();
                 var sibling = Transaction!.Reads.Values.OfType<Model>()
                     .FirstOrDefault(m => m != this && m.IsCaching);
@@ -201,14 +201,14 @@ namespace Valsadex
         public async Task<Profile[]> AddEntityProfilesAsync()
         {
             List<Profile>? profiles = null;
-            var entities = await FindItemsAsync<EntityModel>(maxDepth: 0).NoSync();
+            var entities = await FindItemsAsync<EntityModel>(depth: 0).NoSync();
             foreach (var entity in entities)
                 if (!entity.IsAbstract && entity.IsProfile)
                     (profiles ??= new()).Add(await Profile.AddAsync(entity.FullName, entity.Caption!, entity).NoSync());
             return profiles?.ToArray() ?? Array.Empty<Profile>();
         }
 
-        protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+        protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
         {
             await base.OnCollectIssuesAsync(issues).NoSync();
             if (!string.IsNullOrWhiteSpace(Origin) && !Origin.IsValidWebFolder())
@@ -288,7 +288,7 @@ namespace Valsadex
             return (M?)await CloneTreeAsync(destination.Types, Parent != Transaction!.Types).NoSync();
         }
 
-        protected override async Task OnAddedAsync(Item? clonedFrom)
+        protected internal override async Task OnAddedAsync(Item? clonedFrom)
         {
             await base.OnAddedAsync(clonedFrom).NoSync();
             await SynthesizeChildrenLazilyAsync().NoSync();

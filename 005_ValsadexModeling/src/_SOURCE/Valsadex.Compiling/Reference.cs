@@ -1,6 +1,6 @@
 namespace Valsadex;
 
-public sealed class Reference : Item
+public sealed partial class Reference : Item
 {
     [Serializer.Exclude] public string? Origin;
 
@@ -27,7 +27,7 @@ public sealed class Reference : Item
         }
     }
 
-    protected override void IdentityDeserialize(string identity)
+    protected internal override void IdentityDeserialize(string identity)
     {
         var split = identity.Split(new[] { ":", "[", "..", "]" }, 
             StringSplitOptions.TrimEntries);
@@ -57,7 +57,7 @@ public sealed class Reference : Item
         .OrderByDescending(m => m.Version, SemanticVersionPrecedenceComparer.Instance)
         .FirstOrDefault();
 
-    protected override Task OnAddedAsync(Item? clonedFrom)
+    protected internal override Task OnAddedAsync(Item? clonedFrom)
     {
         if (clonedFrom != null) ResolvedTarget = null; //don't copy, mustn't refer to transaction clone
         return base.OnAddedAsync(clonedFrom);

@@ -1,6 +1,5 @@
 namespace Valsadex;
 
-using Valsadex.Serialization;
 using System;
 using System.Text.RegularExpressions;
 

@@ -1,10 +1,9 @@
 using Valsadex.Modeling;
 using Valsadex.NonAsyncApi;
-using Valsadex.Runtime;
-using Serializer;
+using static Valsadex.Serializer;
 using static Valsadex.Keywords;
 using static Valsadex.Patch;
-using static Serializer.InvalidValueCapturer;
+using static Valsadex.Serializer.InvalidValueCapturer;
 
 namespace Valsadex
 {

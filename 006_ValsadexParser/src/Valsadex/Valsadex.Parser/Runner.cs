@@ -1,5 +1,4 @@
 using Valsadex.Modeling;
-using Valsadex.Data;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -7,7 +6,7 @@ using System.Text;
 
 namespace Valsadex;
 
-public class Runner: ParserBase, IComplexFront, IComplex
+public partial class Runner: ParserBase, IComplexFront, IComplex
 {
     RunnerModel model = null;
     Transaction tx = null;
@@ -50,12 +49,12 @@ public class Runner: ParserBase, IComplexFront, IComplex
         
     public static Runner CreateDataImporter(bool failOnWarning = false) => new()
     {
-        Options = new RunnerOptions(failOnWarning: failOnWarning)
+        Options = new RunnerOptions(FailOnWarning: failOnWarning)
     };
 
     public static Runner CreateTestRunner(bool failOnWarning = false, bool stepThroughCommits = false, uint dumpValueLevel = 0) => new()
     {
-        Options = new RunnerOptions(failOnWarning: failOnWarning, isTestRunner: true, stepThroughCommits: stepThroughCommits, dumpValueLevel: dumpValueLevel)
+        Options = new RunnerOptions(FailOnWarning: failOnWarning, IsTestRunner: true, StepThroughCommits: stepThroughCommits, DumpValueLevel: dumpValueLevel)
     };
 
     Runner() {}

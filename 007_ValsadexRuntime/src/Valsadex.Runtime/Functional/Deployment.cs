@@ -1,4 +1,3 @@
-using Valsadex.Data;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -95,7 +94,7 @@ public class Deployment : Container, IEntityCollection, IHeartbeat
 			: Task.CompletedTask;
 	}
 
-	protected override Task OnPrepareCommitAsync( Item.Operations operation )
+	protected internal override Task OnPrepareCommitAsync( Item.Operations operation )
 	{
 		pendingMoveForwards?.RemoveAll( b => b.Target?.IsSynthesized ?? false );
 		pendingSteps?.RemoveAll( ps => ps.Item1.Target?.IsSynthesized ?? false );

@@ -21,7 +21,7 @@ namespace Valsadex {
 		public string FormattedPermissions => PermissionExpressions.Format();
 
 		/// <inheritdoc/>
-		public Task<(bool read, bool write)> EvaluatePermissionExpressionsAsync(
+		public Task<(bool canNarrow, bool canBroaden)> EvaluatePermissionExpressionsAsync(
 			Permissions permissions, Item self)
 			=> ContainerImplementation.EvaluatePermissionExpressionsAsync(
 				this,

@@ -6,7 +6,7 @@ using System.Collections;
 
 namespace Valsadex;
 
-public class Observation
+public partial class Observation
 {
 	public abstract class Request
 	{

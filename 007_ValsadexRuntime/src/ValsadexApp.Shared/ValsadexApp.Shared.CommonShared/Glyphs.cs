@@ -67,6 +67,6 @@ public static class Glyphs
         : TryGetGlyph(glyph, out glyph, out var text) ? text is null? glyph : $"{glyph} {text}"
         : throw null!;
 
-    public static string Prefix(this NotificationLevels level) => (level) switch { NotificationLevels.Trace => "🔧", NotificationLevels.Query => "🔄", NotificationLevels.Information => Glyphs.Information, NotificationLevels.Warning => Glyphs.Warning, NotificationLevels.Error => Glyphs.Error, _ => string.Empty, };
-    public static string Postfix(this NotificationLevels level) => (level) switch { NotificationLevels.Query => Glyphs.Ellipsis, NotificationLevels.Error => "❗", _ => string.Empty, };
+    public static string Prefix(this NotificationLevels level) => (level) switch { NotificationLevels.Debug => "🔧", NotificationLevels.Progress => "🔄", NotificationLevels.Informational => Glyphs.Information, NotificationLevels.Warning => Glyphs.Warning, NotificationLevels.Failure => Glyphs.Error, _ => string.Empty, };
+    public static string Postfix(this NotificationLevels level) => (level) switch { NotificationLevels.Progress => Glyphs.Ellipsis, NotificationLevels.Failure => "❗", _ => string.Empty, };
 }

@@ -1,9 +1,8 @@
 using System.Collections;
-using Valsadex.Data;
 
 namespace Valsadex;
 
-public static class IssueExtensions
+public static partial class IssueExtensions
 {
     public static string GetGlyph(this IEnumerable<Issue>? issues) => issues != null && issues.Any() ? GetGlyph(issues.Max(i=>i.Level)) : string.Empty;
     public static string GetGlyph(this Issue.Levels level) => level switch

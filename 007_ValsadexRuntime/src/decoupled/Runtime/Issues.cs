@@ -30,7 +30,7 @@ namespace Valsadex {
         
         public static Task InformIfAsync(this ICollection<Issue> issues, object value, ExprI expr, 
             Keywords.properties property, IComplexFront context = null, Scope scope = null, bool doCatch = true) =>
-                DoTestExprIAsync(issues, value, expr, property, context, scope, doCatch, Issue.Levels.Info, negate: true);
+                DoTestExprIAsync(issues, value, expr, property, context, scope, doCatch, Issue.Levels.Information, negate: true);
                                 
         private static async Task DoTestExprIAsync(ICollection<Issue> issues, object value, ExprI expr,
                 object property, IComplexFront context, Scope scope, bool doCatch, Issue.Levels level, bool negate = false)

@@ -1,7 +1,5 @@
 namespace Valsadex;
 
-using static ApplicationModel;
-using static Lexemes;
 
 internal struct Nil
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Valsadex.ApplicationModel;
-using static Valsadex.Lexemes;
 using static Valsadex.ExpressionEngine;
 
 namespace Valsadex;
@@ -25,7 +23,7 @@ public class Scope
     public string? DumpValues(string delimiter)
     {
         Dictionary<string, object>? values = this.namedValues;
-        return values?.Where(kv => kv.Key != BaseExpression).Select(kv => $"{kv.Key}: {FormatValue(kv.Value)} ({FormatTypeName(kv.Value)})").Join(delimiter);
+        return values?.Where(kv => kv.Key != BaseExpression).Select(kv => $"{kv.Key}: {FormatValue(kv.Value)} ({kv.Value.FormatTypeName()})").Join(delimiter);
     }
 
     public Scope AddBaseExpressionGetter(Func<(IComplexModel, Str)> getter)

@@ -50,10 +50,10 @@ internal static class DiagrammingStringBuilderExtensions
 																									first = false;
 																									else
 																									sb.Append(", ");
-																									if (param.Declares(Constraint))
+																									if (param.Declares(constraint))
 																									sb.Append('{').Append((string)param.Constraint.Body).Append('}');
 																									sb.Append(param.Name);
-																									if (param.Declares(Default))
+																									if (param.Declares(@default))
 																									sb.Append('=').Append((bool)param.Default);
 																							}
 																							sb.Append(')');

@@ -1,4 +1,3 @@
-using Valsadex.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace Valsadex
 {
-	public sealed class Transaction: IDisposable
+	public sealed partial class Transaction: IDisposable
 	{
 		static readonly List<Transaction> list = new List<Transaction>();
 
@@ -865,7 +864,7 @@ namespace Valsadex
 		}
 
 		private Dictionary<uint, (uint inTx, string identity)> AutoIncrementedLastIds
-            { get => Connection.AutoIncrementedLastIds; set => Connection.AutoIncrementedLastIds = value; }
+            { get => (Dictionary<uint, (uint inTx, string identity)>)Connection.AutoIncrementedLastIds; set => Connection.AutoIncrementedLastIds = value; }
 
 		private async Task AutoIncrementedItemIdAsync(Item item, uint newTx)
 		{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using Valsadex.Serialization;
 
 #nullable enable
 
@@ -148,7 +147,7 @@ namespace Valsadex
 	/// <para/>
 	/// Can be used/added by other containers.
 	/// </summary>
-	public class Container : NamedItem, IContainer
+	public partial class Container : NamedItem, IContainer
 	{
 		HierarchyConstraint? h;
 		/// <inheritdoc />

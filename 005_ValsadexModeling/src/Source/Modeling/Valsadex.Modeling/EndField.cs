@@ -38,8 +38,8 @@ namespace Valsadex
 		{
 			get
 			{
-				for (EndField? field = this; field != null; field = field.Fallback)
-					if (field.o == true)
+				for (EndField? @field = this; @field != null; @field = @field.Fallback)
+					if (@field.o == true)
 						return true;
 				EndField[] ends = Association.AllEnds.ToArray();
 				return ends.All(e => e.o != true)
@@ -57,7 +57,7 @@ namespace Valsadex
 
 		public override Boolean IsDetail(EntityModel complex) => false;
 
-		protected override Task OnCollectIssuesAsync(ICollection<Issue> issues)
+		protected internal override Task OnCollectIssuesAsync(ICollection<Issue> issues)
 		{
 			if (!(Parent is AssociationModel))
 			{

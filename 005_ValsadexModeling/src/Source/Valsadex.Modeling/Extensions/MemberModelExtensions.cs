@@ -1,5 +1,4 @@
-using Valsadex.Serializer;
-using Valsadex.Data;
+using static Valsadex.Serializer;
 
 namespace Valsadex.Modeling;
 
@@ -57,7 +56,7 @@ public static class MemberModelExtensions
         }
         catch (Exception ex)
         {
-            issues.Err(msg: ex.Message, loc: member);
+            issues.Err(message: ex.Message, item: member);
         }
 
         M? @override = default;
@@ -67,13 +66,13 @@ public static class MemberModelExtensions
         }
         catch (Exception ex)
         {
-            issues.Err(msg: ex.Message, loc: member);
+            issues.Err(message: ex.Message, item: member);
         }
         if (@base != null && @override != null)
-            issues.Err(msg: "Cannot define both base and override.", loc: member.Owner!, src: member.ToString());
+            issues.Err(message: "Cannot define both base and override.", item: member.Owner!, member: member.ToString());
         if (@base?.Sealed == true || @base?.Private == true)
-            issues.Err(msg: $"{member.Owner} cannot base {member.Name} on {@base}.", loc: member, src: "base");
+            issues.Err(message: $"{member.Owner} cannot base {member.Name} on {@base}.", item: member, member: "base");
         if (@override?.Sealed == true || @override?.Private == true)
-            issues.Err(msg: $"{member.Owner} cannot override {@override} with {member.Name}.", loc: member, src: "override");
+            issues.Err(message: $"{member.Owner} cannot override {@override} with {member.Name}.", item: member, member: "override");
     }
 }

@@ -5,11 +5,11 @@ using System.Text;
 using System.Threading.Tasks;
 
 using Valsadex.Modeling;
-using Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex
 {
-    public class LinkField: ReferenceTypeField<Link> 
+    public partial class LinkField: ReferenceTypeField<Link> 
     {
         public override bool ValidateElement(ref object value)
         {
@@ -188,7 +188,7 @@ namespace Valsadex
             }
             : base.Declares(propertyOrModifier);
 
-        protected override async Task OnReadAsync()
+        protected internal override async Task OnReadAsync()
         {
             await base.OnReadAsync().NoSync();
             
@@ -296,7 +296,7 @@ namespace Valsadex
         
         #region Model validation
 
-        protected override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
+        protected internal override async Task OnCollectIssuesAsync(ICollection<Issue> issues)
         {
             await base.OnCollectIssuesAsync(issues).NoSync();
 

@@ -1,9 +1,9 @@
 using System.Diagnostics;
-using Serializer;
+using static Valsadex.Serializer;
 
 namespace Valsadex;
 
-public class Stepping : Orchestrating<BehaviourModel.StepExecution>
+public partial class Stepping : Orchestrating<BehaviourModel.StepExecution>
 {
     public override string ToString() => $"{TxStatus}{base.ToString()}({s}{FormattedEntry})";
 
@@ -83,7 +83,7 @@ public class Stepping : Orchestrating<BehaviourModel.StepExecution>
         return Task.CompletedTask;
     }
 
-    protected override async Task OnAddedAsync(Item? clonedFrom)
+    protected internal override async Task OnAddedAsync(Item? clonedFrom)
     {
         if (clonedFrom == null) Creation = DateTimeOffset.Now;
         await base.OnAddedAsync(clonedFrom).NoSync();
@@ -203,7 +203,7 @@ public class Stepping : Orchestrating<BehaviourModel.StepExecution>
         }
     }
 
-    protected override Task OnDeleteAsync() => GetAncestor<Deployment>()!.ClearPendingStepAsync(this);
+    protected internal override Task OnDeleteAsync() => GetAncestor<Deployment>()!.ClearPendingStepAsync(this);
 
     public async Task<bool> CanExecuteAsync() =>
         Conductor.CanChildAdvance(this) && Entity.Behaviour != null &&

@@ -1,6 +1,6 @@
 namespace Valsadex;
 
-using System.Collections;
+using System.Collections; using Valsadex.Json;
 using System.Collections.Concurrent;
 using System.Text;
 

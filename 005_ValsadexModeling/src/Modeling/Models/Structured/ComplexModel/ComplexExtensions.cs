@@ -1,7 +1,6 @@
-using Valsadex.Model.Expression;
-using Valsadex.Model.Modification;
+using static Valsadex.Modification;
 using Valsadex.Modeling;
-using Valsadex.Serializer;
+using static Valsadex.Serializer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +11,8 @@ namespace Valsadex.Modeling {
 
     public static async Task<IEnumerable<IComplexModel>> FindDirectlyDerivedComplexesAsync(this IComplexModel self) {
       List<IComplexModel> complexModels = [];
-      IEnumerable<Model.Model> enumerable = await self.Model.FindSelfAndReferringModelsAsync().NoSync();
-      foreach (Model.Model m in enumerable)
+      IEnumerable<Model> enumerable = await self.Model.FindSelfAndReferringModelsAsync().NoSync();
+      foreach (Model m in enumerable)
         complexModels.AddRange((await m.FindItemsAsync(".*").NoSync()).OfType<IComplexModel>().Where(cm => cm.Base == self));
       return complexModels;
     }

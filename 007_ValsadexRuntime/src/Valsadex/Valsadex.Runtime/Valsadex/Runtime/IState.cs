@@ -4,6 +4,7 @@ public enum States
 {
     Waiting,
     Active,
+    Aborting,
     Failed,
     Completed
 }

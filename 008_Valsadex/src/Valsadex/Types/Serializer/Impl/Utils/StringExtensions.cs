@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Valsadex;
-public static class StringExtensions {
+public static partial class StringExtensions {
 	public static int FindFreeSeparator(this string value, char separator) {
 		if ( separator == '"' || separator == '\\' ) throw new ArgumentException($"Illegal separator: '{separator}'");
 		var prevCharIsMeaningful = false;

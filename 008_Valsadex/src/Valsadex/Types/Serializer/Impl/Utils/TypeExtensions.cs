@@ -1,7 +1,7 @@
 using System;
 
 namespace Valsadex;
-public static class TypeExtensions {
+public static partial class TypeExtensions {
 	private static readonly Type nullableInt = typeof(int?);
 
 	public static bool IsNullable(this Type type) {

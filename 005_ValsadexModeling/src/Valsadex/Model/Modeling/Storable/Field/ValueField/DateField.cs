@@ -2,7 +2,7 @@ using System;
 
 namespace Valsadex {
   public sealed class DateField:ValueField<DateOnly> {
-    public static readonly Model.Expression.Expr DefaultInitializationExpression = new Str("today()");
+    public static readonly Expr DefaultInitializationExpression = new Str("today()");
 
     public sealed override string DefaultFormat => "yyyy-MM-dd";
 
@@ -19,6 +19,6 @@ namespace Valsadex {
       return true;
     }
 
-    public sealed override Model.Expression.Expr? DefaultInitialization => DefaultInitializationExpression;
+    public sealed override Expr? DefaultInitialization => DefaultInitializationExpression;
   }
 }

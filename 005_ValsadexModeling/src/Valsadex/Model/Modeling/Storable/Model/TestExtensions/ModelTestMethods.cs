@@ -1,4 +1,3 @@
-using Valsadex.Model;
 using System.Linq;
 using System.Text;
 
@@ -30,7 +29,7 @@ namespace Valsadex.TestExtensions {
       return sb;
     }
 
-    public static string TestDump(this Model.Model model)    
+    public static string TestDump(this Model model)    
     =>    DoTestDumpChildren(new StringBuilder().Append(model.ToString()),model, "    ").ToString();
   }
 }
