@@ -41,7 +41,7 @@ public partial class Moniker : Item
 		SetPath(path);
 	}
 	
-	public void Kill(Guid siteId)
+	public void Kill(Guid siteId = default)
 	{
 		QueryEngine.KillEngine(Identity, siteId);
 	}
@@ -162,7 +162,7 @@ public partial class Moniker : Item
 		return await storage.ExistsAsync(this).NoSync();
 	}
 
-	public async Task<Connection> ConnectAsync(Guid siteId, BasicUser.Credentials credentials = default, params string[] profiles)
+	public async Task<Connection> ConnectAsync(Guid siteId = default, BasicUser.Credentials credentials = default, params string[] profiles)
 	{
 		try
 		{
@@ -174,7 +174,7 @@ public partial class Moniker : Item
 		}
 	}
 
-	public async Task CreateAsync(string caption, Guid siteId, bool pinned = false, BasicUser.Credentials credentials = default,
+	public async Task CreateAsync(string caption, Guid siteId = default, bool pinned = false, BasicUser.Credentials credentials = default,
 								  Func<Transaction, Task> onCreateAsync = null)
 		=> await Connection.CreateSiteAsync(this, caption, siteId, pinned, credentials, onCreateAsync).NoSync();
 

@@ -10,6 +10,10 @@ public static partial class NotificationHub
 
 	public static void Progress((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Progress, pf, detail);
 
+	public static void Debug(string message, object detail = null) => OnNotify?.Invoke(NotificationLevels.Debug, message, detail);
+
+	public static void Progress(string message, object detail = null) => OnNotify?.Invoke(NotificationLevels.Progress, message, detail);
+
 	public static void Inform((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Informational, pf, detail);
 
 	public static void Warn((string, object[]) pf, object detail = null) => Notify(NotificationLevels.Warning, pf, detail);

@@ -16,6 +16,15 @@ namespace Valsadex
 
         public List<Link<Profile>> Profiles { get => p; set => p = value; }
 
+        /// <summary>Whether one of the <see cref="Profiles"/> of this user is <paramref name="profile"/>, given as item, handle or name.</summary>
+        public bool IsInRole(object profile) => Profiles?.Any(l => profile switch
+        {
+            Item item => l.LinksTo(item) || (item.IsSaved && l.Handle.Value == item.Handle.Value),
+            Handle handle => l.Handle.Value == handle.Value,
+            string name => (l.Target ?? l.LazyTargetAsync(Transaction).Await())?.Name == name,
+            _ => false,
+        }) == true;
+
         protected internal override Task OnDeleteAsync() {
             throw new NotSupportedException($"Cannot delete {this}. Instead, users can be disabled.");
         }

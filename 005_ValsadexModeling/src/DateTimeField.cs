@@ -39,6 +39,9 @@ public sealed partial class DateTimeField : ValueField<DateTimeOffset>
     /// <inheritdoc/>
     public override Expr? DefaultInitialization => DefaultInitializationExpression;
 
+    /// <summary>The expression that stamps the field with the current time when it is initialized (<c>now()</c>), or <c>null</c>.</summary>
+    public object AutoTimestamp => ((bool)Initialization ? Initialization : DefaultInitialization) is Expr x && x == DefaultInitializationExpression ? x : null;
+
     /// <summary>
     /// Gets or sets the modifier that specifies the <see cref="TimePrecision">timestamp precision</see>.
     /// </summary>

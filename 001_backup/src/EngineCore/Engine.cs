@@ -241,7 +241,7 @@ public static partial class Engine
     Console.WriteLine($"Importing data to {site.Name}...");
     using var Connection = site.Connect();
     using var destination = Connection.CreateTx();
-    var runner = Runner.CreateDataImporter(userisAlreadyAuthenticated: false);
+    var runner = Runner.CreateDataImporter();
     foreach (var dataFile in dataFiles)
     {
       var data = new BlockingCollection<string>();
@@ -548,7 +548,7 @@ public static partial class Engine
       {
         if (Args.Length > 1)
           throw new ArgumentException($"Unexpected arguments");
-        foreach (var dir in new DirectoryInfo(LocalFolder.Root)
+        foreach (var dir in Directory.CreateDirectory(LocalFolder.Root)
           .EnumerateDirectories().Where(d => d.Name.EndsWith(".test")))
         {
           Console.Write("    ");
@@ -1315,7 +1315,6 @@ public static partial class Engine
       }
 
       var runner = Runner.CreateTestRunner(
-        userisAlreadyAuthenticated: false,
         stepThroughCommits: stepThroughCommits,
         dumpValueLevel: dumpValueLevel);
       foreach (var testFile in testFiles)

@@ -107,6 +107,19 @@ namespace Valsadex
         }
 
         /// <summary>
+        /// Decompresses bytes compressed by <see cref="CompressToByteArray(string?, CompressionLevel)"/>.
+        /// </summary>
+        /// <returns>The decompressed string or null if the given bytes are null.</returns>
+        public static string? Decompress(this byte[]? bytes)
+        {
+            if (bytes is null)
+                return null;
+
+            using var sr = new StreamReader(new DeflateStream(new MemoryStream(bytes), CompressionMode.Decompress));
+            return sr.ReadToEnd();
+        }
+
+        /// <summary>
         /// Compress the given string into a Base64 encoded string.
         /// </summary>
         /// <param name="text">The data to be compressed, which will be unicode encoded before compressing.</param>

@@ -196,4 +196,15 @@ public static class TaskExtensions
     /// <typeparam name="T">The type of the result object.</typeparam>
     /// <param name="result">The result object to provide the completed task object for.</param>
     public static Task<T> AsCompletedTask<T>(this T result) => Task.FromResult(result);
+
+    /// <summary>
+    /// Wraps a <see cref="Task"/> so that its completion does not sync into the UI thread,
+    /// for tasks that are combined (e.g. by <see cref="Task.WhenAll(Task[])"/>) rather than awaited directly.
+    /// </summary>
+    public static async Task AutoSync(this Task task) => await task.ConfigureAwait(false);
+
+    /// <summary>
+    /// Wraps a <see cref="Task{TResult}"/> so that its completion does not sync into the UI thread.
+    /// </summary>
+    public static async Task<T> AutoSync<T>(this Task<T> task) => await task.ConfigureAwait(false);
 }

@@ -849,7 +849,7 @@ public sealed class Connection : IDisposable
 		{
 			await foreach (var blob in EnumerateTypesAndFoldersAsync(tx))
 			{
-				blobBytesForHandle.Add(blob.Handle!.Value, await blob.GetBlobBytesAsync().NoSync());
+				blobBytesForHandle.Add(blob.Handle!.Value, await storage.ReadBinaryAsync(Storage.BlobFilename(blob.Handle)).NoSync()); // as stored (encrypted): the reader decrypts
 			}
 		}
 		async ValueTask write(byte[] bytes)
@@ -958,8 +958,7 @@ public sealed class Connection : IDisposable
 		var k = SHA256.HashData(seed);
 		var iv = GetIv(BitConverter.GetBytes(0b101010u)); // 42
 
-		return connection.DecryptAndDecompress(Globals!, k, iv).Split(new[] { Environment.NewLine, ":" }, StringSplitOptions.TrimEntries)
-		.SkipWhile(k => k != key).Skip(1).First();
+		return connection.DecryptAndDecompress(Globals!, k, iv).Split('\n').Select(line => line.Trim().Separate(':')).First(kv => kv.Leading == key).Trailing;
 		#pragma warning restore IDISP014
 	}
 
@@ -1071,7 +1070,8 @@ public sealed class Connection : IDisposable
 	/// <summary>
 	/// A unique identifier of this site.
 	/// </summary>
-	internal Guid SiteId { get; private set; }
+	internal Guid SiteId { get => siteId; private set => (siteId, queryEngine) = (value, QueryEngine.GetEngine(this, Moniker.Identity)); } // the engine is shared per moniker and site id
+	private Guid siteId;
 
 	/// <summary>
 	/// Indicates that this is a site for development purposes only.

@@ -15,6 +15,12 @@ namespace Valsadex
 		public string OtherMember;
 		public object Detail;
 
+		public Issue(string message, Severity severity)
+		{
+			Message = message;
+			Level = severity switch { Severity.Information => Levels.Information, Severity.Warning => Levels.Warning, _ => Levels.Error };
+		}
+
 		public static Issue Report(Levels level, string message, object item = null, string member = null, object otherItem = null, string otherMember = null, object detail = null)
 			=> new() { Level = level, Message = message, Item = item, Member = member, OtherItem = otherItem, OtherMember = otherMember, Detail = detail };
 		public static Issue Information(string message, object item = null, string member = null, object otherItem = null, string otherMember = null, object detail = null)

@@ -91,7 +91,7 @@ public sealed class ReadonlyStreamStorage : Storage, ISingleReachStorage
 
     protected override Task OnRemoveAsync() => throw new NotSupportedException();
     protected override IAsyncEnumerable<Moniker> OnEnumerateSitesAsync(uint depth) => throw new NotSupportedException();
-    private static uint ToHandle(string blobFilename) => uint.Parse(blobFilename[..9]);
+    private static uint ToHandle(string blobFilename) => uint.Parse(blobFilename[..10]);
     protected internal override Task<bool> ExistsBlobAsync(string name) => Task.FromResult(blobIndex.ContainsKey(ToHandle(name)));
     protected internal override Task<Stream> OpenBlobForUploadAsync(string name) => throw new NotSupportedException();
     protected internal override async Task<Stream> TryOpenBlobForDownloadAsync(string name)

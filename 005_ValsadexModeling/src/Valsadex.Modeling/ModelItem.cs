@@ -35,7 +35,7 @@ namespace Valsadex
 
 		public virtual string[] DiagramHint { get => dhx; set => dhx = value; }
 
-		public virtual string FullName => ((Parent as IModelElement)?.FullName) + '\\' + Name;
+		public override string FullName => ((Parent as IModelElement)?.FullName) + '\\' + Name;
 
 		public override string Identity => Name;
 
@@ -145,6 +145,7 @@ namespace Valsadex
 			properties.image => img != null,
 			properties.modelurl => mux.HasValue,
 			properties.url => ux.HasValue,
+			_ => false,
 		};
 	}
 }

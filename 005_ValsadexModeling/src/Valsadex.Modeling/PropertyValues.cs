@@ -85,6 +85,7 @@ public class PropertyValues : IDictionary<string, object?>, ICloneable, ICustomS
 
 	string? ICustomSerializable.OnSerialize()
 	{
+		if(serialization is not null) return serialization; // not hooked up yet
 		if(Count == 0) return null;
 		var result = new StringBuilder().Append('{');
 		foreach(var entry in values!)

@@ -26,5 +26,12 @@ namespace Valsadex
             await DeleteAsync().NoSync();
             return await Conductor.OnChildAdvancedAsync(this, scope).NoSync() | autoCommit;
         }
+
+        /// <summary>
+        /// Executes the statements of the node on the entity, in the context of this step of its behaviour.
+        /// </summary>
+        /// <returns>Whether the statements require an autocommit.</returns>
+        private Task<Boolean> ExecuteAsync(Str expression, Scope scope) =>
+            ExecutionEngine.ActAsync(Entity!, expression, this, scope, 1u, Entity, null, Entity!.ComplexModel);
     }
 }

@@ -13,20 +13,20 @@ namespace Valsadex
                 {
                     case Funcs.list:
                         var list = new List<object>();
-                        foreach (var arg in unit.token.argument.Split(','))
-                            list.Add(await EvaluateAsync(complex, arg, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync()!);
+                        foreach (var arg in token.argument.Split(ScanModes.Nested, ','))
+                            list.Add(await EvaluateAsync(complex, arg, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync()!);
                         return list;
 
                     case Funcs.join:
                         var sb = new StringBuilder();
-                        var argsJoin = unit.token.argument.Split(ScanModes.Nested, ',').ToArray();
+                        var argsJoin = token.argument.Split(ScanModes.Nested, ',').ToArray();
                         if (argsJoin.Length < 1)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Invalid argument ({unit.token.argument})");
-                        object? separatorValue = await EvaluateAsync(complex, argsJoin[0], unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                            throw cursor.Error<ArgumentException>($"Invalid argument ({token.argument})");
+                        object? separatorValue = await EvaluateAsync(complex, argsJoin[0], cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         Str separator = separatorValue is null ? Str.Null : AsStr(separatorValue);
                         foreach (var arg in argsJoin.Skip(1))
                         {
-                            object? joinValue = await EvaluateAsync(complex, arg, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                            object? joinValue = await EvaluateAsync(complex, arg, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                             string? strValue = joinValue is null ? null : FormatValue(joinValue);
                             if (!string.IsNullOrWhiteSpace(strValue))
                             {
@@ -38,79 +38,79 @@ namespace Valsadex
                         return sb.Length > 0 ? sb.ToString() : default;
 
                     case Funcs.format:
-                        return FormatValue(await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync());
+                        return FormatValue(await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync());
 
                     case Funcs.evaluate:
-                        object? evalArg = await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                        object? evalArg = await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         if (evalArg is Str str)
-                            unit.token.argument = str;
+                            token.argument = str;
                         else
                             if (evalArg is string strArg)
-                                unit.token.argument = (Str)strArg;
+                                token.argument = (Str)strArg;
                             else
-                                throw unit.token.associator.cursor.Raise<ArgumentException>($"Invalid argument ({unit.token.argument})");
-                        return await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                                throw cursor.Error<ArgumentException>($"Invalid argument ({token.argument})");
+                        return await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
 
                     case Funcs.guid:
-                        return Guid.Parse(unit.token.argument);
+                        return Guid.Parse(token.argument);
 
                     case Funcs.newguid:
                         return Guid.NewGuid();
 
                     case Funcs.datetime:
-                        return DateTimeOffset.Parse(unit.token.argument);
+                        return DateTimeOffset.Parse(token.argument);
 
                     case Funcs.now:
                         return DateTimeOffset.Now;
 
                     case Funcs.date:
-                        return DateOnly.Parse(unit.token.argument);
+                        return DateOnly.Parse(token.argument);
 
                     case Funcs.today:
                         return DateExtensions.Today;
 
                     case Funcs.time:
-                        return TimeSpan.Parse(unit.token.argument);
+                        return TimeSpan.Parse(token.argument);
 
                     case Funcs.randomseed:
-                        object? seedObj = await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                        object? seedObj = await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         int seedValue;
                         if (seedObj is int @seed)
                             seedValue = @seed;
                         else
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Invalid argument ({unit.token.argument})");
+                            throw cursor.Error<ArgumentException>($"Invalid argument ({token.argument})");
                         prng = new Random(seedValue);
                         return seedValue;
 
                     case Funcs.random:
-                        var (argMin, argMax) = unit.token.argument.Separate(',');
-                        object? minObj = await EvaluateAsync(complex, argMin, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
-                        if (minObj is int min && await EvaluateAsync(complex, argMax, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync() is int max)
+                        var (argMin, argMax) = token.argument.Separate(',');
+                        object? minObj = await EvaluateAsync(complex, argMin, cursor.context.context, cursor.context.scope).NoSync();
+                        if (minObj is int min && await EvaluateAsync(complex, argMax, cursor.context.context, cursor.context.scope).NoSync() is int max)
                         {
                             if (min > max)
                                 (max, min) = (min, max); // swap
                             return prng.Next(max - min + 1) + min;
                         }
                         else
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Invalid arguments ({argMin},{argMax})");
+                            throw cursor.Error<ArgumentException>($"Invalid arguments ({argMin},{argMax})");
 
                     case Funcs.floor:
-                        object? valueFloor = await ApplyArithmeticAsync(complex, n => n, d => Math.Floor(d), d => Math.Floor(d)).NoSync();
+                        object? valueFloor = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Floor(d), d => Math.Floor(d), cursor).NoSync();
                         return valueFloor;
 
                     case Funcs.ceiling:
-                        object? valueCeiling = await ApplyArithmeticAsync(complex, n => n, d => Math.Ceiling(d), d => Math.Ceiling(d)).NoSync();
+                        object? valueCeiling = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Ceiling(d), d => Math.Ceiling(d), cursor).NoSync();
                         return valueCeiling;
 
                     case Funcs.round:
-                        object? valueRound = await ApplyArithmeticAsync(complex, n => n, d => Math.Round(d), d => Math.Round(d)).NoSync();
+                        object? valueRound = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Round(d), d => Math.Round(d), cursor).NoSync();
                         return valueRound;
 
                     case Funcs.min:
                     case Funcs.max:
-                        var (argLeft, argRight) = unit.token.argument.Separate(',');
-                        object? minOrMaxLeft = await EvaluateAsync(complex, argLeft, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
-                        object? minOrMaxRight = await EvaluateAsync(complex, argRight, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
+                        var (argLeft, argRight) = token.argument.Separate(',');
+                        object? minOrMaxLeft = await EvaluateAsync(complex, argLeft, cursor.context.context, cursor.context.scope).NoSync();
+                        object? minOrMaxRight = await EvaluateAsync(complex, argRight, cursor.context.context, cursor.context.scope).NoSync();
                         int? compMinMax = Compare(minOrMaxLeft, minOrMaxRight);
                         return !(compMinMax is { } c) ? null
                             : func == Funcs.min ? (c < 0 ? minOrMaxLeft : minOrMaxRight)
@@ -120,33 +120,33 @@ namespace Valsadex
                         return Connection.DeviceId;
 
                     case Funcs.sitehash:
-                        return ((complex as IComplex ?? unit.token.associator.cursor.call.context?.Owner)?.FindOwningEntity()?.Transaction ?? Transaction.Current)?.Connection.SiteHash;
+                        return ((complex as IComplex ?? cursor.context.context?.Owner)?.FindOwningEntity()?.Transaction ?? Transaction.Current)?.Connection.SiteHash;
 
                     case Funcs.hash:
                         using (var memoryStream = new MemoryStream())
                         {
-                            await EvaluateAndWriteArgumentsAsync(memoryStream, complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                            await EvaluateAndWriteArgumentsAsync(memoryStream, complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                             return memoryStream.Length > 0 ? Convert.ToBase64String(SHA256.HashData(memoryStream.ToArray())) : null;
                         }
 
                     case Funcs.@case:
-                        var argsCase = unit.token.argument.Split(ScanModes.Nested, ',').ToArray();
+                        var argsCase = token.argument.Split(ScanModes.Nested, ',').ToArray();
                         if (argsCase.Length < 2)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>("Not a valid case expression");
-                        var caseLeft = await EvaluateAsync(complex, argsCase[0], unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                            throw cursor.Error<ArgumentException>("Not a valid case expression");
+                        var caseLeft = await EvaluateAsync(complex, argsCase[0], cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         var conds = new (Str, Str)[argsCase.Length - 1];
-                        for (unit.token.associator.cursor.i = 0; unit.token.associator.cursor.i < argsCase.Length - 1; unit.token.associator.cursor.i++)
-                            conds[unit.token.associator.cursor.i] = argsCase[unit.token.associator.cursor.i + 1].Separate(':');
+                        for (cursor.i = 0; cursor.i < argsCase.Length - 1; cursor.i++)
+                            conds[cursor.i] = argsCase[cursor.i + 1].Separate(':');
                         bool matched = false;
                         foreach (var (guard, outcome) in conds)
                         {
                             if (!(matched || guard == "default"
                                 || (caseLeft is IComplex cx ? cx.ComplexModel.IsOrInherits(guard) || cx.ComplexModel.GetAllMixIns().Any(m => m == guard)
                                 : caseLeft is null ? guard == "nil"
-                                : await EvaluateAsync(complex, guard, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync() switch
+                                : await EvaluateAsync(complex, guard, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync() switch
                                 {
                                     string text => text.CompareTo(caseLeft) == 0,
-                                    System.Collections.IEnumerable enumerable => In(enumerable, caseLeft),
+                                    System.Collections.IEnumerable enumerable => ContainsEqual(enumerable, caseLeft),
                                     { } match => Compare(caseLeft, match) == 0,
                                     null => caseLeft is null
                                 })))
@@ -156,63 +156,63 @@ namespace Valsadex
                                 matched = true;
                                 continue;
                             }
-                            return await EvaluateAsync(complex, outcome, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
+                            return await EvaluateAsync(complex, outcome, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         }
                         return null;
 
                     case Funcs.type:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is not IComplex complexObjType)
-                            throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
+                        if ((complex ?? cursor.context.context?.Owner) is not IComplex complexObjType)
+                            throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
                         return complexObjType.ComplexModel;
 
                     case Funcs.stereotype:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is not IComplex complexStereotype)
-                            throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
+                        if ((complex ?? cursor.context.context?.Owner) is not IComplex complexStereotype)
+                            throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
                         return complexStereotype.ComplexModel.GetStereotype();
 
                     case Funcs.isreadonly:
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is not IComplex complexReadOnly)
-                            throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
-                        if (!unit.token.argument.IsNull)
+                        if ((complex ?? cursor.context.context?.Owner) is not IComplex complexReadOnly)
+                            throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
+                        if (!token.argument.IsNull)
                         {
-                            if (complexReadOnly.ComplexModel.FindMemberByName(unit.token.associator.cursor.call.caller, unit.token.argument) is not Field fieldReadOnly || fieldReadOnly.IsHidden)
-                                throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
+                            if (complexReadOnly.ComplexModel.FindMemberByName(cursor.context.caller, token.argument) is not Field fieldReadOnly || fieldReadOnly.IsHidden)
+                                throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
                             return await complexReadOnly.IsReadOnlyAsync(fieldReadOnly).NoSync();
                         }
                         return await complexReadOnly.IsReadOnlyAsync().NoSync();
 
                     case Funcs.hasvalue:
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is IComplex complexHasValue
-                            && !unit.token.argument.IsNull
-                            && complexHasValue.ComplexModel.FindMemberByName(unit.token.associator.cursor.call.caller, unit.token.argument) is Field field
+                        if ((complex ?? cursor.context.context?.Owner) is IComplex complexHasValue
+                            && !token.argument.IsNull
+                            && complexHasValue.ComplexModel.FindMemberByName(cursor.context.caller, token.argument) is Field field
                             && !field.IsHidden)
                             return complexHasValue.HasValue(field.Name);
-                        throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                        throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
 
                     case Funcs.canexecute:
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is IComplex complexCanExecute
-                            && !unit.token.argument.IsNull
-                            && complexCanExecute.ComplexModel.FindMemberByName(unit.token.associator.cursor.call.caller, unit.token.argument) is { } member)
+                        if ((complex ?? cursor.context.context?.Owner) is IComplex complexCanExecute
+                            && !token.argument.IsNull
+                            && complexCanExecute.ComplexModel.FindMemberByName(cursor.context.caller, token.argument) is { } member)
                             switch (member)
                             {
                                 case ActionModel action:
-                                    return !(bool)action.Guard || await IsTrueAsync(complexCanExecute, (Str)action.Guard, unit.token.associator.cursor.call.context, new Scope(), unit.token.associator.cursor.call.request).NoSync();
+                                    return !(bool)action.Guard || await IsTrueAsync(complexCanExecute, (Str)action.Guard, cursor.context.context, new Scope(), cursor.context.request).NoSync();
                                 case StepModel step:
                                     return complexCanExecute is Entity { Behaviour: { } behaviour }
-                                        && (await behaviour.FindLiveStepsAsync().NoSync()).Any(x => x.Key is LocalStep ls && ls.Step == step);
+                                        && (await behaviour.FindLiveStepsAsync().NoSync()).Any(x => x.Model == step);
                             }
-                        throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                        throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
 
                     case Funcs.isvalid:
                     case Funcs.getissues:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
                         IEnumerable<Issue>? issues;
-                        switch (complex ?? unit.token.associator.cursor.call.context?.Owner)
+                        switch (complex ?? cursor.context.context?.Owner)
                         {
                             case Entity entityIssues:
                                 issues = (await Issue.CollectIssuesAsync(entityIssues).NoSync()).Where(i => i.Level > 0);
@@ -223,50 +223,50 @@ namespace Valsadex
                                 break;
 
                             default:
-                                throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                                throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
                         }
                         return func == Funcs.isvalid
                              ? !issues.Any()
                              : issues.Select(i => i.Format());
 
                     case Funcs.getaliases:
-                        Str? aliasName = unit.token.argument.IsNull ? (Str)(string?)null : AsStr(await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync());
-                        return (complex ?? unit.token.associator.cursor.call.context?.Owner) switch
+                        Str? aliasName = token.argument.IsNull ? null : AsStr(await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync());
+                        return (complex ?? cursor.context.context?.Owner) switch
                         {
                             Entity entityAliases => entityAliases.Aliases.OfType<Entity>().Where(a => aliasName == null || a.Name == aliasName),
                             null => null,
-                            _ => throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner)
+                            _ => throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner)
                         };
 
                     case Funcs.isaliasedwith:
-                        object? aliasCandidate = await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope, unit.token.associator.cursor.call.request).NoSync();
-                        return (complex ?? unit.token.associator.cursor.call.context?.Owner) switch
+                        object? aliasCandidate = await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
+                        return (complex ?? cursor.context.context?.Owner) switch
                         {
                             Entity entityAliased => entityAliased.IsAliasedWith(aliasCandidate as Entity),
                             null => false,
-                            _ => throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner)
+                            _ => throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner)
                         };
 
                     case Funcs.usercount:
                     case Funcs.usernames:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
-                        IModelElement confirmed = (complex ?? unit.token.associator.cursor.call.context?.Owner) switch
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
+                        IModelElement confirmed = (complex ?? cursor.context.context?.Owner) switch
                         {
                             Model { } modelObj => modelObj,
                             Entity { EntityModel: { IsProfile: true } } entityObj => entityObj.EntityModel,
                             EntityModel { IsProfile: true } entityModelObj => entityModelObj,
-                            _ => throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner)
+                            _ => throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner)
                         };
                         Item profile = await confirmed.Transaction!.Security.GetAsync(confirmed.FullName).NoSync();
-                        var users = (await profile.Transaction!.Security.FindItemsAsync<User>(".*", 1).NoSync()).Where(u => u.IsInRole(profile.Id));
+                        var users = (await profile.Transaction!.Security.FindItemsAsync<User>(".*", 1).NoSync()).Where(u => u.IsInRole(profile));
                         return func == Funcs.usercount ? users.Count() : users.Select(u => u is BasicUser basic ? basic.Name : u is StorageUser storage ? storage.Account : u.Identity);
 
                     case Funcs.@get:
                     case Funcs.getoradd:
-                        if ((complex as Entity ?? unit.token.associator.cursor.call.context?.Owner as Entity) is not Entity entityFounder)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"'{func}' is not defined for {complex} or {unit.token.associator.cursor.call.context?.Owner.ToString() ?? "nil"}");
-                        var (entityName, indexed) = unit.token.argument.Separate(',');
+                        if ((complex as Entity ?? cursor.context.context?.Owner as Entity) is not Entity entityFounder)
+                            throw cursor.Error<ArgumentException>($"'{func}' is not defined for {complex} or {cursor.context.context?.Owner.ToString() ?? "nil"}");
+                        var (entityName, indexed) = token.argument.Separate(',');
                         var (entityChildName, entityFilter) = entityName.Separate(':');
                         entityChildName = entityChildName.Trim();
                         entityFilter = entityFilter.Trim();
@@ -275,9 +275,9 @@ namespace Valsadex
                             key = null;
                         else
                         {
-                            key = await EvaluateAsync(complex, entityFilter, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
+                            key = await EvaluateAsync(complex, entityFilter, cursor.context.context, cursor.context.scope).NoSync();
                         }
-                        FilterMember[] filter = await EvaluateNameValuePairsAsync(unit.token.associator.complex, indexed, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
+                        FilterMember[] filter = await EvaluateNameValuePairsAsync(token.resolution.complex, indexed, cursor.context.context, cursor.context.scope).NoSync();
                         var entityModel = new DeepLink<EntityModel> { Identity = entityChildName }.Lookup(entityFounder.EntityModel);
                         var candidates = entityFounder.EntityModel.GetAllNested().OfType<EntityModel>().Where(em => !em.IsAbstract && em.MatchesType(entityModel));
                         List<Entity> entities = [];
@@ -306,8 +306,8 @@ namespace Valsadex
                         if (func == Funcs.getoradd)
                         {
                             if (entityModel.IsAbstract || !candidates.Contains(entityModel))
-                                throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot create a '{entityModel}' under '{entityFounder}'");
-                            Entity? host = await entityFounder.FindEntityHostAsync(entityModel).NoSync() ?? throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot find owner for '{entityModel}' from '{entityFounder}'");
+                                throw cursor.Error<ArgumentException>($"Cannot create a '{entityModel}' under '{entityFounder}'");
+                            Entity? host = await entityFounder.FindEntityHostAsync(entityModel).NoSync() ?? throw cursor.Error<ArgumentException>($"Cannot find owner for '{entityModel}' from '{entityFounder}'");
                             Item parent = await host.GetEntityParentAsync(entityModel).NoSync();
                             Entity entity = await Entity.CreateAsync(entityModel, parent).NoSync();
                             entity.InitValues(filter);
@@ -319,30 +319,30 @@ namespace Valsadex
                     case Funcs.set:
                         if (complex is IComplex complexSetter)
                         {
-                            var fms = await EvaluateNameValuePairsAsync(complexSetter, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
+                            var fms = await EvaluateNameValuePairsAsync(complexSetter, token.argument, cursor.context.context, cursor.context.scope).NoSync();
                             complexSetter.SetValues(fms);
                             return complexSetter;
                         }
                         break;
 
                     case Funcs.isabstract:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
-                        if ((complex ?? unit.token.associator.cursor.call.context?.Owner) is not IComplexModel complexModelIsAbstract)
-                            throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
+                        if ((complex ?? cursor.context.context?.Owner) is not IComplexModel complexModelIsAbstract)
+                            throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
                         return complexModelIsAbstract.IsAbstract();
 
                     case Funcs.model:
-                        if (!unit.token.argument.IsNull)
-                            throw unit.token.associator.cursor.Raise<ArgumentException>($"Cannot pass '{unit.token.argument}' to {func}");
-                        if (((complex as IModelElement ?? unit.token.associator.cursor.call.context?.Owner?.ComplexModel) is not { } getModel
+                        if (!token.argument.IsNull)
+                            throw cursor.Error<ArgumentException>($"Cannot pass '{token.argument}' to {func}");
+                        if (((complex as IModelElement ?? cursor.context.context?.Owner?.ComplexModel) is not { } getModel
                             || getModel.GetAncestor<Model>() is not { } modelAncestor))
-                            throw unit.token.associator.cursor.RaiseUndefined(func, complex ?? unit.token.associator.cursor.call.context?.Owner);
+                            throw cursor.EvalException(func, complex ?? cursor.context.context?.Owner);
                         return modelAncestor;
 
                     case Funcs.fail:
-                        object? failMessage = await EvaluateAsync(complex, unit.token.argument, unit.token.associator.cursor.call.context, unit.token.associator.cursor.call.scope).NoSync();
-                        throw unit.token.associator.cursor.Raise<BugException>(AsStr(failMessage)!.ToString());
+                        object? failMessage = await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope).NoSync();
+                        throw cursor.Error<BugException>(AsStr(failMessage)!.ToString());
                 }
                 throw new NotSupportedException($"Unsupported function '{func}'");
             }

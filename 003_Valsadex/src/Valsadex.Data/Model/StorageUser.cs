@@ -35,6 +35,10 @@ namespace Valsadex
 		public override string ToString () => Identity;
 
 		/**********************************************************/
+		/// <summary>A storage user has been authorized by the storage already; no password is involved.</summary>
+		public override Task<AuthenticationOutcomes> AuthenticateAsync (string password = null) => Task.FromResult(AuthenticationOutcomes.Authenticated);
+
+		/**********************************************************/
 		public static async Task<StorageUser> CreateAsAliasAsync(Item item, string storageProvider, string account, params Link<Profile>[] profiles)
 
 		{ var user = await item.Transaction.Security.AddAsync(new StorageUser { Account = account, StorageProvider = storageProvider, Profiles = profiles.ToList() }).NoSync();

@@ -97,9 +97,9 @@ public class EnumType<E> : StorableType where E : Enum, new()
 	{
 		type = typeof(E);
 	}
-	public override bool IsAutoIdentified { get => throw null; }
-	public override bool IsAutoIncremented { get => throw null; }
-	public override bool IsAutoSorted { get => throw null; }
+	public override bool IsAutoIdentified => false;
+	public override bool IsAutoIncremented => false;
+	public override bool IsAutoSorted => false;
 	public E CreateInstance() => new();
 	public object Parse(string value) => Enum.Parse(type, value);
 	public string GetName(object value) => Enum.GetName(type, value);

@@ -260,7 +260,7 @@ public abstract partial class Storage: IDisposable
     public static void Register(string appNameForOAuthRedir) =>
         AppNameForOAuthRedir = appNameForOAuthRedir.ToLowerInvariant();
 
-    protected static void RegisterStorage(Type storage, string? oAuth2Redir) =>
+    protected static void RegisterStorage(Type storage, string? oAuth2Redir = null) =>
         Storage.registry.Add(storage.Name, (storage, oAuth2Redir?.ToLowerInvariant() ??
             (AppNameForOAuthRedir == null ? null : SchemeForOAuthRedir + "://" + Storage.HostForOAuthRedir)));
 
@@ -331,9 +331,13 @@ public abstract partial class Storage: IDisposable
         await OnRemoveAsync().NoSync();
     }
 
-    protected internal virtual Task<string?> CreatePublicShareAsync(string name, params string[] path) => null!;
+    protected internal virtual Task<string?> CreatePublicShareAsync(string name, params string[] path) => Task.FromResult<string?>(null);
 
-    protected internal virtual Task<byte[]?> ReadPublicShareAsync(string shareId) => null!;
+    protected internal virtual Task<byte[]?> ReadPublicShareAsync(string shareId) => Task.FromResult<byte[]?>(null);
+
+    /// <summary>Writes a file of the site, optionally in a sub-folder given by <paramref name="path"/>.</summary>
+    protected internal virtual Task UploadAsync(string name, byte[] content, params string[] path)
+        => throw new NotSupportedException($"{GetType().Name} cannot write '{name}'.");
 
     internal async Task AuthorizeAsInviteeAsync(string ticket, Moniker moniker, string invitee)
     {

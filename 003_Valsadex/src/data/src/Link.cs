@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -14,6 +15,25 @@ namespace Valsadex
         public Link(string extendedIdentity) => targetExtendedIdentity = extendedIdentity;
 
         public static readonly Link Null = new Link();
+
+        /// <summary>The filter a link map applies to the candidates of this link (null: none). It is not persisted.</summary>
+        public FilterMember[] Filter { get; set; }
+
+        /// <summary>Whether this link is a link to <paramref name="item"/>; comparing with null compares the reference.</summary>
+        public static bool operator ==(Link link, Item item) => item is null ? link is null : link is not null && link.LinksTo(item);
+
+        public static bool operator !=(Link link, Item item) => !(link == item);
+
+        /// <summary>This link as a link to an <see cref="Entity"/>, its target looked up in the current transaction when it is not loaded.</summary>
+        public async Task<Link<Entity>> GetAsync()
+        {
+            var link = new Link<Entity>();
+            link.OnClone(this);
+            link.Filter = Filter;
+            if (target == null && !IsNull && Transaction.Current is { } transaction)
+                await link.LookupItemAsync(transaction).NoSync();
+            return link;
+        }
 
         public static Link To(Item item)
         {
@@ -103,6 +123,8 @@ namespace Valsadex
         public Link() { }
 
         public Link(T target) => Target = target;
+
+        public Link(Item target) : base(target is null or T ? target : throw new ArgumentException($"{target} is not a {typeof(T).Name}.", nameof(target))) { }
 
         public new T Target
         {

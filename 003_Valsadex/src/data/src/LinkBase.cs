@@ -73,6 +73,7 @@ namespace Valsadex
             {
                 target = value;
                 handle = (target?.Handle.IsNull == false) ? target.Handle : null;
+                targetExtendedIdentity = null;
             }
         }
 

@@ -29,6 +29,9 @@ public enum TimePrecision
 /// </summary>
 public static partial class Keywords
 {
+    /// <summary>The range operator of expressions.</summary>
+    public const string range = "range";
+
     /// <summary>
     /// Enumerates all primitive types.
     /// </summary>

@@ -54,7 +54,7 @@ namespace Valsadex
                return m;
             }
 
-            IModelElement mel = (IModelElement)TryGetTarget<EntityModel>()
+            IModelElement mel = (IModelElement)TryGetTarget<ComplexModel>()
                ?? TryGetTarget<StepModel>()
                ?? TryGetTarget<ModelItem>();
             return mel ?? throw new ArgumentException($"Cannot resolve {this}.target: '{tr}'.");

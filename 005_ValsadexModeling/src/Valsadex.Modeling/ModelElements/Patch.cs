@@ -6,6 +6,59 @@ public sealed partial class Patch : Model
 {
 	public override string ToString() => $"{Keywords.classifiers.patch} {Name}";
 
+	/// <summary>Computes the patch that turns <paramref name="existingVersion"/> (deployed) into <paramref name="newVersion"/>
+	/// (parsed), or <c>null</c> if they do not differ.</summary>
+	/// <remarks>The patch is added beside <paramref name="existingVersion"/> (in its transaction), references it, and holds one
+	/// <see cref="Modification"/> per changed, renamed, moved, added, replaced or deleted element; apply it with
+	/// <see cref="ApplyAsync"/>.</remarks>
+	/// <exception cref="InvalidOperationException">The models are of different kinds.</exception>
+	public static async Task<Patch> ComputePatchAsync(Model existingVersion, Model newVersion)
+	{
+		var diff = await DiffAsync(existingVersion, newVersion).NoSync();
+		if (diff.IsEmpty)
+			throw new InvalidOperationException($"Cannot patch {existingVersion} into {newVersion}: they are different kinds of model.");
+		if (diff.IsVoid)
+			return null;
+
+		var patch = await existingVersion.Container.AddAsync(new Patch
+		{
+			Origin = existingVersion.Origin,
+			Name = existingVersion.Name + "_patch",
+			Version = newVersion.Version,
+		}).NoSync();
+		await patch.AddAsync(existingVersion.CreateReference()).NoSync();
+
+		var names = new HashSet<string>();
+		string unique(string name)
+		{
+			var result = name;
+			for (var i = 2; !names.Add(result); i++)
+				result = name + "_" + i;
+			return result;
+		}
+		string parentName(IModelElement mel) => ((IModelElement)((Item)mel).Parent).FullName;
+		async Task<Modification> addAsync(Modification modification, IModelElement child = null)
+		{
+			modification.Name = unique(modification.Name);
+			modification = await patch.AddAsync(modification).NoSync();
+			if (child is not null)
+				await ((Item)child).CloneTreeAsync(modification).NoSync();
+			return modification;
+		}
+
+		if (!diff.Mod.IsVoid)
+			await addAsync(diff.Mod).NoSync();
+		foreach (var mod in diff.ChildMods)
+			await addAsync(mod).NoSync();
+		foreach (var add in diff.Adds)
+			await addAsync(new Modification { Name = add.Name + "_add", TargetReference = parentName(add) }, add).NoSync();
+		foreach (var rep in diff.Reps)
+			await addAsync(new Modification { Name = rep.Name + "_replace", TargetReference = parentName(rep), Replace = rep.Name }, rep).NoSync();
+		foreach (var del in diff.Dels)
+			await addAsync(new Modification { Name = del.Name + "_delete", Target = del, IsDeletion = true }).NoSync();
+		return patch;
+	}
+
 	public async Task<IEnumerable<SiteModel>> GetAffectedSiteModelsAsync()
 	{
 		var sites = new HashSet<SiteModel>(); // no duplicates, please
@@ -82,7 +135,7 @@ public sealed partial class Patch : Model
 					}
 					if(match is not null)
 					{
-						var mod = new Modification{Name = del.Name + "_move"};
+						var mod = new Modification{Name = del.Name + "_move", Target = del};
 						var matchpa = ((Item)match).Parent;
 						if(matchpa is EntityModel type) 
 							mod.MoveToReference = type.FullName; 
@@ -128,7 +181,7 @@ public sealed partial class Patch : Model
 		result.Mod.Name ??= oldMel.Name + "_modification";
 		result.CreateLists();
 
-		var oldChildren = (from i in await oldItem.FindItemsAsync(".*",Strategy.Deep).NoSync()
+		var oldChildren = (from i in await oldItem.FindItemsAsync(".*",1).NoSync()
 							where !i.IsSynthesized && i is IModelElement select (IModelElement)i).ToList();
 		var taken = new List<IModelElement>();
 		var dels = new List<IModelElement>();
@@ -142,7 +195,7 @@ public sealed partial class Patch : Model
 			var sameTypeTypeElement = await newItem.Transaction.Types.FindAsync<StorableType>(itemId).NoSync();
 			if(sameTypeTypeElement is not null)
 			{
-				var newChildren = await newItem.FindItemsAsync(".*", Strategy.Deep, sameTypeTypeElement).NoSync();
+				var newChildren = await newItem.FindItemsAsync(".*", 1, sameTypeTypeElement).NoSync();
 				foreach(IModelElement newChild in newChildren.Except(taken.Cast<Item>()))
 				{
 					if(oldChild is Field ofieldChild && newChild is Field nfieldChild && ofieldChild.SubType != nfieldChild.SubType) continue;
@@ -165,7 +218,7 @@ public sealed partial class Patch : Model
 			take = null;
 		}
 
-		foreach(var add in (from i in await newItem.FindItemsAsync(".*",Strategy.Deep).NoSync()
+		foreach(var add in (from i in await newItem.FindItemsAsync(".*",1).NoSync()
 						   where !i.IsSynthesized && i is IModelElement select (IModelElement)i)
 									.Cast<IModelElement>().Except(taken))
 			adds.Add(add);

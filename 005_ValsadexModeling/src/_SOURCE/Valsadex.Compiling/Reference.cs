@@ -40,6 +40,23 @@ public sealed partial class Reference : Item
         else MaxCompatibleVersion = null;
     }
 
+    /// <summary>Parses a reference as written in <c>references:</c> or produced by <see cref="Model.FullName"/>:
+    /// <c>[origin:]name[[min[..max]]]</c>, e.g. <c>valsadex.test/demo:Core</c> or <c>valsadex.test/demo:Core[1.0.0..2.0.0]</c>.</summary>
+    /// <exception cref="ArgumentException"><paramref name="text"/> is not a valid reference.</exception>
+    public static Reference Parse(string text)
+    {
+        var identity = text?.Trim() ?? throw new ArgumentNullException(nameof(text));
+        if (!identity.Contains('['))
+            identity += "[]";
+        if (identity.IndexOf(':') is var colon && (colon < 0 || colon > identity.IndexOf('[')))
+            identity = ":" + identity;
+        var reference = new Reference();
+        reference.IdentityDeserialize(identity);
+        if (!reference.Name.IsValidIdentifier() || reference.Origin is not null && !reference.Origin.IsValidWebFolder())
+            throw new ArgumentException($"'{text}' is not a valid {nameof(Reference).ToLowerInvariant()}.");
+        return reference;
+    }
+
     [Serializer.Exclude] public Model? ResolvedTarget { get; private set; }
 
     internal Model Resolve(IEnumerable<Model> candidates)

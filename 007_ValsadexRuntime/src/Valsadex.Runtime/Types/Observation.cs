@@ -8,6 +8,16 @@ namespace Valsadex;
 
 public partial class Observation
 {
+	/// <summary>
+	/// The observation mode of data-layer queries that take loaded entities whose values may still be null.
+	/// </summary>
+	public static object PossiblyNull { get; } = nameof( PossiblyNull );
+
+	/// <summary>
+	/// The observation mode of data-layer queries that take entities whose values may still be defaulted (not yet set).
+	/// </summary>
+	public static object PossiblyDefaulted { get; } = nameof( PossiblyDefaulted );
+
 	public abstract class Request
 	{
 		protected Observation.Request? Previous;

@@ -16,7 +16,7 @@ public static partial class ExpressionEngine
   internal static Random prng = new();
   static readonly char[] splitters = ['.', '>', '(', ')', '{', '}', ',', ':'];
   static readonly string[] reservedWords = [@if, then, @else];
-  static readonly Str range = new(Keywords.range.ToString());
+  static readonly Str range = new("..");
   static readonly ListFuncs[] aggregates = [
     ListFuncs.min, ListFuncs.max, ListFuncs.avg,
     ListFuncs.stdev, ListFuncs.median, ListFuncs.sum
@@ -163,7 +163,7 @@ public static partial class ExpressionEngine
     }
     return (enumerable = instance as IEnumerable) != null;
   }
-  public static string FormatValue(object? value)
+  public static string FormatValue(this object? value)
   {
     static string FormatEnumerable(IEnumerable enumerable)
     {
@@ -369,8 +369,9 @@ public static partial class ExpressionEngine
       ScanModes.IncludeEscapes,
       splitters: [',']
     ).ToArray();
+    var ed = new ED { arguments = arguments, parameterNames = parameterNames };
     if (items.Length > parameterNames.Length)
-      return (mo("Too many arguments"), null);
+      return (Error("Too many arguments", ref ed), null);
     int pos = 0;
     var names = parameterNames.ToList();
     var values = new object?[parameterNames.Length];
@@ -378,10 +379,10 @@ public static partial class ExpressionEngine
     {
       var (name, tail) = item;
       if (pos < 0 && tail.IsNull)
-        return (mo("Cannot use unnamed arguments after named ones"), null);
+        return (Error("Cannot use unnamed arguments after named ones", ref ed), null);
       var index = tail.IsNull ? pos : names.IndexOf((string)name);
       if (index < 0)
-        return (mo($"'{name}' is an invalid parameter name"), null);
+        return (Error($"'{name}' is an invalid parameter name", ref ed), null);
       var arg = tail.IsNull ? name : tail;
       try
       {
@@ -389,7 +390,7 @@ public static partial class ExpressionEngine
       }
       catch (Exception ex)
       {
-        return (mo($"Failed to evaluate '{arg}' for '{names[index]}': {ex.Message}"), null);
+        return (Error($"Failed to evaluate '{arg}' for '{names[index]}': {ex.Message}", ref ed), null);
       }
       pos = tail.IsNull ? pos + 1 : -1;
     }
@@ -454,5 +455,5 @@ public static partial class ExpressionEngine
       throw new NotSupportedException("Cannot stream a " + value.GetType().Name);
   }
   public static int? Compare(object? a, object? b)
-    => ms(a, b) is int result ? result : -(ms(b, a));
+    => CompareValues(a, b) is int result ? result : -CompareValues(b, a);
 }

@@ -100,7 +100,7 @@ public static partial class ExecutionEngine
         {
             string message;
             if (!action.Guard.Instruction.IsNull)
-                message = FormatValue(await EvaluateAsync(entity, action.Guard.Instruction!, call, scope, dumpValueLevel, caller).NoSync());
+                message = (await EvaluateAsync(entity, action.Guard.Instruction!, call, scope, dumpValueLevel, caller).NoSync()).FormatValue();
             else
                 message = $"The {Keywords.properties.property} '{action.Guard}' is violated on {entity}.{call}";
             throw new ArgumentException(message);

@@ -46,7 +46,7 @@ public static class Serializer
 
     #region Serialization
 
-    public static string Serialize(object value) => DoSerialize(value, Indentation) is { } result && !string.IsNullOrWhiteSpace(result) ? result : null!;
+    public static string Serialize(this object value) => DoSerialize(value, Indentation) is { } result && !string.IsNullOrWhiteSpace(result) ? result : null!;
 
     #endregion Serialization
 
@@ -229,7 +229,7 @@ public static class Serializer
         public object Collection => collection;
     }
 
-    public static T Deserialize<T>(string serialization) where T : new()
+    public static T Deserialize<T>(this string serialization) where T : new()
         => (T)Deserialize(typeof(T), serialization);
 
     public static T[] DeserializeArray<T>(string serialization)

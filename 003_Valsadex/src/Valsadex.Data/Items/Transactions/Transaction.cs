@@ -31,7 +31,7 @@ namespace Valsadex
         private List<IBlob> blobUpdates;
         private List<IBlob> blobDeletes;
 
-		internal readonly List<ItemProxy> proxies;
+		internal readonly List<ItemProxy> proxies = new List<ItemProxy>();
 
 		public Connection Connection { get; private set; }
 		public async Task<uint> GetInSyncWithTxAsync()
@@ -118,10 +118,10 @@ namespace Valsadex
 				SiteIdHash = this.Connection.SiteIdHash,
 			};
 
-			var i = txId - 1;
+			var i = txId;
 			while(head.AdminProfile == null && i > 0) //Latest profile may be empty string for anonymous. Null means the client-side cache is out of date.
 			{
-				head.AdminProfile = (await GetTxAsync(txId)).NewAdminProfile;
+				head.AdminProfile = (await GetTxAsync(i)).NewAdminProfile;
 				i--;
 			}
 
@@ -142,7 +142,7 @@ namespace Valsadex
             await Connection.GetMostRecentAsync();
         }
 
-		internal async Task<I> AddAsync<I>(I item, Item clonedFrom, bool noEarlyIdUniquenessCheck = false) where I: Item
+		internal async Task<I> AddAsync<I>(I item, Item clonedFrom = null, bool noEarlyIdUniquenessCheck = false) where I: Item
 		{
 			if(!item.IsSynthesized)
 				AssertNotCommitted();

@@ -171,5 +171,13 @@ namespace Valsadex
 		/// <inheritdoc />
 		[Interactivity(nameof(Strings.Permissions), Importance.@default)]
 		public string FormattedPermissions { get => PermissionExpressionExtensions.Format(PermissionExpressions); }
+
+		/// <summary>
+		/// The entities below this container, <paramref name="depth"/> levels deep (0: all), that are loaded in its transaction and link to <paramref name="partner"/>.
+		/// </summary>
+		/// <param name="observation">How the caller observes the values; loaded entities are taken as they are.</param>
+		public IEnumerable<Entity> GetLoaded(object observation, uint depth, Entity partner)
+			=> Transaction?.GetLoadedItems<Entity>(e => e != partner && this.IsAnscestor(depth == 0 ? uint.MaxValue : depth, e)
+				&& (partner == null || e.Links.Any(l => l.LinksTo(partner)))) ?? Enumerable.Empty<Entity>();
 	}
 }

@@ -1,6 +1,6 @@
 namespace Valsadex;
 
-using System.Collections; using Valsadex.Json;
+using System.Collections; using Valsadex.Json; using Valsadex.Modeling;
 using System.Collections.Concurrent;
 using System.Text;
 
@@ -354,11 +354,6 @@ public static class IComplexExtensions
   {
     try
     {
-      // Create fallback scope for custom fields in complex models.
-      using var _ = complex is Instance ins && CustomField.GetCustomField(ins, fieldName) is CustomField customField &&
-        customField.Instance.ComplexModel.Fallback is EntityModel em && em == customField.Instance.ClassModel ?
-          new CustomFields.Item.Scoped(customField.Instance) : null;
-
       // Return value, initialized value, evaluated value, or, for a nullable field, first non-null value going up the reflexive relationship.
       if (complex.Values.TryGetValue(fieldName, out var value))
         return (value, false);
@@ -392,7 +387,7 @@ public static class IComplexExtensions
 
           case null:
             return complexField.IsNullable && field.Navigation == Navigation.Reflexive ?
-              (await complexField.ValidateAsync(complex, await ReflexiveAncestorsValues().NoSync(), null, request).NoSync(), true) :
+              (await complexField.ValidateAsync(complex, await ReflexiveAncestorsValues().FirstOrDefaultAsync().NoSync(), null, request).NoSync(), true) :
               (null, true);
 
           default:
@@ -757,7 +752,7 @@ public static class IComplexExtensions
   /// Builds a scope object that redirects each expression element getter for any name to the equivalent element getter
   /// returned by the specified <see cref="expressionGetter"/> from the <see cref="Field.Fallback"/> field, if there is one.
   /// </summary>
-  /// <typeparam name="F">The class of the field (<see cref="Field"/> or <see cref="CustomField"/>).</typeparam>
+  /// <typeparam name="F">The class of the field.</typeparam>
   /// <param name="field">The field whose expression's terms have accessors that map to the terms of its fallback.</param>
   /// <param name="expressionGetter">A function that returns the expression and its source complex model.</param>
   /// <param name="outer">The optional outer scope for this new scope object.</param>
@@ -785,7 +780,7 @@ public static class IComplexExtensions
   static Task<object?> EvaluateAsync(this IComplex complex, Field field, Func<Field, (IComplexModel? model, Str expression)> getExpression, IComplexFront? context = null, Observation.Request? request = null)
   {
     var (model, expression) = getExpression(field);
-    return ExpressionEngine.EvaluateAsync(complex, expression, context ?? ExpressionEngine.GetFront(complex), complex.GetExpressionScope(field, getExpression), request, model);
+    return ExpressionEngine.EvaluateAsync(complex, expression, context ?? ExpressionEngine.GetFront(complex), field.GetExpressionScope(getExpression), request, model);
   }
 
   public static async Task<C> InitializeFieldsAsync<C>(this C complex, IComplexFront? context = null) where C : IComplex
@@ -1214,12 +1209,12 @@ public static class IComplexExtensions
     if (field is LinkField linkField)
     {
       // Collect the issues of the inverse links held by loaded partners.
-      if (complex.FindOwningEntity() is Entity owner && value is Link valueLink1 && valueLink1.Target is Entity partner && !(partner.Transaction == owner.Transaction && partner.Id == owner.Id))
+      if (complex.FindOwningEntity() is Entity owner && value is Link valueLink1 && valueLink1.Target is Entity partner && !(partner.Transaction == owner.Transaction && partner.Handle.Value == owner.Handle.Value))
         foreach (var p in owner.Transaction.Items.GetLoaded(Observation.PossiblyNull, (uint)AllQuantifier.Instance, partner))
           foreach (var (curLinkField, curLink) in p.GetLinks())
             if (curLink == partner && curLinkField.Inverse == linkField && curLink.TryGetValue(owner, out var linkMap))
               await NavigateIssues(curLinkField, issues, curLink, linkMap.Filter).NoSync();
-      IEnumerable<Link> links = value is null ? new[] { linkField.CreateLink() } : (value is Link l ? new[] { l } : throw new Impossible());
+      IEnumerable<Link> links = value is null ? new[] { linkField.CreateLink() } : (value is Link l ? new[] { l } : throw new System.Diagnostics.UnreachableException());
       if (linkField.IsEnd)
       {
         // Project link solutions into a tail identity field to get issues about links that refer to possible duplicated identities, including link to self.
@@ -1240,6 +1235,25 @@ public static class IComplexExtensions
           await NavigateIssues(linkField, issues, link, link.Filter).NoSync();
       }
     }
+  }
+
+  /// <summary>
+  /// Returns the issue about the identity field of an entity whose identity duplicates that of another entity under the same
+  /// parent, or null.
+  /// </summary>
+  public static async Task<Issue?> GetFieldUniquenessFailureAsync(this IComplex complex) =>
+    complex is Entity { IsTemporary: false } entity && entity.EntityModel.IdentityFieldName is string fieldName &&
+      await entity.Transaction.ViolatesIdentityUniquenessAsync(entity).NoSync() ?
+        Issue.Error($"Another {entity.EntityModel.Name} under {entity.Parent} is identified as '{entity.Identity}'.", entity, fieldName) :
+        null;
+
+  /// <summary>
+  /// Returns the link map that a link held by a partner of <paramref name="owner"/> applies: the link itself when it carries a filter.
+  /// </summary>
+  public static bool TryGetValue(this Link link, Entity owner, out Link linkMap)
+  {
+    linkMap = owner is not null && link.Filter is not null ? link : null;
+    return linkMap is not null;
   }
 
   public static IEnumerable<Issue> GetCachedMemberIssues(this IComplex complex, string memberName) =>

@@ -17,7 +17,7 @@ public static partial class ExpressionEngine
         public IComplex? complex;
         public Str token;
         public Field? @field;
-        public Evaluation evaluation = null!;
+        public Cursor evaluation = null!;
 
         internal bool IsNamedArea(Area a) =>
             a.AreaModel.Name == token || a.AreaModel.FullName.EndsWith($"\\{token}");
@@ -28,7 +28,7 @@ public static partial class ExpressionEngine
         internal void ResolveField(IComplex ipo, Field f)
         {
             if (complex != null || @field is not null) throw null!;
-            evaluation.frame.value = (complex = ipo).GetValue(@field = f, AdjustedRequest(evaluation.frame.request, ipo.FindOwningEntity()));
+            evaluation.context.value = (complex = ipo).GetValue(@field = f, AdjustedRequest(evaluation.context.request, ipo.FindOwningEntity()));
         }
     }
 
@@ -43,13 +43,13 @@ public static partial class ExpressionEngine
             var (name, rest) = argument.Separate(':', '?');
             if (!rest.IsNull && name.ToString().IsValidIdentifier())
             {
-                if (argument[name.Length] == '?' && resolution.evaluation.frame.scope.TryGetNamedValue((string)name, out v))
+                if (argument[name.Length] == '?' && resolution.evaluation.context.scope.TryGetNamedValue((string)name, out v))
                     return v;
-                v = await EvaluateAsync(v, rest, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, resolution.evaluation.frame.request, null).NoSync();
-                resolution.evaluation.frame.scope.SetNamedValue((string)name, v);
+                v = await EvaluateAsync(v, rest, resolution.evaluation.context.context, resolution.evaluation.context.scope, resolution.evaluation.context.request, null).NoSync();
+                resolution.evaluation.context.scope.SetNamedValue((string)name, v);
                 return v;
             }
-            return await EvaluateAsync(v, argument, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, resolution.evaluation.frame.request, null).NoSync();
+            return await EvaluateAsync(v, argument, resolution.evaluation.context.context, resolution.evaluation.context.scope, resolution.evaluation.context.request, null).NoSync();
         }
 
         internal async Task<(Keywords.primitives primitive, IList<object?>? numericValues)> NumericValuesAsync(IEnumerable enumerable, Observation.Request? request)
@@ -60,7 +60,7 @@ public static partial class ExpressionEngine
             foreach (object? next in enumerable)
             {
                 object? f = next is Link link
-                    ? await ((LinkBase)link).LazyTargetAsync(txnInLoop ??= resolution.evaluation.frame.AsEnteredTransaction()).NoSync()
+                    ? await ((LinkBase)link).LazyTargetAsync(txnInLoop ??= resolution.evaluation.context.AsEnteredTransaction()).NoSync()
                     : next;
                 IComplex? ipo = f as IComplex;
                 Observation.Request? sr = ipo != null && request != null
@@ -69,7 +69,7 @@ public static partial class ExpressionEngine
                 if (request != null && sr == null && ipo != null) continue;
                 object? v = argument.IsNullOrEmpty
                     ? f
-                    : await EvaluateAsync(f, argument, resolution.evaluation.frame.context, resolution.evaluation.frame.scope, sr, null).NoSync();
+                    : await EvaluateAsync(f, argument, resolution.evaluation.context.context, resolution.evaluation.context.scope, sr, null).NoSync();
                 object? numeric = AsNumericOrTime(v);
                 if (numeric == null) throw resolution.evaluation.Error<ArgumentException>($"Non-numeric value, '{v}', for {f}");
                 v = numeric;
@@ -99,13 +99,13 @@ public static partial class ExpressionEngine
 
         internal async Task<object?> InvokeAsync(object? v)
         {
-            var call = new Call(resolution.ofResult.Item1, resolution.ofResult.Item2, resolution.argumentFunction.resolution.evaluation.frame.context);
+            var call = new Call(resolution.ofResult.Item1, resolution.ofResult.Item2, resolution.argumentFunction.resolution.evaluation.context.context);
             try
             {
                 await call.SetParametersAsync(v, resolution.argumentFunction.argument, parameterContext
-                    , resolution.argumentFunction.resolution.evaluation.frame.scope, resolution.argumentFunction.resolution.evaluation.frame.request).NoSync();
+                    , resolution.argumentFunction.resolution.evaluation.context.scope, resolution.argumentFunction.resolution.evaluation.context.request).NoSync();
                 return await EvaluateAsync(v, (Str)resolution.ofResult.Item2.Expression, call
-                    , resolution.argumentFunction.resolution.evaluation.frame.scope, resolution.argumentFunction.resolution.evaluation.frame.request
+                    , resolution.argumentFunction.resolution.evaluation.context.scope, resolution.argumentFunction.resolution.evaluation.context.request
                     , resolution.ofResult.Item3).NoSync();
             }
             catch (Exception e)
