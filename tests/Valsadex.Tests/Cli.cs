@@ -9,7 +9,13 @@ namespace Valsadex.Tests;
 public sealed class Cli : IDisposable
 {
     public string Folder { get; } = Directory.CreateTempSubdirectory("valsadex-cwd").FullName;
-    public string DataHome { get; } = Directory.CreateTempSubdirectory("valsadex-data").FullName;
+    public string DataHome { get; }
+
+    /// <param name="dataHome">The <c>XDG_DATA_HOME</c> to run with; a new empty one when <see langword="null"/>.</param>
+    public Cli(string dataHome = null)
+        => (DataHome, ownsDataHome) = (dataHome ?? Directory.CreateTempSubdirectory("valsadex-data").FullName, dataHome == null);
+
+    private readonly bool ownsDataHome;
 
     /// <summary>Copies sample files (from tests/samples) into <see cref="Folder"/>.</summary>
     public Cli With(params string[] samples)
@@ -43,6 +49,7 @@ public sealed class Cli : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Folder, true); } catch (IOException) { }
-        try { Directory.Delete(DataHome, true); } catch (IOException) { }
+        if (ownsDataHome)
+            try { Directory.Delete(DataHome, true); } catch (IOException) { }
     }
 }

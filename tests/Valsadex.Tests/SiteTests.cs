@@ -1,0 +1,218 @@
+using Valsadex.NonAsyncApi;
+
+namespace Valsadex.Tests;
+
+public class Note : NamedItem
+{
+    public string Text;
+    public Link<Note> Related;
+
+    protected internal override Task OnCollectIssuesAsync(ICollection<Issue> issues)
+    {
+        if (string.IsNullOrEmpty(Text))
+            issues.Warn("no text", this, nameof(Text));
+        return base.OnCollectIssuesAsync(issues);
+    }
+}
+
+public class Folder : NamedItem { }
+
+/// <summary>
+/// Local test sites made with the program's own classes (as <c>deploy</c> makes them), in a data home of this test process,
+/// then read back by the program's commands.
+/// </summary>
+public class SiteTests
+{
+    private sealed class NoSecureStorage : ISecureStorage
+    {
+        public Task SetAsync(string key, string value) => Task.CompletedTask;
+        public Task<string> GetAsync(string key) => Task.FromResult<string>(null);
+        public void Remove(string key) { }
+        public void RemoveAll() { }
+    }
+
+    private static readonly string DataHome = Directory.CreateTempSubdirectory("valsadex-sites").FullName;
+
+    static SiteTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        LocalFolder.Register();
+        Storage.SecureStorage = new NoSecureStorage();
+        Connection.DeviceId = Environment.MachineName;
+    }
+
+    /// <summary>A new site with three transactions: +3, then +1 *1 -1, then +1.</summary>
+    private static async Task<Moniker> CreateSiteAsync(string name)
+    {
+        var moniker = LocalFolder.GetTestMoniker(name);
+        await moniker.CreateAsync("Test site " + name);
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var folder = await tx.Items.AddAsync(new Folder { Name = "F" });
+            var a = await folder.AddAsync(new Note { Name = "a", Text = "A" });
+            await folder.AddAsync(new Note { Name = "b", Text = "B", Related = Link.To(a) });
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var folder = await tx.Items.GetAsync<Folder>("F");
+            var b = await folder.GetAsync<Note>("b");
+            b.Text = "B2";
+            await b.UpdateAsync();
+            await folder.AddAsync(new Note { Name = "c", Text = "C" });
+            var a = await folder.GetAsync<Note>("a");
+            b.Related = null;
+            await a.DeleteAsync();
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            await (await tx.Items.GetAsync<Folder>("F")).AddAsync(new Note { Name = "d", Text = "D" });
+            await tx.CommitAsync();
+        }
+        return moniker;
+    }
+
+    [Fact]
+    public async Task TransactionsListsEachCommitWithItsCounts()
+    {
+        await CreateSiteAsync("listed");
+        using var cli = new Cli(DataHome);
+        var (exit, output) = cli.Run("transactions", "listed");
+        Assert.Equal(0, exit);
+        var lines = output.Split('\n').Where(l => char.IsDigit(l.FirstOrDefault())).ToArray();
+        Assert.Equal(4, lines.Length);
+        Assert.Matches(@"^1 \d{4}-\d\d-\d\dT\d\d:\d\d:\d\d \+\d+ \*\d+ -0$", lines[0]);
+        Assert.Matches(@" \+5 \*\d+ -0$", lines[1]); // the two item types and the three items
+        Assert.EndsWith(" +1 *1 -1", lines[2]);
+        Assert.EndsWith(" +1 *0 -0", lines[3]);
+    }
+
+    [Fact]
+    public async Task RollbackDropsLaterTransactionsAndTheirItems()
+    {
+        var moniker = await CreateSiteAsync("rolled");
+        using var cli = new Cli(DataHome);
+        Assert.Contains("No transaction number to roll back to!", cli.Run("rollback", "rolled").Output);
+        var (exit, _) = cli.Run("rollback", "rolled", "2");
+        Assert.Equal(0, exit);
+        var lines = cli.Run("transactions", "rolled").Output.Split('\n').Where(l => char.IsDigit(l.FirstOrDefault())).ToArray();
+        Assert.Equal(2, lines.Length);
+        using var connection = moniker.Connect();
+        using var tx = connection.CreateTx();
+        var folder = await tx.Items.GetAsync<Folder>("F");
+        Assert.Equal("A", (await folder.GetAsync<Note>("a")).Text);
+        Assert.Equal("B", (await folder.GetAsync<Note>("b")).Text);
+        Assert.Null(await folder.FindAsync<Note>("c"));
+        Assert.Null(await folder.FindAsync<Note>("d"));
+    }
+
+    [Fact]
+    public async Task DeleteRemovesTheSiteFolderAndSitesNoLongerListsIt()
+    {
+        await CreateSiteAsync("doomed");
+        using var cli = new Cli(DataHome);
+        Assert.Contains("    doomed\n", cli.Run("sites").Output);
+        var (exit, output) = cli.Run("delete", "doomed");
+        Assert.Equal(0, exit);
+        Assert.Contains("Press Ctrl+C to cancel", output);
+        Assert.False(Directory.Exists(Path.Combine(DataHome, "Valsadex", "doomed.test")));
+        Assert.DoesNotContain("doomed", cli.Run("sites").Output);
+        Assert.Contains("does not exist", cli.Run("delete", "nosuch").Output);
+        Assert.Contains("'9x' is not a valid name for a test site.", cli.Run("delete", "9x").Output);
+    }
+
+    [Fact]
+    public async Task CommittedItemsAndLinksAreReadBackByANewConnection()
+    {
+        var moniker = LocalFolder.GetTestMoniker("reload");
+        await moniker.CreateAsync("Reload");
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var folder = await tx.Items.AddAsync(new Folder { Name = "F" });
+            var a = await folder.AddAsync(new Note { Name = "a", Text = "A" });
+            var b = await folder.AddAsync(new Note { Name = "b", Text = "B", Related = Link.To(a) });
+            Assert.Equal("Items\\F\\b", b.GetExtendedIdentity());
+            Assert.Equal(2, (await folder.FindItemsAsync(".*", 1)).Count());
+            Assert.Single(await folder.FindItemsAsync("^a$", 1));
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var folder = await tx.Items.GetAsync<Folder>("F");
+            var b = await folder.GetAsync<Note>("b");
+            Assert.Equal("B", b.Text);
+            var related = await b.Related.LazyTargetAsync(tx);
+            Assert.Same(await folder.GetAsync<Note>("a"), related);
+            await related.DeleteAsync();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => tx.CommitAsync());
+        }
+    }
+
+    [Fact]
+    public async Task CloneTreeCopiesDescendantsAndRedirectsTheirLinks()
+    {
+        var source = await CreateSiteAsync("original");
+        var destination = LocalFolder.GetTestMoniker("copy");
+        await destination.CreateAsync("Copy");
+        using (var sourceConnection = source.Connect())
+        using (var destinationConnection = destination.Connect())
+        using (var sourceTx = sourceConnection.CreateTx())
+        using (var destinationTx = destinationConnection.CreateTx())
+        {
+            var folder = await sourceTx.Items.GetAsync<Folder>("F");
+            var b = await folder.GetAsync<Note>("b");
+            b.Related = Link.To(await folder.GetAsync<Note>("c"));
+            var copy = await folder.CloneTreeAsync(destinationTx.Items);
+            Assert.Equal(3, (await copy.FindItemsAsync(".*", 0)).Count());
+            Assert.Same(await copy.GetAsync<Note>("c"), (await copy.GetAsync<Note>("b")).Related.Target);
+            await destinationTx.CommitAsync();
+        }
+        using var connection = destination.Connect();
+        using var tx = connection.CreateTx();
+        var copied = await (await tx.Items.GetAsync<Folder>("F")).GetAsync<Note>("b");
+        Assert.Equal("Items\\F\\c", (await copied.Related.LazyTargetAsync(tx)).GetExtendedIdentity());
+    }
+
+    [Fact]
+    public async Task IssuesAreCollectedFromTheItemsHooks()
+    {
+        var moniker = LocalFolder.GetTestMoniker("issues");
+        await moniker.CreateAsync("Issues");
+        using var connection = moniker.Connect();
+        using var tx = connection.CreateTx();
+        var folder = await tx.Items.AddAsync(new Folder { Name = "F" });
+        await folder.AddAsync(new Note { Name = "silent" });
+        await folder.AddAsync(new Note { Name = "told", Text = "T" });
+        var issue = Assert.Single(await Issue.CollectIssuesRecursivelyAsync(folder));
+        Assert.Equal(Issue.Levels.Warning, issue.Level);
+        Assert.Equal("silent", ((Note)issue.Item).Name);
+    }
+
+    [Fact]
+    public async Task BasicUserCredentialsAreCheckedAgainstTheHashedPassword()
+    {
+        var cache = LocalFolder.GetMoniker("credentials.temp");
+        await cache.CreateAsync("Cache", default, false, (BasicUser.Credentials)"Valsadex", tx =>
+        {
+            ((BasicUser)tx.Connection.User).PasswordValidityDays = TimeSpan.MaxValue.Days;
+            return Task.CompletedTask;
+        });
+        using (var connection = cache.Connect(default, (BasicUser.Credentials)"Valsadex"))
+        {
+            var user = Assert.IsType<BasicUser>(connection.User);
+            Assert.Equal(User.AuthenticationOutcomes.Unauthenticated, await user.AuthenticateAsync("wrong"));
+            using var tx = connection.CreateTx();
+            var password = await (await tx.Security.GetAsync<BasicUser>("Valsadex")).FindAsync<BasicUser.Password>();
+            Assert.DoesNotContain(BasicUser.GeneratePassword("Valsadex"), password.ContentSerialize());
+        }
+        Assert.ThrowsAny<Exception>(() => cache.Connect(default, (BasicUser.Credentials)"Valsadex:Wrong123!"));
+        Assert.False(BasicUser.IsStrongPassword("abc", out var why));
+        Assert.NotNull(why);
+    }
+}
