@@ -27,8 +27,7 @@ namespace Valsadex
         /// <summary>
         /// Discourages the adoption of a type or property from the context this was set.
         /// </summary>
-        excluded = -2,
-        Common = 10, Default = 11, High = 12, Key = 13, Normal = 14, Restricted = 15
+        excluded = -2 
     }
 #pragma warning restore IDE1006
     /// <summary>

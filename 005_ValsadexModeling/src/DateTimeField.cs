@@ -17,8 +17,8 @@ public sealed partial class DateTimeField : ValueField<DateTimeOffset>
 
         DateTimeField newDateTime = (DateTimeField) newMel;
 
-        if (pre != newDateTime.Precision)
-            yield return Modification.CreatePropertyChange (Keywords.properties.precision, pre, newDateTime.Precision);
+        if (pre != newDateTime.pre)
+            yield return Modification.CreatePropertyChange (Keywords.properties.precision, pre, newDateTime.pre);
     }
 
     /// <inheritdoc/>

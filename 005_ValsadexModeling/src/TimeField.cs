@@ -17,8 +17,8 @@ public sealed class TimeField : ValueField<TimeSpan>
 
         TimeField newTime = (TimeField) newMel;
 
-        if (pre != newTime.Precision)
-            yield return Modification.CreatePropertyChange (Keywords.properties.precision, pre, newTime.Precision);
+        if (pre != newTime.pre)
+            yield return Modification.CreatePropertyChange (Keywords.properties.precision, pre, newTime.pre);
     }
 
     /// <inheritdoc/>

@@ -33,6 +33,9 @@ public class SiteTests
 
     private static readonly string DataHome = Directory.CreateTempSubdirectory("valsadex-sites").FullName;
 
+    /// <summary>Sets up this process as a client app of local sites (once).</summary>
+    internal static void Host() { }
+
     static SiteTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);

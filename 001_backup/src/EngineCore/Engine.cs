@@ -234,10 +234,10 @@ public static partial class Engine
 
   private static void TestImportData(IEnumerable<string> dataFiles)
   {
+    InitializeExistingSite(out var site);
     foreach (var dataFile in dataFiles)
       File.OpenText(dataFile).Close();
 
-    InitializeExistingSite(out var site);
     Console.WriteLine($"Importing data to {site.Name}...");
     using var Connection = site.Connect();
     using var destination = Connection.CreateTx();
@@ -280,7 +280,7 @@ public static partial class Engine
   }
 
   private static string DiagramArgs =>
-    $"</td><td>    {Args.Where(a => a != noLabelOption && a != forceOption).Join(' ') }    </td><td>";
+    $"</td><td>    {Args.Where(a => a != forceOption).Join(' ') }    </td><td>";
 
   private static DateTime TargetTimestamp
   {
@@ -589,8 +589,8 @@ public static partial class Engine
           throw new ArgumentException("Please specify one or more .valsadex source files.");
         if (allowSkip)
         {
-          var fileInfo = new FileInfo(sources[0] + ".valsadex-site.bin");
-          if (fileInfo.Exists && fileInfo.LastWriteTime > TargetTimestamp)
+          var fileInfo = Command == Commands.spitsite ? new FileInfo(sources[0] + ".valsadex-site.bin") : new DirectoryInfo(".").EnumerateFiles(sources[0] + ".v*.valsadex-site.bin").MaxBy(f => f.LastWriteTime);
+          if (fileInfo is { Exists: true } && fileInfo.LastWriteTime > TargetTimestamp)
           {
             Console.WriteLine(skipMessage, fileInfo.Name);
             break;
@@ -1155,7 +1155,7 @@ public static partial class Engine
           sb.Append(outer).AppendLine("}");
         }
         sb.AppendLine("using System;");
-        sb.AppendLine("using System.Diagnostics;");
+        sb.AppendLine("using System.Diagnostics;").AppendLine("using Valsadex;");
         sb.Append("namespace ").Append(@namespace).AppendLine(";");
         sb.AppendLine(
           "#pragma warning disable CS8981 // The type name only contains lower-cased ascii characters. Such names may become reserved for the language.\r\n" +

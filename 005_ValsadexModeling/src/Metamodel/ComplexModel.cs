@@ -116,7 +116,7 @@ public abstract class ComplexModel : StorableType, IComplexModel, IComplexModelA
 
 	public ExprI ModelConstraint { get => mcx ?? Str.Null; set => mcx = value; }
 
-	public Importance Importance { get => imp ?? Fallback?.Importance ?? Importance.Default; set => imp = value; }
+	public Importance Importance { get => imp ?? Fallback?.Importance ?? Importance.@default; set => imp = value; }
 
 	/// <summary>The values this complex gives to the <see cref="Property"/>s declared by its bases and mix-ins.</summary>
 	public PropertyValues Values => (pv ??= new()).Hookup(this);

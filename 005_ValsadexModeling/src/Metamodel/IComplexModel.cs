@@ -309,8 +309,8 @@ namespace Valsadex
 				return f.Name != idFieldName;
 			}
 
-			var summaryFields = complex.AllFields.Where(f => f.Importance == Importance.High && IsGoodSummaryField(f, idFieldName)).ToList();
-			var normalFields = complex.AllFields.Where(f => f.Importance == Importance.Normal && IsGoodSummaryField(f, idFieldName));
+			var summaryFields = complex.AllFields.Where(f => f.Importance == Importance.promoted && IsGoodSummaryField(f, idFieldName)).ToList();
+			var normalFields = complex.AllFields.Where(f => f.Importance == Importance.@default && IsGoodSummaryField(f, idFieldName));
 
 			summaryFields.AddRange(normalFields.Take(13 - summaryFields.Count));
 

@@ -30,7 +30,7 @@ public sealed class ClassField : ReferenceTypeField<object>
 
     public override bool FitsList => base.FitsList && Class!.AllMembers.OfType<Field>().All(f => f.FitsList);
 
-    public override Importance DefaultImportance => Class!.Importance == Importance.Default && IsReadOnly ? Importance.Restricted : Class.Importance;
+    public override Importance DefaultImportance => Class!.Importance == Importance.@default && IsReadOnly ? Importance.additional : Class.Importance;
 
     public override bool IsReadOnly => Class?.ReadOnly == BooleanField.True || base.IsReadOnly;
 

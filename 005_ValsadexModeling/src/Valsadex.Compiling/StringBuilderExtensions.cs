@@ -24,7 +24,6 @@ public static partial class StringBuilderExtensions
         if (withProperties)
         {
             ((IModelElement)item).AppendProperties(sb, properIndentation);
-            sb.AppendMultilineProperty(properIndentation, Keywords.properties.description, ((IModelElement)item).Description);
         }
         foreach (var i in item.FindItems().Where(i => !i.IsSynthesized && i is IModelElement)) sb.AppendItem(properIndentation, i, withProperties);
         return sb;

@@ -7,20 +7,15 @@ public static class Tokens
         basis, deployment, on, parent, assert, invariant, act,
         onemail, ontextshared, onconfirm, area, entity, template, data,
         expression, execution, constraint,
-        dataset, entities, entrypoint, expect, fields, identity, linkedto, onsharedtext, ownerAssociationEnd, ownerLocation, records, rows, singletonArea
     }
-    public enum constructs { root, dataset, test, entityset, function, action, parameter,
-        dataSet, deployment, population
-    }
+    public enum constructs { root, dataset, test, entityset, function, action, parameter }
     public enum imperatives { set, add, get, getoradd, delete, alias, unalias, randomseed, fail, confirm, cancel, }
     public const string assertfailure = "assertfailure", @if = "if",
         then = "then", @else = "else", with = "with", @while = "while",
         @foreach = "foreach", @in = "in", @do = "do";
     public const string concurrence = "||", sequence = ";", 
         choice = "|";
-    public enum decorations { keeptestbranchonsuccess, stoponfailure,
-        keep
-    }
+    public enum decorations { keeptestbranchonsuccess, stoponfailure }
 
     public static int IndexOf(this IList<Str> list, string token, int start = 0, int? length = null)
     {

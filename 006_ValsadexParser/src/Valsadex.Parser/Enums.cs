@@ -5,6 +5,5 @@ internal enum Declarations
     None, 
     PropertyValue,
     FieldOverride,
-    Element,
-        DefaultValue
-    }
+    Element
+}

@@ -101,10 +101,10 @@ public partial class Parser : ParserBase
 		}
 
 		internal void ReportError(String message, Int32 column)
-			=> parsingIssues.Add(Issue.Error(message, sourceItem, detail: $" line:{lineCount}; column:{column + 1}"));
+			=> parsingIssues.Add(Issue.Error(message, sourceItem, member: $" line:{lineCount}; column:{column + 1}"));
 
 		internal void ReportWarning(String message, Int32 column)
-			=> parsingIssues.Add(Issue.Warning(message, sourceItem, detail: $" line:{lineCount}; column:{column + 1}"));
+			=> parsingIssues.Add(Issue.Warning(message, sourceItem, member: $" line:{lineCount}; column:{column + 1}"));
 
 		internal bool IsBlockingIssue(Issue i)
 			=> i.Level == Issue.Levels.Error || (Owner.Options.FailOnWarning && i.Level == Issue.Levels.Warning);
@@ -120,9 +120,9 @@ public partial class Parser : ParserBase
 		public String line;
 		public ParseContext Context;
 
-		internal bool IsValidScopeFor(Keywords.classifiers c)
+		internal bool IsValidScopeFor(Enum c)
 		{
-			if (c is Keywords.classifiers.Library or Keywords.classifiers.Site or Keywords.classifiers.Enumeration)
+			if (c is Keywords.classifiers.library or Keywords.classifiers.site or Keywords.classifiers.patch)
 				return current.Item2 == Context.tx.Items;
 			return IsValidIn(current.Item2)
 				|| current.Item2 is Modification mod && IsValidIn((Item)mod.Target);
@@ -130,15 +130,19 @@ public partial class Parser : ParserBase
 			bool IsValidIn(Item item)
 				=> c switch
 				{
-					Keywords.classifiers.Entity
-					or Keywords.classifiers.Item
-					or Keywords.classifiers.ValueType => item is (SiteModel or Library or EntityModel),
-					Keywords.classifiers.Property => item is (SiteModel or Library),
-					Keywords.classifiers.Action
-					or Keywords.classifiers.Function => item is (SiteModel or Library or ClassModel or EntityModel),
-					Keywords.classifiers.Filter => item is EntityModel,
-					Keywords.classifiers.Rule => item is (Patch),
-					_ => false
+					Keywords.classifiers.entity
+					or Keywords.classifiers.container
+					or Keywords.classifiers.area
+					or Keywords.classifiers.association
+					or Keywords.classifiers.blob
+					or Keywords.classifiers.@class
+					or Keywords.classifiers.enumeration => item is (SiteModel or Library or EntityModel),
+					Keywords.primitives.property => item is (SiteModel or Library or ComplexModel),
+					Keywords.primitives.action
+					or Keywords.primitives.function => item is (SiteModel or Library or ClassModel or EntityModel),
+					Keywords.primitives.filter => item is EntityModel,
+					Keywords.classifiers.modification => item is (Patch),
+					_ => c is Keywords.primitives && item is IModelElement
 				};
 		}
 
@@ -393,11 +397,13 @@ public partial class Parser : ParserBase
 
 					change.Before ??= new List<String>();
 					((ICollection<String>)change.Before).Add(line);
+					ModificationScope.modification.Changes[ModificationScope.modification.Changes.Count - 1] = change; // a Change is a struct: store the copy that holds the list
 					return true;
 				}
 
 				change.After ??= new List<String>();
 				((ICollection<String>)change.After).Add(line);
+				ModificationScope.modification.Changes[ModificationScope.modification.Changes.Count - 1] = change; // a Change is a struct: store the copy that holds the list
 				return true;
 			}
 			return false;

@@ -38,6 +38,7 @@ namespace Valsadex
             collection.Find(identity) ?? throw new KeyNotFoundException($"{collection} does not contain '{identity}'.");
     }
 
+    [Serializer.SerializeAsObject]
     public sealed class Collection: NamedItem, IEntityCollection
     {
         public override String ToString() => Parent + "|" + Name;

@@ -7,7 +7,7 @@ namespace Valsadex
     {
         private sealed partial class FunctionCall
         {
-            private async Task<object?> EvaluateFunctionAsync(object? complex)
+            internal async Task<object?> EvaluateFunctionAsync(object? complex)
             {
                 switch (func)
                 {
@@ -342,7 +342,7 @@ namespace Valsadex
 
                     case Funcs.fail:
                         object? failMessage = await EvaluateAsync(complex, token.argument, cursor.context.context, cursor.context.scope).NoSync();
-                        throw cursor.Error<BugException>(AsStr(failMessage)!.ToString());
+                        throw cursor.Error<ExecutionEngine.FailureException>(AsStr(failMessage)!.ToString());
                 }
                 throw new NotSupportedException($"Unsupported function '{func}'");
             }

@@ -72,7 +72,7 @@ public static partial class Keywords
         association,
         blob,
         modification,
-        Action, Entity, Enumeration, Filter, Function, Item, Library, Property, Rule, Site, ValueType, model, relationship
+        model, relationship
     }
  
     /// <summary>

@@ -257,7 +257,7 @@ namespace Valsadex
          sb.AppendProperty(indentation, Keywords.properties.moveto, MoveTo);
          if (c is not null && c.Any())
          {
-            sb.AppendProperty(indentation, Keywords.properties.changes, string.Empty);
+            sb.Append(indentation).AppendLine($"{Keywords.properties.changes}:");
             var common = Indentation.Indent(indentation);
             var deeper = Indentation.Indent(common);
             foreach (var ch in Changes)

@@ -226,7 +226,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
             Console.Write($"line {lineCount}: shared text ");
             if (!failure && onTextShared?.Any(l => !string.IsNullOrWhiteSpace((string)l)) == true)
             {
-                Console.WriteLine($"processing by {Tokens.attributes.onsharedtext}({title},...)");
+                Console.WriteLine($"processing by {Tokens.attributes.ontextshared}({title},...)");
                 
                 scope
                     .SetKeywordValue("title", title)
@@ -385,7 +385,8 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
             }
         }
 
-        async Task<Entity> ResolveEntityAsync(Str value)
+        // a numeric segment is a local handle of this file; one not (yet) mapped is taken as it is, unless deferred to the late links
+        async Task<Entity> ResolveEntityAsync(Str value, bool deferUnmappedHandles = false)
         {
             var tokens = value.Split(PathScanModes, '\\').ToArray();
             var sb = new StringBuilder("@Items\\" + deployment.Identity);
@@ -398,8 +399,10 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                 {
                     if (localToNewHandleMap.TryGetValue(localDataSetHandle, out uint mappedHandle))
                         sb.Append(mappedHandle);
-                    else
+                    else if (deferUnmappedHandles)
                         return null;
+                    else
+                        sb.AppendStr(tokens[i]);
                 }
                 else
                     sb.AppendStr(tokens[i]);
@@ -442,7 +445,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
             }
             else if (field is LinkField)
             {
-                var entry = await ResolveEntityAsync(value).NoSync();
+                var entry = await ResolveEntityAsync(value, deferUnmappedHandles: true).NoSync();
                 if ( entry == null )
                     lateLinks.Add((owner, (string)layout, lineCount, (string)value));
                 else
@@ -494,16 +497,16 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
 
                 switch (old.declaration)
                 {
-                    case Tokens.constructs.deployment or Tokens.constructs.test or Tokens.constructs.population:
+                    case Tokens.constructs.dataset or Tokens.constructs.test or Tokens.constructs.entityset:
                         await RunActionsAsync(on ?? (object)deployment, invariant, scope).NoSync();
                         if (old.declaration == Tokens.constructs.test)
                             await FinishTestAsync(!failure).NoSync();
-                        if (old.declaration == Tokens.constructs.deployment && !failure)
+                        if (old.declaration == Tokens.constructs.dataset && !failure && Options.IsTestRunner)
                         {
                             await CommitAsync().NoSync();
                             dataSetToTxMap.Add(old.reference, await tx.GetInSyncWithTxAsync().NoSync());
                         }
-                        if (old.declaration is Tokens.constructs.deployment or Tokens.constructs.test)
+                        if (old.declaration is Tokens.constructs.dataset or Tokens.constructs.test)
                         {
                             await this.model.DeleteAsync().NoSync();
                             model = null;
@@ -531,7 +534,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     stack.Push((indent.Length, construct, rhs));
                     switch (construct)
                     {
-                        case Tokens.constructs.deployment or Tokens.constructs.test:
+                        case Tokens.constructs.dataset or Tokens.constructs.test:
                             Console.WriteLine($"{construct.ToString().ToUpperInvariant()} {rhs}:");
                             var keepFailure = failure & stoponfailure;
                             deployment = null;
@@ -544,7 +547,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                             model = new RunnerModel{IsSynthesized = true, Construct = construct, Name = rhs};
                             await tx.Types.AddAsync(model).NoSync();
                             break;
-                        case Tokens.constructs.population:
+                        case Tokens.constructs.entityset:
                             Console.WriteLine($"{Indentation.Indent("    ")}{construct} {rhs}");
                             parent = on;
                             entity = null;
@@ -576,25 +579,25 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     {
                         switch ((current.declaration, attribute))
                         {
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.basis):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.basis):
                                 if (deployment != null)
                                 {
-                                    Err($"Cannot set {Tokens.attributes.basis} after {Tokens.attributes.dataset}.");
+                                    Err($"Cannot set {Tokens.attributes.basis} after {Tokens.attributes.deployment}.");
                                     break;
                                 }
                                 if (dataSetToTxMap.TryGetValue(rhs, out uint targetTx))
                                 {
                                     // go back to the transaction ending this deployment
-                                    Console.WriteLine($"setting {Tokens.constructs.deployment} {rhs} as basis");
+                                    Console.WriteLine($"setting {Tokens.constructs.dataset} {rhs} as basis");
                                     await RollBackAsync(targetTx).NoSync();
                                     failure = failure && stoponfailure;
                                     foreach (var item in dataSetToTxMap.Keys.Where(ds => dataSetToTxMap[ds] > targetTx).ToArray())
                                         dataSetToTxMap.Remove(item);
                                 }
                                 else
-                                    Err($"Could not find {Tokens.constructs.deployment} {rhs} to set as basis.");
+                                    Err($"Could not find {Tokens.constructs.dataset} {rhs} to set as basis.");
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.dataset):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.deployment):
                                 try
                                 {
                                     deployment = await tx.GetDeploymentAsync(rhs).NoSync();
@@ -604,10 +607,10 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     Err($"Failed to set {nameof(deployment)} to '{rhs}': {ex.Message}");
                                 }
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.on):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.on):
                                 if (deployment == null)
                                 {
-                                    Err($"Must set {Tokens.attributes.dataset} on {current.declaration} {current.reference} " +
+                                    Err($"Must set {Tokens.attributes.deployment} on {current.declaration} {current.reference} " +
                                         $"before {attribute}.");
                                     break;
                                 }
@@ -620,7 +623,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     Err($"Could not evaluate '{rhs}' to an entity.");
                                 parent = on;
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.expect):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.assert):
                                 // assert that evaluations are true and report failing items to issues
                                 if (!failure)
                                 {
@@ -630,10 +633,10 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                 else
                                     await ReadListAsync().NoSync();
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.invariant):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.invariant):
                                 invariant = await ReadListAsync().NoSync();
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.act):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.act):
                                 if (current.declaration == Tokens.constructs.test && !failure)
                                     await CommitAsync("Start-of-act").NoSync();
                                 var target = (object)this.on ?? deployment;
@@ -693,13 +696,13 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                 else
                                     await ReadListAsync().NoSync();
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.onemail):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.onemail):
                                 onEmail = (await ReadListAsync().NoSync()).ToArray();
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.onsharedtext):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.ontextshared):
                                 onTextShared = (await ReadListAsync().NoSync()).ToArray();
                                 break;
-                            case (Tokens.constructs.deployment or Tokens.constructs.test, Tokens.attributes.onconfirm):
+                            case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.onconfirm):
                                 onConfirm = new Expr((await ReadListAsync().NoSync()).ToArray());
                                 break;
                             case (Tokens.constructs.function, Tokens.attributes.expression):
@@ -711,26 +714,26 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                             case (Tokens.constructs.action, Tokens.attributes.execution):
                                 currentAction.Execution = await ReadExpressionAsync((bool)currentAction.Execution).NoSync();
                                 break;
-                            case (Tokens.constructs.population, Tokens.attributes.linkedto):
+                            case (Tokens.constructs.entityset, Tokens.attributes.parent):
                                 if (deployment == null)
                                 {
-                                    Err($"Must set {Tokens.attributes.dataset} on dataset before {attribute}.");
+                                    Err($"Must set {Tokens.attributes.deployment} on dataset before {attribute}.");
                                     break;
                                 }
                                 this.parent = await ResolveEntityAsync((Str)rhs).NoSync();
                                 if (this.parent == null)
                                     Err($"Could not find parent from '{rhs}'.");
                                 break;
-                            case (Tokens.constructs.population, Tokens.attributes.entities):
+                            case (Tokens.constructs.entityset, Tokens.attributes.area):
                                 if (deployment == null)
-                                    Err($"Must set {Tokens.attributes.dataset} on dataset before {attribute}.");
+                                    Err($"Must set {Tokens.attributes.deployment} on dataset before {attribute}.");
                                 else
                                     entity = deployment[rhs].AreaModel;
                                 break;
-                            case (Tokens.constructs.population, Tokens.attributes.entrypoint):
+                            case (Tokens.constructs.entityset, Tokens.attributes.entity):
                                 if (parent == null)
                                 {
-                                    Err($"Must set {Tokens.attributes.linkedto} before {attribute}.");
+                                    Err($"Must set {Tokens.attributes.parent} before {attribute}.");
                                     break;
                                 }
                                 entity = await ModelLink.Shallow<EntityModel>(rhs).LookupAsync((Item)parent.ItemType).NoSync();
@@ -740,10 +743,10 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     if (!ReferenceEquals(level.Model.Parent, deployment.SiteModel.Parent))
                                         throw new BugException($"incoherent deployment of {entity}.");
                                 break;
-                            case (Tokens.constructs.population, Tokens.attributes.template):
+                            case (Tokens.constructs.entityset, Tokens.attributes.template):
                                 if (entity == null)
                                 {
-                                    Err($"Must set {Tokens.attributes.entrypoint} or {Tokens.attributes.entities} before {attribute}.");
+                                    Err($"Must set {Tokens.attributes.entity} or {Tokens.attributes.area} before {attribute}.");
                                     break;
                                 }
                                 template = new Str(rhs).Split(TemplateScanModes, ';').ToArray();
@@ -764,7 +767,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     }
                                 }
                                 break;
-                            case (Tokens.constructs.population, Tokens.attributes.rows):
+                            case (Tokens.constructs.entityset, Tokens.attributes.data):
                                 if (template == null)
                                 {
                                     Err($"Must set {Tokens.attributes.template} before {attribute}.");
@@ -811,7 +814,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                             {
                                                 if (entity.IsMultiple)
                                                 {
-                                                    var collection = await parent.GetAsync(entity.CollectionName).NoSync();
+                                                    var collection = await ((Entity)parent).GetEntityParentAsync(entity).NoSync();
                                                     if (collection is IEntityCollection)
                                                         await collection.AddAsync(entry).NoSync();
                                                     else
@@ -893,7 +896,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     {
                         switch (decoration)
                         {
-                            case Tokens.decorations.keep:
+                            case Tokens.decorations.keeptestbranchonsuccess:
                                 KeepTestBranchOnSuccess = true;
                                 return;
                             case Tokens.decorations.stoponfailure:
@@ -972,11 +975,11 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
 
             bool CanDeclare(Tokens.constructs declared) => declared switch
             {
-                Tokens.constructs.deployment => current.declaration == 0,
+                Tokens.constructs.dataset => current.declaration == 0,
                 Tokens.constructs.test => current.declaration == 0 && Options.IsTestRunner,
-                Tokens.constructs.population or
+                Tokens.constructs.entityset or
                 Tokens.constructs.function or
-                Tokens.constructs.action => current.declaration is Tokens.constructs.deployment or Tokens.constructs.test,
+                Tokens.constructs.action => current.declaration is Tokens.constructs.dataset or Tokens.constructs.test,
                 Tokens.constructs.parameter => current.declaration is Tokens.constructs.function or Tokens.constructs.action,
                 _ => false,
             };

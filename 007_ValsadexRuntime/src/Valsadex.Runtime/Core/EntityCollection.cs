@@ -7,6 +7,7 @@ namespace Valsadex {
 	/// In this case, the collection cannot change. Therefore, the
 	/// implementation can be greatly simplified.
 	/// </summary>
+	[Serializer.SerializeAsObject]
 	public sealed class ChildCollection : NamedItem, IEntityCollection {
 
 		/// <inheritdoc/>

@@ -7,8 +7,10 @@ using System.Threading.Tasks;
 
 namespace Valsadex;
 
+[Serializer.SerializeAsObject]
 public class Deployment : Container, IEntityCollection, IHeartbeat
 {
+	[Serializer.Exclude]
 	private SiteModel siteModel;
 	private List<Link<EntityBehaviour>> pendingMoveForwards;
 	private List<(Link<Stepping>, DateTimeOffset)> pendingSteps;

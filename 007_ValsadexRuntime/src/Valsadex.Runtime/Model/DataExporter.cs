@@ -48,8 +48,8 @@ namespace Valsadex {
 					
 					var dps = await tx.Items.FindItemsAsync<Deployment>().NoSync();
 					foreach (var d in dps) {
-						sb.AppendLine($"{Tokens.constructs.deployment} {d.SiteModel.Name}");
-						sb.AppendLine($"{indent1}{Tokens.attributes.identity}: {d.Identity}");
+						sb.AppendLine($"{Tokens.constructs.dataset} {d.SiteModel.Name}");
+						sb.AppendLine($"{indent1}{Tokens.attributes.deployment}: {d.Identity}");
 
 						var models = new List<EntityModel>(
 							from m in d.SiteModel.SelfAndReferencedModels
@@ -72,7 +72,7 @@ namespace Valsadex {
 
 							var tabularizedFields = fields
 								.Where(f => f.FitsList && !f.Expression
-									&& (f.Importance == Importance.Common || f.Importance == Importance.Key))
+									&& f.Importance is not (Importance.additional or Importance.excluded))
 								.ToArray();
 
 							var extraFields = fields
@@ -95,23 +95,23 @@ namespace Valsadex {
 									}
 
 									if (!dataSetHeaderWritten) {
-										sb.AppendLine($"{indent1}{Tokens.constructs.dataSet} {(em.IsMultiple
+										sb.AppendLine($"{indent1}{Tokens.constructs.entityset} {(em.IsMultiple
 											? em.CollectionName
 											: em.Name)}");
 
 										parent = GetDataParent(e);
 										if (e is Area) {
-											sb.AppendLine($"{indent2}{Tokens.attributes.singletonArea}: {em.Name}");
+											sb.AppendLine($"{indent2}{Tokens.attributes.area}: {em.Name}");
 										}
 										else {
 											string relativeIdentity = (parent == d
 												? d.Identity
 												: parent.GetRelativeIdentity(d));
-											sb.AppendLine($"{indent2}{Tokens.attributes.ownerLocation}: {relativeIdentity}");
-											sb.AppendLine($"{indent2}{Tokens.attributes.ownerAssociationEnd}: {em.Name}");
+											sb.AppendLine($"{indent2}{Tokens.attributes.parent}: {relativeIdentity}");
+											sb.AppendLine($"{indent2}{Tokens.attributes.entity}: {em.Name}");
 										}
 
-										sb.Append($"{indent2}{Tokens.attributes.fields}: ");
+										sb.Append($"{indent2}{Tokens.attributes.template}: ");
 										if (tabularizedFields.Any()) {
 											var firstField = true;
 											foreach (var cm in tabularizedFields) {
@@ -130,7 +130,7 @@ namespace Valsadex {
 										}
 
 										dataSetHeaderWritten = true;
-										sb.AppendLine($"{indent2}{Tokens.attributes.records}:");
+										sb.AppendLine($"{indent2}{Tokens.attributes.data}:");
 									}
 
 									if (GetDataParent(e) != parent) {
@@ -138,8 +138,8 @@ namespace Valsadex {
 										string relativeIdentity = (parent == d
 											? d.Identity
 											: parent.GetRelativeIdentity(d));
-										sb.AppendLine($"{indent2}{Tokens.attributes.ownerLocation}: {relativeIdentity}");
-										sb.AppendLine($"{indent2}{Tokens.attributes.records}:");
+										sb.AppendLine($"{indent2}{Tokens.attributes.parent}: {relativeIdentity}");
+										sb.AppendLine($"{indent2}{Tokens.attributes.data}:");
 									}
 									sb.Append(indent3);
 									if (em.IdentifiesByHandle) {
@@ -200,7 +200,7 @@ namespace Valsadex {
 								}
 								else {
 									sb.Append(string.Format(CultureInfo.InvariantCulture,
-										(v is DateTimeOffset ? "{0:o}" : "{0}"),
+										(v is DateTimeOffset ? "{0:o}" : v is DateOnly ? "{0:yyyy-MM-dd}" : "{0}"),
 										v));
 								}
 							}

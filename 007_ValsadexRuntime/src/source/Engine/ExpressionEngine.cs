@@ -21,7 +21,14 @@ public static partial class ExpressionEngine
     ListFuncs.min, ListFuncs.max, ListFuncs.avg,
     ListFuncs.stdev, ListFuncs.median, ListFuncs.sum
   ];
-  static readonly IReadOnlyDictionary<string, Func<Item, object?>> itemLookups;
+  static readonly IReadOnlyDictionary<string, Func<Item, object?>> itemLookups = new Dictionary<string, Func<Item, object?>>
+  {
+    ["handle"] = item => item.Handle,
+    ["identity"] = item => item.Identity,
+    ["parent"] = item => item.Parent,
+    ["fullname"] = item => item.FullName,
+    ["lastsaved"] = item => item.LastSaved,
+  };
 
   public static string FormatTypeName(this object? value)
     => value.TryGetPrimitive()?.ToString()

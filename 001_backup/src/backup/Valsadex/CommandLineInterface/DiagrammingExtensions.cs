@@ -8,11 +8,13 @@ internal static class DiagrammingStringBuilderExtensions
 {
 		public static StringBuilder AppendType(this StringBuilder sb, IModelElement mel)
 																														=>	sb.Append(mel switch
-																															{	Library		=> Keywords.classifiers.model,
+																															{	Library		=> Keywords.classifiers.library,
 																																SiteModel	=> Keywords.classifiers.site,
 																																AreaModel	=> Keywords.classifiers.area,
-																																AssociationModel	=> Keywords.classifiers.relationship,
+																																AssociationModel	=> Keywords.classifiers.association,
 																																EntityModel	=> Keywords.classifiers.entity,
+																																ClassModel	=> Keywords.classifiers.@class,
+																																EnumerationModel	=> Keywords.classifiers.enumeration,
 																																_ => throw null!
 																															});
 
@@ -51,10 +53,10 @@ internal static class DiagrammingStringBuilderExtensions
 																									else
 																									sb.Append(", ");
 																									if (param.Declares(constraint))
-																									sb.Append('{').Append((string)param.Constraint.Body).Append('}');
+																									sb.Append('{').AppendExpression(param.Constraint.Body).Append('}');
 																									sb.Append(param.Name);
 																									if (param.Declares(@default))
-																									sb.Append('=').Append((bool)param.Default);
+																									sb.Append('=').AppendExpression(param.Default);
 																							}
 																							sb.Append(')');
 																							return sb;
@@ -145,7 +147,7 @@ internal static class DiagrammingStringBuilderExtensions
 		public static StringBuilder AppendExpression(this StringBuilder sb, Str expression, bool italic = false)
 																						{	if (!expression.IsNullOrWhitespace)
 																							{	int	l = sb.Length;
-																								sb.AppendStr(expression)
+																								sb.AppendStr(expression).Replace("&", "&amp;", l, sb.Length - l)
 																									.Replace("<", "&lt;", l, sb.Length - l)
 																									.Replace(">", "&gt;", l, sb.Length - l)
 																									.Replace("\"", "&quot;", l, sb.Length - l);
