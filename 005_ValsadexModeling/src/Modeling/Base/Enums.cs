@@ -29,9 +29,6 @@ public enum TimePrecision
 /// </summary>
 public static partial class Keywords
 {
-    /// <summary>The range operator of expressions.</summary>
-    public const string range = "range";
-
     /// <summary>
     /// Enumerates all primitive types.
     /// </summary>
@@ -71,8 +68,7 @@ public static partial class Keywords
         area,
         association,
         blob,
-        modification,
-        model, relationship
+        modification
     }
  
     /// <summary>
@@ -189,8 +185,7 @@ public static partial class Keywords
         delete,
         autoexecute,
         autocommit,
-        destructive,
-        isabstract
+        destructive
     }
 
     /// <summary>

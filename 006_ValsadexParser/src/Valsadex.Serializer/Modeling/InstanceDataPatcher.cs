@@ -268,7 +268,7 @@ namespace Valsadex
                         var act = (bool)(c.After ?? false);
                         switch (modifier)
                         {
-                            case modifiers.isabstract:
+                            case modifiers.@abstract:
                                 if (target is EntityModel targetEntity)
                                 {
                                     if (act)

@@ -25,6 +25,6 @@ namespace Valsadex
         /// <summary>Merges <paramref name="filter"/> into <paramref name="link"/>. Link fields declare no filter members
         /// (<see cref="Filter"/>), so there is nothing to merge and the link is returned as it is.</summary>
         public Task<object> MergeLinkAsyncAsync(ClassModel model, Link link, FilterMember[] filter) =>
-            filter is null or { Length: 0 } ? Task.FromResult<object>(link) : throw new NotImplementedException("merging a link with filter members");
+            Task.FromResult<object>(link);
     }
 }
