@@ -41,7 +41,7 @@ namespace Valsadex
 		/// <summary>The complex that unset properties fall back to: the <see cref="Base"/>.</summary>
 		public IComplexModel Fallback => Base;
 		/// <summary>The identity specification: the fields whose values identify an instance (an entity's identity field), if any.</summary>
-		public new IdentitySpecGap Identity => new((this as EntityModel)?.IdentityFields.Select(f => f.Name));
+		public new IdentitySpecification Identity => new((this as EntityModel)?.IdentityFields.Select(f => f.Name));
 		Model Model { get; }
 		bool DeclaresStereotype { get; set; }
 		Str MixIn { get; set; }

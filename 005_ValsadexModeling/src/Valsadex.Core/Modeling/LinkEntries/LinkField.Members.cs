@@ -6,7 +6,7 @@ namespace Valsadex
         public string FormatNullIssue => $"select {(Entity is { } entity ? "a(n) " + entity.Caption : "an entity")}.";
 
         /// <summary>The identity specification of the linked entities: the identity fields of <see cref="Entity"/>.</summary>
-        public new IdentitySpecGap Identity => new(Entity?.IdentityFields.Select(f => f.Name));
+        public new IdentitySpecification Identity => new(Entity?.IdentityFields.Select(f => f.Name));
 
         /// <summary>Whether this is an association end.</summary>
         public bool IsEnd => this is EndField;

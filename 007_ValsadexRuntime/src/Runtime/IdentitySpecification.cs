@@ -4,9 +4,9 @@ namespace Valsadex;
 /// The identity of a complex model or a link field: the names of the fields whose values together identify a value
 /// ("key-wise" unique). True when it names at least one field.
 /// </summary>
-public class IdentitySpecGap
+public class IdentitySpecification
 {
-    public IdentitySpecGap(IEnumerable<string> fieldNames) => FieldNames = fieldNames?.ToArray() ?? [];
+    public IdentitySpecification(IEnumerable<string> fieldNames) => FieldNames = fieldNames?.ToArray() ?? [];
 
     public string[] FieldNames { get; }
 
@@ -20,7 +20,7 @@ public class IdentitySpecGap
         new(FilterOperator.Any, links.Select(link => link.Target as IComplex).Where(target => target is not null)
             .SelectMany(target => FieldNames.Select(name => new FilterMember(name, Str.Null, target.SafeGet(name)))).ToArray());
 
-    public static implicit operator bool(IdentitySpecGap identity) => identity is { FieldNames.Length: > 0 };
+    public static implicit operator bool(IdentitySpecification identity) => identity is { FieldNames.Length: > 0 };
 
     public override string ToString() => string.Join(", ", FieldNames);
 }
