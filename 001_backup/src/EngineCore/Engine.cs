@@ -317,10 +317,12 @@ public static partial class Engine
         if (Args.Length < 2)
           throw new ArgumentException($"No name of test site to branch and run tests from!");
         var stepThroughCommits = false;
-        var dumpValueLevel = 0u;
+        var dumpValueLevel = 1u;
         var tests = new List<string>();
         foreach (var arg in Args.Skip(2))
-          if (arg.StartsWith("+d"))
+          if (arg == "-d")
+            dumpValueLevel = 0;
+          else if (arg.StartsWith("+d"))
             dumpValueLevel = arg.Length <= 2 ? 1 : uint.Parse(arg[2..]);
           else if (arg == "+s")
             stepThroughCommits = true;
@@ -1254,7 +1256,7 @@ public static partial class Engine
             DeployReferringModels(deployed.SiteModel);
         void DeployReferringModels(Model model)
         {
-          foreach (var referringModel in model.ReferringModels)
+          foreach (var referringModel in model.ReferencedModels)
             DeployReferringModels(referringModel);
           Deploy(testTx, model);
         }

@@ -543,6 +543,9 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                             scope = new();
                             currentFunction = null;
                             currentAction = null;
+                            invariant = null;
+                            onConfirm = default;
+                            onEmail = onTextShared = null;
 
                             model = new RunnerModel{IsSynthesized = true, Construct = construct, Name = rhs};
                             await tx.Types.AddAsync(model).NoSync();
@@ -617,7 +620,15 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                 if (failure) break;
                                 var found = await ResolveEntityAsync((Str)rhs).NoSync();
                                 if (found == null)
-                                    found = await ExpressionEngine.EvaluateAsync(this.on ?? (object)deployment, (Str)rhs, null, scope).NoSync() as Entity;
+                                    try
+                                    {
+                                        found = await ExpressionEngine.EvaluateAsync(this.on ?? (object)deployment, (Str)rhs, null, scope).NoSync() as Entity;
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Err($"Could not evaluate '{rhs}' to an entity: {ex.Message}");
+                                        break;
+                                    }
                                 on = found;
                                 if (on == null)
                                     Err($"Could not evaluate '{rhs}' to an entity.");
@@ -680,6 +691,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                                 currentParameter = null;
                                                 currentAction = null;
                                                 entity = null;
+                                                target = (object)this.on ?? deployment;
                                             }
                                             finally
                                             {
