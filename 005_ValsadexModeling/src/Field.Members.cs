@@ -48,7 +48,7 @@ namespace Valsadex
 
         /// <summary>Gets the value that the field initially has in <paramref name="complex"/> (its <c>initialization:</c> or default
         /// initialization), or <c>null</c>.</summary>
-        public Task<object> GetInitialValueAsync(IComplex complex) => complex.GetInitialValueAsync(this);
+        public Task<object> GetInitialValueAsync(IComplex complex) => DefinesDefaultValue && (bool)Default ? complex.EvaluateAsync(this, Default, new Scope(), null) : complex.GetInitialValueAsync(this);
 
         /// <summary>Validates <paramref name="value"/> for this field and returns it in the form the field holds it (e.g. a
         /// <see cref="Link"/> for an entity, a list of validated elements for a list field).</summary>

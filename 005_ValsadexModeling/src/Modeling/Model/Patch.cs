@@ -200,8 +200,8 @@ namespace Valsadex
 
          if (IsDeletion)
          {
+            await handler.OnDeletedAsync(this, target).NoSync(); // the data first: it is found and identified by its model
             await tgt.DeleteAsync().NoSync();
-            await handler.OnDeletedAsync(this, target).NoSync();
          }
          else
          {
@@ -254,7 +254,7 @@ namespace Valsadex
          sb.AppendModifier(indentation, Keywords.modifiers.delete, d);
          sb.AppendProperty(indentation, Keywords.properties.renameto, RenameTo);
          sb.AppendProperty(indentation, Keywords.properties.replace, Replace);
-         sb.AppendProperty(indentation, Keywords.properties.moveto, MoveTo);
+         sb.AppendProperty(indentation, Keywords.properties.moveto, MoveToReference);
          if (c is not null && c.Any())
          {
             sb.Append(indentation).AppendLine($"{Keywords.properties.changes}:");

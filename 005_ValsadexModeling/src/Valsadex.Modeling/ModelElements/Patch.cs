@@ -168,7 +168,6 @@ public sealed partial class Patch : Model
 
 	static async Task<Diff> DiffAsync(IModelElement oldMel, IModelElement newMel)
 	{
-		if(oldMel.GetExtent() != newMel.GetExtent()) return Diff.Empty;
 		if(oldMel.GetType() != newMel.GetType()) return Diff.Empty;
 		if(oldMel is Field ofield && newMel is Field nfield && ofield.SubType != nfield.SubType) return Diff.Empty; // changing a field's type is catastrophic if the new type does not derive from the old one
 

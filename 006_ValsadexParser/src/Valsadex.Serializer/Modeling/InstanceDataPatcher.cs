@@ -127,7 +127,7 @@ namespace Valsadex
                     var entities = await d.FindItemsAsync<Entity>(".*", uint.MaxValue, entityTypes);
                     foreach (var entity in entities)
                     {
-                        if (Captures.TryGetValue(entity, out var invalids) && invalids.GetSingleOrDefault(v => v.MemberName == oldName) is { } invalid)
+                        if (Captures.TryGetValue(entity, out var invalids) && invalids.GetSingleOrDefault(v => v.MemberName == oldName) is { MemberName: not null } invalid)
                         {
                             issues.Inform($"renamed to {field.Name} (='{invalid.Value}')", entity, oldName);
                             entity.DeserializeValue(field.Name, invalid.Value);
@@ -191,7 +191,7 @@ namespace Valsadex
                     var entities = await d.FindItemsAsync<Entity>(".*", uint.MaxValue, entityTypes);
                     foreach (var entity in entities)
                     {
-                        if (Captures.TryGetValue(entity, out var invalids) && invalids.GetSingleOrDefault(v => v.MemberName == field.Name) is { } invalid)
+                        if (Captures.TryGetValue(entity, out var invalids) && invalids.GetSingleOrDefault(v => v.MemberName == field.Name) is { MemberName: not null } invalid)
                         {
                             issues.Inform($"deleted (='{invalid.Value}')", entity, field.Name);
                             invalids.Remove(invalid);
@@ -202,6 +202,8 @@ namespace Valsadex
                         {
                             issues.Inform($"deleted (='{value}')", entity, field.Name);
                             entity.Values.Remove(field.Name);
+
+                            if (entity.IsAsRead) await entity.UpdateAsync();
                         }
                     }
                 }

@@ -931,6 +931,10 @@ public static class IComplexExtensions
       object value;
       try { value = Serializer.Deserialize(field.RuntimeType, serialization)!; }
       finally { Instance.Pop(); }
+      // Report what could not be read into the instance as invalid values of this field of the complex (as ValidateData reads them).
+      if (Serializer.InvalidValueCapturer.IsCapturing && Serializer.InvalidValueCapturer.Captures.Remove(value, out var invalids))
+        foreach (var invalid in invalids)
+          Serializer.InvalidValueCapturer.Capture(complex, invalid with { MemberName = fieldName + "." + invalid.MemberName });
       complex.Values[fieldName] = Ownership.Initialize(complex, field, value);
     }
     else

@@ -13,7 +13,7 @@ namespace Valsadex.Modeling {
       List<IComplexModel> complexModels = [];
       IEnumerable<Model> enumerable = await self.Model.FindSelfAndReferringModelsAsync().NoSync();
       foreach (Model m in enumerable)
-        complexModels.AddRange((await m.FindItemsAsync(".*").NoSync()).OfType<IComplexModel>().Where(cm => cm.Base == self));
+        complexModels.AddRange((await m.FindItemsAsync(".*", Strategy.Deep).NoSync()).OfType<IComplexModel>().Where(cm => cm.Base == self));
       return complexModels;
     }
 
