@@ -72,10 +72,34 @@ public class TestRunnerTests
         Assert.Equal(2, exit);
         Assert.EndsWith("'Customers.count() = 5' within 'test WrongCount'\n", output);
 
-        using var deeper = new Cli().With("Core.valsadex", "Shop.valsadex", "shop-failing.valsadex-test");
-        (exit, output) = deeper.Run("test", "Core", "Shop", ",", "+d2", "shop-failing");
+        // what is read through an entity reached by a path (or in a list function's argument) nests one level under it
+        const string wrongCodes = """
+
+            test WrongCodes
+                basis: Base
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                assert: Orders.Customer.Code = list("C1")
+
+            test WrongActive
+                basis: Base
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                assert: Orders.where(Customer.Active).count() = 2
+            """;
+        using var level1 = new Cli().With("Core.valsadex", "Shop.valsadex", "shop.valsadex-test");
+        File.AppendAllText(Path.Combine(level1.Folder, "shop.valsadex-test"), wrongCodes);
+        (exit, output) = level1.Run("test", "Core", "Shop", ",", "shop");
         Assert.Equal(2, exit);
-        Assert.Contains("Observed values:\n    Sales:Sales: { Customers[1] }", output);
+        Assert.DoesNotContain("    Customer:C", output);
+        Assert.Equal(2, Regex.Matches(output, @"    Sales:Sales: \{ Orders\[2\] \}\n    Order:\d+: \{ Customer:C1 \}\n    Order:").Count);
+
+        using var level2 = new Cli().With("Core.valsadex", "Shop.valsadex", "shop.valsadex-test");
+        File.AppendAllText(Path.Combine(level2.Folder, "shop.valsadex-test"), wrongCodes);
+        (exit, output) = level2.Run("test", "Core", "Shop", ",", "+d2", "shop");
+        Assert.Equal(2, exit);
+        Assert.Matches(@"Order:\d+: \{ Customer:C1 \}\n    Customer:C1: \{ Code:C1 \}\n    Order:\d+: \{ Customer:C2 \}\n    Customer:C2: \{ Code:C2 \}\n", output);
+        Assert.Matches(@"Order:\d+: \{ Customer:C1 \}\n    Customer:C1: \{ Active:true \}\n    Order:\d+: \{ Customer:C2 \}\n    Customer:C2: \{ Active:false \}\n", output);
     }
 
     [Fact]

@@ -57,6 +57,8 @@ public static partial class ExpressionEngine
         internal Observation.Request? request;
         internal IComplexModel? caller;
         internal object? value;
+        /// <summary>The request of the entity from which each entity or list was reached.</summary>
+        readonly Dictionary<object, Observation.Request> reached = [];
 
         /// <summary>
         /// The transaction in which links are resolved: that of the entity owning the receiver or the context, else the current one.
@@ -65,6 +67,31 @@ public static partial class ExpressionEngine
             (complex ?? original as IComplex ?? context?.Owner)?.FindOwningEntity()?.Transaction
             ?? (original as Item)?.Transaction
             ?? Transaction.Current;
+
+        /// <summary>
+        /// Runs <paramref name="stepAsync"/> with the request that observes <paramref name="receiver"/>, nested under the request of the
+        /// entity it was reached from, so that what the step observes and reaches nests under <paramref name="receiver"/>.
+        /// </summary>
+        internal async Task<object?> ThroughAsync(object? receiver, Func<Task<object?>> stepAsync)
+        {
+            if (request is null || receiver is null)
+                return await stepAsync().NoSync();
+            var from = request;
+            request = reached.GetValueOrDefault(receiver, from);
+            if (receiver is IComplex complex && complex.FindOwningEntity() is { } entity)
+                request = AdjustedRequest(request, entity);
+            try
+            {
+                var value = await stepAsync().NoSync();
+                if (value is IComplex || value is not null && IsEnumerable(value, out _))
+                    reached.TryAdd(value, request!);
+                return value;
+            }
+            finally
+            {
+                request = from;
+            }
+        }
     }
 
     /// <summary>
@@ -465,9 +492,10 @@ public static partial class ExpressionEngine
         {
             var open = step.IndexOf('(');
             if (open < 0)
-                return NameAsync(receiver, step, @implicit);
+                return context.ThroughAsync(receiver, () => NameAsync(receiver, step, @implicit));
             var argument = new Str(step, open + 1, step.Length - open - 2);
-            return CallAsync(receiver, new Str(step, 0, open), argument.IsNullOrWhitespace ? Str.Null : argument.Trim(), @implicit);
+            return context.ThroughAsync(receiver,
+                () => CallAsync(receiver, new Str(step, 0, open), argument.IsNullOrWhitespace ? Str.Null : argument.Trim(), @implicit));
         }
 
         async Task<object?> NameAsync(object? receiver, Str name, bool @implicit)
@@ -494,7 +522,7 @@ public static partial class ExpressionEngine
             if (receiver is Link link)
                 receiver = await ((LinkBase)link).LazyTargetAsync(context.AsEnteredTransaction()).NoSync();
             if (!@implicit && IsEnumerable(receiver!, out _))
-                return await SelectFlattenedAsync(receiver, element => NameAsync(element, name, false)).NoSync();
+                return await SelectFlattenedAsync(receiver, element => context.ThroughAsync(element, () => NameAsync(element, name, false))).NoSync();
             if (!@implicit && receiver is null)
                 return null;
             if (await MemberAsync(receiver, name).NoSync() is (true, var value))
@@ -556,7 +584,8 @@ public static partial class ExpressionEngine
             {
                 if (IsEnumerable(receiver!, out var enumerable))
                     return Enum.TryParse<ListFuncs>(name, out var listFunc) ? await ListAsync(enumerable!, listFunc, token).NoSync()
-                        : await SelectFlattenedAsync(receiver, element => CallAsync(element, name, argument, false)).NoSync();
+                        : await SelectFlattenedAsync(receiver,
+                            element => context.ThroughAsync(element, () => CallAsync(element, name, argument, false))).NoSync();
                 if (receiver is DateOnly or DateTimeOffset or TimeSpan && Enum.TryParse<DateTimeFuncs>(name, out var dateTimeFunc))
                     return await DateTimeFunc(receiver, invocation, dateTimeFunc, cursor).NoSync();
                 if (Enum.TryParse<TextFuncs>(name, out var textFunc))
@@ -617,8 +646,9 @@ public static partial class ExpressionEngine
             foreach (var element in elements)
             {
                 if (func is ListFuncs.select or ListFuncs.orderby or ListFuncs.orderbydescending)
-                    keys.Add(await token.ValueAsync(element).NoSync());
-                else if (!token.argument.IsNull && func is not ListFuncs.reverse && !AsBoolean(await token.ValueAsync(element).NoSync()))
+                    keys.Add(await context.ThroughAsync(element, () => token.ValueAsync(element)).NoSync());
+                else if (!token.argument.IsNull && func is not ListFuncs.reverse
+                    && !AsBoolean(await context.ThroughAsync(element, () => token.ValueAsync(element)).NoSync()))
                     continue;
                 list.Add(element);
             }

@@ -374,7 +374,7 @@ public partial class Observation
 
 	internal Observation Include( Entity entity )
 	{
-		var inclusion = Master.inclusions?.GetSingleOrDefault( i => i.Entity == entity );
+		var inclusion = inclusions?.GetSingleOrDefault( i => i.Entity == entity );
 		if (inclusion != null)
 			return inclusion;
 		
@@ -383,9 +383,9 @@ public partial class Observation
 			Parent = Parent,
 			Master = Master,
 			Entity = entity,
-			InclusionLevel = 1 + (Master.Inclusions?.Count ?? 0)
+			InclusionLevel = 1 + (Inclusions?.Count ?? 0)
 		};
-		(Master.inclusions ??= new()).Add( inclusion );
+		(inclusions ??= new()).Add( inclusion );
 		return inclusion;
 	}
 
