@@ -1,4 +1,5 @@
-using System; using static Valsadex.Serializer;
+using System;
+using static Valsadex.Serializer;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;

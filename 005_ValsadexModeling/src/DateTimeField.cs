@@ -5,7 +5,7 @@ namespace Valsadex;
 /// <summary>
 /// Represents a <see cref="DateTimeOffset">timestamp</see> model element.
 /// </summary>
-public sealed partial class DateTimeField : ValueField<DateTimeOffset>
+public sealed class DateTimeField : ValueField<DateTimeOffset>
 {
     public static readonly Expr DefaultInitializationExpression = new Str ("now()");
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace Valsadex.Tests;
 
@@ -25,9 +26,26 @@ public sealed class Cli : IDisposable
         return this;
     }
 
-    public (int Exit, string Output) Run(params string[] args) => RunWithInput(null, args);
+    public string Read(string name) => File.ReadAllText(Path.Combine(Folder, name));
 
-    public (int Exit, string Output) RunWithInput(string input, params string[] args)
+    public void Write(string name, string text) => File.WriteAllText(Path.Combine(Folder, name), text);
+
+    /// <summary>Rewrites a file in <see cref="Folder"/>; each pair replaces a text that must be there.</summary>
+    public void Edit(string name, params (string Old, string New)[] replacements)
+    {
+        var text = Read(name);
+        foreach (var (old, @new) in replacements)
+        {
+            Assert.Contains(old, text);
+            text = text.Replace(old, @new);
+        }
+        Write(name, text);
+    }
+
+    public int CountTransactions(string site)
+        => Run("transactions", site).Output.Split('\n').Count(l => Regex.IsMatch(l, @"^\d+ \d{4}-"));
+
+    public (int Exit, string Output) Run(params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "valsadex.dll"));
@@ -35,8 +53,6 @@ public sealed class Cli : IDisposable
             psi.ArgumentList.Add(arg);
         psi.Environment["XDG_DATA_HOME"] = DataHome;
         using var process = Process.Start(psi)!;
-        if (input != null)
-            process.StandardInput.Write(input);
         process.StandardInput.Close();
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
@@ -51,5 +67,37 @@ public sealed class Cli : IDisposable
         try { Directory.Delete(Folder, true); } catch (IOException) { }
         if (ownsDataHome)
             try { Directory.Delete(DataHome, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>
+/// The site <c>demo</c> deployed from Core and Shop once per test run; each test gets a fresh copy of it in a data home of its own.
+/// </summary>
+public static class DemoSite
+{
+    private static readonly Lazy<(Cli Cli, string Output)> deployed = new(() =>
+    {
+        var cli = new Cli().With("Core.valsadex", "Shop.valsadex");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => cli.Dispose();
+        var (exit, output) = cli.Run("deploy", "demo", "Core", "Shop");
+        Assert.True(exit == 0, output);
+        return (cli, output);
+    });
+
+    /// <summary>What the first <c>deploy demo Core Shop</c> printed.</summary>
+    public static string Output => deployed.Value.Output;
+
+    /// <summary>A <see cref="Cli"/> with the sources Core and Shop whose data home holds a fresh copy of the deployed site.</summary>
+    public static Cli NewCli()
+    {
+        var cli = new Cli().With("Core.valsadex", "Shop.valsadex");
+        var sites = deployed.Value.Cli.SitesRoot;
+        foreach (var file in Directory.EnumerateFiles(sites, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(cli.SitesRoot, Path.GetRelativePath(sites, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        return cli;
     }
 }

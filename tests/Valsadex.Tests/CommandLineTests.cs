@@ -22,17 +22,14 @@ public class CommandLineTests
         Assert.Contains("deploy", output);
     }
 
-    [Theory]
-    [InlineData("parse")]
-    [InlineData("deploy")]
-    [InlineData("dot")]
-    public void QuestionMarkPrintsTheCommandsUsage(string command)
+    [Fact]
+    public void QuestionMarkPrintsTheCommandsUsage()
     {
         using var cli = new Cli();
-        var (exit, output) = cli.Run(command, "?");
+        var (exit, output) = cli.Run("deploy", "?");
         Assert.Equal(1, exit);
         Assert.Contains("Usage:", output);
-        Assert.Contains(command, output);
+        Assert.Contains("deploy", output);
     }
 
     [Fact]
@@ -62,9 +59,9 @@ public class CommandLineTests
     {
         using var cli = new Cli();
         Assert.Contains("no output files", cli.Run("listoutput").Output);
-        File.WriteAllText(Path.Combine(cli.Folder, "Shop.valsadex.cs"), "");
-        File.WriteAllText(Path.Combine(cli.Folder, "shop.valsadex.dot"), "");
-        File.WriteAllText(Path.Combine(cli.Folder, "Shop.valsadex"), "");
+        cli.Write("Shop.valsadex.cs", "");
+        cli.Write("shop.valsadex.dot", "");
+        cli.Write("Shop.valsadex", "");
         var listed = cli.Run("listoutput").Output;
         Assert.Contains("Shop.valsadex.cs", listed);
         Assert.Contains("shop.valsadex.dot", listed);

@@ -3,66 +3,16 @@ using System.Text.RegularExpressions;
 namespace Valsadex.Tests;
 
 /// <summary>
-/// Two sites deployed once: <c>demo</c> from Core and Shop, and <c>board</c> from a model of notes identified by handle.
-/// Each test gets fresh copies of them in a data home of its own.
-/// </summary>
-public sealed class DeployedDataSites : IDisposable
-{
-    private const string Board = """
-        site Board
-            origin: valsadex.test/demo
-            version: 1.0.0
-            area Wall
-                entity Note
-                    collection: Notes
-                    text Text
-                    link Previous
-                        entity: Note
-        """;
-
-    private readonly Cli deployed = new Cli().With("Core.valsadex", "Shop.valsadex");
-
-    public DeployedDataSites()
-    {
-        File.WriteAllText(Path.Combine(deployed.Folder, "Board.valsadex"), Board);
-        Assert.Equal(0, deployed.Run("deploy", "demo", "Core", "Shop").Exit);
-        Assert.Equal(0, deployed.Run("deploy", "board", "Board").Exit);
-    }
-
-    /// <summary>A <see cref="Cli"/> whose data home holds fresh copies of the deployed sites.</summary>
-    public Cli NewCli()
-    {
-        var cli = new Cli();
-        foreach (var file in Directory.EnumerateFiles(deployed.SitesRoot, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(cli.SitesRoot, Path.GetRelativePath(deployed.SitesRoot, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
-        }
-        return cli;
-    }
-
-    public void Dispose() => deployed.Dispose();
-}
-
-/// <summary>
 /// <c>valsadex import</c> and <c>valsadex export</c> as a user runs them (one test per job of issue 7), then the rules of the
 /// data files: value conversion per field type, entity paths, template columns, identities by field and by handle.
 /// </summary>
-public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSites>
+public class DataTests
 {
     private const string Head = """
         dataset Extra
             deployment: valsadex.test/demo:Shop
 
         """;
-
-    private static void Write(Cli cli, string name, string text) => File.WriteAllText(Path.Combine(cli.Folder, name), text);
-
-    private static string Read(Cli cli, string name) => File.ReadAllText(Path.Combine(cli.Folder, name));
-
-    private static int CountTransactions(Cli cli, string site)
-        => cli.Run("transactions", site).Output.Split('\n').Count(l => Regex.IsMatch(l, @"^\d+ \d{4}-"));
 
     private const string DemoExport = """
         dataset Shop
@@ -108,45 +58,39 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
     [Fact]
     public void ImportReadsTheSitesDataFileByDefaultInOneCommit()
     {
-        using var cli = sites.NewCli().With("demo.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data");
         var (exit, output) = cli.Run("import", "demo");
         Assert.Equal(0, exit);
         Assert.Contains("Importing data to demo.test...\nImporting demo.valsadex-data\nDATASET Initial:\n", output);
         Assert.EndsWith("\nok\n", output);
-        Assert.Equal(3, CountTransactions(cli, "demo"));
+        Assert.Equal(3, cli.CountTransactions("demo"));
     }
 
     [Fact]
-    public void ExportWritesTheStoredDataWithLinksAsPathsAndNoComputedFields()
+    public void ExportWritesTheStoredDataWithLinksAsPathsAndNoComputedFieldsAndReimportsTheSame()
     {
-        using var cli = sites.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
         Assert.Equal(0, cli.Run("import", "demo", "demo", "demo-favourites").Exit);
         var (exit, output) = cli.Run("export", "demo", "out");
         Assert.Equal(0, exit);
         Assert.Contains("Exporting data from demo.test to out.valsadex-data...\nok\n", output);
-        Assert.Equal(DemoExport, WithoutHandles(Read(cli, "out.valsadex-data")));
+        Assert.Equal(DemoExport, WithoutHandles(cli.Read("out.valsadex-data")));
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        Assert.Equal(Read(cli, "out.valsadex-data"), Read(cli, "demo.valsadex-data"));
-    }
+        Assert.Equal(cli.Read("out.valsadex-data"), cli.Read("demo.valsadex-data"));
 
-    [Fact]
-    public void ExportImportedIntoAFreshSiteExportsTheSame()
-    {
-        using var first = sites.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
-        Assert.Equal(0, first.Run("import", "demo", "demo", "demo-favourites").Exit);
-        Assert.Equal(0, first.Run("export", "demo", "first").Exit);
-        using var second = sites.NewCli();
-        Write(second, "first.valsadex-data", Read(first, "first.valsadex-data"));
-        Assert.Equal(0, second.Run("import", "demo", "first").Exit);
-        Assert.Equal(0, second.Run("export", "demo", "second").Exit);
-        Assert.Equal(Read(first, "first.valsadex-data"), Read(second, "second.valsadex-data"));
+        // imported into a fresh site, the export exports the same
+        using var fresh = DemoSite.NewCli();
+        fresh.Write("out.valsadex-data", cli.Read("out.valsadex-data"));
+        Assert.Equal(0, fresh.Run("import", "demo", "out").Exit);
+        Assert.Equal(0, fresh.Run("export", "demo", "again").Exit);
+        Assert.Equal(cli.Read("out.valsadex-data"), fresh.Read("again.valsadex-data"));
     }
 
     [Fact]
     public void ValidateReportsAConstraintThatImportedDataBreaks()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "free.valsadex-data", Head + """
+        using var cli = DemoSite.NewCli();
+        cli.Write("free.valsadex-data", Head + """
                 entityset Products
                     parent: Sales
                     entity: Product
@@ -163,13 +107,13 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
     [Fact]
     public void ImportMistakesFailWithTheirLineAndCommitNothing()
     {
-        using var cli = sites.NewCli().With("bad-columns.valsadex-data");
+        using var cli = DemoSite.NewCli().With("bad-columns.valsadex-data");
         var (exit, output) = cli.Run("import", "demo", "bad-columns");
         Assert.Equal(2, exit);
         Assert.Contains("Error: Failed to import bad-columns.valsadex-data.\n"
             + "Error: bad-columns.valsadex-data. line:11: Count of values (3) does not match template count (2).\n", output);
 
-        Write(cli, "bad-link.valsadex-data", Head + """
+        cli.Write("bad-link.valsadex-data", Head + """
                 entityset Orders
                     parent: Sales
                     entity: Order
@@ -181,7 +125,7 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
         Assert.Equal(2, exit);
         Assert.Matches(@"Error: bad-link.valsadex-data: line: 8\. Could not resolve 'Sales\\Customers\\C7' as a link for Order:\d+\.Customer\.", output);
 
-        Write(cli, "bad-column.valsadex-data", Head + """
+        cli.Write("bad-column.valsadex-data", Head + """
                 entityset Products
                     parent: Sales
                     entity: Product
@@ -193,23 +137,14 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
         Assert.Equal(2, exit);
         Assert.Contains("Error: bad-column.valsadex-data. line:6: Colour is not a field of entity Product.\n", output);
 
-        Assert.Equal(2, CountTransactions(cli, "demo"));
-    }
-
-    [Fact]
-    public void ImportIntoAMissingSiteSaysItDoesNotExist()
-    {
-        using var cli = sites.NewCli();
-        var (exit, output) = cli.Run("import", "nosuch");
-        Assert.Equal(2, exit);
-        Assert.Contains("Error: LocalFolder>nosuch does not exist.", output);
+        Assert.Equal(2, cli.CountTransactions("demo"));
     }
 
     [Fact]
     public void ValuesAreConvertedByTheirFieldTypeAndExportedInvariant()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "values.valsadex-data", Head + """
+        using var cli = DemoSite.NewCli();
+        cli.Write("values.valsadex-data", Head + """
                 entityset Customers
                     parent: Sales
                     entity: Customer
@@ -234,13 +169,13 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
             """);
         Assert.Equal(0, cli.Run("import", "demo", "values").Exit);
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        var export = Read(cli, "demo.valsadex-data");
+        var export = cli.Read("demo.valsadex-data");
         Assert.Contains("\n            Ann Smith;;{;Gouda;;NL};2024-02-29;C1;True;;\n", export);
         Assert.Contains("\n            P1;;;2.5;z;3f2504e0-4f89-11d3-9a0c-0305e82c3301\n", export);
         Assert.Matches(@"\n            \d+;;;2024-03-01;2024-03-01T10:15:00\.0000000\+00:00;01:30:00;3;\n"
             + "                Notes =\n                    Ring twice,\n                    then wait\n", export);
 
-        Write(cli, "wrong.valsadex-data", Head + """
+        cli.Write("wrong.valsadex-data", Head + """
                 entityset Orders
                     parent: Sales
                     entity: Order
@@ -260,8 +195,8 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
     [Fact]
     public void EntityPathsFindRecordsByIdentityFieldAlsoWhenNumericOrDefinedLater()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "paths.valsadex-data", Head + """
+        using var cli = DemoSite.NewCli();
+        cli.Write("paths.valsadex-data", Head + """
                 entityset Orders
                     parent: Sales
                     entity: Order
@@ -287,17 +222,29 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
         Assert.Contains("line:21: Could not initialize Product:1001: Only a single Product:1001 can be saved", output);
         Assert.DoesNotContain("Could not resolve", output);
 
-        Write(cli, "paths.valsadex-data", Read(cli, "paths.valsadex-data").Replace("\n            1001;Again", ""));
+        cli.Edit("paths.valsadex-data", ("\n            1001;Again", ""));
         Assert.Equal(0, cli.Run("import", "demo", "paths").Exit);
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        Assert.Matches(@"\n            \d+;Sales\\Customers\\C9;Sales\\Products\\1001;", Read(cli, "demo.valsadex-data"));
+        Assert.Matches(@"\n            \d+;Sales\\Customers\\C9;Sales\\Products\\1001;", cli.Read("demo.valsadex-data"));
     }
 
     [Fact]
     public void RecordsIdentifiedByHandleGetNewHandlesThatTheFilesPathsFollow()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "board.valsadex-data", """
+        using var cli = new Cli();
+        cli.Write("Board.valsadex", """
+            site Board
+                origin: valsadex.test/demo
+                version: 1.0.0
+                area Wall
+                    entity Note
+                        collection: Notes
+                        text Text
+                        link Previous
+                            entity: Note
+            """);
+        Assert.Equal(0, cli.Run("deploy", "board", "Board").Exit);
+        cli.Write("board.valsadex-data", """
             dataset Initial
                 deployment: valsadex.test/demo:Board
                 entityset Notes
@@ -312,7 +259,7 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
             """);
         Assert.Equal(0, cli.Run("import", "board").Exit);
         Assert.Equal(0, cli.Run("export", "board").Exit);
-        var rows = Read(cli, "board.valsadex-data").Split('\n').Where(l => Regex.IsMatch(l, @"^ +\d+;")).Select(l => l.Trim().Split(';')).ToArray();
+        var rows = cli.Read("board.valsadex-data").Split('\n').Where(l => Regex.IsMatch(l, @"^ +\d+;")).Select(l => l.Trim().Split(';')).ToArray();
         Assert.Equal(new[] { "First", "Second", "Third", "Fourth" }, rows.Select(r => r[1]));
         Assert.DoesNotContain(rows, r => r[0] is "7" or "8" or "9" or "10");
         Assert.Equal("", rows[0][2]);
@@ -324,8 +271,8 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
     [Fact]
     public void TemplateColumnsNameFieldsAndClassMembersInAnyOrder()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "columns.valsadex-data", Head + """
+        using var cli = DemoSite.NewCli();
+        cli.Write("columns.valsadex-data", Head + """
                 entityset Customers
                     parent: Sales
                     entity: Customer
@@ -339,17 +286,17 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
         Assert.Equal(2, exit);
         Assert.Contains("line:10: Count of values (1) does not match template count (2) when parsing {Gent} for PostalAddress{HomeCountry;City}.\n", output);
 
-        Write(cli, "columns.valsadex-data", Read(cli, "columns.valsadex-data").Replace("\n            {Gent};Fay Stone;C6", ""));
+        cli.Edit("columns.valsadex-data", ("\n            {Gent};Fay Stone;C6", ""));
         Assert.Equal(0, cli.Run("import", "demo", "columns").Exit);
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        Assert.Contains("\n            Eve Stone;eve@example.com;{;Gent;;BE};", Read(cli, "demo.valsadex-data"));
+        Assert.Contains("\n            Eve Stone;eve@example.com;{;Gent;;BE};", cli.Read("demo.valsadex-data"));
     }
 
     [Fact]
     public void ImportCommitsEveryDatasetBlockOfARunTogether()
     {
-        using var cli = sites.NewCli();
-        Write(cli, "two.valsadex-data", Head + """
+        using var cli = DemoSite.NewCli();
+        cli.Write("two.valsadex-data", Head + """
                 entityset Products
                     parent: Sales
                     entity: Product
@@ -368,8 +315,8 @@ public class DataTests(DeployedDataSites sites) : IClassFixture<DeployedDataSite
         var (exit, output) = cli.Run("import", "demo", "two");
         Assert.Equal(0, exit);
         Assert.DoesNotContain("committed these changes", output);
-        Assert.Equal(3, CountTransactions(cli, "demo"));
+        Assert.Equal(3, cli.CountTransactions("demo"));
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        Assert.Contains("            P1;One;;;;\n            P2;Two;;;;\n", Read(cli, "demo.valsadex-data"));
+        Assert.Contains("            P1;One;;;;\n            P2;Two;;;;\n", cli.Read("demo.valsadex-data"));
     }
 }

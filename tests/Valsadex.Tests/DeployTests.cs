@@ -1,69 +1,16 @@
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using Valsadex.NonAsyncApi;
 
 namespace Valsadex.Tests;
-
-/// <summary>
-/// The site <c>demo</c> deployed once from Core and Shop; each test gets a fresh copy of it in a data home of its own.
-/// </summary>
-public sealed class DeployedDemoSite : IDisposable
-{
-    private readonly Cli deployed = new Cli().With("Core.valsadex", "Shop.valsadex");
-
-    /// <summary>What the first <c>deploy demo Core Shop</c> printed.</summary>
-    public string Output { get; }
-
-    public DeployedDemoSite()
-    {
-        int exit;
-        (exit, Output) = deployed.Run("deploy", "demo", "Core", "Shop");
-        Assert.True(exit == 0, Output);
-    }
-
-    /// <summary>A <see cref="Cli"/> with the sources Core and Shop whose data home holds a fresh copy of the deployed site.</summary>
-    public Cli NewCli()
-    {
-        var cli = new Cli().With("Core.valsadex", "Shop.valsadex");
-        foreach (var file in Directory.EnumerateFiles(deployed.SitesRoot, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(cli.SitesRoot, Path.GetRelativePath(deployed.SitesRoot, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
-        }
-        return cli;
-    }
-
-    public void Dispose() => deployed.Dispose();
-}
 
 /// <summary>
 /// <c>valsadex deploy</c> and <c>valsadex validate</c> as a user runs them (one test per job of issue 5), then the rules
 /// underneath: the patch computed from the deployed and the parsed model (add, delete, rename, move) and how the stored data
 /// follows it, the installation refusing a site whose references are missing, and field defaults.
 /// </summary>
-public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite>
+public class DeployTests
 {
     // The data home, LocalFolder and the secure storage can be set up only once per process: SiteTests does it.
-    static DeployTests() => RuntimeHelpers.RunClassConstructor(typeof(SiteTests).TypeHandle);
-
-    private static string Read(Cli cli, string name) => File.ReadAllText(Path.Combine(cli.Folder, name));
-
-    /// <summary>Rewrites a source (or data) file in the folder of <paramref name="cli"/>; each pair replaces a text that must be there.</summary>
-    private static void Edit(Cli cli, string name, params (string Old, string New)[] replacements)
-    {
-        var text = Read(cli, name);
-        foreach (var (old, @new) in replacements)
-        {
-            Assert.Contains(old, text);
-            text = text.Replace(old, @new);
-        }
-        File.WriteAllText(Path.Combine(cli.Folder, name), text);
-    }
-
-    private static int CountTransactions(Cli cli)
-        => cli.Run("transactions", "demo").Output.Split('\n').Count(l => Regex.IsMatch(l, @"^\d+ \d{4}-"));
+    static DeployTests() => SiteTests.Host();
 
     private const string Favourite = """
 
@@ -78,12 +25,12 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public void DeployCreatesTheSiteInstallsEachModelValidatesAndCommits()
     {
-        Assert.Contains("Creating test site 'demo.test' at LocalFolder>demo.\n", site.Output);
-        Assert.Contains("Deploying to demo.test...\n    library Core - deploying... ok.\n", site.Output);
-        Assert.Contains("    site Shop - deploying... ok.\n\nValidating data in demo.test\n    valsadex.test/demo:Shop\n        Sales:Sales:\nok\n", site.Output);
-        using var cli = site.NewCli();
+        Assert.Contains("Creating test site 'demo.test' at LocalFolder>demo.\n", DemoSite.Output);
+        Assert.Contains("Deploying to demo.test...\n    library Core - deploying... ok.\n", DemoSite.Output);
+        Assert.Contains("    site Shop - deploying... ok.\n\nValidating data in demo.test\n    valsadex.test/demo:Shop\n        Sales:Sales:\nok\n", DemoSite.Output);
+        using var cli = DemoSite.NewCli();
         Assert.EndsWith("    sites\n    demo\nok\n", cli.Run("sites").Output);
-        Assert.Equal(2, CountTransactions(cli));
+        Assert.Equal(2, cli.CountTransactions("demo"));
     }
 
     [Fact]
@@ -100,21 +47,21 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public void DeployingTheSameSourcesAgainChangesNothing()
     {
-        using var cli = site.NewCli();
+        using var cli = DemoSite.NewCli();
         var (exit, output) = cli.Run("deploy", "demo", "Core", "Shop");
         Assert.Equal(0, exit);
         Assert.Contains("    library Core - computing patch from valsadex.test/demo:Core:1.0.0 to valsadex.test/demo:Core:1.0.0... no changes.\n"
             + "    site Shop - computing patch from valsadex.test/demo:Shop:1.0.0 to valsadex.test/demo:Shop:1.0.0... no changes.\n"
             + "nothing to deploy - ok\n", output);
-        Assert.Equal(2, CountTransactions(cli));
+        Assert.Equal(2, cli.CountTransactions("demo"));
     }
 
     [Fact]
     public void RedeployingAChangedSourcePatchesTheModelAndTheData()
     {
-        using var cli = site.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
         Assert.Equal(0, cli.Run("import", "demo", "demo", "demo-favourites").Exit);
-        Edit(cli, "Shop.valsadex",
+        cli.Edit("Shop.valsadex",
             ("            guid Barcode\n", "            guid Barcode\n            text Colour\n"),
             ("            decimal Balance\n", "            decimal Credit\n"),
             (Favourite, ""));
@@ -141,7 +88,7 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
         Assert.EndsWith("\nok\n", output);
 
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        var export = Read(cli, "demo.valsadex-data");
+        var export = cli.Read("demo.valsadex-data");
         Assert.Contains("template: Name;Email;PostalAddress{Street;City;PostalCode;HomeCountry};Since;Code;Active;Rank;Credit\n", export);
         Assert.Contains(";C1;True;1;120.50\n", export);
         Assert.Contains("template: Sku;Title;Price;WeightKg;Grade;Barcode;Colour\n", export);
@@ -152,7 +99,7 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public void ValidateListsTheAreasAndFailsOnAValueUnderAFieldTheModelNoLongerHas()
     {
-        using var cli = site.NewCli().With("demo.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data");
         var (exit, output) = cli.Run("validate", "demo");
         Assert.Equal(0, exit);
         Assert.EndsWith("Validating data in demo.test\n    valsadex.test/demo:Shop\n        Sales:Sales:\nok\n", output);
@@ -162,7 +109,7 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
 
         // The data of a renamed member of a class is not patched (the deploy says so), and -skipvalidation commits it as it is.
         Assert.Equal(0, cli.Run("import", "demo").Exit);
-        Edit(cli, "Core.valsadex", ("        text Street\n", "        text Road\n"));
+        cli.Edit("Core.valsadex", ("        text Street\n", "        text Road\n"));
         (exit, output) = cli.Run("deploy", "demo", "-skipvalidation", "Core", "Shop");
         Assert.Equal(0, exit);
         Assert.Contains("No data patching done for the modification(s) Street_rename.", output);
@@ -188,9 +135,9 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public void ARenamedEntityKeepsItsDataAndTheLinksToIt()
     {
-        using var cli = site.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data", "demo-favourites.valsadex-data");
         Assert.Equal(0, cli.Run("import", "demo", "demo", "demo-favourites").Exit);
-        Edit(cli, "Shop.valsadex", ("        entity Product\n", "        entity Article\n"), ("entity: Product", "entity: Article"), ("end Product", "end Article"));
+        cli.Edit("Shop.valsadex", ("        entity Product\n", "        entity Article\n"), ("entity: Product", "entity: Article"), ("end Product", "end Article"));
         var (exit, output) = cli.Run("deploy", "demo", "Core", "Shop");
         Assert.Equal(0, exit);
         Assert.Contains("    modification Product_rename\n            target: valsadex.test/demo:Shop\\Sales\\Product\n            renameto: Article\n", output);
@@ -198,7 +145,7 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
         Assert.DoesNotContain("_add", output);
 
         Assert.Equal(0, cli.Run("export", "demo").Exit);
-        var export = Read(cli, "demo.valsadex-data");
+        var export = cli.Read("demo.valsadex-data");
         Assert.Contains("        entity: Article\n        template: Sku;Title;Price;WeightKg;Grade;Barcode\n        data:\n            P1;Coffee beans 1kg;", export);
         Assert.Matches(@"\n            \d+;Sales\\Customers\\C1;Sales\\Products\\P1;2024-03-01;", export);
         Assert.Contains("template: Customer;Article\n        data:\n            Sales\\Customers\\C1;Sales\\Products\\P2\n", export);
@@ -207,9 +154,9 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public void APatchOfALibraryReachesTheDataOfDerivedEntitiesInTheSite()
     {
-        using var cli = site.NewCli().With("demo.valsadex-data");
+        using var cli = DemoSite.NewCli().With("demo.valsadex-data");
         Assert.Equal(0, cli.Run("import", "demo").Exit);
-        Edit(cli, "Core.valsadex", ("        text Email\n", "        text Mail\n"), ("        date Since\n            initialization: today()\n", ""));
+        cli.Edit("Core.valsadex", ("        text Email\n", "        text Mail\n"), ("        date Since\n            initialization: today()\n", ""));
         var (exit, output) = cli.Run("deploy", "demo", "Core", "Shop");
         Assert.Equal(0, exit);
         Assert.Contains("""
@@ -226,14 +173,14 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
         Assert.Equal(0, cli.Run("validate", "demo").Exit);
         Assert.Equal(0, cli.Run("export", "demo").Exit);
         Assert.Contains("template: Name;Mail;PostalAddress{Street;City;PostalCode;HomeCountry};Code;Active;Rank;Balance\n"
-            + "        data:\n            Ann Smith;ann@example.com;{Main Street 1;Amsterdam;1011AA;NL};C1;True;1;120.50\n", Read(cli, "demo.valsadex-data"));
+            + "        data:\n            Ann Smith;ann@example.com;{Main Street 1;Amsterdam;1011AA;NL};C1;True;1;120.50\n", cli.Read("demo.valsadex-data"));
     }
 
     [Fact]
     public void AFieldMovedToAnotherEntityIsOneMoveModification()
     {
-        using var cli = site.NewCli();
-        Edit(cli, "Shop.valsadex",
+        using var cli = DemoSite.NewCli();
+        cli.Edit("Shop.valsadex",
             ("            decimal Balance\n                format: N2\n", ""),
             ("            guid Barcode\n", "            guid Barcode\n            decimal Balance\n                format: N2\n"));
         // The storage refuses to commit a new parent of a stored item, so the deploy itself fails after printing the patch.
@@ -251,24 +198,12 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     [Fact]
     public async Task InstallRefusesASiteWhoseReferencesAreMissing()
     {
-        var cache = LocalFolder.GetTestMoniker("deploycache");
-        await cache.CreateAsync("Cache");
-        using var cacheConnection = cache.Connect();
-        using var source = cacheConnection.CreateTx();
-        var parser = Parser.Create();
-        var models = new List<Model>();
-        foreach (var name in new[] { "Core.valsadex", "Shop.valsadex" })
-        {
-            var lines = new BlockingCollection<string>();
-            foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "samples", name)))
-                lines.Add(line);
-            lines.CompleteAdding();
-            var (succeeded, _, parsed) = await parser.TryParseAsync(source, name, lines);
-            Assert.True(succeeded);
-            models.AddRange(parsed);
-        }
-        var core = Assert.Single(models.OfType<Library>());
-        var shop = Assert.Single(models.OfType<SiteModel>());
+        using var parsed = await ParseTests.ParseAsync(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "samples", "Core.valsadex")),
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "samples", "Shop.valsadex")));
+        Assert.True(parsed.Succeeded);
+        var core = Assert.Single(parsed.Models.OfType<Library>());
+        var shop = Assert.Single(parsed.Models.OfType<SiteModel>());
 
         var moniker = LocalFolder.GetTestMoniker("norefs");
         await moniker.CreateAsync("No references");
@@ -287,7 +222,7 @@ public class DeployTests(DeployedDemoSite site) : IClassFixture<DeployedDemoSite
     public void AFieldWithoutAValueReadsItsDefault()
     {
         using var cli = new Cli().With("Core.valsadex", "Shop.valsadex");
-        File.WriteAllText(Path.Combine(cli.Folder, "defaults.valsadex-test"), """
+        cli.Write("defaults.valsadex-test", """
             dataset Base
                 deployment: valsadex.test/demo:Shop
                 entityset Customers

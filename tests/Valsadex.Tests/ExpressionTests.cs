@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Valsadex.NonAsyncApi;
 
 namespace Valsadex.Tests;
@@ -13,7 +12,7 @@ public class ExpressionTests
 {
     static ExpressionTests() =>
         // Local sites are kept under one root per process: share the data home that SiteTests sets up.
-        RuntimeHelpers.RunClassConstructor(typeof(SiteTests).TypeHandle);
+        SiteTests.Host();
 
     private static readonly Lazy<Task<Moniker>> Shop = new(CreateShopAsync);
 

@@ -72,18 +72,16 @@ public class OutputTests
     private static Cli ZooCli()
     {
         var cli = new Cli();
-        File.WriteAllText(Path.Combine(cli.Folder, "Zoo.valsadex"), Zoo);
+        cli.Write("Zoo.valsadex", Zoo);
         return cli;
     }
-
-    private static string Read(Cli cli, string file) => File.ReadAllText(Path.Combine(cli.Folder, file));
 
     /// <summary>Runs <c>dot</c> and returns the written diagram.</summary>
     private static string Dot(Cli cli, params string[] args)
     {
         var (exit, output) = cli.Run(["dot", "t", .. args]);
         Assert.True(exit == 0, output);
-        return Read(cli, "t.valsadex.dot");
+        return cli.Read("t.valsadex.dot");
     }
 
     /// <summary>Checks that Graphviz renders the diagram without errors or warnings; skipped where Graphviz is not installed.</summary>
@@ -105,7 +103,7 @@ public class OutputTests
         var (exit, output) = cli.Run("spitcs", "Shop", "*");
         Assert.True(exit == 0, output);
         Assert.False(File.Exists(Path.Combine(cli.Folder, "Core.valsadex.cs")));
-        var cs = Read(cli, "Shop.valsadex.cs");
+        var cs = cli.Read("Shop.valsadex.cs");
         Assert.Contains("namespace Valsadex;", cs);
         Assert.Contains("public partial class Customer : Core.Party {", cs);
         Assert.Contains("public partial class Favourite : Association {", cs);
@@ -121,9 +119,9 @@ public class OutputTests
         using var cli = ShopCli();
         var (exit, output) = cli.Run("spitcs", "-namespace:Demo", "Core", "Shop");
         Assert.True(exit == 0, output);
-        Assert.Contains("namespace Demo;", Read(cli, "Shop.valsadex.cs"));
-        Assert.Contains("public static class Country {", Read(cli, "Core.valsadex.cs"));
-        File.WriteAllText(Path.Combine(cli.Folder, "Demo.csproj"), $"""
+        Assert.Contains("namespace Demo;", cli.Read("Shop.valsadex.cs"));
+        Assert.Contains("public static class Country {", cli.Read("Core.valsadex.cs"));
+        cli.Write("Demo.csproj", $"""
             <Project Sdk="Microsoft.NET.Sdk">
               <PropertyGroup>
                 <TargetFramework>net10.0</TargetFramework>
@@ -133,7 +131,7 @@ public class OutputTests
               </ItemGroup>
             </Project>
             """);
-        var psi = new ProcessStartInfo("dotnet", ["build", "-nologo", "-v:q", "-nodeReuse:false", "-p:UseSharedCompilation=false"]) { WorkingDirectory = cli.Folder, RedirectStandardOutput = true };
+        var psi = new ProcessStartInfo("dotnet", ["build", "-nologo", "-v:q", "-nodeReuse:false", "-p:UseSharedCompilation=false", "-p:RunAnalyzers=false"]) { WorkingDirectory = cli.Folder, RedirectStandardOutput = true };
         using var build = Process.Start(psi)!;
         var log = build.StandardOutput.ReadToEnd();
         build.WaitForExit();
@@ -146,10 +144,10 @@ public class OutputTests
         using var cli = ShopCli();
         var (exit, output) = cli.Run("spitdescs", "Core", "Shop");
         Assert.True(exit == 0, output);
-        Assert.Equal("Everything the sales department maintains.", Read(cli, "Sales.description"));
+        Assert.Equal("Everything the sales department maintains.", cli.Read("Sales.description"));
         Assert.Equal("A small shop with customers, products and orders," + Environment.NewLine +
-            "plus a many-to-many \"favourite\" association.", Read(cli, "Shop.description"));
-        Assert.StartsWith("Shared enumeration", Read(cli, "Core.description"));
+            "plus a many-to-many \"favourite\" association.", cli.Read("Shop.description"));
+        Assert.StartsWith("Shared enumeration", cli.Read("Core.description"));
         Assert.Equal(3, Directory.GetFiles(cli.Folder, "*.description").Length);
     }
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using Valsadex.Modeling;
 using Valsadex.NonAsyncApi;
 
@@ -12,7 +11,7 @@ namespace Valsadex.Tests;
 public class ParseTests
 {
     // The data home, LocalFolder and the secure storage can be set up only once per process: SiteTests does it.
-    static ParseTests() => RuntimeHelpers.RunClassConstructor(typeof(SiteTests).TypeHandle);
+    static ParseTests() => SiteTests.Host();
 
     [Fact]
     public void ParseCoreShopParsesAndValidatesBothModels()
@@ -73,7 +72,7 @@ public class ParseTests
         var lib = Directory.CreateDirectory(Path.Combine(cli.Folder, "lib")).FullName;
         foreach (var sample in new[] { "Core.valsadex", "Shop.valsadex" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, "samples", sample), Path.Combine(lib, sample));
-        File.WriteAllText(Path.Combine(cli.Folder, ".valsadex-settings"), "includepaths: lib;../shared\n");
+        cli.Write(".valsadex-settings", "includepaths: lib;../shared\n");
         var (exit, output) = cli.Run("parse", "Core", "Shop");
         Assert.Equal(0, exit);
         Assert.Contains($"Parsing {Path.Combine("lib", "Core.valsadex")}:", output);
@@ -85,7 +84,7 @@ public class ParseTests
     public void ParseFailsValidationOfUnknownBaseUnknownLinkTargetAndDuplicateMember()
     {
         using var cli = new Cli();
-        File.WriteAllText(Path.Combine(cli.Folder, "Bad.valsadex"), """
+        cli.Write("Bad.valsadex", """
             library Bad
                 entity Named
                     text Name
@@ -109,7 +108,7 @@ public class ParseTests
     }
 
     /// <summary>What the parser made of the sources, in a transaction that stays open until disposed.</summary>
-    private sealed class Parsed : IDisposable
+    internal sealed class Parsed : IDisposable
     {
         public Connection Connection;
         public Transaction Tx;
@@ -131,7 +130,7 @@ public class ParseTests
     private static int siteCount;
 
     /// <summary>Parses each source text in turn (as <c>parse</c> parses each file) into one transaction of a new local test site.</summary>
-    private static async Task<Parsed> ParseAsync(params string[] sources)
+    internal static async Task<Parsed> ParseAsync(params string[] sources)
     {
         var moniker = LocalFolder.GetTestMoniker("parse" + Interlocked.Increment(ref siteCount));
         await moniker.CreateAsync("Parse");

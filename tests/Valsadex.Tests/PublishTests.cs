@@ -14,7 +14,7 @@ public class PublishTests
         Assert.NotEmpty(fingerprint);
         Assert.Contains("Writing 'Shop.v1.0.0.valsadex-site.txt'", output);
         Assert.EndsWith("ok\n", output);
-        var txt = File.ReadAllText(Path.Combine(cli.Folder, "Shop.v1.0.0.valsadex-site.txt"));
+        var txt = cli.Read("Shop.v1.0.0.valsadex-site.txt");
         Assert.Contains("SiteName:\"Shop\"", txt);
         Assert.Contains("Version:1.0.0", txt);
         Assert.Contains("Timestamp:", txt);

@@ -122,7 +122,7 @@ public class SiteTests
         var (exit, output) = cli.Run("delete", "doomed");
         Assert.Equal(0, exit);
         Assert.Contains("Press Ctrl+C to cancel", output);
-        Assert.False(Directory.Exists(Path.Combine(DataHome, "Valsadex", "doomed.test")));
+        Assert.False(Directory.Exists(Path.Combine(cli.SitesRoot, "doomed.test")));
         Assert.DoesNotContain("doomed", cli.Run("sites").Output);
         Assert.Contains("does not exist", cli.Run("delete", "nosuch").Output);
         Assert.Contains("'9x' is not a valid name for a test site.", cli.Run("delete", "9x").Output);

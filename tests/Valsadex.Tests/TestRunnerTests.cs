@@ -24,7 +24,7 @@ public class TestRunnerTests
     private static (int Exit, string Output) RunTests(string text)
     {
         using var cli = new Cli().With("Core.valsadex", "Shop.valsadex");
-        File.WriteAllText(Path.Combine(cli.Folder, "blocks.valsadex-test"), Base + text);
+        cli.Write("blocks.valsadex-test", Base + text);
         return cli.Run("test", "Core", "Shop", ",", "blocks");
     }
 
@@ -117,8 +117,7 @@ public class TestRunnerTests
     [Fact]
     public void TestSiteRunsTheTestsAgainstTheModelsOfADeployedSite()
     {
-        using var cli = new Cli().With("Core.valsadex", "Shop.valsadex", "shop.valsadex-test", "shop-failing.valsadex-test");
-        Assert.Equal(0, cli.Run("deploy", "demo", "Core", "Shop").Exit);
+        using var cli = DemoSite.NewCli().With("shop.valsadex-test", "shop-failing.valsadex-test");
         var (exit, output) = cli.Run("testsite", "demo", "shop");
         Assert.Equal(0, exit);
         Assert.Contains("    library Core (valsadex.test/demo:Core v1.0.0)\n    site Shop (valsadex.test/demo:Shop v1.0.0)\n", output);

@@ -87,13 +87,7 @@ public static partial class Engine
       sb.Append("</table>");
     }
 
-    bool isInside(IModelElement mel, IModelElement container)
-    {
-      for (var item = ((Item)mel).Parent; item != null; item = item.Parent)
-        if (item == container)
-          return true;
-      return false;
-    }
+    bool isInside(IModelElement mel, IModelElement container) => ((Item)mel).FindAncestor<Item>(item => item == container) != null;
 
     StringBuilder appendEdge(IModelElement from, IModelElement to)
     {
@@ -198,7 +192,7 @@ public static partial class Engine
         sb.AppendLine("</table>>]");
         foreach (var reference in model.References)
           if (reference.ResolvedTarget is Model target && models.Contains(target))
-            edges.Append(second).AppendName(model).Append(" -> ").AppendName(target).AppendLine(" [style=dashed arrowhead=open label=<references>]");
+            appendEdge(model, target).AppendLine("style=dashed arrowhead=open label=<references>]");
       }
 
     if (anyEntity)

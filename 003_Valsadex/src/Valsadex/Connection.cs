@@ -1200,7 +1200,7 @@ public sealed class Connection : IDisposable
 	/// </summary>
 	public readonly Moniker Moniker;
 
-	internal object? AutoIncrementedLastIds;
+	internal Dictionary<uint, (uint inTx, string identity)>? AutoIncrementedLastIds;
 
 	/// <summary>
 	/// A process id unknown even to the operating system, used to identify another connection in the same process.

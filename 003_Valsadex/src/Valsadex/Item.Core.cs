@@ -207,20 +207,23 @@ namespace Valsadex
 		public virtual IEnumerable<LinkBase> Links
 			=> GetLinkFields(GetType()).SelectMany(f => LinksOf(f.GetValue(this)));
 
+		/// <summary>The links held by the fields carrying a <see cref="LinkAttribute"/>, each with its field and that attribute.</summary>
+		private IEnumerable<(FieldInfo Field, LinkAttribute Attribute, LinkBase Link)> AttributedLinks()
+			=> from field in GetLinkFields(GetType())
+			   let attribute = field.GetCustomAttribute<LinkAttribute>(true)
+			   where attribute != null
+			   from link in LinksOf(field.GetValue(this))
+			   select (field, attribute, link);
+
+		/// <summary>Checks <paramref name="link"/> against <paramref name="attribute"/>, looking its target up in the transaction when it is not loaded.</summary>
+		private void AssertLinkIsValid(FieldInfo field, LinkAttribute attribute, LinkBase link)
+			=> attribute.AssertLinkIsValid(link.Target ?? (Transaction != null && !link.IsNull ? link.LookupItemAsync(Transaction).Await() : null), this, field);
+
 		/// <summary>Checks each link of a field carrying a <see cref="LinkAttribute"/> against that attribute.</summary>
 		internal void ValidateLinks()
 		{
-			foreach (var field in GetLinkFields(GetType()))
-			{
-				var attribute = field.GetCustomAttribute<LinkAttribute>(true);
-				if (attribute == null)
-					continue;
-				foreach (var link in LinksOf(field.GetValue(this)))
-				{
-					var target = link.Target ?? (Transaction != null && !link.IsNull ? link.LookupItemAsync(Transaction).Await() : null);
-					attribute.AssertLinkIsValid(target, this, field);
-				}
-			}
+			foreach (var (field, attribute, link) in AttributedLinks())
+				AssertLinkIsValid(field, attribute, link);
 		}
 		#endregion
 
@@ -456,20 +459,15 @@ namespace Valsadex
 		{
 			if (!(ItemType?.IsAutoIdentified ?? this is AutoIdentifiedItem) && string.IsNullOrWhiteSpace(Identity))
 				issues.Err($"{GetType().Name} has no identity.", this, nameof(Identity));
-			foreach (var field in GetLinkFields(GetType()))
+			foreach (var (field, attribute, link) in AttributedLinks())
 			{
-				if (field.GetCustomAttribute<LinkAttribute>(true) is not { } attribute)
-					continue;
-				foreach (var link in LinksOf(field.GetValue(this)))
+				try
 				{
-					try
-					{
-						attribute.AssertLinkIsValid(link.Target ?? (Transaction != null && !link.IsNull ? link.LookupItemAsync(Transaction).Await() : null), this, field);
-					}
-					catch (Exception e) when (e is ArgumentException or NotSupportedException)
-					{
-						issues.Err(e.Message, this, field.Name);
-					}
+					AssertLinkIsValid(field, attribute, link);
+				}
+				catch (Exception e) when (e is ArgumentException or NotSupportedException)
+				{
+					issues.Err(e.Message, this, field.Name);
 				}
 			}
 			return Task.CompletedTask;
@@ -482,14 +480,6 @@ namespace Valsadex
 
 		/// <summary>Whether the permission expressions of the nearest container allow viewing this item.</summary>
 		public virtual bool CanBeViewed => DoesParentAllow(Permissions.View);
-
-		private IContainer GetGoverningContainer(bool includeSelf)
-		{
-			for (var i = includeSelf ? this : Parent; i != null; i = i.Parent)
-				if (i is IContainer c)
-					return c;
-			return null;
-		}
 
 		private async Task<bool> IsGrantedAsync(IContainer container, Permissions permissions, Item self)
 		{
@@ -509,7 +499,7 @@ namespace Valsadex
 
 		/// <summary>Whether the permission expressions of the nearest container above this item grant <paramref name="permissions"/>.</summary>
 		protected bool DoesParentAllow(Permissions permissions)
-			=> GetGoverningContainer(false) is not { } container || IsGrantedAsync(container, permissions, null).Await();
+			=> FindAncestor<IContainer>() is not { } container || IsGrantedAsync(container, permissions, null).Await();
 
 		/// <summary>
 		/// Returns a <see cref="SecurityException"/> if the container governing the children of this item does not grant <paramref name="permissions"/>
@@ -517,7 +507,7 @@ namespace Valsadex
 		/// </summary>
 		public virtual async Task<Exception> GetChildPermissionsExceptionAsync(Permissions permissions, Item child)
 		{
-			if (GetGoverningContainer(true) is not { } container || await IsGrantedAsync(container, permissions, child).NoSync())
+			if ((this as IContainer ?? FindAncestor<IContainer>()) is not { } container || await IsGrantedAsync(container, permissions, child).NoSync())
 				return null;
 			return new SecurityException($"{Transaction?.Connection?.Usertext ?? "The user"} is not granted {permissions} on {(object)child ?? "the children"} of '{GetExtendedIdentity()}'.");
 		}

@@ -49,8 +49,6 @@ public abstract class ComplexModel : StorableType, IComplexModel, IComplexModelA
 	/// <summary>The complex that unset properties fall back to: the <see cref="Base"/>.</summary>
 	public ComplexModel Fallback => Base;
 
-	IComplexModel IComplexModel.Fallback => Base;
-
 	public Link<Blob> Image { get => img ?? Fallback?.Image!; set => img = value; }
 
 	public Expr Url { get => ux ?? Fallback?.Url! ?? Str.Null; set => ux = value; }

@@ -101,11 +101,6 @@ public class EntityModel : ComplexModel
 	/// <summary>Whether this entity is, inherits or mixes in <paramref name="other"/>.</summary>
 	public bool MatchesType(EntityModel other) => other is null || ((IComplexModel)this).IsA(other) || this.GetAllMixInModels().Contains(other);
 
-	/// <summary>Compares an entity model with a class model: they are equal only when both are null (they are different kinds).</summary>
-	public static bool operator ==(EntityModel a, ClassModel b) => ReferenceEquals(a, b);
-
-	public static bool operator !=(EntityModel a, ClassModel b) => !ReferenceEquals(a, b);
-
 	protected override bool IsValidBase(ComplexModel @base) => @base is EntityModel && base.IsValidBase(@base);
 
 	protected override bool IsValidScope(IModelElement scope) => scope is Valsadex.Model or EntityModel;

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Valsadex
 {
-	public partial interface IComplexModel : IClassifierModel
+	public interface IComplexModel : IClassifierModel
 	{
 		public IEnumerable<IMemberModel> Members => Children.OfType<IMemberModel>();
 		public IEnumerable<Field> AllFields => AllMembers.OfType<Field>();
@@ -38,8 +38,6 @@ namespace Valsadex
 		bool Sealed { get; set; }
 		bool SealProperties { get; set; }
 		IComplexModel Base { get; }
-		/// <summary>The complex that unset properties fall back to: the <see cref="Base"/>.</summary>
-		public IComplexModel Fallback => Base;
 		/// <summary>The identity specification: the fields whose values identify an instance (an entity's identity field), if any.</summary>
 		public new IdentitySpecification Identity => new((this as EntityModel)?.IdentityFields.Select(f => f.Name));
 		Model Model { get; }

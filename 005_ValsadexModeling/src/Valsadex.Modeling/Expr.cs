@@ -29,7 +29,10 @@ public struct Expr : IEquatable<Expr>, ICustomSerializable
 		: lines.Length == 1 ? lines[0]
 		: new Str(string.Join("\n", lines.Select(l => (string)l)));
 
-	internal static Str[] SplitLines(string text) => text is null ? null : text.Split('\n').Select(l => (Str)l).ToArray();
+	/// <summary>The lines of <paramref name="text"/>: the text itself when it has no line break; <c>null</c> for <see cref="Str.Null"/>.</summary>
+	internal static Str[] SplitLines(Str text) => text.IsNull ? null
+		: ((string)text).Contains('\n') ? ((string)text).Split('\n').Select(l => (Str)l).ToArray()
+		: new[] { text };
 
 	public bool Equals(Expr other) => (string)body == (string)other.body;
 
@@ -43,7 +46,7 @@ public struct Expr : IEquatable<Expr>, ICustomSerializable
 
 	public static bool operator !=(Expr a, Expr b) => !a.Equals(b);
 
-	public static implicit operator Expr(Str s) => new(s.IsNull ? null : ((string)s).Contains('\n') ? SplitLines(s) : new[] { s });
+	public static implicit operator Expr(Str s) => new(SplitLines(s));
 
 	public static implicit operator Str(Expr e) => e.body;
 

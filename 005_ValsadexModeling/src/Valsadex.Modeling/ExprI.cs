@@ -61,7 +61,7 @@ public struct ExprI : IEquatable<ExprI>, ICustomSerializable
 
 	public static bool operator !=(ExprI a, ExprI b) => !a.Equals(b);
 
-	public static implicit operator ExprI(Str s) => new(s.IsNull ? null : ((string)s).Contains('\n') ? Expr.SplitLines(s) : new[] { s });
+	public static implicit operator ExprI(Str s) => new(Expr.SplitLines(s));
 
 	public static implicit operator Str(ExprI e) => e.body;
 

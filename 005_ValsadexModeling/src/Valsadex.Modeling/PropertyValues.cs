@@ -1,5 +1,6 @@
 namespace Valsadex;
-using static Valsadex.Serializer; using System.Text;
+using static Valsadex.Serializer;
+using System.Text;
 
 using System.Diagnostics.CodeAnalysis;
 

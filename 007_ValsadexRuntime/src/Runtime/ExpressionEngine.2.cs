@@ -110,8 +110,9 @@ namespace Valsadex
             reverse,
             take,
             select,
-        stdev, median
-    }
+            stdev,
+            median,
+        }
 
         internal enum EnumerationFuncs
         {

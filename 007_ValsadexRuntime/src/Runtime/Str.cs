@@ -269,8 +269,6 @@ public readonly struct Str : IEquatable<Str>, IComparable<Str>
         (IsNull ? 1 : 0) - (other.IsNull ? 1 : 0) :
         AsSpan().CompareTo(other.AsSpan(), StringComparison.CurrentCulture);
 
-    public int CompareTo(string other) => CompareTo(new Str(other));
-
     public override string ToString() => Original is null ? string.Empty :
         Start == 0 && Length == Original.Length ? Original : Original.Substring(Start, Length);
 

@@ -11,7 +11,8 @@ public abstract class MemberType : ElementType
       : base(Name, Complex) =>
       this.Complex = Complex;
 
-  protected MemberType(MemberType original) : base(original) => Complex = original.Complex; public virtual bool Equals(MemberType other) => base.Equals(other);
+  protected MemberType(MemberType original) : base(original) => Complex = original.Complex;
+  public virtual bool Equals(MemberType other) => base.Equals(other);
 
   public void Deconstruct(out string Name, out ComplexType Complex) {
     Name = this.Name;
@@ -23,7 +24,8 @@ public abstract class MemberType : ElementType
 /// Declares a Valsadex function with a given complex and name.
 /// </summary>
 public class FunctionType : MemberType
-{ public override FunctionType Clone() => new(this);
+{
+  public override FunctionType Clone() => new(this);
   public FunctionType(string Name, ComplexType Complex) : base(Name, Complex) { }
 
   protected FunctionType(FunctionType original) : base(original) { }
@@ -38,7 +40,8 @@ public class FunctionType : MemberType
 /// Declares a Valsadex function parameter with a given parent Valsadex function and name.
 /// </summary>
 public class ParameterType : ElementType
-{ public override ParameterType Clone() => new(this);
+{
+  public override ParameterType Clone() => new(this);
   public FunctionType Function { get; init; }
   public ParameterType(string Name, FunctionType Function)
       : base(Name, Function)
@@ -71,7 +74,8 @@ public abstract class FieldType : MemberType
 /// Declares a member of a complex type with a given execution and name.
 /// </summary>
 public class ActionType : MemberType
-{ public override ActionType Clone() => new(this);
+{
+  public override ActionType Clone() => new(this);
   public Str Execution { get; init; }
 
   public ActionType(string Name, ComplexType Complex, Str Execution)
@@ -91,7 +95,8 @@ public class ActionType : MemberType
 /// Declares a member of a Valsadex entity type with a given name.
 /// </summary>
 public class StepType : MemberType
-{ public override StepType Clone() => new(this);
+{
+  public override StepType Clone() => new(this);
   public EntityType Entity { get; init; }
 
   public StepType(string Name, EntityType Entity)
@@ -110,7 +115,8 @@ public class StepType : MemberType
 /// Declares a link member of a complex type with a given name.
 /// </summary>
 public class LinkType : FieldType
-{ public override LinkType Clone() => new(this);
+{
+  public override LinkType Clone() => new(this);
   public LinkType(string Name, ComplexType Complex) : base(Name, Complex) { }
 
   protected LinkType(LinkType original) : base(original) { }
@@ -125,7 +131,8 @@ public class LinkType : FieldType
 /// Declares a member of a Valsadex association type with a given name and multiplicity.
 /// </summary>
 public class EndType : LinkType
-{ public override EndType Clone() => new(this);
+{
+  public override EndType Clone() => new(this);
   public AssociationType Association { get; init; }
   public Multiplicity Multiplicity { get; init; }
 
@@ -151,7 +158,8 @@ public class EndType : LinkType
 /// Declares a site type with a given home location, name, and version.
 /// </summary>
 public class SiteType : ModelType
-{ public override SiteType Clone() => new(this);
+{
+  public override SiteType Clone() => new(this);
   public SiteType(string Name, string Location, SemanticVersion Version)
       : base(Name, Location, Version) { }
 
@@ -168,7 +176,8 @@ public class SiteType : ModelType
 /// Declares a library type with a given home location, name, and version.
 /// </summary>
 public class LibraryType : ModelType
-{ public override LibraryType Clone() => new(this);
+{
+  public override LibraryType Clone() => new(this);
   public LibraryType(string Name, string Location, SemanticVersion Version)
   : base(Name, Location, Version) { }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Valsadex.Modeling;
-namespace Valsadex {public sealed partial class BehaviourModel : SingleChild {
+namespace Valsadex {public sealed class BehaviourModel : SingleChild {
    public static readonly Str Concurrence = "||", Sequence = ";", Choice = "|";
    public static readonly Str[] Operators = {Concurrence, Choice, Sequence};
    public override string ToString() => $"{Parent}.{"behaviour"}";

@@ -2,7 +2,7 @@ namespace Valsadex;
 using static Valsadex.Serializer;
 using Valsadex.Modeling;
 
-public sealed partial class Patch : Model
+public sealed class Patch : Model
 {
 	public override string ToString() => $"{Keywords.classifiers.patch} {Name}";
 

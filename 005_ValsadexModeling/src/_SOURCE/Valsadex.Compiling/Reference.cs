@@ -1,6 +1,6 @@
 namespace Valsadex;
 
-public sealed partial class Reference : Item
+public sealed class Reference : Item
 {
     [Serializer.Exclude] public string? Origin;
 

@@ -177,7 +177,7 @@ public static partial class ExecutionEngine
             var (error, values) = await target.EvaluateArgumentsAsync(argument, context, scope, null, parameterNames).NoSync();
             if (error is not null)
                 throw error;
-            return values!.Select(v => v.IsEnumerable(out var lines) && v is not string
+            return values!.Select(v => v.IsEnumerable(out var lines)
                 ? string.Join(Environment.NewLine, lines!.Cast<object>().Select(l => l.FormatValue()))
                 : v.FormatValue()).ToArray();
         }

@@ -108,14 +108,8 @@ public static partial class ExecutionEngine
         return await ActAsync(target, caller!, action.Execution!, call, scope, entity, dumpValueLevel).NoSync();
     }
 
-    private static async Task<bool> ActAsync(object target, IComplexModel caller, Str body, ExpressionEngine.Call call, Scope scope, Entity entity, uint dumpValueLevel)
-    {
-        bool doAutoCommit = false;
-        foreach (var text in body.Split(ScanModes.SkipAll | ScanModes.BreakOnSeparator, ';'))
-            if (await target.ActAsync(text, call, scope, dumpValueLevel, entity, null, caller).NoSync())
-                doAutoCommit = true;
-        return doAutoCommit;
-    }
+    private static Task<bool> ActAsync(object target, IComplexModel caller, Str body, ExpressionEngine.Call call, Scope scope, Entity entity, uint dumpValueLevel)
+        => target.ActAsync(body, call, scope, dumpValueLevel, entity, null, caller);
 
     public static Task<bool> ExecuteActionAsync(this Entity entity, ActionModel action, ExpressionEngine.Call call) =>
         ActAsync(entity, action, call, new Scope(), entity, 1u);

@@ -864,7 +864,7 @@ namespace Valsadex
 		}
 
 		private Dictionary<uint, (uint inTx, string identity)> AutoIncrementedLastIds
-            { get => (Dictionary<uint, (uint inTx, string identity)>)Connection.AutoIncrementedLastIds; set => Connection.AutoIncrementedLastIds = value; }
+            { get => Connection.AutoIncrementedLastIds; set => Connection.AutoIncrementedLastIds = value; }
 
 		private async Task AutoIncrementedItemIdAsync(Item item, uint newTx)
 		{

@@ -1,6 +1,8 @@
 namespace Valsadex;
 
-using System.Collections; using Valsadex.Json; using Valsadex.Modeling;
+using System.Collections;
+using Valsadex.Json;
+using Valsadex.Modeling;
 using System.Collections.Concurrent;
 using System.Text;
 
