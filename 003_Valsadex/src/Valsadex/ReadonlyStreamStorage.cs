@@ -52,7 +52,7 @@ public sealed class ReadonlyStreamStorage : Storage, ISingleReachStorage
     protected internal override Task TxWriteAsync(uint tx, byte[] data) => throw new NotSupportedException();
     protected internal override Task TxCommitAsync(uint tx, byte[] head) => throw new NotSupportedException();
     
-    public override void Dispose() { }
+    public override void Dispose() => stream?.Dispose();
     public override (string, string) Authorizee => (Moniker.Account, Moniker.Name);
 
     protected override Task<bool> OnExistsAsync() => throw new NotSupportedException();
@@ -150,7 +150,7 @@ public class UriMoniker : StreamMoniker
     {
         if (theUri.IsFile)
         {
-            return File.Open(theUri.LocalPath, FileMode.Open, FileAccess.Read);
+            return File.Open(theUri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
         else if (theUri.Scheme == Uri.UriSchemeHttp || theUri.Scheme == Uri.UriSchemeHttps)
         {

@@ -1,0 +1,30 @@
+// A client app's part, in short: register the storages, hand in a secure storage, open a published site.
+// Usage: ClientApp <Site>.v<version>.valsadex-site.bin   (written by `valsadex publish <Site> *`)
+using Valsadex;
+
+LocalFolder.Register();
+ReadonlyStreamStorage.Register();
+Storage.SecureStorage = new MemorySecureStorage();
+Connection.DeviceId = Environment.MachineName;
+
+var published = new UriMoniker(new Uri(Path.GetFullPath(args[0])).AbsoluteUri);
+using (var connection = await published.ConnectAsync(default, (BasicUser.Credentials)"Valsadex"))
+using (var tx = await connection.CreateTransactionAsync())
+{
+    foreach (var model in await tx.Items.FindItemsAsync<Model>(".*", 1))
+    {
+        Console.WriteLine(model.Name);
+        foreach (var entity in await model.FindItemsAsync<EntityModel>(".*", Strategy.Deep))
+            Console.WriteLine("    " + entity.Name);
+    }
+}
+
+/// <summary>The app's secure storage: here, in memory.</summary>
+class MemorySecureStorage : ISecureStorage
+{
+    private readonly Dictionary<string, string> entries = new();
+    public Task SetAsync(string key, string value) { entries[key] = value; return Task.CompletedTask; }
+    public Task<string> GetAsync(string key) => Task.FromResult(entries.GetValueOrDefault(key));
+    public void Remove(string key) => entries.Remove(key);
+    public void RemoveAll() => entries.Clear();
+}
