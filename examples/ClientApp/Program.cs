@@ -7,10 +7,17 @@ ReadonlyStreamStorage.Register();
 Storage.SecureStorage = new MemorySecureStorage();
 Connection.DeviceId = Environment.MachineName;
 
-var published = new UriMoniker(new Uri(Path.GetFullPath(args[0])).AbsoluteUri);
-using (var connection = await published.ConnectAsync(default, (BasicUser.Credentials)"Valsadex"))
-using (var tx = await connection.CreateTransactionAsync())
+switch (args[0])
 {
+    default: await PrintPublishedSiteAsync(args[0]); break;
+}
+
+// Opens a site that `valsadex publish` wrote, read-only, and prints its models and their entities.
+async Task PrintPublishedSiteAsync(string file)
+{
+    var published = new UriMoniker(new Uri(Path.GetFullPath(file)).AbsoluteUri);
+    using var connection = await published.ConnectAsync(default, (BasicUser.Credentials)"Valsadex");
+    using var tx = await connection.CreateTransactionAsync();
     foreach (var model in await tx.Items.FindItemsAsync<Model>(".*", 1))
     {
         Console.WriteLine(model.Name);
