@@ -1,14 +1,17 @@
 // A client app's part, in short: register the storages, hand in a secure storage, open a published site.
 // Usage: ClientApp <Site>.v<version>.valsadex-site.bin   (written by `valsadex publish <Site> *`)
+//        ClientApp share                                 (alice shares a site with bob on the stand-in cloud storage of stubs/)
 using Valsadex;
 
 LocalFolder.Register();
+CloudFolder.Register();
 ReadonlyStreamStorage.Register();
 Storage.SecureStorage = new MemorySecureStorage();
 Connection.DeviceId = Environment.MachineName;
 
 switch (args[0])
 {
+    case "share": await ShareSiteAsync(); break;
     default: await PrintPublishedSiteAsync(args[0]); break;
 }
 
@@ -23,6 +26,47 @@ async Task PrintPublishedSiteAsync(string file)
         Console.WriteLine(model.Name);
         foreach (var entity in await model.FindItemsAsync<EntityModel>(".*", Strategy.Deep))
             Console.WriteLine("    " + entity.Name);
+    }
+}
+
+// Alice invites bob to her site as editor; bob accepts from his own site and adds to hers; alice reads her users and items.
+async Task ShareSiteAsync()
+{
+    var plans = new Moniker(typeof(CloudFolder), "alice", "Plans", Moniker.Reaches.Shared);
+    await plans.CreateAsync("Alice's plans");
+    string token = null;
+    using (var connection = await plans.ConnectAsync())
+    using (var tx = await connection.CreateTransactionAsync())
+    {
+        var editor = await tx.Security.AddAsync(new Profile { Name = "editor" });
+        await tx.Security.AddAsync(new Invitee { Profiles = [Link.To(editor)], RetrieveToken = t => token = t });
+        await tx.CommitAsync();
+    }
+    Console.WriteLine("alice invites bob: " + token);
+
+    var notes = new Moniker(typeof(CloudFolder), "bob", "Notes", Moniker.Reaches.Private);
+    await notes.CreateAsync("Bob's notes");
+    using (var connection = await notes.ConnectAsync())
+    using (var tx = await connection.CreateTransactionAsync())
+    {
+        var invitation = await Invitation.OpenAsync(tx, token);
+        await invitation.BeginAcceptAsync();
+        await invitation.AcceptAsync();
+        using var shared = await invitation.ConnectAsync();
+        Console.WriteLine($"bob: invitation from {invitation.Inviter} to {invitation.Caption}: {invitation.State} {invitation.Failure}");
+        using var sharedTx = await shared.CreateTransactionAsync();
+        await sharedTx.Items.AddAsync(new Container { Name = "Bob's ideas" });
+        await sharedTx.CommitAsync();
+        await tx.CommitAsync();
+    }
+
+    using (var connection = await plans.ConnectAsync())
+    using (var tx = await connection.CreateTransactionAsync())
+    {
+        foreach (var user in await tx.Security.FindItemsAsync<User>(".*", 1))
+            Console.WriteLine($"alice's user {user.GetType().Name} {user.Identity} [{string.Join("|", user.Profiles.Select(p => p.LazyTargetAsync(tx).Result.Name))}]{(user.IsDisabled ? " disabled" : "")}");
+        foreach (var item in await tx.Items.FindItemsAsync<Item>(".*", 1))
+            Console.WriteLine("alice's item " + item.Identity);
     }
 }
 

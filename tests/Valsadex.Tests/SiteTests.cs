@@ -40,6 +40,7 @@ public class SiteTests
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         LocalFolder.Register();
+        CloudFolder.Register();
         Storage.SecureStorage = new NoSecureStorage();
         Connection.DeviceId = Environment.MachineName;
     }
@@ -126,6 +127,43 @@ public class SiteTests
         Assert.DoesNotContain("doomed", cli.Run("sites").Output);
         Assert.Contains("does not exist", cli.Run("delete", "nosuch").Output);
         Assert.Contains("'9x' is not a valid name for a test site.", cli.Run("delete", "9x").Output);
+    }
+
+    [Fact]
+    public async Task AnInviteeAcceptsFromItsOwnSiteAndWorksInTheInvitersSiteWithItsProfile()
+    {
+        var shared = new Moniker(typeof(CloudFolder), "alice", "shared", Moniker.Reaches.Shared);
+        await shared.CreateAsync("Shared");
+        string token = null;
+        using (var connection = shared.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var editor = await tx.Security.AddAsync(new Profile { Name = "editor" });
+            await tx.Security.AddAsync(new Invitee { Profiles = [Link.To(editor)], RetrieveToken = t => token = t });
+            await tx.CommitAsync();
+        }
+        var own = new Moniker(typeof(CloudFolder), "bob", "own", Moniker.Reaches.Private);
+        await own.CreateAsync("Own");
+        using (var connection = own.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var invitation = await Invitation.OpenAsync(tx, token);
+            await invitation.BeginAcceptAsync();
+            await invitation.AcceptAsync();
+            using var remote = await invitation.ConnectAsync();
+            Assert.True(invitation.State == Invitation.States.Connected, invitation.Failure);
+            Assert.Equal("alice (alice)", invitation.Inviter);
+            using var remoteTx = remote.CreateTx();
+            await remoteTx.Items.AddAsync(new Folder { Name = "from bob" });
+            await remoteTx.CommitAsync();
+        }
+        using (var connection = shared.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            Assert.True((await tx.Security.GetAsync<StorageUser>("CloudFolder:bob")).IsInRole("editor"));
+            Assert.True(Assert.Single(await tx.Security.FindItemsAsync<Invitee>(".*", 1)).IsDisabled);
+            Assert.NotNull(await tx.Items.FindAsync<Folder>("from bob"));
+        }
     }
 
     [Fact]

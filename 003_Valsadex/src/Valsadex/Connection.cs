@@ -426,7 +426,7 @@ public sealed class Connection : IDisposable
 			Password = info.GeneratePassword(),
 		};
 		await remoteConnection.InitializeExistingStorageAsync(remoteConnection, credentials, profiles).NoSync();
-		using var remoteTransaction = await remoteConnection.CreateTransactionAsync().NoSync();
+		var remoteTransaction = await remoteConnection.CreateTransactionAsync().NoSync(); // not disposed: the returned user's, which Invitation.AcceptAsync commits
 
 		// get admin profile before initializing grants:
 		var adminProfile = await remoteTransaction.Security.GetAsync<Profile>("+").NoSync();

@@ -353,6 +353,7 @@ public abstract partial class Storage: IDisposable
             NotificationHub.Debug("authorizing {0} as invitee to {1}".With(invitee, moniker.Location));
             await OnAuthorizeAsInviteeAsync(ticket).NoSync();
             AuthorizedTicket = ticket;
+            await OnConnectAsync().NoSync();
         }
         catch
         {
