@@ -130,6 +130,14 @@ public class SiteTests
     }
 
     [Fact]
+    public async Task LocalFolderListsItsSites()
+    {
+        await LocalFolder.GetTestMoniker("enumerated").CreateAsync("Enumerated");
+        var sites = await Storage.EnumerateSitesAsync(nameof(LocalFolder), null).ToListAsync();
+        Assert.Contains(sites, moniker => moniker.Name == "enumerated.test" && moniker.StorageType == typeof(LocalFolder));
+    }
+
+    [Fact]
     public async Task AnInviteeAcceptsFromItsOwnSiteAndWorksInTheInvitersSiteWithItsProfile()
     {
         var shared = new Moniker(typeof(CloudFolder), "alice", "shared", Moniker.Reaches.Shared);

@@ -158,9 +158,10 @@ public abstract partial class Storage: IDisposable
             var storage = CreateStorage(identity!);
             if(storage is ILocalStorage)
             {
-                await foreach(var entry in storage!.EnumerateSitesAsync(
-                    new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Shared)).NoSync())
-                    yield return entry;
+                if(storage is not ISingleReachStorage) // a single reach storage has no shared sites
+                    await foreach(var entry in storage!.EnumerateSitesAsync(
+                        new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Shared)).NoSync())
+                        yield return entry;
 
                 await foreach(var entry in storage!.EnumerateSitesAsync(
                     new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Private)).NoSync())
