@@ -77,7 +77,7 @@ public class CommandLineTests
     }
 
     [Fact]
-    public void SpitGlobalsEncryptsGlobalsTxt()
+    public async Task SpitGlobalsEncryptsGlobalsTxtForGetGlobal()
     {
         using var cli = new Cli().With("globals.txt");
         var (exit, output) = cli.Run("spitglobals");
@@ -86,5 +86,8 @@ public class CommandLineTests
         var encrypted = File.ReadAllBytes(Path.Combine(cli.Folder, "globals.bin"));
         Assert.NotEmpty(encrypted);
         Assert.DoesNotContain("Garble", System.Text.Encoding.UTF8.GetString(encrypted));
+        Connection.GlobalsUri = new Uri(Path.Combine(cli.Folder, "globals.bin"));
+        Assert.Equal("4242", await Connection.GetGlobalAsync("Garble"));
+        Assert.Equal("cli-local-client-id", await Connection.GetGlobalAsync("LocalFolder.Private"));
     }
 }

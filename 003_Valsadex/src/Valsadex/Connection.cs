@@ -943,13 +943,18 @@ public sealed class Connection : IDisposable
 		return connection.CompressAndEncrypt(globals, key, iv);
 	}
 
+	/// <summary>
+	/// Where <see cref="GetGlobalAsync"/> reads the globals that <c>valsadex spitglobals</c> writes: a web address or a file.
+	/// </summary>
+	public static Uri GlobalsUri { get; set; } = new("https://downloads.example/globals.bin");
+
 	public static async Task<string> GetGlobalAsync(string key)
 	{
 		#pragma warning disable IDISP014
 		if (Globals == null)
 		{
 			using var client = new HttpClient();
-			Globals = await client.GetByteArrayAsync("https://downloads.example/globals.bin").NoSync();
+			Globals = GlobalsUri.IsFile ? await File.ReadAllBytesAsync(GlobalsUri.LocalPath).NoSync() : await client.GetByteArrayAsync(GlobalsUri).NoSync();
 		}
 
 		using var connection = new Connection();
