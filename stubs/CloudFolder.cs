@@ -1,4 +1,4 @@
-// A stand-in for a cloud storage, compiled into examples/ClientApp and the tests, not into valsadex.
+// A stand-in for a cloud storage (stubs/Stubs.csproj), referenced by examples/ClientApp and the tests, not part of valsadex.
 // Its cloud is the folder ValsadexCloud beside LocalFolder.Root on this machine: a folder per account
 // (Private and Shared reach), sign-in tickets that name their account, and public shares that any account can read.
 // Only what inviting another user to a site calls: sign-in, uploads to a path, public shares.
@@ -16,16 +16,6 @@ namespace Valsadex
 
 		public override (string, string) Authorizee => (account, account);
 
-		// The tests see the internals of valsadex, so there an override of a protected internal member must say internal.
-#if VALSADEX_INTERNALS_VISIBLE
-		protected internal override string ValsadexPath => Path.Combine(Cloud, account, "Private");
-		protected internal override string SharedPath => Path.Combine(Cloud, account, "Shared");
-		protected internal override Task<string> OnAuthorizeAsync(string ticket) => SignInAsync(ticket, Moniker.Account);
-		protected internal override Task<string> OnAuthorizeSharedAsync(string ticket) => SignInAsync(ticket, Moniker.Account);
-		protected internal override Task UploadAsync(string name, byte[] content, params string[] path) => WriteAsync(name, content, path);
-		protected internal override Task<string> CreatePublicShareAsync(string name, params string[] path) => ShareAsync(name, path);
-		protected internal override Task<byte[]> ReadPublicShareAsync(string shareId) => ReadShareAsync(shareId);
-#else
 		protected override string ValsadexPath => Path.Combine(Cloud, account, "Private");
 		protected override string SharedPath => Path.Combine(Cloud, account, "Shared");
 		protected override Task<string> OnAuthorizeAsync(string ticket) => SignInAsync(ticket, Moniker.Account);
@@ -33,7 +23,6 @@ namespace Valsadex
 		protected override Task UploadAsync(string name, byte[] content, params string[] path) => WriteAsync(name, content, path);
 		protected override Task<string> CreatePublicShareAsync(string name, params string[] path) => ShareAsync(name, path);
 		protected override Task<byte[]> ReadPublicShareAsync(string shareId) => ReadShareAsync(shareId);
-#endif
 
 		protected override Task OnAuthorizeAsInviteeAsync(string ticket) => SignInAsync(ticket, null);
 
