@@ -202,32 +202,56 @@ public readonly struct Str : IEquatable<Str>, IComparable<Str>
     }
 
     /// <summary>
-    /// Splits like <see cref="string.Split(string[], StringSplitOptions)"/>, keeping each part a slice of this text.
+    /// Splits a behaviour as <see cref="BehaviourModel"/> reads it: the text inside its outer parentheses into its top-level parts,
+    /// each occurrence of a separator being a part of its own and a group in parentheses, brackets, braces or quotes staying whole;
+    /// <c>while</c> and <c>with</c> opening a part, and the first <c>do</c> or <c>in</c> after them, are parts of their own too.
+    /// Parts are slices of this text, trimmed, and empty ones are left out, whatever the <paramref name="options"/>.
     /// </summary>
     public Str[] Split(Str[] separators, StringSplitOptions options)
     {
+        var text = StartsWith('(') && EndsWith(')') ? new Str(this, 1, Length - 2) : this;
         var parts = new List<Str>();
+        var awaited = Null;
         var from = 0;
-        for (var i = 0; i <= Length; i++)
+        for (var i = 0; i < text.Length; i++)
         {
             var length = 0;
-            if (i < Length)
-                foreach (var separator in separators)
-                    if (separator.Length > length && separator.Length <= Length - i && AsSpan()[i..].StartsWith(separator.AsSpan(), StringComparison.Ordinal))
-                        length = separator.Length;
-            if (i < Length && length == 0)
+            if (text[i] == '\\')
+                i++;
+            else if (text[i] is '(' or '[' or '{')
+                i = ExpressionEngine.Closing(text, i);
+            else if (text[i] == '"')
+                i += new Str(text, i + 1).IndexOf(enquoter: '"') + 1;
+            else if (separators.FirstOrDefault(s => new Str(text, i).StartsWith(s)) is { IsNull: false } separator)
+                length = separator.Length;
+            else if (char.IsLetter(text[i]))
+            {
+                while (i + length < text.Length && (char.IsLetterOrDigit(text[i + length]) || text[i + length] == '_'))
+                    length++;
+                var word = new Str(text, i, length);
+                if (awaited.IsNull && new Str(text, from, i - from).IsNullOrWhitespace && (word == Tokens.@while || word == Tokens.with) || word == awaited)
+                    awaited = word == Tokens.@while ? Tokens.@do : word == Tokens.with ? Tokens.@in : Null;
+                else
+                {
+                    i += length - 1;
+                    continue;
+                }
+            }
+            if (length == 0)
                 continue;
-            var part = new Str(this, from, i - from);
-            if (options.HasFlag(StringSplitOptions.TrimEntries))
-                part = part.Trim();
-            if (!(options.HasFlag(StringSplitOptions.RemoveEmptyEntries) && part.Length == 0))
-                parts.Add(part);
-            if (i == Length)
-                break;
+            Add(new Str(text, from, i - from));
+            Add(new Str(text, i, length));
             from = i + length;
             i = from - 1;
         }
+        Add(new Str(text, from));
         return [.. parts];
+
+        void Add(Str part)
+        {
+            if (!part.Trim().IsEmpty)
+                parts.Add(part.Trim());
+        }
     }
 
     /// <summary>
