@@ -147,6 +147,11 @@ public abstract class Orchestrating : AutoSortedItem, IComplexFront
 
 			return value;
 		}
-		set => throw new NotSupportedException( $"{this}.{fieldName} cannot be set" );
+		set
+		{
+			if (Entity!.EntityModel.FindMemberByName( Entity!.EntityModel, fieldName ) is not Field field)
+				throw new NotSupportedException( $"{this}.{fieldName} cannot be set" );
+			((IComplex)Entity!).SetValue( field, value );
+		}
 	}
 }
