@@ -43,7 +43,11 @@ public class Deployment : Container, IEntityCollection, IHeartbeat
 	{
 		pendingMoveForwards ??= new List<Link<EntityBehaviour>>();
 		if( !pendingMoveForwards.Any( l => l.LinksTo( behaviour ) ) )
+		{
 			pendingMoveForwards.Add( Link.To( behaviour ) );
+			if( IsAsRead )
+				UpdateAsync().Await();
+		}
 	}
 
 	private async Task<bool> ProcessMoveForwardRequestAsync( ICollection<Item> movedItems )
@@ -105,7 +109,7 @@ public class Deployment : Container, IEntityCollection, IHeartbeat
 
 	private async Task<bool> ProcessDueStepEntryAsync( ICollection<Item> movedItems )
 	{
-		var link = pendingSteps?.FirstOrDefault().Item1;
+		var link = pendingSteps?.FirstOrDefault( ps => ps.Item2 <= DateTimeOffset.Now ).Item1;
 		if( link != null )
 		{
 			var dueStep = await link.LazyTargetAsync( Transaction ).NoSync();
