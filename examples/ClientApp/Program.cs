@@ -1,5 +1,6 @@
-// A client app's part, in short: register the storages, hand in a secure storage, open a published site.
+// A client app's part, in short: register the storages, hand in a secure storage, open a published site or run a local site's behaviours.
 // Usage: ClientApp <Site>.v<version>.valsadex-site.bin   (written by `valsadex publish <Site> *`)
+//        ClientApp heartbeat <site>                       (a local test site written by `valsadex deploy <site> ...`)
 using Valsadex;
 
 LocalFolder.Register();
@@ -9,6 +10,7 @@ Connection.DeviceId = Environment.MachineName;
 
 switch (args[0])
 {
+    case "heartbeat": await RunBehavioursAsync(args[1]); break;
     default: await PrintPublishedSiteAsync(args[0]); break;
 }
 
@@ -24,6 +26,20 @@ async Task PrintPublishedSiteAsync(string file)
         foreach (var entity in await model.FindItemsAsync<EntityModel>(".*", Strategy.Deep))
             Console.WriteLine("    " + entity.Name);
     }
+}
+
+// Opens a session on a local test site, beats its heartbeat until nothing more is beaten, commits and prints each entity's fields.
+async Task RunBehavioursAsync(string site)
+{
+    using var connection = await LocalFolder.GetTestMoniker(site).ConnectAsync(default, default);
+    using var session = await Session.CreateAsync(connection);
+    var beaten = new List<Item>();
+    do beaten.Clear();
+    while (await session.TriggerHeartbeatAsync(beaten) | beaten.Count > 0);
+    if (session.IsDirty)
+        await session.CommitAsync();
+    foreach (var entity in await session.Transaction.Items.FindItemsAsync<Entity>(".*", Strategy.Deep))
+        Console.WriteLine(entity.Name + ": " + string.Join(", ", entity.Values.Select(v => $"{v.Key} {v.Value}")));
 }
 
 /// <summary>The app's secure storage: here, in memory.</summary>
