@@ -51,7 +51,7 @@ namespace Valsadex
         public Task<object> GetInitialValueAsync(IComplex complex) => DefinesDefaultValue && (bool)Default ? complex.EvaluateAsync(this, Default, new Scope(), null) : complex.GetInitialValueAsync(this);
 
         /// <summary>Validates <paramref name="value"/> for this field and returns it in the form the field holds it (e.g. a
-        /// <see cref="Link"/> for an entity, a list of validated elements for a list field).</summary>
+        /// <see cref="Link"/> for an entity, a list of validated elements for a list field), recorded as observed in <paramref name="request"/>.</summary>
         /// <exception cref="ArgumentException">The value (or one of its elements) cannot be assigned to the field.</exception>
         public Task<object> ValidateAsync(IComplex complex, object value, object unknown, Observation.Request request)
         {
@@ -66,10 +66,11 @@ namespace Valsadex
                     if (e is not null)
                         list.Add(e);
                 }
-                return Task.FromResult<object>(list);
+                value = list;
             }
-            if (value is not null)
+            else if (value is not null)
                 ValidateElement(ref value);
+            request?.CollectValue(complex, this, value);
             return Task.FromResult(value);
         }
 
