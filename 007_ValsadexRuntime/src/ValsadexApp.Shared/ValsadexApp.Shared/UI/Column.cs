@@ -142,6 +142,7 @@ public class Anchor : Column
     #endregion
     
     public override string? Format(object? value) =>
+        Field?.FormatValue(value) ??
         (value as Observation)?.Entity?.EntityModel.Caption ??     
         (value as IComplex)?.ComplexModel.Caption ??
         value?.ToString();
@@ -183,6 +184,8 @@ public class Fact : Column
     public override bool IncludeInPresentation => Field is not LinkField;
     
     public override bool HasNumericData => Field is INumberField;
+
+    public override string? LookupExpression => Anchor?.LookupExpression.Join(Path.Select(f => f.Name).Join('.'));
 }
 
 public class Associate : Anchor
@@ -240,6 +243,8 @@ public class Linkee : Anchor
         }
     }
   
+    public override Field? Field => link;
+
     public override string? LookupExpression => Anchor?.LookupExpression.Join(Link.Name);
 }
 
