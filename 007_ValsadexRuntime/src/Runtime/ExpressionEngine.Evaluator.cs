@@ -204,7 +204,7 @@ public static partial class ExpressionEngine
                 throw new FormatException("Missing name");
             while (p < text.Length && IsNameChar(text[p]))
                 p++;
-            return p;
+            return p < text.Length && text[p] == '@' ? NameEnd(text, p + 1) : p;
         }
 
         /// <summary>The end of the literal, name, keyword or parenthesized expression at <paramref name="p"/>.</summary>
@@ -556,6 +556,8 @@ public static partial class ExpressionEngine
                 }
             if (receiver is Entity entity && await context.Property(entity, name).NoSync() is { } child)
                 return (true, child);
+            if (receiver is Entity target && name.IndexOf('@') is > 0 and var at)
+                return await AssociatedAsync(target, new Str(name, 0, at), new Str(name, at + 1)).NoSync();
             if ((receiver as Deployment ?? (receiver as Item)?.FindAncestor<Deployment>()) is { } deployment)
             {
                 var resolution = new TokenResolution { token = name, evaluation = cursor };
@@ -564,6 +566,20 @@ public static partial class ExpressionEngine
                     return (true, area);
             }
             return (false, null);
+        }
+
+        /// <summary>
+        /// The step <c>end@Association</c>: the instances of the association, in the collection of the ancestor that nests it, whose
+        /// <paramref name="end"/> links to <paramref name="target"/>.
+        /// </summary>
+        static async Task<(bool, object?)> AssociatedAsync(Entity target, Str end, Str association)
+        {
+            var (model, myEnd) = target.EntityModel.FindAllIncomingAssociations()
+                .FirstOrDefault(i => i.model.Name == association && i.myEnd.Name == end);
+            if (model is null || target.FindAncestor<Entity>(e => e.EntityModel.GetAllNested().Contains(model)) is not { } owner)
+                return (false, null);
+            var instances = await owner.FindAsync(model.CollectionName).NoSync() as IEnumerable<Entity> ?? [];
+            return (true, instances.Where(a => a.GetLinks().Any(l => l.Item1.Name == myEnd.Name && l.Item2.LinksTo(target))).ToList());
         }
 
         /// <summary>

@@ -342,7 +342,7 @@ namespace Valsadex
         {
             foreach (var childModel in EntityModel.GetAllNested().OfType<EntityModel>())
                 await DeriveChildrenAsync(childModel).NoSync();
-            return Transaction.GetLoadedItems<Entity>(e => !ReferenceEquals(e, this) && e.Links.Any(link => link.LinksTo(this))).ToList();
+            return Transaction.GetLoadedItems<Entity>(e => !ReferenceEquals(e, this) && e.GetLinks().Any(l => l.Item2.LinksTo(this))).ToList();
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ public static class EntityModelExtensions
                 await entity.RecurseMembersAsync(
                     async p =>
                     {
-                        if (p[^1] is LinkField link and not EndField && !link.Excludes(self) && await link.GetEntityAsync().NoSync() is EntityModel referable && self.IsA(referable))
+                        if (p[^1] is LinkField link and not EndField && !link.Excludes(self) && await link.GetEntityAsync().NoSync() is EntityModel referable && ((IComplexModel)self).IsA(referable))
                             links.Add((entity, p));
                     }).NoSync();
             }
@@ -35,7 +35,7 @@ public static class EntityModelExtensions
                 IEnumerable<IMemberModel> members = await assoc.GetAllMembersAsync().NoSync();
                 foreach (EndField end in from IMemberModel end in members.OfType<EndField>() select end)
                 {
-                    if (await end.GetEntityAsync().NoSync() is EntityModel ended && self.IsA(ended) && !end.Excludes(self))
+                    if (await end.GetEntityAsync().NoSync() is EntityModel ended && ((IComplexModel)self).IsA(ended) && !end.Excludes(self))
                         ends.Add((assoc, end));
                 }
             }
