@@ -8,7 +8,7 @@ public static class ColumnExtensions
 
     static bool TryGetColumnValue(this IRow row, IColumn column, out object? value)
     {
-        if (column is IColumnWhereValueIsRow)
+        if (column is IColumnWhereValueIsRow && row is not Row)
         {
             value = row;
             return row is not Entity { IsTemporary: true };

@@ -148,7 +148,7 @@ public class Anchor : Column
         value?.ToString();
 }
 
-public class Identity : Column
+public class Identity : Column, IColumnWhereValueIsRow
 {
     EntityModel? model = null;
 
