@@ -16,7 +16,7 @@ public abstract class ViewModel: PropertyNotifier{
    public bool IsEditable => !IsReadOnly;
    public virtual bool IsVisible => true;
 
-   protected override bool Set<T>(ref T field, T value, string name = null, params string[] derivedProperties){
+   protected override bool Set<T>(ref T field, T value, [CallerMemberName] string name = null, params string[] derivedProperties){
       AssertCanSet(name);
       return base.Set(ref field, value, name, derivedProperties);
    }
@@ -25,7 +25,7 @@ public abstract class ViewModel: PropertyNotifier{
       if(IsReadOnly) throw new InvalidOperationException(name+" is read-only.");
    }
 
-   protected override bool Set<T>(ref T[] field, T[] value, string name = null, params string[] derivedProperties){
+   protected override bool Set<T>(ref T[] field, T[] value, [CallerMemberName] string name = null, params string[] derivedProperties){
       AssertCanSet(name);
       return base.Set(ref field, value, name, derivedProperties);
    }

@@ -6,7 +6,7 @@ namespace Valsadex.UI
 {
   public class AnalysisException : ApplicationException
   {
-    public AnalysisException(Field field, Exception inner) : base($"Analysing {field.ComplexModel.Name}.{field.Name}.{nameof(Keywords.properties)}.", inner)
+    public AnalysisException(Field field, Exception inner) : base($"Analysing {field.ComplexModel.Name}.{field.Name}.{Keywords.properties.expression}.", inner)
     {
       HelpLink = $"http://model.example/expressionanalysis.html?{WebUtility.UrlEncode($"expression={field.Expression}&field={field.FullName}")}";
     }
