@@ -87,6 +87,8 @@ async Task RunBehavioursAsync(string site)
         await session.CommitAsync();
     foreach (var entity in await session.Transaction.Items.FindItemsAsync<Entity>(".*", Strategy.Deep))
         Console.WriteLine(entity.Name + ": " + string.Join(", ", entity.Values.Select(v => $"{v.Key} {v.Value}")));
+}
+
 // Evaluates an aggregate field of an area on a local test site, drills down into it, pivots it and prints both as markdown tables.
 async Task AnalyseAsync(string site, string area, string field, string columnizer, string rowizer)
 {
