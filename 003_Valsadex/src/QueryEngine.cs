@@ -1,5 +1,6 @@
 #nullable enable
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -13,9 +14,9 @@ namespace Valsadex;
 /// </summary>
 internal class QueryEngine
 {
-	private static readonly Dictionary<string, QueryEngine> engines = new();
+	private static readonly ConcurrentDictionary<string, QueryEngine> engines = new();
 
-	private Dictionary<uint, TxCache> sharedTxCache;
+	private ConcurrentDictionary<uint, TxCache> sharedTxCache;
 	private readonly Connection connection;
 
 	public static void KillEngine(string monikerIdentity, Guid siteId)
@@ -23,7 +24,7 @@ internal class QueryEngine
 		var key = monikerIdentity + siteId;
 		if (engines.ContainsKey(key))
 			lock (engines)
-				engines.Remove(key);
+				engines.TryRemove(key, out _);
 	}
 
 	public static QueryEngine GetEngine(Connection connection, string monikerIdentity)
@@ -35,9 +36,9 @@ internal class QueryEngine
 				{
 					qe = new(connection)
 						 {
-							 sharedTxCache = new Dictionary<uint, TxCache>()
+							 sharedTxCache = new ConcurrentDictionary<uint, TxCache>()
 						 };
-					engines.Add(key, qe);
+					engines.TryAdd(key, qe);
 					return qe;
 				}
 		return new(connection) {sharedTxCache = qe.sharedTxCache};
@@ -54,7 +55,7 @@ internal class QueryEngine
 			txCache = await TxCache.LoadAsync(txId, connection).NoSync();
 			lock (sharedTxCache)
 				if (!sharedTxCache.TryGetValue(txId, out _))
-					sharedTxCache.Add(txId, txCache);
+					sharedTxCache.TryAdd(txId, txCache);
 		}
 		return (txCache.TryLookup(handle, out var item), item);
 	}
@@ -75,7 +76,7 @@ internal class QueryEngine
 			txCache = await TxCache.LoadAsync(txId, connection).NoSync();
 			lock (sharedTxCache)
 				if (!sharedTxCache.TryGetValue(txId, out _))
-					sharedTxCache.Add(txId, txCache);
+					sharedTxCache.TryAdd(txId, txCache);
 		}
 		return txCache;
 	}
@@ -91,7 +92,7 @@ internal class QueryEngine
 		var txCache = new TxCache(userIdentity, written, newRecent, additions, updates, deletedHandles);
 		lock (sharedTxCache)
 			if (!sharedTxCache.ContainsKey(newRecent.TxId))
-				sharedTxCache.Add(newRecent.TxId, txCache);
+				sharedTxCache.TryAdd(newRecent.TxId, txCache);
 	}
 
 	public async Task<Handle[]> ProcessAsync(Transaction transaction, QueryParameters parameters, CancellationToken cancellation)

@@ -463,4 +463,17 @@ public class ParseTests
             "Error: entity Wrong.base: Cannot derive from class Kind.",
         }, await ValidateAsync(parsed.Models[0]));
     }
+
+    [Fact]
+    public async Task VersionsTakeBuildMetadataAndOrderPreReleasesBySemanticVersioning()
+    {
+        using var parsed = await ParseAsync("""
+            library Lib
+                version: 1.0.0+build-7
+            """);
+        Assert.Empty(parsed.Messages(Issue.Levels.Error));
+        Assert.Equal("1.0.0+build-7", Assert.Single(parsed.Models).Version.ToString());
+        Assert.True(SemanticVersion.Parse("1.0.0-1") < SemanticVersion.Parse("1.0.0-alpha"));
+        Assert.True(SemanticVersion.Parse("1.0.0-alpha.beta") > SemanticVersion.Parse("1.0.0-alpha.1"));
+    }
 }

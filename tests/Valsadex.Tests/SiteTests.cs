@@ -264,4 +264,67 @@ public class SiteTests
         Assert.False(BasicUser.IsStrongPassword("abc", out var why));
         Assert.NotNull(why);
     }
+
+    [Fact]
+    public async Task ACommittedTransactionKeepsItsIndexWhenALaterOneIsRead()
+    {
+        var moniker = await CreateSiteAsync("history");
+        using var connection = moniker.Connect();
+        async Task<string> NotesAsync(uint txId) => string.Join(",", (await (await (await connection.GetCommittedTransactionAsync(txId))
+            .Items.GetAsync<Folder>("F")).FindItemsAsync(".*", 1)).Select(i => i.Identity).Order());
+        Assert.Equal("a,b", await NotesAsync(2));
+        Assert.Equal("b,c,d", await NotesAsync(4));
+        Assert.Equal("a,b", await NotesAsync(2));
+    }
+
+    [Fact]
+    public async Task TheCreationTransactionOfAnItemIsFoundAfterLaterUpdates()
+    {
+        var moniker = await CreateSiteAsync("created");
+        for (var i = 0; i < 2; i++)
+        {
+            using var connection = moniker.Connect();
+            using var tx = connection.CreateTx();
+            await (await tx.Items.GetAsync<Folder>("F")).UpdateAsync();
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var folder = await tx.Items.GetAsync<Folder>("F"); // added in transaction 2, updated in 6
+            var b = await folder.GetAsync<Note>("b");           // the last item added in 2, updated in 3
+            foreach (var handle in new[] { folder.Handle, b.Handle })
+                Assert.Equal(2u, (await Task.Run(() => tx.GetCreationTxAsync(handle)).WaitAsync(TimeSpan.FromSeconds(10))).TxId);
+        }
+    }
+
+    [Fact]
+    public void IdentityQueriesDifferInTheirComparison()
+    {
+        Assert.NotEqual(new EqualIdentity(1, null, "a"), new EqualIdentity(1, null, "a", StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Keeps what is thrown into it, where the thread pool would end the process.</summary>
+    private sealed class ThrownInto : SynchronizationContext
+    {
+        public readonly List<Exception> Thrown = [];
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            try { callback(state); }
+            catch (Exception e) { lock (Thrown) Thrown.Add(e); }
+        }
+    }
+
+    [Fact]
+    public async Task FireAndForgetThrowsNothingOutOfAFailedOrCancelledAction()
+    {
+        var context = new ThrownInto();
+        var old = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(context);
+        TaskExtensions.FireAndForget(() => throw new InvalidOperationException("fired"));
+        TaskExtensions.FireAndForget(() => { }, new CancellationToken(true));
+        SynchronizationContext.SetSynchronizationContext(old);
+        await Task.Delay(1000);
+        Assert.Empty(context.Thrown);
+    }
 }

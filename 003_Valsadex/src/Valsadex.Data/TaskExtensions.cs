@@ -154,41 +154,41 @@ public static class TaskExtensions
 
     /// <summary>
     /// Runs an action asynchronously in a different thread, without awaiting its result.
-    /// Calls <see cref="NoSync(Task)"/> on the awaitable <see cref="Task"/> returned by <see cref="Task.Run(Action)"/> to not capture the context.
+    /// Discards the <see cref="Task"/> returned by <see cref="Task.Run(Action)"/>, so that a failure of the action does not end the process.
     /// </summary>
     /// <param name="action">The action to run.</param>
-    public static async void FireAndForget(Action action) =>
-       await Task.Run(action).NoSync();
+    public static void FireAndForget(Action action) =>
+       _ = Task.Run(action);
 
     /// <summary>
     /// Runs an action asynchronously in a different thread, supported by a <see cref="CancellationToken"/>, without awaiting its result.
-    /// Calls <see cref="NoSync(Task)"/> on the awaitable <see cref="Task"/> returned by <see cref="Task.Run(Action)"/> to not capture the context.
+    /// Discards the <see cref="Task"/> returned by <see cref="Task.Run(Action)"/>, so that a failure or cancellation of the action does not end the process.
     /// </summary>
     /// <param name="action">The action to run.</param>
     /// <param name="cancellation">The token listening to cancel requests to the action.</param>
-    public static async void FireAndForget(Action action, CancellationToken cancellation) =>
-       await Task.Run(action, cancellation).NoSync();
+    public static void FireAndForget(Action action, CancellationToken cancellation) =>
+       _ = Task.Run(action, cancellation);
 
     /// <summary>
     /// Runs an <see cref="Func{TResult}">asynchronous function</see> asynchronously in a different thread,
     /// without awaiting its result.
-    /// Calls <see cref="NoSync(Task)"/> on the awaitable <see cref="Task"/> returned by <see cref="Task.Run(Func{Task})"/>
-    /// to not capture the context.
+    /// Discards the <see cref="Task"/> returned by <see cref="Task.Run(Func{Task})"/>,
+    /// so that a failure of the function does not end the process.
     /// </summary>
     /// <param name="function">The function to run.</param>
-    public static async void FireAndForget(Func<Task> function) =>
-       await Task.Run(function).NoSync();
+    public static void FireAndForget(Func<Task> function) =>
+       _ = Task.Run(function);
 
     /// <summary>
     /// Runs an <see cref="Func{TResult}">asynchronous function</see> asynchronously in a different thread,
     /// supported by a <see cref="CancellationToken"/>, without awaiting its result.
-    /// Calls <see cref="NoSync(Task)"/> on the awaitable <see cref="Task"/> returned by <see cref="Task.Run(Func{Task})"/>
-    /// to not capture the context.
+    /// Discards the <see cref="Task"/> returned by <see cref="Task.Run(Func{Task})"/>,
+    /// so that a failure or cancellation of the function does not end the process.
     /// </summary>
     /// <param name="function">The function to run.</param>
     /// <param name="cancellation">The token listening to cancel requests to the function.</param>
-    public static async void FireAndForget(Func<Task> function, CancellationToken cancellation) =>
-       await Task.Run(function, cancellation).NoSync();
+    public static void FireAndForget(Func<Task> function, CancellationToken cancellation) =>
+       _ = Task.Run(function, cancellation);
 
     /// <summary>
     /// Provides a task that has been completed with the given <paramref name="result"/> object.

@@ -622,7 +622,8 @@ public sealed class Connection : IDisposable
 			NotificationHub.Debug($"building index for committed transaction #{txId} of {this}.", null); // fast NOP if no subscribers
 
 			// look for an index up to tx - 1. Because most likely we are querying a log.
-			index = committedIndeces.LastOrDefault(kv => kv.Key < txId).Value ?? Index.Create();
+			// a copy, as the cached earlier index must stay in sync with its own transaction
+			index = committedIndeces.LastOrDefault(kv => kv.Key < txId).Value is { } earlier ? Serializer.Deserialize<Index>(Serializer.Serialize(earlier))! : Index.Create();
 			for (var tx = index.InSyncWithTx + 1; tx <= txId; tx++)
 			{
 				NotificationHub.Debug($"  indexing: {tx * 100 / txId}%", null);    // fast NOP if no subscribers
@@ -1148,7 +1149,8 @@ public sealed class Connection : IDisposable
 		}
 		var key = new List<byte>();
 		key.AddRange(seed);
-		this.key = SHA256.HashData(key.ToArray());
+		// the plain hash of the site id is public in the head, so the key of a site that is not pinned is derived apart from it
+		this.key = IsPinned ? SHA256.HashData(key.ToArray()) : HKDF.DeriveKey(HashAlgorithmName.SHA256, key.ToArray(), 32);
 	}
 
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using static Valsadex.Serializer;
@@ -159,7 +160,7 @@ namespace Valsadex
     /// </summary>
     internal abstract class QueryField : QueryParameters
     {
-        private static readonly Dictionary<string, Regex> matchers = new Dictionary<string, Regex>();
+        private static readonly ConcurrentDictionary<string, Regex> matchers = new ConcurrentDictionary<string, Regex>();
         protected readonly Regex Matcher;
 
         public QueryField(uint maxTx, Item parent, string pattern, uint depth, StorableType[] itemTypes) : base(maxTx, parent, depth, itemTypes)
@@ -170,7 +171,7 @@ namespace Valsadex
                 {
                     if (!matchers.TryGetValue(pattern, out Matcher))
                     {
-                        matchers.Add(pattern, Matcher = new Regex(pattern, RegexOptions.Compiled));
+                        matchers.TryAdd(pattern, Matcher = new Regex(pattern, RegexOptions.Compiled));
                     }
                 }
             }
@@ -221,7 +222,7 @@ namespace Valsadex
 
         public override int GetHashCode() => base.GetHashCode() ^ (Identity?.GetHashCode() ?? 0) ^ ComparisonType.GetHashCode();
         public override bool SameSearchAs(QueryParameters parameters) => base.SameSearchAs(parameters) 
-                && ((EqualIdentity)parameters).Identity == Identity;
+                && ((EqualIdentity)parameters).Identity == Identity && ((EqualIdentity)parameters).ComparisonType == ComparisonType;
         public override string ToString() => $"='{Identity}'{base.ToString()}";
         protected override bool DoIncludeItem(Transaction _, Item i) => i.Identity?.Equals(Identity, ComparisonType) ?? Identity == null;
         protected override bool DoIncludeStoredItem(Transaction _, StoredItem si) 

@@ -72,17 +72,20 @@ namespace Valsadex
 		internal async Task<TxCache> GetCreationTxAsync(Handle handle)
 		{
 			var txId = handle.TxId;
+			uint low = 1, high = txId;	// the creation tx lies in low..high
 			for(;;)
 			{
 				var tx = await GetTxAsync(txId);
-				if(handle.Value < tx.MinHandle)
+				if(handle.Value <= tx.MinHandle)	// a tx adds the handles above its MinHandle up to its MaxHandle
 				{
-					txId /= 2;
+					high = txId - 1;
+					txId = (low + high) / 2;
 					continue;
 				}
 				if(tx.MaxHandle < handle.Value)
 				{
-					txId += (handle.TxId - txId) / 2;
+					low = txId + 1;
+					txId = (low + high + 1) / 2;
 					continue;
 				}
 				return tx;
