@@ -78,7 +78,7 @@ namespace Valsadex
                                           set => mkc = (ShallowLink<ClassModel>) value; }
         public EntityModel MapKeyEntity { get => mkt?.LazyTarget (this)??Fallback?.MapKeyEntity;
                                           set => mkt = (ShallowLink<EntityModel>) value; }
-        public EnumerationModel MapKeyEnum  { get => mke?.LazyTarget (this);
+        public EnumerationModel MapKeyEnum  { get => mke?.LazyTarget (this)??Fallback?.MapKeyEnum;
                                               set => mke = (ShallowLink<EnumerationModel>) value; }
 
     	public Type RuntimeType { get => IsList ?  typeof (List<>      ) .MakeGenericType (ElementType)
@@ -150,7 +150,7 @@ namespace Valsadex
                 {
                     if (first)  first = false;
                     else        stringBuilder.Append (';');
-                    stringBuilder.Append (FormatElement (x));
+                    stringBuilder.Append (FormatElement (x, inFocus));
                 }
                 return stringBuilder.Append (')').ToString ();
 

@@ -250,4 +250,36 @@ public class DeployTests
         Assert.True(exit == 0, output);
         Assert.Contains("PASSING", output);
     }
+
+    [Fact]
+    public void APatchCarriesAShortTextADestructiveActionAndAParameterDefault()
+    {
+        using var cli = new Cli().With("Flow.valsadex");
+        cli.Edit("Flow.valsadex", ("            action Bump\n", "            action Bump\n                parameter By\n"));
+        Assert.Equal(0, cli.Run("deploy", "flow", "Flow").Exit);
+        cli.Edit("Flow.valsadex",
+            ("            text Status\n", "            text Status\n                short\n"),
+            ("            action Bump\n", "            action Bump\n                destructive\n"),
+            ("                parameter By\n", "                parameter By\n                    default: 1\n"));
+        var (exit, output) = cli.Run("deploy", "flow", "Flow");
+        Assert.True(exit == 0, output);
+        Assert.Contains("short: off -> on\n", output);
+        Assert.Contains("destructive: off -> on\n", output);
+        Assert.Contains("default: -> 1\n", output);
+        Assert.Contains("no changes.", cli.Run("deploy", "flow", "Flow").Output);
+    }
+
+    [Fact]
+    public void AFieldMovedToAnotherClassIsOneMoveModification()
+    {
+        using var cli = new Cli();
+        cli.Write("Lib.valsadex", "library Lib\n    origin: valsadex.test/lib\n    class A\n        text X\n        text Y\n    class B\n        text Z\n");
+        Assert.Equal(0, cli.Run("deploy", "lib", "Lib").Exit);
+        cli.Edit("Lib.valsadex", ("        text Y\n", ""), ("        text Z\n", "        text Z\n        text Y\n"));
+        Assert.Contains("""
+                    modification Y_move
+                        target: valsadex.test/lib:Lib\A.Y
+                        moveto: valsadex.test/lib:Lib\B
+            """.Replace("\r", ""), cli.Run("deploy", "lib", "Lib").Output);
+    }
 }

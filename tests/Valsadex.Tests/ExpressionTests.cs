@@ -278,4 +278,12 @@ public class ExpressionTests
             (ExecutionEngine.ConfirmAsync, ExecutionEngine.SendEmailAsync, ExecutionEngine.CancelAsync) = (confirm, email, cancel);
         }
     }
+
+    [Fact]
+    public void TimesAreOfThePrimitiveTimeAndAggregate()
+    {
+        Assert.Equal(TimeSpan.FromMinutes(90), Eval("list(time(00:45:00), time(01:30:00)).max()"));
+        Assert.Equal(TimeSpan.FromMinutes(45), Eval("list(time(00:45:00), time(01:30:00)).min()"));
+        Assert.Equal(true, Eval("time(00:45:00) is time"));
+    }
 }

@@ -463,4 +463,64 @@ public class ParseTests
             "Error: entity Wrong.base: Cannot derive from class Kind.",
         }, await ValidateAsync(parsed.Models[0]));
     }
+
+    [Fact]
+    public async Task ABehaviourParsesForAStepAlone()
+    {
+        using var parsed = await ParseAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "samples", "Flow.valsadex")));
+        var finish = parsed.Find<StepModel>("Finish");
+        var behaviour = await BehaviourModel.ParseAsync((Str)"Bump(); Finish()", step: finish);
+        var root = Assert.IsType<BehaviourModel.CombinedExecution>(await behaviour.GetRootAsync());
+        Assert.Equal("Bump()", (string)Assert.IsType<BehaviourModel.ImperativeExecution>(root.Children.First()).Expression);
+        Assert.Same(finish, Assert.IsType<BehaviourModel.StepExecution>(root.Children.Last()).Model);
+    }
+
+    [Fact]
+    public async Task ADeepLookupEndsInModelsThatReferenceEachOther()
+    {
+        using var parsed = await ParseAsync("""
+            library A
+                origin: valsadex.test/cyc
+                references: valsadex.test/cyc:B
+                entity X
+            """, """
+            library B
+                origin: valsadex.test/cyc
+                references: valsadex.test/cyc:A
+            """);
+        Assert.Null(ModelLink.Deep<EntityModel>("Nobody").TryLookup(parsed.Models[0]));
+        Assert.Same(parsed.Find<EntityModel>("X"), ModelLink.Deep<EntityModel>("X").TryLookup(parsed.Models[1]));
+    }
+
+    [Fact]
+    public void AnExactReferenceAndTheMultiplicityNoneSurviveTheirText()
+    {
+        var pin = new Reference { Origin = "valsadex.test/demo", Name = "Core", MinCompatibleVersion = SemanticVersion.Parse("1.0.0"), MaxCompatibleVersion = SemanticVersion.Parse("1.0.0") };
+        Assert.Equal(pin.MaxCompatibleVersion, Reference.Parse(pin.Identity).MaxCompatibleVersion);
+
+        Assert.Equal(Multiplicity.None, Multiplicity.Parse(Multiplicity.None.ToString()));
+        Assert.Equal(Multiplicity.None, Multiplicity.None.Combine(Multiplicity.One));
+        Assert.Equal(Multiplicity.ZeroOrOne, Multiplicity.ZeroOrOne.Combine(Multiplicity.One));
+        Assert.Equal(Multiplicity.Any, Multiplicity.One.Combine(Multiplicity.Any));
+    }
+
+    [Fact]
+    public async Task AComplexWithoutValuesOfItsOwnReadsThoseOfItsBase()
+    {
+        using var parsed = await ParseAsync("""
+            library Lib
+                entity Kind
+                    abstract
+                    property Colour
+                        type: text
+                entity Tagged
+                    base: Kind
+                    Colour: red
+                entity Plain
+                    base: Tagged
+            """);
+        Assert.Empty(parsed.Issues);
+        Assert.True(parsed.Find<EntityModel>("Plain").Values.TryGetValue("Colour", out var colour));
+        Assert.Equal("red", colour);
+    }
 }

@@ -34,6 +34,9 @@ public sealed class TextField : ReferenceTypeField<string>
         if (pwd != newText.pwd)
             yield return Modification.CreateModifierChange (Keywords.modifiers.password, pwd, newText.pwd);
 
+        if (st != newText.st)
+            yield return Modification.CreateModifierChange (Keywords.modifiers.@short, st, newText.st);
+
         if (ml != newText.ml)
             yield return Modification.CreateModifierChange (Keywords.modifiers.multiline, ml, newText.ml);
 
@@ -53,6 +56,7 @@ public sealed class TextField : ReferenceTypeField<string>
         return
             base.ApplyChanges (modification) |
             modification.Apply (Keywords.modifiers.password, ref pwd) |
+            modification.Apply (Keywords.modifiers.@short, ref st) |
             modification.Apply (Keywords.modifiers.multiline, ref ml) |
             modification.Apply (Keywords.modifiers.email, ref eml) |
             modification.Apply (Keywords.modifiers.phone, ref phn) |
@@ -62,7 +66,7 @@ public sealed class TextField : ReferenceTypeField<string>
     /// <inheritdoc/>
     public override StringBuilder AppendProperties(StringBuilder sb, string indentation)
     {
-        return base.AppendProperties (sb, indentation).AppendModifier (indentation, Keywords.modifiers.password, pwd).AppendModifier (indentation, Keywords.modifiers.multiline, ml).AppendModifier (indentation, Keywords.modifiers.email, eml).AppendModifier (indentation, Keywords.modifiers.phone, phn).AppendModifier (indentation, Keywords.modifiers.url, url);
+        return base.AppendProperties (sb, indentation).AppendModifier (indentation, Keywords.modifiers.password, pwd).AppendModifier (indentation, Keywords.modifiers.@short, st).AppendModifier (indentation, Keywords.modifiers.multiline, ml).AppendModifier (indentation, Keywords.modifiers.email, eml).AppendModifier (indentation, Keywords.modifiers.phone, phn).AppendModifier (indentation, Keywords.modifiers.url, url);
     }
 
     /// <summary>

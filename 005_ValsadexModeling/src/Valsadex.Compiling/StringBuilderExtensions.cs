@@ -35,7 +35,7 @@ public static partial class StringBuilderExtensions
 
     public static StringBuilder AppendModifier(this StringBuilder sb, string indentation, Keywords.modifiers modifier, bool? set)
     {
-        if (!(set ?? false)) return sb;
+        if (!(set ?? false) || !Include(modifier)) return sb;
         return sb.Append(indentation).AppendLine(modifier.ToString());
     }
 

@@ -189,7 +189,7 @@ namespace Valsadex
 		public static string GetExtent(this IModelElement mel)
 		{
 			var fullName = mel.FullName;
-			return fullName[..^(mel.Name.Length + 1)];
+			return fullName[..Math.Max(0, fullName.Length - mel.Name.Length - 1)];
 		}
 	}
 }

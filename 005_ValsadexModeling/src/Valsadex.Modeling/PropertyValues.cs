@@ -123,8 +123,9 @@ public class PropertyValues : IDictionary<string, object?>, ICloneable, ICustomS
 	public bool Remove(KeyValuePair<string, object?> item) => ((ICollection<KeyValuePair<string, object?>>?)values)?.Remove(item) ?? false;
 	public bool TryGetValue(string key, [MaybeNullWhen(false)] out object? value)
 	{
-		if(values is null) {value = null; return false;}
-		else if(values.TryGetValue(key, out value)) return true;
+		value = null;
+		if(values is null && Complex is null) return false;
+		else if(values?.TryGetValue(key, out value) == true) return true;
 		foreach(var c in Complex!.GetAllMixInModels(null)) 
 			if(c.TryGetValue(key, out value)) return true;
 		return Complex!.Base?.Values.TryGetValue(key, out value) ?? false; // As an exception, if we don't call Hookup then Complex will be null

@@ -46,7 +46,7 @@ namespace Valsadex
 
       private void AssertBounds()
       {
-         if (0 > Lower || Lower > Upper || Lower >= Max || 0 >= Upper)
+         if (0 > Lower || Lower > Upper || Lower >= Max || 0 > Upper)
             throw new InvalidException(Lower, Upper);
       }
 
@@ -126,7 +126,7 @@ namespace Valsadex
       /// <see href="https://stackoverflow.com/questions/342464/strong-associations-3-times-zero-star/342495#342495"/>
       /// </remarks>
       public Multiplicity Combine(Multiplicity other)
-         => new Multiplicity(Math.Max(Lower, other.Lower), InBound((long)Upper * other.Upper));
+         => new Multiplicity(InBound((long)Lower * other.Lower), InBound((long)Upper * other.Upper));
       private static int InBound(long bound) => bound switch
       {
          < 0 => 0,

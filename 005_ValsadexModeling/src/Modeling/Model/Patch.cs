@@ -99,7 +99,7 @@ namespace Valsadex
 
       public Item MoveTo
       {
-         get => TryGetMoveTo<Model>() as Item ?? TryGetMoveTo<EntityModel>() as Item;
+         get => TryGetMoveTo<Model>() as Item ?? TryGetMoveTo<ComplexModel>() as Item ?? TryGetMoveTo<ModelItem>() as Item;
       }
 
       private M TryGetMoveTo<M>() where M : Item, IModelElement
@@ -113,10 +113,11 @@ namespace Valsadex
       {
          await base.OnCollectIssuesAsync(issues).NoSync();
 
-         var target = Target;
+         IModelElement target;
+         try { target = Target; } catch (ArgumentException) { target = null; }
          if (target is null)
             issues.Err("not specified.", this, "target");
-         if ((target as Model ?? (target as Item).GetAncestor<Model>()) == Patch)
+         else if ((target as Model ?? (target as Item).GetAncestor<Model>()) == Patch)
             issues.Err($"must not target own patch.", this, "target");
       }
 
@@ -192,7 +193,7 @@ namespace Valsadex
       public async Task ApplyAsync(Patch.IInstanceDataHandler handler)
       {
          if (IsVoid)
-            throw null;
+            throw new InvalidOperationException($"Nothing to apply in {this}.");
 
          var target = Target;
          if ((target as Item) is not Item tgt)

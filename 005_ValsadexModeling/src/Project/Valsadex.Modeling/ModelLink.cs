@@ -302,7 +302,7 @@ namespace Valsadex
 
         public override int GetHashCode()
         {
-            return Identity.GetHashCode();
+            return Identity?.GetHashCode() ?? 0;
         }
 
         public override bool Equals(object obj)

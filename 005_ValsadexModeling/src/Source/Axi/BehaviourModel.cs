@@ -113,7 +113,7 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
             if(expr.EndsWith(')')) {
                var j = expr.IndexOf('(');
                if(j < 0) throw new ArgumentException($"Parentheses mismatch in '{expression}'");
-               if(await entity.FindMemberByNameAsync(expr[..j]).NoSync() is StepModel stepModel) {
+               if((entity ?? parent.FindAncestor<EntityModel>()) is EntityModel scope && await scope.FindMemberByNameAsync(expr[..j]).NoSync() is StepModel stepModel) {
                   var stepLink = new StepExecution {ModelLink = Link.To(stepModel),
                      Arguments = ((Str)expr[(j + 1)..(expr.Length - 1)])
                   };

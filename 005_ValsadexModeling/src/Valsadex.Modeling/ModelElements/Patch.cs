@@ -140,7 +140,7 @@ public sealed class Patch : Model
 						if(matchpa is EntityModel type) 
 							mod.MoveToReference = type.FullName; 
 						else 
-							mod.MoveToReference = ((Model)matchpa).FullName;
+							mod.MoveToReference = ((IModelElement)matchpa).FullName;
 						ChildMods.Add(mod);
 						Adds.Remove(match);
 						Dels.Remove(del);

@@ -48,6 +48,8 @@ public class ActionModel: Callable
 
       if (ac != newAction.ac)
          yield return Modification.CreateModifierChange(Keywords.modifiers.autocommit, ac, newAction.ac);
+      if (id != newAction.id)
+         yield return Modification.CreateModifierChange(Keywords.modifiers.destructive, id, newAction.id);
       if (hx != newAction.hx)
          yield return Modification.CreatePropertyChange(Keywords.properties.hidden, hx, newAction.hx);
       if (isx != newAction.isx)
@@ -61,6 +63,7 @@ public class ActionModel: Callable
    {
       return base.ApplyChanges(modification)
          | modification.Apply(Keywords.modifiers.autocommit, ref ac)
+         | modification.Apply(Keywords.modifiers.destructive, ref id)
          | modification.Apply(Keywords.properties.hidden, ref hx)
          | modification.Apply(Keywords.properties.instruction, ref isx)
          | modification.Apply(Keywords.properties.execution, ref ex);
@@ -71,6 +74,7 @@ public class ActionModel: Callable
    {
       return base.AppendProperties(sb, indentation)
          .AppendModifier(indentation, Keywords.modifiers.autocommit, ac)
+         .AppendModifier(indentation, Keywords.modifiers.destructive, id)
          .AppendProperty(indentation, Keywords.properties.hidden, hx)
          .AppendProperty(indentation, Keywords.properties.instruction, isx)
          .AppendProperty(indentation, Keywords.properties.execution, ex);

@@ -41,20 +41,24 @@ public sealed class Parameter: ModelItem
 
       if (cx != newParameter.cx)
          yield return Modification.CreatePropertyChange(Keywords.properties.constraint, cx, newParameter.cx);
+      if (dx != newParameter.dx)
+         yield return Modification.CreatePropertyChange(Keywords.properties.@default, dx, newParameter.dx);
    }
    #endregion
    #region ApplyChanges
    public override bool ApplyChanges(Modification modification)
    {
       return base.ApplyChanges(modification)
-         | modification.Apply(Keywords.properties.constraint, ref cx);
+         | modification.Apply(Keywords.properties.constraint, ref cx)
+         | modification.Apply(Keywords.properties.@default, ref dx);
    }
    #endregion
    #region AppendProperties
    public override StringBuilder AppendProperties(StringBuilder sb, string indentation)
    {
       return base.AppendProperties(sb, indentation)
-         .AppendProperty(indentation, Keywords.properties.constraint, cx);
+         .AppendProperty(indentation, Keywords.properties.constraint, cx)
+         .AppendProperty(indentation, Keywords.properties.@default, dx);
    }
    #endregion
 }

@@ -90,8 +90,9 @@ namespace Valsadex
         {
             foreach (var m in model.ReferencedModels)
             {
-                if (yieldedModels.Add(m))
-                    yield return m;
+                if (!yieldedModels.Add(m))
+                    continue;
+                yield return m;
                 foreach (var sm in GetReferencedModelsRecursivelyAndDistinctly(m, yieldedModels))
                     yield return sm;
             }

@@ -20,7 +20,7 @@ public sealed class Reference : Item
     {
         get 
         {
-            if (MaxCompatibleVersion.HasValue && MinCompatibleVersion != MaxCompatibleVersion)
+            if (MaxCompatibleVersion.HasValue)
                 return $"{MinCompatibleVersion}..{MaxCompatibleVersion}";
             else if (MinCompatibleVersion == Model.DefaultVersion) return string.Empty;
             else return MinCompatibleVersion.ToString();

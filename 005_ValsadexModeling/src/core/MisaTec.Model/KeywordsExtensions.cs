@@ -352,7 +352,7 @@ public static partial class KeywordsExtensions
             return Keywords.primitives.datetime;
         }
 
-        if (type == typeof(TimeOnly))
+        if (type == typeof(TimeSpan))
         {
             return Keywords.primitives.time;
         }
@@ -382,7 +382,7 @@ public static partial class KeywordsExtensions
             double => Keywords.primitives.real,
             DateOnly => Keywords.primitives.date,
             DateTimeOffset => Keywords.primitives.datetime,
-            TimeOnly => Keywords.primitives.time,
+            TimeSpan => Keywords.primitives.time,
             Link => Keywords.primitives.link,
             _ => null
         };
@@ -487,7 +487,7 @@ public static partial class KeywordsExtensions
                     Keywords.primitives.datetime => Keywords.primitives.datetime,
                     _ => throw new ArgumentException($"{value} does not combine with {p}")
                 };
-            case TimeOnly:
+            case TimeSpan:
                 return p switch
                 {
                     Keywords.primitives.any or
