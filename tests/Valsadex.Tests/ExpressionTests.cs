@@ -278,4 +278,18 @@ public class ExpressionTests
             (ExecutionEngine.ConfirmAsync, ExecutionEngine.SendEmailAsync, ExecutionEngine.CancelAsync) = (confirm, email, cancel);
         }
     }
+
+    [Fact]
+    public async Task LinkChoicesMeetTheFiltersOncePerIdentity()
+    {
+        var (tx, sales) = await OpenSalesAsync();
+        using var _ = tx;
+        var customer = ((Entity)await EvalAsync("Customers.find(\"C1\")", sales)).EntityModel;
+        var code = new IdentitySpecification(["Code"]);
+        var active = new Filter(FilterOperator.All, [new FilterMember((Str)"Active", Str.Null, true)]);
+        var choices = await tx.Items.ChooseLinksOfAllMultiplesAsync([customer], code, [active, new Filter(FilterOperator.Any)], Observation.PossiblyDefaulted, true);
+        Assert.Equal(["C1"], choices.Select(c => c.SafeGet("Code")));
+        Assert.Null(await tx.Items.ChooseLinksOfAllMultiplesAsync([customer], code,
+            [new Filter(FilterOperator.Any, [new FilterMember((Str)"Code", Str.Null, "C9")])], Observation.PossiblyDefaulted, true));
+    }
 }

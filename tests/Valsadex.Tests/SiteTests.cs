@@ -17,6 +17,15 @@ public class Note : NamedItem
 
 public class Folder : NamedItem { }
 
+public class TextLength : IGetValue<Note, double>
+{
+    public Func<Note, (bool Handled, double)> GetValue => note => (true, note.Text.Length);
+}
+
+public class TextLengths : Sum<Note, TextLength> { }
+
+public class TextLengthStats : Stats<Note, TextLength> { }
+
 /// <summary>
 /// Local test sites made with the program's own classes (as <c>deploy</c> makes them), in a data home of this test process,
 /// then read back by the program's commands.
@@ -263,5 +272,87 @@ public class SiteTests
         Assert.ThrowsAny<Exception>(() => cache.Connect(default, (BasicUser.Credentials)"Valsadex:Wrong123!"));
         Assert.False(BasicUser.IsStrongPassword("abc", out var why));
         Assert.NotNull(why);
+    }
+
+    [Fact]
+    public async Task AggregatesFollowAnItemMovedIntoTheirScopeAndAValueUpdatedFromZero()
+    {
+        var moniker = LocalFolder.GetTestMoniker("aggregated");
+        await moniker.CreateAsync("Aggregated");
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            await (await tx.Items.AddAsync(new Folder { Name = "Out" })).AddAsync(new Note { Name = "moved", Text = "abc" });
+            await (await tx.Items.AddAsync(new Folder { Name = "In" })).AddAsync(new TextLengths { Name = "sum", Depth = 1 });
+            var zeros = await tx.Items.AddAsync(new Folder { Name = "Zeros" });
+            await zeros.AddAsync(new Note { Name = "zero", Text = "" });
+            await zeros.AddAsync(new TextLengthStats { Name = "stats", Depth = 1 });
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var zero = await (await tx.Items.GetAsync<Folder>("Zeros")).GetAsync<Note>("zero");
+            zero.Text = "12345";
+            await zero.UpdateAsync();
+            await tx.CommitAsync();
+        }
+        using (var connection = moniker.Connect())
+        using (var tx = connection.CreateTx())
+        {
+            var inside = await tx.Items.GetAsync<Folder>("In");
+            await (await (await tx.Items.GetAsync<Folder>("Out")).GetAsync<Note>("moved")).MoveToAsync(inside);
+            var sum = await inside.GetAsync<TextLengths>("sum");
+            Assert.Equal(3d, await sum.CalculateAsync());
+            Assert.Equal(1u, sum.Count);
+            var stats = await (await (await tx.Items.GetAsync<Folder>("Zeros")).GetAsync<TextLengthStats>("stats")).CalculateAsync();
+            Assert.Equal((1u, 0u, 5d, 5d), (stats.Count, stats.ZeroCount, stats.Min, stats.Max));
+        }
+    }
+
+    [Fact]
+    public async Task SitesAreEnumeratedDownToTheGivenDepth()
+    {
+        await LocalFolder.GetTestMoniker("shallow").CreateAsync("Shallow");
+        await new Moniker(typeof(LocalFolder), null, "deep.test", Moniker.Reaches.Private, "nested").CreateAsync("Deep");
+        var names = (await Storage.EnumerateSitesAsync(nameof(LocalFolder), null, 0).ToListAsync()).Select(m => m.Name).ToList();
+        Assert.Contains("shallow.test", names);
+        Assert.DoesNotContain("deep.test", names);
+        Assert.Contains("deep.test", (await Storage.EnumerateSitesAsync(nameof(LocalFolder), null).ToListAsync()).Select(m => m.Name));
+    }
+
+    [Fact]
+    public async Task ALinkToADeletedItemStaysAsItIsWhenExternalized()
+    {
+        var moniker = await CreateSiteAsync("externalized");
+        using var connection = moniker.Connect();
+        using var tx = connection.CreateTx();
+        var folder = await tx.Items.GetAsync<Folder>("F");
+        var c = await folder.GetAsync<Note>("c");
+        var link = new Link { Handle = c.Handle };
+        await c.DeleteAsync();
+        await link.ExternalizeAsync(tx);
+        Assert.Equal(c.Handle, link.Handle);
+    }
+
+    [Fact]
+    public async Task AFailedInvitationStepThrowsAndRecordsItsFailure()
+    {
+        var moniker = LocalFolder.GetTestMoniker("invited");
+        await moniker.CreateAsync("Invited");
+        using var connection = moniker.Connect();
+        using var tx = connection.CreateTx();
+        var invitation = await Invitation.OpenAsync(tx, "no-such-invitation");
+        await Assert.ThrowsAnyAsync<Exception>(() => invitation.BeginAcceptAsync());
+        Assert.Equal(Invitation.States.FailedToAccept, invitation.State);
+        Assert.NotNull(invitation.Failure);
+    }
+
+    [Fact]
+    public void GenericTypeNamesResolveThroughTheirDefinition()
+    {
+        Assert.Equal(typeof(List<Note>), StorableType.TypeFromText("System.Collections.Generic.List`1[[Valsadex.Tests.Note]]"));
+        Assert.Equal(typeof(Dictionary<Note, Folder>),
+            StorableType.TypeFromText("System.Collections.Generic.Dictionary`2[[Valsadex.Tests.Note],[Valsadex.Tests.Folder]]"));
     }
 }

@@ -112,8 +112,12 @@ namespace Valsadex
 							if (await IncludeAsync(storedItem).NoSync() is Item item)
 							{
 								Item old = await GetPreviousAsync(storedItem.Handle.Value, TxPrev - 1).NoSync();
-								if (await AggregateItemAsync(Item.Operations.Update, item, old).NoSync())
+								// an item that moved into the scope is added to it
+								if (await AggregateItemAsync(old is null ? Item.Operations.Add : Item.Operations.Update, item, old).NoSync())
+								{
+									count += old is null ? 1u : 0;
 									changes++;
+								}
 							}
 
 					if (Current.Deletes is not null)
@@ -139,8 +143,14 @@ namespace Valsadex
 			// newly saved Items that were already in the database
 			if (Transaction.Updates is not null)
 				foreach (Item Update in Transaction.Updates.Values.Where(u => u != this && ItemExtensions.IsAnscestor(Scope, Depth, u)))
-					if (await AggregateItemAsync(Item.Operations.Update, Update, await GetPreviousAsync(Update.Handle.Value, TxId).NoSync()).NoSync())
+				{
+					Item old = await GetPreviousAsync(Update.Handle.Value, TxId).NoSync();
+					if (await AggregateItemAsync(old is null ? Item.Operations.Add : Item.Operations.Update, Update, old).NoSync())
+					{
+						count += old is null ? 1u : 0;
 						changes++;
+					}
+				}
 
 			// newly deleted Items that were already saved
 			if (Transaction.Deletes is not null)

@@ -62,6 +62,7 @@ namespace Valsadex
 				{
 					this.Failure = exc.GetType().Name + ": " + exc.Message;
 					result = default;
+					exception = exc;
 				}
 			}
 			catch (Exception exc)

@@ -51,8 +51,8 @@ public class StorableType : Item
 		{
 			var backtickPosition = text.IndexOf('`');
 			if (backtickPosition == -1) return GetType(text);
-			var generic = text.Split(["[[", "]]"], StringSplitOptions.RemoveEmptyEntries);
-			var definition = GetType(text) ?? throw new NotSupportedException("Could not make a generic type from '" + text + "'");
+			var generic = text.Split(["[[", "],[", "]]"], StringSplitOptions.RemoveEmptyEntries);
+			var definition = GetType(text) ?? GetType(generic[0]) ?? throw new NotSupportedException("Could not make a generic type from '" + text + "'");
 			if (generic.Length < 2 || !definition.GetTypeInfo().IsGenericTypeDefinition) return definition;
 			var countText = generic.First();
 			var count = int.Parse(countText.Substring(backtickPosition + 1, countText.Length - (backtickPosition + 1)));
@@ -80,7 +80,8 @@ public class StorableType : Item
 					break;
 				}
 			}
-			typesCache[fullName] = type;
+			if (type != null) // an assembly loaded later may define it
+				typesCache[fullName] = type;
 		}
 		return type;
 	}

@@ -160,11 +160,11 @@ public abstract partial class Storage: IDisposable
             {
                 if(storage is not ISingleReachStorage) // a single reach storage has no shared sites
                     await foreach(var entry in storage!.EnumerateSitesAsync(
-                        new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Shared)).NoSync())
+                        new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Shared), depth).NoSync())
                         yield return entry;
 
                 await foreach(var entry in storage!.EnumerateSitesAsync(
-                    new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Private)).NoSync())
+                    new Moniker(storage.GetType(), account, "_", Moniker.Reaches.Private), depth).NoSync())
                     yield return entry;
             }
             else

@@ -125,7 +125,8 @@ namespace Valsadex
 
         public async Task ExternalizeAsync(Transaction transaction)
         {
-            await LazyTargetAsync(transaction).NoSync();
+            if (await LazyTargetAsync(transaction).NoSync() == null)
+                return; // a deleted or missing target has no path: the link stays as it is
             targetExtendedIdentity = "@" + ((target.Parent == null) ? target.Identity : target.GetExtendedIdentity());
             handle = null;
             target = null;
@@ -137,7 +138,7 @@ namespace Valsadex
                 throw new InvalidOperationException($"{this} is not an externalized link");
             var tai = targetExtendedIdentity;
             if (!tai.Substring(1, tai.Length - 1).StartsWith(currentTopExtent))
-                throw new ArgumentException("{currentAncestor} is not an ancestor of {link}.");
+                throw new ArgumentException($"{currentTopExtent} is not an ancestor of {this}.");
             targetExtendedIdentity = "@" + newTopExtent + tai.Substring(currentTopExtent.Length + 1, tai.Length - (currentTopExtent.Length + 1));
         }
     }
