@@ -28,7 +28,7 @@ public struct ChildCollection<C> : IChildCollection<C>, IChildCollection, IEnume
 	}
 
 	public IEnumerator<C> GetEnumerator()
-		=> !IsValid? null : Parent.FindItemsAsync<C>(".*", 1).Await().GetEnumerator();
+		=> !IsValid? Enumerable.Empty<C>().GetEnumerator() : Parent.FindItemsAsync<C>(".*", 1).Await().GetEnumerator();
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

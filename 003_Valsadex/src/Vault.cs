@@ -14,7 +14,7 @@ public class Vault<V> : Container where V : Vault<V>, new()
     protected Vault() {
         base.Name = typeof(V).Name;
         var field = GetType().GetTypeInfo().GetDeclaredField("Access");
-        var value = field?.GetValue(null);
+        var value = field is { IsStatic: true } ? field.GetValue(null) : null;
         if (field is null || value is null || field.FieldType != typeof(List<PermissionExpression>) || !field.IsStatic)
             throw new NotImplementedException($"The vault, '{typeof(V).Name}', misses an initialized 'static List<PermissionExpression> Access' field.");
         hp = (List<PermissionExpression>)value;

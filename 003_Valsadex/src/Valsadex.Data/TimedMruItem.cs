@@ -32,7 +32,7 @@ public sealed class TimedMruItem
     /// <summary>
     /// Returns the time-adjusted recency, taking into account the production time which might be compensated so it's cheaper to dispose an item with a higher production effort than one with a lower effort.
     /// </summary>
-    public float GetProductionTimeAdjustedRecency(DateTimeOffset now) => (now - Touched).Ticks / ProductionTicks;
+    public float GetProductionTimeAdjustedRecency(DateTimeOffset now) => (float)(now - Touched).Ticks / ProductionTicks;
 
     /// <summary>
     /// Produces the disposable item and stores the time it took to produce (produce represents the production code).

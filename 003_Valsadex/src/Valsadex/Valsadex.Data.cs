@@ -388,15 +388,24 @@ namespace Valsadex
 		{
 			if (inTx)
 				throw new InvalidOperationException("Cannot simultaneously begin multiple Tx on the same local folder instance");
+			FileStream fs = null;
 			try
 			{
-				var fs = File.Open(FilePath("inTx"), FileMode.CreateNew);
+				fs = File.Open(FilePath("inTx"), FileMode.CreateNew);
 				await fs.WriteAsync("D"u8.ToArray(), 0, 1).NoSync();
 				fs.Close();
 				inTx = true;
 			}
-			catch (IOException)
+			catch (IOException) when (fs == null) // another transaction holds the marker
 			{
+			}
+			finally
+			{
+				if (!inTx && fs != null) // the marker was made but not written: remove it
+				{
+					fs.Dispose();
+					File.Delete(FilePath("inTx"));
+				}
 			}
 			return inTx;
 		}

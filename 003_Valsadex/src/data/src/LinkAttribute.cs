@@ -40,7 +40,7 @@ namespace Valsadex
             var extent = target.GetExtent();
             if (AllowDescendants)
             {
-                if (!extent.StartsWith(scope))
+                if (!extent.StartsWith(scope) || scope.Length > 0 && extent.Length > scope.Length && extent[scope.Length] != '\\')
                     throw new ArgumentException($"The extent, '{extent}', of the linked {target}, " +
                       $"is not within the specified scope: '{scope}'");
             }

@@ -37,7 +37,7 @@ public static class DateExtensions
         => d.ToDateTime(TimeOnly.MinValue);
 
     public static DateTimeOffset ToDateTimeOffset(this DateOnly d)
-        => new DateTimeOffset(d.ToDateTime(TimeOnly.MinValue), dtoOffset);
+        => new DateTimeOffset(d.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local));
 
     public static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
 
@@ -65,6 +65,4 @@ public static class DateExtensions
 
     public static DateOnly GetYearEnd(this DateOnly d)
         => new DateOnly(d.Year, 12, 31);
-
-    static readonly TimeSpan dtoOffset = DateTimeOffset.Now.Offset;
 }
