@@ -319,4 +319,22 @@ public class DataTests
         Assert.Equal(0, cli.Run("export", "demo").Exit);
         Assert.Contains("            P1;One;;;;\n            P2;Two;;;;\n", cli.Read("demo.valsadex-data"));
     }
+
+    [Fact]
+    public void ARecordOnTheDataLineStaysOutOfTheBlockOfAPropertyUnderIt()
+    {
+        using var cli = DemoSite.NewCli();
+        cli.Write("inline.valsadex-data", Head + """
+                entityset Orders
+                    parent: Sales
+                    entity: Order
+                    template: Quantity
+                    data: 1;3
+                        Notes =
+                            Ring twice
+            """);
+        Assert.Equal(0, cli.Run("import", "demo", "inline").Exit);
+        Assert.Equal(0, cli.Run("export", "demo").Exit);
+        Assert.Matches(@";3;[^\n]*\n                Notes =\n                    Ring twice\n", cli.Read("demo.valsadex-data"));
+    }
 }

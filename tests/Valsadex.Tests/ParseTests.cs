@@ -463,4 +463,40 @@ public class ParseTests
             "Error: entity Wrong.base: Cannot derive from class Kind.",
         }, await ValidateAsync(parsed.Models[0]));
     }
+
+    /// <summary>A source whose reader queues each chunk of lines only once the ones before are taken, and then a moment later.</summary>
+    private static BlockingCollection<string> Late(params string[] chunks)
+    {
+        var lines = new BlockingCollection<string>();
+        _ = Task.Run(async () =>
+        {
+            foreach (var chunk in chunks)
+            {
+                SpinWait.SpinUntil(() => lines.Count == 0);
+                await Task.Delay(300);
+                foreach (var line in chunk.Split('\n'))
+                    lines.Add(line);
+            }
+            lines.CompleteAdding();
+        });
+        return lines;
+    }
+
+    [Fact]
+    public async Task BlocksWaitForTheLinesThatTheReaderHasNotYetQueued()
+    {
+        using var parsed = await ParseAsync();
+        var (_, issues, models) = await Parser.Create().TryParseAsync(parsed.Tx, "Late.valsadex", Late(
+            "library Lib\n    description:", "        First line\n    entity E\n        Nosuch Thing", "            caption: nor this\n        text Good"));
+        Assert.Equal("Declaring 'Nosuch Thing' failed:", Assert.Single(issues).Message.Split(Environment.NewLine)[0]);
+        var lib = Assert.Single(models);
+        Assert.Equal(new[] { "First line" }, lib.Description.Select(l => (string)l));
+        var e = lib.Descendants.OfType<EntityModel>().GetSingle(e => e.Name == "E");
+        Assert.Equal(("E", "text Good"), (e.Caption, string.Join(", ", e.Children)));
+
+        // the runner of data and test files reads its blocks so too
+        var (ran, messages) = await Runner.CreateDataImporter().TryRunAsync(parsed.Tx, "late.valsadex-data", Late("dataset D\n    onemail:", "        true"));
+        Assert.True(ran, string.Join("\n", messages));
+        Assert.Empty(messages);
+    }
 }

@@ -325,4 +325,33 @@ public class TestRunnerTests
         Assert.Contains("confirm(Sure?, Add customers?, Yes, No) was cancelled", output);
         Assert.Equal("PASSING", Outcome(output, "Unhandled"));
     }
+
+    [Fact]
+    public void ALinkToARecordFurtherOnIsSetBeforeItsDatasetIsCommitted()
+    {
+        var (exit, output) = RunTests("""
+            dataset Forward
+                deployment: valsadex.test/demo:Shop
+                entityset Orders
+                    parent: Sales
+                    entity: Order
+                    template: Customer;Quantity
+                    data:
+                        1;Sales\Customers\C5;2
+                entityset Customers
+                    parent: Sales
+                    entity: Customer
+                    template: Code;Name
+                    data:
+                        C5;Eve Stone
+
+            test LinkedInTheDataset
+                basis: Forward
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                assert: Orders.Customer.Code = list("C5")
+            """);
+        Assert.True(exit == 0, output);
+        Assert.Equal("PASSING", Outcome(output, "LinkedInTheDataset"));
+    }
 }

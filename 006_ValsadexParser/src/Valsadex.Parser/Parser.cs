@@ -150,14 +150,14 @@ public partial class Parser : ParserBase
 		{
 			Context.ReportError($"Declaring '{token} {rhs}' failed:{Environment.NewLine}  {ex.Message}", match.Groups["token"].Index);
 			var currentIndentPlus = "".PadRight(indent.Length + 1);
-			while (!Context.source.IsCompleted && IsIndented(Context.source.FirstOrDefault()))
+			while (!Context.source.IsCompleted && IsIndented(PeekSourceLine(Context.source)))
 			{
 				line = TakeSourceLineAsync(Context.sourceName, Context.source).Await();
 				Context.lineCount++;
 			}
 
 			bool IsIndented(String text)
-				=> text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text);
+				=> text != null && (text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text));
 		}
 
 		internal T LookupChild<T>() where T : class, IModelElement
@@ -273,7 +273,7 @@ public partial class Parser : ParserBase
 			}
 
 			var currentIndentPlus = "".PadRight(Line.indent.Length + 1);
-			while (!Line.Context.source.IsCompleted && IsIndented(Line.Context.source.FirstOrDefault()))
+			while (!Line.Context.source.IsCompleted && IsIndented(PeekSourceLine(Line.Context.source)))
 			{
 				Line.line = await TakeSourceLineAsync(Line.Context.sourceName, Line.Context.source).NoSync();
 				Line.Context.lineCount++;
@@ -295,7 +295,7 @@ public partial class Parser : ParserBase
 			}
 
 			bool IsIndented(String text)
-				=> text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text);
+				=> text != null && (text.StartsWith(currentIndentPlus) || String.IsNullOrWhiteSpace(text));
 		}
 	}
 

@@ -109,6 +109,7 @@ namespace Valsadex
 
                 await AddProfilesIntroducedByAsync(entity);
             }
+            else if (target is EntityModel movedEntity) await AddProfilesIntroducedByAsync(movedEntity);
 
             if (issueCountBefore < issues.Count) noOpModifications.Remove(modification);
         }
@@ -140,6 +141,8 @@ namespace Valsadex
                             issues.Inform($"renamed to {field.Name} (='{value}')", entity, oldName);
                             entity.Values.Remove(oldName);
                             entity.SetValue(field.Name, value);
+
+                            if (entity.IsAsRead) await entity.UpdateAsync();
                         }
                     }
                 }
@@ -239,7 +242,7 @@ namespace Valsadex
                         await KillProfilesIntroducedByAsync((Item)(object)target, (string)(object)c.Before);
 
                         await ((Model)(object)target).AddProfilesAsync();
-                        break;
+                        continue;
                     case properties.caption:
                     case properties.description:
                     case properties.help:

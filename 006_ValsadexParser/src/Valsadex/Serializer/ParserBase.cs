@@ -23,6 +23,13 @@ namespace Valsadex
             return null;
         }
 
+        // the next line without taking it, once the producer has queued it; null at the end of the source
+        protected static string PeekSourceLine(BlockingCollection<string> source)
+        {
+            SpinWait.SpinUntil(() => source.Count > 0 || source.IsAddingCompleted, TimeSpan.FromSeconds(4.5));
+            return source.FirstOrDefault();
+        }
+
         protected class IssueItem : NamedItem
         {
             public IssueItem(string name)

@@ -383,6 +383,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                         parsingIssues.Add(Issue.Error($"line: {l}. Could not set {c}.{p} = {entry}. {e.Message}", sourceItem));
                 }
             }
+            lateLinks.Clear();
         }
 
         // a numeric segment is a local handle of this file; one not (yet) mapped is taken as it is, unless deferred to the late links
@@ -498,6 +499,8 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                 switch (old.declaration)
                 {
                     case Tokens.constructs.dataset or Tokens.constructs.test or Tokens.constructs.entityset:
+                        if (old.declaration is Tokens.constructs.dataset or Tokens.constructs.test)
+                            await ResolveLateLinksAsync().NoSync(); // with its own deployment and transaction
                         await RunActionsAsync(on ?? (object)deployment, invariant, scope).NoSync();
                         if (old.declaration == Tokens.constructs.test)
                             await FinishTestAsync(!failure).NoSync();
@@ -863,6 +866,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                             var indentBefore = indent;
                                             var newIndent = line.IndexOf(complexProperty);
                                             indent = "".PadRight(newIndent);
+                                            rhs = null; // the record on the data: line is not part of this value
                                             await ReadBlockAsync(blockLine =>
                                             {
                                                 lines.Add(blockLine.Trim());
@@ -967,7 +971,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     {
                         Err($"'{rhs}' is not a valid {attribute} expression");
                     }
-                    while (!source.IsCompleted && source.FirstOrDefault().StartsWith("".PadRight(indent.Length + 1)))
+                    while (!source.IsCompleted && PeekSourceLine(source)?.StartsWith("".PadRight(indent.Length + 1)) == true)
                     {
                         line = await TakeSourceLineAsync(sourceName, source).NoSync();
                         lineCount++;
