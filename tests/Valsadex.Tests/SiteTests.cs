@@ -264,4 +264,28 @@ public class SiteTests
         Assert.False(BasicUser.IsStrongPassword("abc", out var why));
         Assert.NotNull(why);
     }
+
+    internal sealed class Bag
+    {
+        public short Small;
+        public ushort Unsigned;
+        public HashSet<string> Set;
+        public Queue<int> Queue;
+        public Stack<int> Stack;
+        public List<string> Names;
+        public List<List<int>> Lists;
+    }
+
+    [Fact]
+    public void TheSerializerReadsBackShortsSetsQueuesStacksAndEmptyElements()
+    {
+        var bag = new Bag { Small = -2, Unsigned = 3, Set = ["a", "b"], Queue = new([1, 2]), Stack = new([1, 2]), Names = ["a", null, "c"], Lists = [[1], []] };
+        var copy = Serializer.Deserialize<Bag>(Serializer.Serialize(bag));
+        Assert.Equal((bag.Small, bag.Unsigned), (copy.Small, copy.Unsigned));
+        Assert.Equal(bag.Set, copy.Set);
+        Assert.Equal(bag.Queue, copy.Queue);
+        Assert.Equal(bag.Stack, copy.Stack);
+        Assert.Equal(bag.Names, copy.Names);
+        Assert.Equal(new List<int>[] { [1], null }, copy.Lists);
+    }
 }

@@ -61,6 +61,8 @@ public static class Serializer
             [typeof(char)] = (c => $"\"{c}\"", s => char.Parse(s[1..^1])),
             [typeof(byte)] = (b => ((byte)b).ToString(CultureInfo.InvariantCulture), s => byte.Parse(s, CultureInfo.InvariantCulture)),
             [typeof(sbyte)] = (s => ((sbyte)s).ToString(CultureInfo.InvariantCulture), s => sbyte.Parse(s, CultureInfo.InvariantCulture)),
+            [typeof(short)] = (s => ((short)s).ToString(CultureInfo.InvariantCulture), s => short.Parse(s, CultureInfo.InvariantCulture)),
+            [typeof(ushort)] = (u => ((ushort)u).ToString(CultureInfo.InvariantCulture), s => ushort.Parse(s, CultureInfo.InvariantCulture)),
             [typeof(int)] = (i => ((int)i).ToString(CultureInfo.InvariantCulture), s => int.Parse(s, CultureInfo.InvariantCulture)),
             [typeof(uint)] = (u => ((uint)u).ToString(CultureInfo.InvariantCulture), s => uint.Parse(s, CultureInfo.InvariantCulture)),
             [typeof(long)] = (l => ((long)l).ToString(CultureInfo.InvariantCulture), s => long.Parse(s, CultureInfo.InvariantCulture)),
@@ -222,7 +224,7 @@ public static class Serializer
 
         public void Add(object item)
         {
-            if (item is T typedItem) collection.Add(typedItem);
+            if (item is T or null) collection.Add((T)item!);
             else throw new ArgumentException($"Cannot add '{item}', because it is not a '{typeof(T).FullName}'.");
         }
 
@@ -277,7 +279,7 @@ public static class Serializer
                         throw new ArgumentException("Could not determine item type of '" + type.FullName + "'");
                     while (serialization != null)
                     {
-                        var item = Deserialize(itemType, serialization.SplitAtComma(out serialization)!.Trim());
+                        var item = serialization.SplitAtComma(out serialization)!.Trim() is { Length: > 0 } itemText ? Deserialize(itemType, itemText) : null;
                         list.Add(item);
                     }
                     if (type.IsArray)
@@ -286,17 +288,24 @@ public static class Serializer
                         return list;
                 }
                 else if (type.IsGenericType && type.GenericTypeArguments.Length == 1 &&
-                    typeInfo.ImplementedInterfaces.Contains(typeof(System.Collections.ICollection)))
+                    (typeInfo.ImplementedInterfaces.Contains(typeof(System.Collections.ICollection)) ||
+                    typeInfo.ImplementedInterfaces.Contains(typeof(ICollection<>).MakeGenericType(type.GenericTypeArguments[0]))))
                 {
                     var itemType = type.GenericTypeArguments[0];
+                    // a queue or a stack, which has no Add, is made from a list of its items (a stack's from the bottom up)
+                    var isCollection = typeof(ICollection<>).MakeGenericType(itemType).IsAssignableFrom(type);
                     var collectionBuilder = (ICollectionBuilder)Activator
-                        .CreateInstance(typeof(CollectionBuilder<,>).MakeGenericType(itemType, type))!;
+                        .CreateInstance(typeof(CollectionBuilder<,>).MakeGenericType(itemType, isCollection ? type : typeof(List<>).MakeGenericType(itemType)))!;
                     while (serialization != null)
                     {
-                        var item = Deserialize(itemType, serialization.SplitAtComma(out serialization)!.Trim());
+                        var item = serialization.SplitAtComma(out serialization)!.Trim() is { Length: > 0 } itemText ? Deserialize(itemType, itemText) : null;
                         collectionBuilder.Add(item);
                     }
-                    return collectionBuilder.Collection;
+                    if (isCollection)
+                        return collectionBuilder.Collection;
+                    if (type.GetGenericTypeDefinition() == typeof(Stack<>))
+                        System.Collections.ArrayList.Adapter((System.Collections.IList)collectionBuilder.Collection).Reverse();
+                    return Activator.CreateInstance(type, collectionBuilder.Collection)!;
                 }
                 throw new NotSupportedException("Cannot deserialize a sequence to a " + type.FullName + ".");
             }
