@@ -301,4 +301,15 @@ public class OutputTests
         Assert.Equal(new[] { "Cub", "Keeper", "Lion" }, Nodes(Dot(cli, "-r", "-filter:Keeper$+Animal-t", "Zoo")));
         Assert.Equal(new[] { "Animal", "Badge", "Cub", "Keeper", "Lion" }, Nodes(Dot(cli, "-r", "-filter:Keeper+Animal-ts", "Zoo")));
     }
+
+    [Fact]
+    public void UpToDateChecksPassAnIncludePathWithoutSources()
+    {
+        using var cli = ShopCli();
+        Directory.CreateDirectory(Path.Combine(cli.Folder, "lib"));
+        cli.Write(".valsadex-settings", "includepaths: lib\n");
+        var (exit, output) = cli.Run("spitcs", "Shop", "*");
+        Assert.True(exit == 0, output);
+        Assert.Contains("    Shop.valsadex.cs is up to date", cli.Run("spitcs", "Shop", "*").Output);
+    }
 }

@@ -290,13 +290,13 @@ public static partial class Engine
       {
         targetTimestamp = new FileInfo(Assembly.GetEntryAssembly().Location).LastWriteTime;
         var max = new DirectoryInfo(Environment.CurrentDirectory)
-          .EnumerateFiles("*.valsadex").Select(f => f.LastWriteTime).Max();
+          .EnumerateFiles("*.valsadex").Select(f => f.LastWriteTime).DefaultIfEmpty().Max();
         if (max > targetTimestamp)
           targetTimestamp = max;
         foreach (var path in IncludePaths)
         {
           max = new DirectoryInfo(path)
-            .EnumerateFiles("*.valsadex").Select(f => f.LastWriteTime).Max();
+            .EnumerateFiles("*.valsadex").Select(f => f.LastWriteTime).DefaultIfEmpty().Max();
           if (max > targetTimestamp)
             targetTimestamp = max;
         }
@@ -818,11 +818,11 @@ public static partial class Engine
         foreach (var refs in references)
           if (refs.Value != null)
             foreach (var reference in refs.Value)
-              if (!scannedFiles.Any(f => f == reference))
-              {
-                var (path, origin) = reference.Separate(':');
+            {
+              var (path, origin) = reference.Separate(':');
+              if (!scannedFiles.Any(f => f == (string.IsNullOrWhiteSpace(origin) ? path : origin)))
                 scan(string.IsNullOrWhiteSpace(origin) ? path : origin, @file);
-              }
+            }
       };
 
       if (sourceList.Count == 1)
