@@ -54,4 +54,45 @@ public class BehaviourTests
         await Task.Delay(TimeSpan.FromSeconds(2));
         Assert.Contains("J1;1;done", await BeatAsync(cli, "timed"));
     }
+
+    /// <summary>The job <paramref name="code"/> of a session on the site.</summary>
+    private static async Task<Entity> JobAsync(Session session, string code)
+        => (await (await session.Transaction.GetDeploymentAsync("valsadex.test/flow:Flow"))["Work"].FindItemsAsync<Entity>(".*", Strategy.Deep)).GetSingle(e => e.Name == code);
+
+    [Fact]
+    public async Task LoadedStepsReadTheirFieldsAndWaitForTheirPostponedEntry()
+    {
+        using var cli = Deploy("postponed", ("autoexecute", "autoexecute\n                entry: now() + time(00:00:02)"));
+        Assert.Contains("J1;1;\n", await BeatAsync(cli, "postponed"));
+        using var connection = await LocalFolder.GetTestMoniker("postponed").ConnectAsync(default, default);
+        using var session = await Session.CreateAsync(connection);
+        foreach (var code in new[] { "J1", "J2" })
+        {
+            var step = (await (await (await JobAsync(session, code)).FindBehaviourAsync()).FindLiveStepsAsync()).GetSingle();
+            Assert.Equal(StepStages.Waiting, step["stage"]);
+            step["entry"] = DateTimeOffset.Now.AddHours(1);
+        }
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        var beaten = new List<Item>();
+        await session.TriggerHeartbeatAsync(beaten);
+        Assert.Empty(beaten);
+    }
+
+    [Fact]
+    public async Task TheHeartbeatPassesOverTheRequestOfAJobDeletedInTheSession()
+    {
+        using var cli = Deploy("deleted");
+        using (var connection = await LocalFolder.GetTestMoniker("deleted").ConnectAsync(default, default))
+        using (var session = await Session.CreateAsync(connection))
+        {
+            await (await JobAsync(session, "J1")).DeleteAsync();
+            var beaten = new List<Item>();
+            do beaten.Clear();
+            while (await session.TriggerHeartbeatAsync(beaten) | beaten.Count > 0);
+            await session.CommitAsync();
+        }
+        Assert.Equal(0, cli.Run("export", "deleted", "out").Exit);
+        Assert.DoesNotContain("J1;", cli.Read("out.valsadex-data"));
+        Assert.Contains("J2;1;done", cli.Read("out.valsadex-data"));
+    }
 }

@@ -56,6 +56,8 @@ public class Deployment : Container, IEntityCollection, IHeartbeat
 		{
 			pendingMoveForwards.RemoveAt( 0 );
 			var requestingBehaviour = await link.LazyTargetAsync( Transaction ).NoSync();
+			if( requestingBehaviour == null )
+				return await ProcessMoveForwardRequestAsync( movedItems ).NoSync();
 			movedItems.Add( requestingBehaviour );
 			if( requestingBehaviour.Transaction != null )
 			{
@@ -80,6 +82,7 @@ public class Deployment : Container, IEntityCollection, IHeartbeat
 		if( step.Entry is DateTimeOffset stepEntry )
 		{
 			pendingSteps ??= [];
+			pendingSteps.RemoveAll( p => p.Item1.LinksTo( step ) );
 			var i = 0;
 			while( i < pendingSteps.Count )
 				if( pendingSteps[i].Item2 > stepEntry )

@@ -231,7 +231,7 @@ public partial class Stepping : Orchestrating<BehaviourModel.StepExecution>
 
     public override object? this[string fieldName]
     {
-        get => arguments.TryGetValue(fieldName, out var value) ? value :
+        get => Arguments.TryGetValue(fieldName, out var value) ? value :
                Enum.TryParse<Fields>(fieldName, out var sf) ?
                    sf switch
                    {
