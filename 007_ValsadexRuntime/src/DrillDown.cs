@@ -20,7 +20,7 @@ namespace Valsadex.UI
 						var cur = (Column?)dimension;
 						while (cur != null)
 						{
-							if (root!.Aggregates!.First().Dimensions!.Any(d => d == cur))
+							if (root!.Aggregates!.FirstOrDefault()?.Dimensions!.Any(d => d == cur) == true)
 							{
 								yield return dimension;
 								break;
@@ -123,10 +123,10 @@ namespace Valsadex.UI
 			{
 				foreach (var end in al.AssociationModel!.AllEnds)
 				{
-					if (observation.Entity!.Values!.TryGetValue(end.Name, out var value)
+					if (al.Values!.TryGetValue(end.Name, out var value)
 						&& value is Link link
 						&& !link.IsNull
-						&& await link.LazyTargetAsync(observation.Entity.Transaction).NoSync() is Entity instance)
+						&& await link.LazyTargetAsync(al.Transaction).NoSync() is Entity instance)
 					{
 						skipLinks.Add(instance);
 					}

@@ -43,7 +43,7 @@ public abstract class PropertyNotifier: INotifyPropertyChanging, INotifyProperty
     }
 
    protected virtual bool Set<T>(ref T[] field, T[] value, [CallerMemberName] string name = null, params string[] derivedProperties){
-      if(field==null ? value==null : field.SequenceEqual(value)) return false;
+      if(field==null ? value==null : value!=null && field.SequenceEqual(value)) return false;
       DoSet(ref field, value, name, derivedProperties);
       return true;
    }

@@ -105,4 +105,38 @@ public class AnalysisTests
         memo.IsReadOnly = true;
         Assert.Equal("Text is read-only.", Assert.Throws<InvalidOperationException>(() => memo.Text = "b").Message);
     }
+
+    [Fact]
+    public async Task ADrillDownFromAnAssociationSkipsItsEndsAndHasNoPivotDimensionsWithoutAggregates()
+    {
+        var session = Session.Wrap(LocalFolder.GetTestMoniker(Site.Value).Connect().CreateTx());
+        using var _ = session;
+        var sales = (await session.Transaction.GetDeploymentAsync("valsadex.test/demo:Shop"))["Sales"];
+        var referral = (await sales.FindItemsAsync<Entity>(".*", Strategy.Deep)).OfType<Association>().First(a => a.EntityModel.Name == "Referral");
+        async Task<DrillDown> DrillOnAsync(string expression)
+        {
+            var request = new Observation.CollectRequest(referral);
+            await referral.EvaluateAsync(expression, new(), request);
+            var drill = new DrillDown();
+            await drill.AddAsync(request.Current);
+            return drill;
+        }
+        // the referral's customer, aggregated, gets no dimension for the referral's own product
+        Assert.DoesNotContain((await DrillOnAsync("list(Customer).sum(Rank)")).Columns, c => c is DimensionAssociate);
+        Assert.Empty((await DrillOnAsync("Customer.Name")).PivotDimensions);
+    }
+
+    private sealed class Labels : ViewModel
+    {
+        private string[] tags;
+        public string[] Tags { get => tags; set => Set(ref tags, value); }
+    }
+
+    [Fact]
+    public void AViewModelsArrayPropertyCanBeCleared()
+    {
+        var labels = new Labels { Tags = ["a"] };
+        labels.Tags = null;
+        Assert.Null(labels.Tags);
+    }
 }

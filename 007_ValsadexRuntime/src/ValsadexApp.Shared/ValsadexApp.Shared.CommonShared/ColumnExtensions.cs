@@ -69,8 +69,7 @@ public static class ColumnExtensions
         void AppendQuotedIfNeeded(string? source)
         {
             if (source == null) return;
-            source = source.Replace("\"","\\\"");
-            if (source.Contains('\t')) sb!.Append('"').Append(source).Append('"');
+            if (source.IndexOfAny(['\t', '\n', '\r', '"']) >= 0) sb!.Append('"').Append(source.Replace("\"", "\"\"")).Append('"');
             else sb!.Append(source);
         }
         sb ??= new StringBuilder();

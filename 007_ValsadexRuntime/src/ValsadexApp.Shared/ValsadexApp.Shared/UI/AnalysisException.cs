@@ -8,7 +8,7 @@ namespace Valsadex.UI
   {
     public AnalysisException(Field field, Exception inner) : base($"Analysing {field.ComplexModel.Name}.{field.Name}.{Keywords.properties.expression}.", inner)
     {
-      HelpLink = $"http://model.example/expressionanalysis.html?{WebUtility.UrlEncode($"expression={field.Expression}&field={field.FullName}")}";
+      HelpLink = $"http://model.example/expressionanalysis.html?expression={WebUtility.UrlEncode($"{field.Expression}")}&field={WebUtility.UrlEncode(field.FullName)}";
     }
   }
 }
