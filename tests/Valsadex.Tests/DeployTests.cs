@@ -250,4 +250,18 @@ public class DeployTests
         Assert.True(exit == 0, output);
         Assert.Contains("PASSING", output);
     }
+
+    [Fact]
+    public async Task AnAreasPathStartsWithItsSitesCaptionOnceASiteHoldsTwoDeployments()
+    {
+        using var parsed = await ParseTests.ParseAsync(new[] { "Core.valsadex", "Shop.valsadex", "Flow.valsadex" }
+            .Select(f => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "samples", f))).ToArray());
+        var moniker = LocalFolder.GetTestMoniker("twodeployments");
+        await moniker.CreateAsync("Two deployments");
+        using var connection = moniker.Connect();
+        using var destination = connection.CreateTx();
+        foreach (var model in parsed.Models)
+            await destination.DeployAsync(model, Issue.Levels.Warning);
+        Assert.Equal("Demo shop>Sales", (await destination.GetDeploymentAsync("valsadex.test/demo:Shop"))["Sales"].Path);
+    }
 }

@@ -278,4 +278,35 @@ public class ExpressionTests
             (ExecutionEngine.ConfirmAsync, ExecutionEngine.SendEmailAsync, ExecutionEngine.CancelAsync) = (confirm, email, cancel);
         }
     }
+
+    [Fact]
+    public async Task AQueryFiltersItsAnyCheckAndTakesItsTopAndBottomCounts()
+    {
+        var (tx, sales) = await OpenSalesAsync();
+        using var _ = tx;
+        Query Customers(string filter) => new(sales, new QueryModel { Entities = (Str)"Customers.first().type()", Filter = (Str)filter, Depth = 0 });
+        Assert.False(await Customers("Code = \"C9\"").GetAnyAsync());
+        Assert.True(await Customers("Active").GetAnyAsync());
+        Assert.Equal(["C1"], (await Customers("not (Code = \"C9\")").GetTopAsync(1)).Select(c => c.Identity));
+        Assert.Equal(["C2"], (await Customers("not (Code = \"C9\")").GetBottomAsync(1)).Select(c => c.Identity));
+        Assert.Empty(await Customers("not (Code = \"C9\")").GetTopAsync(0));
+    }
+
+    [Fact]
+    public async Task InitializingOwnershipRecursivelyReachesTheInstancesInAListField()
+    {
+        var (tx, sales) = await OpenSalesAsync();
+        using var _ = tx;
+        var site = sales.GetDeployment().SiteModel;
+        var line = await site.AddAsync(new ClassModel { Name = "Line", RuntimeType = typeof(Instance) });
+        var card = await site.AddAsync(new ClassModel { Name = "Card", RuntimeType = typeof(Instance) });
+        await card.AddAsync(new ClassField { Name = "Lines", Class = line, IsList = true });
+        var holder = await site.AddAsync(new ClassModel { Name = "Holder", RuntimeType = typeof(Instance) });
+        await holder.AddAsync(new ClassField { Name = "Card", Class = card });
+        var (first, owned) = (Instance.New(line), Instance.New(card));
+        owned.Values["Lines"] = new List<Instance> { first };
+        Ownership.Initialize(Instance.New(holder), holder.GetField("Card"), owned, true);
+        Assert.Same(owned, first.Ownership?.Owner);
+        Assert.Equal("Lines[0]", first.Ownership?.Lookup);
+    }
 }

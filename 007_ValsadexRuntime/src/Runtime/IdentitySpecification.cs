@@ -17,7 +17,7 @@ public class IdentitySpecification
     /// same values in the identity fields.
     /// </summary>
     public Filter GetFilter(IEnumerable<Link> links) =>
-        new(FilterOperator.Any, links.Select(link => link.Target as IComplex).Where(target => target is not null)
+        new(FilterOperator.All, links.Select(link => link.Target as IComplex).Where(target => target is not null)
             .SelectMany(target => FieldNames.Select(name => new FilterMember(name, Str.Null, target.SafeGet(name)))).ToArray());
 
     public static implicit operator bool(IdentitySpecification identity) => identity is { FieldNames.Length: > 0 };

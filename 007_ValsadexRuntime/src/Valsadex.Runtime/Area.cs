@@ -2,7 +2,7 @@ namespace Valsadex
 {
     public class Area: ContainerEntity
     {
-        private static Boolean? multipleDeploymentsExist;
+        private Boolean? multipleDeploymentsExist;
 
         public AreaModel AreaModel => (AreaModel)ItemType;
 
@@ -16,7 +16,7 @@ namespace Valsadex
                 {
                     var deploys = GetDeployment().Parent.FindItemsAsync<Deployment>(".*", 1).Await();
 
-                    multipleDeploymentsExist = mult = deploys.Skip(2).Any();
+                    multipleDeploymentsExist = mult = deploys.Skip(1).Any();
                     return mult;
                 }
 

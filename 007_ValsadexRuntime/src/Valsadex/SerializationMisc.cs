@@ -79,8 +79,8 @@ public struct Ownership
 				return;
 
 			foreach (var kv in instance.Values)
-				if (kv.Value is Instance encapsulated)
-					Initialize( instance, instance.ComplexModel.GetField( kv.Key )!, encapsulated, true );
+				if (kv.Value is Instance or IList<Instance> or System.Collections.IDictionary)
+					Initialize( instance, instance.ComplexModel.GetField( kv.Key )!, kv.Value, true );
 		}
 
 		if (field is ClassField)

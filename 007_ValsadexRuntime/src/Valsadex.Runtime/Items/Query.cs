@@ -24,10 +24,10 @@ public readonly struct Query
         (Item?)await ExecuteAsync(owner, true, 1).NoSync();
 
     public async Task<IEnumerable<Item>> GetTopAsync(uint count) =>
-        (IEnumerable<Item>)await ExecuteAsync(owner, false, count).NoSync();
+        ((IEnumerable<Item>)await ExecuteAsync(owner).NoSync()).Take((int)count);
 
     public async Task<IEnumerable<Item>> GetBottomAsync(uint count) =>
-        (IEnumerable<Item>)await ExecuteAsync(owner, true, count).NoSync();
+        ((IEnumerable<Item>)await ExecuteAsync(owner, true).NoSync()).Take((int)count);
 
     async Task<object> ExecuteAsync(Item owner, bool reverse = false, uint? count = null)
     {
@@ -38,13 +38,13 @@ public readonly struct Query
         foreach (Item item in await owner.FindItemsAsync(depth: model.Depth).NoSync())
             if (ems.Any(p => p is AnyModel || item.ItemType == p))
             {
-                if (count == 0) return true;
-
                 if (model.Filter)
                 {
                     var fResult = await item.EvaluateAsync(model.Filter.Body).NoSync();
                     if (fResult is not bool b || !b) continue;
                 }
+
+                if (count == 0) return true;
                 items.Add(item);
             }
         var orderBy = model.OrderBy;
