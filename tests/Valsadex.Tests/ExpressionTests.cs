@@ -278,4 +278,38 @@ public class ExpressionTests
             (ExecutionEngine.ConfirmAsync, ExecutionEngine.SendEmailAsync, ExecutionEngine.CancelAsync) = (confirm, email, cancel);
         }
     }
+
+    [Fact]
+    public void NilOrdersFirstAndDoublesCompareWithDecimals()
+    {
+        Assert.Equal(-1, ExpressionEngine.CompareValues(null, 5));
+        Assert.Equal(-1, ExpressionEngine.Compare(Nil.Instance, 5));
+        Assert.Equal(1, ExpressionEngine.Compare(5, Nil.Instance));
+        Assert.Equal(-1, ExpressionEngine.CompareValues(1.5, 2m));
+        Assert.Equal(0, ExpressionEngine.CompareValues(2.0, 2m));
+    }
+
+    [Fact]
+    public async Task TheSameExpressionEvaluatesOnSeveralThreadsAtOnce()
+    {
+        var sums = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(async () =>
+        {
+            var sum = 0;
+            for (var i = 0; i < 200; i++)
+                sum += (int)await EvalAsync("1 + 2 * 3");
+            return sum;
+        })));
+        Assert.All(sums, sum => Assert.Equal(1400, sum));
+    }
+
+    [Fact]
+    public async Task ACheckWithoutContextRecordsItsIssueOnTheValue()
+    {
+        var (tx, sales) = await OpenSalesAsync();
+        using var _ = tx;
+        var order = (Entity)await EvalAsync("Orders.where(Quantity = 2).single()", sales);
+        var issues = new List<Issue>();
+        await issues.ErrIfNotAsync(order, (Str)"Quantity > 5", "constraint");
+        Assert.Same(order, Assert.Single(issues).Item);
+    }
 }

@@ -71,7 +71,8 @@ public static partial class ExpressionEngine
             string location = $"'{string.Join("", context.components.Take(i + 1))}'" +
                 (i < context.components.Length - 1 ? $" of '{context.expression}'" : string.Empty) +
                 (string.IsNullOrEmpty(context.original?.ToString()) ? string.Empty : $" on {context.original}");
-            return (E)Activator.CreateInstance(typeof(E), message.EndsWith(location) ? message : message + " in " + location)!;
+            var text = message.EndsWith(location) ? message : message + " in " + location;
+            return (E)(typeof(E) == typeof(ArgumentOutOfRangeException) ? new ArgumentOutOfRangeException(null, text) : Activator.CreateInstance(typeof(E), text)!);
         }
     }
 

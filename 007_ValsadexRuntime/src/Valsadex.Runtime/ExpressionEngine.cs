@@ -82,7 +82,7 @@ public static partial class ExpressionEngine
         switch (a)
         {
             case Nil or null:
-                return b is Nil or null ? 0 : AsNumeric(b) is null ? -1 : null;
+                return b is Nil or null ? 0 : AsNumeric(b) is null ? null : -1;
             case bool boolean:
                 return boolean.CompareTo(AsBoolean(b));
             case char character:
@@ -115,6 +115,7 @@ public static partial class ExpressionEngine
                 return AsNumeric(b) switch
                 {
                     double other => number.CompareTo(other),
+                    decimal other => Convert.ToDecimal(number).CompareTo(other),
                     Nil => 1,
                     _ => null
                 };

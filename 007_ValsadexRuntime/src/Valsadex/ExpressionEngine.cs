@@ -73,7 +73,7 @@ public static partial class ExpressionEngine {
 
   private struct RecursionDetector {
     private HashSet<(string, object?, IComplexFront?, Observation.Request?)>? calls;
-    private static RecursionDetector detector;
+    private static readonly AsyncLocal<RecursionDetector> detector = new();
 
     private IDisposable Enter((string expression, object? target, IComplexFront? context, Observation.Request? request) call) {
       calls ??= new HashSet<(string, object?, IComplexFront?, Observation.Request?)>();
@@ -93,8 +93,12 @@ public static partial class ExpressionEngine {
 
     private void Leave((string, object?, IComplexFront?, Observation.Request?) call) => calls!.Remove(call);
 
-    internal static IDisposable Detect(string expression, object? target, IComplexFront? context, Observation.Request? request) =>
-      detector.Enter((expression, target, context, request));
+    internal static IDisposable Detect(string expression, object? target, IComplexFront? context, Observation.Request? request) {
+      var current = detector.Value;
+      var exiter = current.Enter((expression, target, context, request));
+      detector.Value = current;
+      return exiter;
+    }
 
     private struct Exiter : IDisposable {
       public RecursionDetector Detector;

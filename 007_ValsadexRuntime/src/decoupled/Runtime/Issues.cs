@@ -38,7 +38,7 @@ namespace Valsadex {
             if (await value.TestExprIAsync(expr, context, scope, doCatch).NoSync() == negate) {
                 var prop = property as string ?? property?.ToString();
                 if (prop != null)
-                    expr.Src.Add(issues, level, context.Owner, prop.Break(), value);
+                    expr.Src.Add(issues, level, context?.Owner ?? value as IComplex, prop.Break(), value);
             }
         }
 
