@@ -319,4 +319,38 @@ public class DataTests
         Assert.Equal(0, cli.Run("export", "demo").Exit);
         Assert.Contains("            P1;One;;;;\n            P2;Two;;;;\n", cli.Read("demo.valsadex-data"));
     }
+
+    [Fact]
+    public void ExportWritesEachElementOfAListField()
+    {
+        using var cli = new Cli();
+        cli.Write("Tally.valsadex", """
+            site Tally
+                origin: valsadex.test/demo
+                version: 1.0.0
+                area Desk
+                    entity Sheet
+                        collection: Sheets
+                        identity: Code
+                        text Code
+                        integer Scores
+                            list
+                            initialization: list(1, 2.0, 3)
+            """);
+        Assert.Equal(0, cli.Run("deploy", "tally", "Tally").Exit);
+        cli.Write("tally.valsadex-data", """
+            dataset Initial
+                deployment: valsadex.test/demo:Tally
+                entityset Sheets
+                    parent: Desk
+                    entity: Sheet
+                    template: Code
+                    data:
+                        S1
+            """);
+        Assert.Equal(0, cli.Run("import", "tally").Exit);
+        Assert.Equal(0, cli.Run("export", "tally").Exit);
+        Assert.Contains("\n            S1\n                Scores =\n                    0 = 1\n                    1 = 2\n                    2 = 3\n",
+            cli.Read("tally.valsadex-data"));
+    }
 }

@@ -229,23 +229,24 @@ namespace Valsadex {
 				}
 			}
 
-			async Task AppendFieldAsync(string indent, IComplex complex, Field field, string key = null) {
+			async Task AppendFieldAsync(string indent, IComplex complex, Field field, string key = null, object element = null) {
 
-				var value = GetErrorPropertyValue(complex, field, out var defaulted);
+				var defaulted = false;
+				var value = key == null ? GetErrorPropertyValue(complex, field, out defaulted) : element;
 				if (!defaulted && value != null) {
 					if (field.IsList && key == null) {
 						sb.AppendLine($"{indent}{field.Name} =");
 						var segmentIndent = indent.Indent();
 						var i = 0;
 						foreach (var ep in (IEnumerable)value) {
-							await AppendFieldAsync(segmentIndent, complex, field, (i++).ToString()).NoSync();
+							await AppendFieldAsync(segmentIndent, complex, field, (i++).ToString(), ep).NoSync();
 						}
 					}
 					else if (field.IsMap && key == null) {
 						sb.AppendLine($"{indent}{field.Name} =");
 						var segmentIndent = indent.Indent();
 						foreach (DictionaryEntry ep in (IDictionary)value) {
-							await AppendFieldAsync(segmentIndent, complex, field, ep.Key.ToString()).NoSync();
+							await AppendFieldAsync(segmentIndent, complex, field, ep.Key.ToString(), ep.Value).NoSync();
 						}
 					}
 					else if (field is ClassField { Class: var cl } cf1) {

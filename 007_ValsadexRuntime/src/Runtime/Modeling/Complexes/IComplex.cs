@@ -463,22 +463,21 @@ public static class IComplexExtensions
       // Validate member values and save valid ones in a List object having the correct element type.
       if (value is IList l)
       {
-        foreach (var element in l)
+        for (var i = 0; i < l.Count; i++)
         {
-          var v = element;
+          var v = l[i];
           if (Validate(ref v))
           {
             if (list is null)
             {
               list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(t))!;
-              foreach (var e in l)
-                if (e == element)
-                  break;
-                else
-                  list.Add(e);
+              for (var j = 0; j < i; j++)
+                list.Add(l[j]);
             }
             list.Add(v);
           }
+          else
+            list?.Add(v);
         }
         return list ?? value;
       }
