@@ -288,7 +288,7 @@ public class ExpressionTests
     }
 
     [Fact]
-    public async Task LinkChoicesMeetTheFiltersOncePerIdentity()
+    public async Task LinkChoicesMeetTheFilters()
     {
         var (tx, sales) = await OpenSalesAsync();
         using var _ = tx;

@@ -1226,7 +1226,7 @@ public static class IComplexExtensions
         var filters = links.Select(link => linkField.Identity!.GetFilter(new[] { link })!).Concat(new[] { new Filter(FilterOperator.Any, filters: linkField.Filter) }).ToArray();
         var solveLinks = await (complex.FindOwningEntity()?.Transaction ?? Transaction.Current).Items.ChooseLinksOfAllMultiplesAsync(new[] { linkField.Entity }, linkField.Identity!, filters, Observation.PossiblyDefaulted, true).NoSync();
         if (solveLinks is not null)
-          links = links.Distinct();
+          links = links.Concat(solveLinks.Select(Link.To)).Distinct();
         var link = links.First();
         await NavigateIssues(linkField, issues, link, link.Filter).NoSync();
         if (solveLinks is not null)
