@@ -350,8 +350,74 @@ public class TestRunnerTests
                 deployment: valsadex.test/demo:Shop
                 on: Sales
                 assert: Orders.Customer.Code = list("C5")
+
+            test LinkedAcrossAnAct
+                basis: Forward
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                entityset Orders
+                    parent: Sales
+                    entity: Order
+                    template: Customer;Quantity
+                    data:
+                        2;Sales\Customers\C6;1
+                act: getoradd(Customer: "C9", Name: "Dana Fox")
+                entityset Customers
+                    parent: Sales
+                    entity: Customer
+                    template: Code;Name
+                    data:
+                        C6;Fay Lake
+
+            test KeepsTheLink
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                assert: Orders.Customer.Code = list("C5", "C6")
             """);
         Assert.True(exit == 0, output);
         Assert.Equal("PASSING", Outcome(output, "LinkedInTheDataset"));
+        Assert.Equal("PASSING", Outcome(output, "KeepsTheLink"));
+
+        using var cli = new Cli().With("Core.valsadex", "Shop.valsadex", "Flow.valsadex");
+        cli.Edit("Shop.valsadex", ("    area Sales\n", "    class Delivery\n        link Courier\n            entity: Customer\n\n    area Sales\n"),
+            ("                multiline\n", "                multiline\n            Delivery Shipping\n"));
+        cli.Write("blocks.valsadex-test", """
+            test LinkedInAClassValueAcrossADeployment
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                entityset Orders
+                    parent: Sales
+                    entity: Order
+                    template: Quantity;Shipping{Courier}
+                    data:
+                        1;2;{Sales\Customers\C5}
+                act: getoradd(Customer: "C9", Name: "Dana Fox")
+                entityset Customers
+                    parent: Sales
+                    entity: Customer
+                    template: Code;Name
+                    data:
+                        C5;Eve Stone
+                deployment: valsadex.test/flow:Flow
+
+            test KeepsTheLinkInTheClassValue
+                deployment: valsadex.test/demo:Shop
+                on: Sales
+                assert: Orders.Shipping.Courier.Code = list("C5")
+
+            test LinksToAMissingRecord
+                deployment: valsadex.test/demo:Shop
+                entityset Orders
+                    parent: Sales
+                    entity: Order
+                    template: Customer;Quantity
+                    data:
+                        2;Sales\Customers\C7;1
+            """);
+        (exit, output) = cli.Run("test", "Core", "Shop", "Flow", ",", "blocks");
+        Assert.Equal(2, exit);
+        Assert.Equal("PASSING", Outcome(output, "KeepsTheLinkInTheClassValue"));
+        Assert.Equal("FAILING", Outcome(output, "LinksToAMissingRecord"));
+        Assert.Contains("Could not resolve 'Sales\\Customers\\C7'", output);
     }
 }

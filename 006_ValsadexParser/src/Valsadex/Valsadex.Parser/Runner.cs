@@ -37,6 +37,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
     EntityModel entity = null;
 
     readonly Stack<Transaction> pushedSites = [];
+    readonly List<(IComplex obj, string lValue, int lineNumber, string rValue)> lateLinks = [];
     const string popsite = "$popsite()";
 
     const ScanModes PathScanModes = (ScanModes)32;
@@ -106,6 +107,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     on = await Link.To(on).LookupItemAsync(tx).NoSync() as Entity;
                 if (parent != null)
                     parent = await Link.To(parent).LookupItemAsync(tx).NoSync() as Item;
+                await MoveLateLinksAsync().NoSync();
                 currentFunction = null;
                 currentParameter = null;
                 currentAction = null;
@@ -125,6 +127,20 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                 Console.WriteLine("  commit failed: " + ex.Message);
             throw;
         }
+    }
+
+    // the owners of links still to be resolved, as found in the new transaction; an owner that is not there is dropped
+    async Task MoveLateLinksAsync()
+    {
+        for (int i = lateLinks.Count - 1; i >= 0; i--)
+            if (await LookupAsync(lateLinks[i].obj).NoSync() is IComplex owner)
+                lateLinks[i] = lateLinks[i] with { obj = owner };
+            else
+                lateLinks.RemoveAt(i);
+
+        async Task<IComplex> LookupAsync(IComplex c) => c is Item item
+            ? await Link.To(item).LookupItemAsync(tx).NoSync() as IComplex
+            : c.Ownership is { Owner: { } owner, FieldName: { } name } && await LookupAsync(owner).NoSync() is { } found ? found[name] as IComplex : null;
     }
 
     async Task RollBackAsync(uint targetTx)
@@ -302,7 +318,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
         parent = null;
         entity = null;
         Str[] template = null;
-        List<(IComplex obj, string lValue, int lineNumber, string rValue)> lateLinks = [];
+        lateLinks.Clear();
 
         while (!source.IsCompleted)
         {
@@ -375,12 +391,18 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                 // try again
                 var entry = await ResolveEntityAsync((Str)v).NoSync();
                 if ( entry == null )
+                {
                     parsingIssues.Add(Issue.Error($"line: {l}. Could not resolve '{v}' as a link for {c}.{p}.", sourceItem));
+                    failure = true;
+                }
                 else
                 {
                     var e = SetValueCapturingError(c, p, entry);
                     if ( e != null )
+                    {
                         parsingIssues.Add(Issue.Error($"line: {l}. Could not set {c}.{p} = {entry}. {e.Message}", sourceItem));
+                        failure = true;
+                    }
                 }
             }
             lateLinks.Clear();
@@ -443,6 +465,9 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                     Err($"Could not set {owner}.{field.Name} = {value} because {exception.Message}");
                     return false;
                 }
+                for (int i = 0; i < lateLinks.Count; i++) // the owner holds a copy of value2
+                    if (lateLinks[i].obj == value2)
+                        lateLinks[i] = lateLinks[i] with { obj = owner[field.Name] as IComplex };
             }
             else if (field is LinkField)
             {
@@ -604,6 +629,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     Err($"Could not find {Tokens.constructs.dataset} {rhs} to set as basis.");
                                 break;
                             case (Tokens.constructs.dataset or Tokens.constructs.test, Tokens.attributes.deployment):
+                                await ResolveLateLinksAsync().NoSync(); // against the deployment that they were read in
                                 try
                                 {
                                     deployment = await tx.GetDeploymentAsync(rhs).NoSync();
@@ -690,6 +716,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                                     on = await Link.To(this.on).LookupItemAsync(tx).NoSync() as Entity;
                                                 if (parent != null)
                                                     parent = await Link.To(parent).LookupItemAsync(tx).NoSync() as Item;
+                                                await MoveLateLinksAsync().NoSync();
                                                 currentFunction = null;
                                                 currentParameter = null;
                                                 currentAction = null;
