@@ -151,7 +151,7 @@ public static class Serializer
 
     private static IEnumerable<string> EnumerateAndSerialize(System.Collections.IEnumerable enumerable, string indentation, bool skipNulls)
     {
-        var lineLengh = indentation.Length;
+        var lineLength = indentation.Length;
         foreach (var item in enumerable)
         {
             var str = DoSerialize(item, indentation + Indentation);
@@ -164,12 +164,12 @@ public static class Serializer
                     str = string.Empty;
             }
 
-            lineLengh += str.Length + (+2);
+            lineLength += str.Length + 2;
 
-            if (lineLengh > BreakLinesAt)
+            if (lineLength > BreakLinesAt)
             {
                 str = Environment.NewLine + indentation + str;
-                lineLengh = indentation.Length + str.Length + (+2);
+                lineLength = indentation.Length + str.Length + 2;
             }
 
             yield return str;
