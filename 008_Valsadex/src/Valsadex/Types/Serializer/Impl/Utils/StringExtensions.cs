@@ -6,11 +6,11 @@ namespace Valsadex;
 public static partial class StringExtensions {
 	public static int FindFreeSeparator(this string value, char separator) {
 		if ( separator == '"' || separator == '\\' ) throw new ArgumentException($"Illegal separator: '{separator}'");
-		var prevCharIsMeaningful = false;
+		var prevCharIsEscape = false;
 		var isInQuote = false;
 		for ( var i = 0; i < value.Length; i++ ) {
-			if ( prevCharIsMeaningful ) {
-				prevCharIsMeaningful = false;
+			if ( prevCharIsEscape ) {
+				prevCharIsEscape = false;
 				continue;
 			}
 			var currentChar = value[i];
@@ -19,7 +19,7 @@ public static partial class StringExtensions {
 					isInQuote = !isInQuote;
 					break;
 				case '\\':
-					prevCharIsMeaningful = true;
+					prevCharIsEscape = true;
 					break;
 				default:
 					if ( !isInQuote && currentChar == separator ) return i;
