@@ -676,16 +676,16 @@ namespace Valsadex
 
 				if(adds != null)
 				{
-					var ncc = adds.Where(a => a.ItemType.NoConcurrencyCheck).ToArray();
-					for(int i = 0; i < ncc.Length; i++)
+					var noConcurrencyCheckAdds = adds.Where(a => a.ItemType.NoConcurrencyCheck).ToArray();
+					for(int i = 0; i < noConcurrencyCheckAdds.Length; i++)
 					{
-						var a = ncc[i];
-						var ai = (await GetIdenticalNonSynthesizedSiblings(recent.TxId, a) as IList<Item>)?.FirstOrDefault(i => i != a);
-						if(ai != null)
+						var a = noConcurrencyCheckAdds[i];
+						var identical = (await GetIdenticalNonSynthesizedSiblings(recent.TxId, a) as IList<Item>)?.FirstOrDefault(i => i != a);
+						if(identical != null)
 						{
 							lock(this)
 								adds.Remove(a);
-							a.ReadItem = ai.ReadItem;
+							a.ReadItem = identical.ReadItem;
 							await UpdateAsync(a);
 						}
 					}
@@ -1085,25 +1085,25 @@ namespace Valsadex
 			if(reads.TryGetValue(storedItem.Handle, out Item item))
 				return (T)item;
 
-			var feto = new T();
-			feto.Deserialize(storedItem, this);
-			reads.Add(feto.Handle, feto);
+			var fetched = new T();
+			fetched.Deserialize(storedItem, this);
+			reads.Add(fetched.Handle, fetched);
 
-			feto.ItemType = await LookupTypeAsync(storedItem);
+			fetched.ItemType = await LookupTypeAsync(storedItem);
 			var parent = await LookupStoredAsync(storedItem.Parent); //Is not cached as it is likely small and used later regardless
 			if(parent != null)
-				feto.Parent = parent;
+				fetched.Parent = parent;
 
-			await feto.OnReadAsync();
-			feto.Parent?.OnChildRead(feto);
-			feto.IsAsRead = true;
-			return feto;
+			await fetched.OnReadAsync();
+			fetched.Parent?.OnChildRead(fetched);
+			fetched.IsAsRead = true;
+			return fetched;
 		}
 
 		internal async Task<StorableType> LookupTypeAsync(StoredItem storedItem)
 		{
 			var t = await LookupStoredItemAsync(storedItem.Type);
-			if(t.Parent.Value < 14)
+			if(t.Parent.Value < Connection.InitialCountOfItems)
 				return await LookupStoredAsync<StorableType>(t);
 			return (StorableType)await LookupStoredAsync(t);
 		}
