@@ -32,21 +32,21 @@ namespace Valsadex
             else target = await transaction.LookupStoredAsync(handle.Value).NoSync();
             if ((target == null) && (targetExtendedIdentity != null))
             {
-                var link = targetExtendedIdentity.Split('\\');
+                var segments = targetExtendedIdentity.Split('\\');
                 if (targetExtendedIdentity[0] == '@')
                 {
-                    link = targetExtendedIdentity.Substring(1, targetExtendedIdentity.Length - 1).Split('\\');
+                    segments = targetExtendedIdentity.Substring(1, targetExtendedIdentity.Length - 1).Split('\\');
                 }
-                if (link.Length > 0)
+                if (segments.Length > 0)
                 {
-                    if (link[0].Contains('@'))
-                        target = await new Link { Handle = Handle.Parse(link[0]) }.LookupItemAsync(transaction).NoSync();
-                    else target = await transaction.FindTopLevelContainerAsync(link[0]).NoSync();
-                    if (link.Length > 1)
+                    if (segments[0].Contains('@'))
+                        target = await new Link { Handle = Handle.Parse(segments[0]) }.LookupItemAsync(transaction).NoSync();
+                    else target = await transaction.FindTopLevelContainerAsync(segments[0]).NoSync();
+                    if (segments.Length > 1)
                     {
-                        for (int i = 1; (i < (link.Length - 1)) && (target != null); i++)
-                            target = await target.FindAsync<Item>(link[i]).NoSync();
-                        target = target != null ? await target.FindAsync<Item>(link[link.Length - 1]).NoSync() : null;
+                        for (int i = 1; (i < (segments.Length - 1)) && (target != null); i++)
+                            target = await target.FindAsync<Item>(segments[i]).NoSync();
+                        target = target != null ? await target.FindAsync<Item>(segments[segments.Length - 1]).NoSync() : null;
                     }
                 }
             }
@@ -136,10 +136,10 @@ namespace Valsadex
         {
             if (handle.HasValue || (target != null) || (targetExtendedIdentity == null) || (targetExtendedIdentity[0] != '@'))
                 throw new InvalidOperationException($"{this} is not an externalized link");
-            var tai = targetExtendedIdentity;
-            if (!tai.Substring(1, tai.Length - 1).StartsWith(currentTopExtent))
+            var extendedIdentity = targetExtendedIdentity;
+            if (!extendedIdentity.Substring(1, extendedIdentity.Length - 1).StartsWith(currentTopExtent))
                 throw new ArgumentException($"{currentTopExtent} is not an ancestor of {this}.");
-            targetExtendedIdentity = "@" + newTopExtent + tai.Substring(currentTopExtent.Length + 1, tai.Length - (currentTopExtent.Length + 1));
+            targetExtendedIdentity = "@" + newTopExtent + extendedIdentity.Substring(currentTopExtent.Length + 1, extendedIdentity.Length - (currentTopExtent.Length + 1));
         }
     }
 

@@ -274,12 +274,12 @@ internal class Index
 
     internal IEnumerable<uint> GetDescendants(uint parent, uint depth = uint.MaxValue)
     {
-        uint depth_1 = depth - 1;
+        uint childDepth = depth - 1;
         foreach (uint child in GetChildren(parent))
         {
             yield return child;
             if (depth > 0)
-                foreach (uint c in GetDescendants(child, depth_1))
+                foreach (uint c in GetDescendants(child, childDepth))
                     yield return c;
         }
     }
