@@ -38,12 +38,12 @@ namespace Valsadex
 				throw new BugException("Cannot determine anscestorship for uncommitted items across transactions.");
 
 			var condition = ancestor == null ? new Func<Item, bool>(i => i != null) : ancestor.IsSaved ? i => ancestor.Handle.Value != (i?.Handle.Value ?? 0) : (Func<Item, bool>)(i => !ReferenceEquals(i, ancestor));
-			var anscestor = descendant.Parent;
-			for (; condition(anscestor); anscestor = anscestor.Parent)
+			var parent = descendant.Parent;
+			for (; condition(parent); parent = parent.Parent)
 			{
 				if (depth-- < 2)
 					return false;
-				if (anscestor == null)
+				if (parent == null)
 					return ancestor == null;
 			}
 			return true;
@@ -85,8 +85,7 @@ namespace Valsadex
 		{
 			if (this.Transaction == null)
 				return null;
-			var item = await this.Transaction.FindAsync<Item>(this.Parent, this.identity).NoSync();
-			return item;
+			return await this.Transaction.FindAsync<Item>(this.Parent, this.identity).NoSync();
 		}
 	}
 

@@ -81,7 +81,7 @@ public sealed class ReadonlyStreamStorage : Storage, ISingleReachStorage
         var blobCount = ReadCount(lengthBytes, 12);
         blobIndex = new Dictionary<uint, long>();
         var uintBytes = new byte[4];
-        for (int tx = 0; tx < blobCount; tx++)
+        for (int blob = 0; blob < blobCount; blob++)
         {
             await stream.ReadExactlyAsync(uintBytes).NoSync();
             await stream.ReadExactlyAsync(longBytes).NoSync();
@@ -107,8 +107,7 @@ public sealed class ReadonlyStreamStorage : Storage, ISingleReachStorage
         var length = ReadCount(lengthBytes, 1);
         var bytes = new byte[length];
         await stream.ReadExactlyAsync(bytes).NoSync();
-        var ms = new MemoryStream(bytes);
-        return ms;
+        return new MemoryStream(bytes);
     }
     protected internal override Task TryDeleteBlobAsync(string name, params string[] path) => throw new NotSupportedException();
 }
