@@ -11,7 +11,7 @@ namespace Valsadex
 	/// <exclude/>
 	public static class ContainerImplementation
 	{
-		const Permissions UnmodifiablePermissions = (Permissions)1663;
+		const Permissions UnmodifiablePermissions = Permissions.All;
 
 		/// <exclude/>
 		public static async Task<(bool, bool)> EvaluatePermissionExpressionsAsync
@@ -72,8 +72,7 @@ namespace Valsadex
 						if (t.Contains("as "))
 						{
 							var parts = t.Split(new string[] { "as " }, 2, StringSplitOptions.None);
-							var (i, x) = GetTest(parts[0].Trim());
-							var who = i;
+							var (who, x) = GetTest(parts[0].Trim());
 							mayCache &= who == container;
 
 							if (who is not null)
