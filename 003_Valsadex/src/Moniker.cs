@@ -108,10 +108,9 @@ public partial class Moniker : Item
 
 	public void SetPath(params string[] path)
 	{
-		var full = (path is null || path.Length == 0 || (path.Length == 1 && string.IsNullOrWhiteSpace(path[0]))
+		this.path = (path is null || path.Length == 0 || (path.Length == 1 && string.IsNullOrWhiteSpace(path[0]))
 				   ? TestBasePath
 				   : TestBasePath.Concat(path)).Select(s => TrimPathSegment(s)).Join(StorageForValidation.FolderDelimiter);
-		this.path = full;
 	}
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)]

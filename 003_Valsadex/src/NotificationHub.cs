@@ -22,7 +22,6 @@ public static partial class NotificationHub
 
 	private static void Notify(NotificationLevels level, (string, object[]) pf, object detail)
 	{
-		var m = string.Format(pf.Item1, pf.Item2);
-		OnNotify?.Invoke(level, m, detail);
+		OnNotify?.Invoke(level, string.Format(pf.Item1, pf.Item2), detail);
 	}
 }

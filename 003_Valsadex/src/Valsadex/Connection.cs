@@ -158,8 +158,7 @@ public sealed class Connection : IDisposable
 	/// <returns>The <see cref="Location"/>.</returns>
 	public override string ToString()
 	{
-		var name = this.Usertext + " on " + this.Location;
-		return name;
+		return this.Usertext + " on " + this.Location;
 	}
 	#endregion
 
@@ -489,8 +488,7 @@ public sealed class Connection : IDisposable
 
 		if (txId > head.Recent.TxId)
 		{
-			var message = nameof(txId);
-			throw new ArgumentOutOfRangeException(message, $"Cannot access transaction #{txId} of {this}, because the most recent is #{head.Recent.TxId}.");
+			throw new ArgumentOutOfRangeException(nameof(txId), $"Cannot access transaction #{txId} of {this}, because the most recent is #{head.Recent.TxId}.");
 		}
 
 		if (!committedTransactions.TryGetValue(txId, out var tx))
@@ -829,8 +827,7 @@ public sealed class Connection : IDisposable
 		#region write Head bytes
 		NotificationHub.Debug($"writing head for {this}", null);
 		await write(committedHeadBytes!).NoSync();
-		var txc = head.Recent;
-		var txCount = (int)txc.TxId;
+		var txCount = (int)head.Recent.TxId;
 		await stream.WriteAsync(BitConverter.GetBytes(txCount)).NoSync();
 		#endregion
 

@@ -42,7 +42,7 @@ namespace Valsadex
 		private async Task<T> TransitionAsync<T>(States[] validStates, States to, Func<Task<T>> transition, States failure)
 		{
 			if (this.Parked || !validStates.Contains(this.State))
-				throw new InvalidOperationException($"Cannot {new System.Diagnostics.StackFrame(1).GetMethod().Name.Replace("Async", string.Empty)} {"when "}{(this.Parked ? "Parked" : this.State.ToString())}.");
+				throw new InvalidOperationException($"Cannot {new System.Diagnostics.StackFrame(1).GetMethod().Name.Replace("Async", string.Empty)} when {(this.Parked ? "Parked" : this.State.ToString())}.");
 
 			var originalFailure = this.Failure;
 			var originalState = this.State;

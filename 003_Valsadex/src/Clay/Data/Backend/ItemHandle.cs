@@ -32,7 +32,7 @@ public struct Handle : IComparable<Handle>, ICustomSerializable
 
     public override int GetHashCode()
     {
-        return (((int)Value & (int)(uint)0xfff) << 20) ^ ((int)Value & unchecked((int)0xfffff000)) ^ (int)TxId;
+        return (((int)Value & 0xfff) << 20) ^ ((int)Value & unchecked((int)0xfffff000)) ^ (int)TxId;
     }
 
     public static bool operator ==(Handle a, Handle b) => a.Equals(b);
