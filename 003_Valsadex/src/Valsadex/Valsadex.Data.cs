@@ -76,16 +76,16 @@ namespace Valsadex
 		public static bool TryGetElement<K,V>(this IEnumerable<KeyValuePair<K,V>> pairs, K key, out V value) =>
 			pairs.TryGetElement(key, p => p.Key, p => p.Value, out value);
 		/// <summary>
-		/// Attempt to get the getValue of the key-getValue pair with the specified key.
+		/// Attempt to get the value of the key-value pair with the specified key.
 		/// </summary>
 		/// <typeparam name="K">Type of the key.</typeparam>
-		/// <typeparam name="E">Type of sequence getValues.</typeparam>
-		/// <typeparam name="V">Type of the getValue.</typeparam>
+		/// <typeparam name="E">Type of sequence values.</typeparam>
+		/// <typeparam name="V">Type of the value.</typeparam>
 		/// <param name="enumerable">Sequence of sequence elements.</param>
 		/// <param name="key">Key to use to find the entry among <paramref name="enumerable"/>.</param>
 		/// <param name="getKey">Delegate that, given an element of <paramref name="enumerable"/>, returns it key.</param>
-		/// <param name="getValue">Delegate that, given an element of <paramref name="enumerable"/>, returns it getValue.</param>
-		/// <param name="value">When this method returns <c>true</c>, this parameter contains the getValue found for the given <paramref name="key"/>. Otherwise, the Result is the default getValue.</param>
+		/// <param name="getValue">Delegate that, given an element of <paramref name="enumerable"/>, returns it value.</param>
+		/// <param name="value">When this method returns <c>true</c>, this parameter contains the value found for the given <paramref name="key"/>. Otherwise, the Result is the default value.</param>
 		/// <returns><c>True</c> if the entry was found, <c>false</c> otherwise.</returns>
 		public static bool TryGetElement<K,E,V>(this IEnumerable<E> enumerable, K key, Func<E,K> getKey, Func<E,V> getValue, out V value)
 		{
@@ -99,37 +99,37 @@ namespace Valsadex
 			return false;
 		}
 		/// <summary>
-		/// Attempt to find the getValue with the specified key.
+		/// Attempt to find the value with the specified key.
 		/// </summary>
 		/// <typeparam name="K">Type of the key.</typeparam>
-		/// <typeparam name="V">Type of the getValue.</typeparam>
+		/// <typeparam name="V">Type of the value.</typeparam>
 		/// <param name="values">Sequence of values.</param>
 		/// <param name="key">Key to use to find the entry among <paramref name="values"/>.</param>
 		/// <param name="getKey">Delegate that, given an element of <paramref name="values"/>, returns it key.</param>
-		/// <param name="value">When this method returns <c>true</c>, this parameter contains the getValue found for the given <paramref name="key"/>. Otherwise, the Result is the default getValue.</param>
+		/// <param name="value">When this method returns <c>true</c>, this parameter contains the value found for the given <paramref name="key"/>. Otherwise, the Result is the default value.</param>
 		/// <returns><c>True</c> if the entry was found, <c>false</c> otherwise.</returns>
 		public static bool TryGetElement<K,V>(this IEnumerable<V> values, K key, Func<V,K> getKey, out V value) => values.TryGetElement(key, getKey, v => v, out value);
 		/// <summary>
-		/// Attempt to get the getValue of the key-getValue pair with the specified key.
+		/// Attempt to get the value of the key-value pair with the specified key.
 		/// </summary>
 		/// <typeparam name="K">Type of the key.</typeparam>
-		/// <typeparam name="V">Type of the getValue.</typeparam>
-		/// <param name="pairs">Sequence of key-getValue pairs.</param>
+		/// <typeparam name="V">Type of the value.</typeparam>
+		/// <param name="pairs">Sequence of key-value pairs.</param>
 		/// <param name="key">Key to use to find the entry among <paramref name="pairs"/>.</param>
-		/// <returns>Value of the key-getValue pair with matching key.</returns>
+		/// <returns>Value of the key-value pair with matching key.</returns>
 		/// <exception cref="KeyNotFoundException">Thrown if no member of <paramref name="pairs"/> has <paramref name="key"/>.</exception>
 		public static V GetElement<K,V>(this IEnumerable<KeyValuePair<K,V>> pairs, K key) => pairs.GetElement(key, p => p.Key, p => p.Value);
 		/// <summary>
-		/// Attempt to get the getValue with the specified key.
+		/// Attempt to get the value with the specified key.
 		/// </summary>
 		/// <typeparam name="K">Type of the key.</typeparam>
-		/// <typeparam name="E">Type of sequence getValues.</typeparam>
-		/// <typeparam name="V">Type of the getValue.</typeparam>
+		/// <typeparam name="E">Type of sequence values.</typeparam>
+		/// <typeparam name="V">Type of the value.</typeparam>
 		/// <param name="enumerable">Sequence of sequence elements.</param>
 		/// <param name="key">Key to use to find the entry among <paramref name="enumerable"/>.</param>
 		/// <param name="getKey">Delegate that, given an element of <paramref name="enumerable"/>, returns it key.</param>
-		/// <param name="getValue">Delegate that, given an element of <paramref name="enumerable"/>, returns it getValue.</param>
-		/// <returns>Value of the getValue.</returns>
+		/// <param name="getValue">Delegate that, given an element of <paramref name="enumerable"/>, returns it value.</param>
+		/// <returns>The value found for the given <paramref name="key"/>.</returns>
 		/// <exception cref="KeyNotFoundException">Thrown if no member of <paramref name="enumerable"/> has <paramref name="key"/>.</exception>
 		public static V GetElement<K,E,V>(this IEnumerable<E> enumerable, K key, Func<E,K> getKey, Func<E,V> getValue)
 		{
@@ -141,10 +141,10 @@ namespace Valsadex
 				throw new KeyNotFoundException($"The {typeof(K).Name} key '{key}' not found among {enumerable.Count()} instances of {typeof(E).Name}.");
 		}
 		/// <summary>
-		/// Attempt to find the getValue with the specified key.
+		/// Attempt to find the value with the specified key.
 		/// </summary>
 		/// <typeparam name="K">Type of the key.</typeparam>
-		/// <typeparam name="V">Type of the getValue.</typeparam>
+		/// <typeparam name="V">Type of the value.</typeparam>
 		/// <param name="values">Sequence of value.</param>
 		/// <param name="key">Key to use to find the entry among <paramref name="values"/>.</param>
 		/// <param name="getKey">Delegate that, given an element of <paramref name="values"/>, returns it key.</param>
