@@ -40,10 +40,10 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
     readonly List<(IComplex obj, string lValue, int lineNumber, string rValue)> lateLinks = [];
     const string popsite = "$popsite()";
 
-    const ScanModes PathScanModes = (ScanModes)32;
-    const ScanModes TemplateScanModes = (ScanModes)56;
-    const ScanModes ListScanModes = (ScanModes)62;
-    const ScanModes ValueScanModes = (ScanModes)120;
+    const ScanModes PathScanModes = ScanModes.SkipDelimiters;
+    const ScanModes TemplateScanModes = ScanModes.SkipDelimiters | ScanModes.BalanceQuotes | ScanModes.BalanceBraces;
+    const ScanModes ListScanModes = ScanModes.SkipDelimiters | ScanModes.BalanceScopesAndQuotes;
+    const ScanModes ValueScanModes = ScanModes.IncludeEmptySplits | ScanModes.SkipDelimiters | ScanModes.BalanceQuotes | ScanModes.BalanceBraces;
 
     public override string ToString()
         => $"{model.Construct} {model.Name}"; 
@@ -305,7 +305,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
         parsingIssues = [];
 
         var stack = new Stack<(int level, Tokens.constructs declaration, string reference)>();
-        stack.Push((-1, 0, null));
+        stack.Push((-1, Tokens.constructs.root, null));
         lineCount = 0;
         deployment = null;
         on = null;
@@ -1018,8 +1018,8 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
 
             bool CanDeclare(Tokens.constructs declared) => declared switch
             {
-                Tokens.constructs.dataset => current.declaration == 0,
-                Tokens.constructs.test => current.declaration == 0 && Options.IsTestRunner,
+                Tokens.constructs.dataset => current.declaration == Tokens.constructs.root,
+                Tokens.constructs.test => current.declaration == Tokens.constructs.root && Options.IsTestRunner,
                 Tokens.constructs.entityset or
                 Tokens.constructs.function or
                 Tokens.constructs.action => current.declaration is Tokens.constructs.dataset or Tokens.constructs.test,
