@@ -37,7 +37,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
     EntityModel entity = null;
 
     readonly Stack<Transaction> pushedSites = [];
-    readonly List<(IComplex obj, string lValue, int lineNumber, string rValue)> lateLinks = [];
+    readonly List<(IComplex owner, string lValue, int lineNumber, string rValue)> lateLinks = [];
     const string popsite = "$popsite()";
 
     const ScanModes PathScanModes = ScanModes.SkipDelimiters;
@@ -67,9 +67,8 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
         {
             Console.WriteLine(headline);
             var indent = "    ";
-            var unIndented = parsingInfo.Replace(Environment.NewLine, Environment.NewLine + "    ");
-            var tail = indent.Length;
-            Console.Write(indent + unIndented.Substring(0, unIndented.Length - tail));
+            var indented = parsingInfo.Replace(Environment.NewLine, Environment.NewLine + indent);
+            Console.Write(indent + indented.Substring(0, indented.Length - indent.Length));
         }
     }
 
@@ -133,8 +132,8 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
     async Task MoveLateLinksAsync()
     {
         for (int i = lateLinks.Count - 1; i >= 0; i--)
-            if (await LookupAsync(lateLinks[i].obj).NoSync() is IComplex owner)
-                lateLinks[i] = lateLinks[i] with { obj = owner };
+            if (await LookupAsync(lateLinks[i].owner).NoSync() is IComplex owner)
+                lateLinks[i] = lateLinks[i] with { owner = owner };
             else
                 lateLinks.RemoveAt(i);
 
@@ -389,7 +388,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
             foreach (var (c, p, l, v) in lateLinks)
             {
                 // try again
-                var entry = await ResolveEntityAsync((Str)v).NoSync();
+                var entry = await ResolveEntityAsync(v).NoSync();
                 if ( entry == null )
                 {
                     parsingIssues.Add(Issue.Error($"line: {l}. Could not resolve '{v}' as a link for {c}.{p}.", sourceItem));
@@ -452,22 +451,22 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                         $"for {layout}.");
                     return false;
                 }
-                var value2 = await Instance.CreateAsync(classField.Class, owner.GetFront()).NoSync();
+                var instance = await Instance.CreateAsync(classField.Class, owner.GetFront()).NoSync();
                 for (int i = 0; i < names.Length; i++)
                 {
                     if (!string.IsNullOrEmpty((string)values[i])
-                        && !await SetFieldValueAsync(value2, names[i], values[i]).NoSync())
+                        && !await SetFieldValueAsync(instance, names[i], values[i]).NoSync())
                         return false;
                 }
-                var exception = SetValueCapturingError(owner, field.Name, value2);
+                var exception = SetValueCapturingError(owner, field.Name, instance);
                 if (exception != null)
                 {
                     Err($"Could not set {owner}.{field.Name} = {value} because {exception.Message}");
                     return false;
                 }
-                for (int i = 0; i < lateLinks.Count; i++) // the owner holds a copy of value2
-                    if (lateLinks[i].obj == value2)
-                        lateLinks[i] = lateLinks[i] with { obj = owner[field.Name] as IComplex };
+                for (int i = 0; i < lateLinks.Count; i++) // the owner holds a copy of the instance
+                    if (lateLinks[i].owner == instance)
+                        lateLinks[i] = lateLinks[i] with { owner = owner[field.Name] as IComplex };
             }
             else if (field is LinkField)
             {
@@ -589,9 +588,9 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                             currentFunction = await model.AddAsync(function).NoSync();
                             break;
                         case Tokens.constructs.parameter:
-                            var parameters = current.declaration == Tokens.constructs.function ? currentFunction : (Item)currentAction;
+                            var owner = current.declaration == Tokens.constructs.function ? currentFunction : (Item)currentAction;
                             var parameter = new Parameter{Name = rhs};
-                            currentParameter = await parameters.AddAsync(parameter).NoSync();
+                            currentParameter = await owner.AddAsync(parameter).NoSync();
                             break;
                         case Tokens.constructs.action:
                             var action = new ActionModel{Name = rhs};
@@ -647,7 +646,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     break;
                                 }
                                 if (failure) break;
-                                var found = await ResolveEntityAsync((Str)rhs).NoSync();
+                                var found = await ResolveEntityAsync(rhs).NoSync();
                                 if (found == null)
                                     try
                                     {
@@ -762,7 +761,7 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
                                     Err($"Must set {Tokens.attributes.deployment} on dataset before {attribute}.");
                                     break;
                                 }
-                                this.parent = await ResolveEntityAsync((Str)rhs).NoSync();
+                                this.parent = await ResolveEntityAsync(rhs).NoSync();
                                 if (this.parent == null)
                                     Err($"Could not find parent from '{rhs}'.");
                                 break;
@@ -1038,11 +1037,11 @@ public partial class Runner: ParserBase, IComplexFront, IComplex
     #region IComplex conversions
     IComplex IComplexFront.Owner => this;
     #endregion IComplex conversions
-    internal static Exception SetValueCapturingError(IComplex o, string p, object v)
+    internal static Exception SetValueCapturingError(IComplex owner, string fieldName, object value)
     {
         try
         {
-            o[p] = v;
+            owner[fieldName] = value;
             return null;
         }
         catch (Exception ex)
