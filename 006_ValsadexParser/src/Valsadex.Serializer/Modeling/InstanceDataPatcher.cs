@@ -73,7 +73,7 @@ namespace Valsadex
         {
             var issueCountBefore = issues.Count;
 
-            await KillProfilesIntroducedByAsync((Item)(object)target);
+            await KillProfilesIntroducedByAsync((Item)target);
 
             if (target is EntityModel entity && oldParent is EntityModel oldParentEntity && entity.Parent is EntityModel newParentEntity)
             {
@@ -118,7 +118,7 @@ namespace Valsadex
         {
             var issueCountBefore = issues.Count;
 
-            await KillProfilesIntroducedByAsync((Item)(object)target);
+            await KillProfilesIntroducedByAsync((Item)target);
 
             if (target is Field field && field.Parent is EntityModel entityModel)
             {
@@ -148,7 +148,7 @@ namespace Valsadex
                 }
             }
 
-            if (target is EntityModel entityModel2) await AddProfilesIntroducedByAsync(entityModel2);
+            if (target is EntityModel renamedEntity) await AddProfilesIntroducedByAsync(renamedEntity);
 
             if (issueCountBefore < issues.Count) noOpModifications.Remove(modification);
         }
@@ -184,7 +184,7 @@ namespace Valsadex
         {
             var issueCountBefore = issues.Count;
 
-            await KillProfilesIntroducedByAsync((Item)(object)target);
+            await KillProfilesIntroducedByAsync((Item)target);
 
             if (target is Field field && field.Parent is EntityModel entityModel)
             {
@@ -221,9 +221,9 @@ namespace Valsadex
                     await e.DeleteAsync();
                 }
             }
-            else if (target is EntityModel entityModel2)
+            else if (target is EntityModel deletedEntity)
             {
-                await DeleteEntitiesAsync(entityModel2);
+                await DeleteEntitiesAsync(deletedEntity);
             }
 
             if (issueCountBefore < issues.Count) noOpModifications.Remove(modification);
@@ -239,9 +239,9 @@ namespace Valsadex
                 {
                     case properties.serializer:
                     case properties.tablename:
-                        await KillProfilesIntroducedByAsync((Item)(object)target, (string)(object)c.Before);
+                        await KillProfilesIntroducedByAsync((Item)target, (string)c.Before);
 
-                        await ((Model)(object)target).AddProfilesAsync();
+                        await ((Model)target).AddProfilesAsync();
                         continue;
                     case properties.caption:
                     case properties.description:
@@ -270,13 +270,13 @@ namespace Valsadex
                     case properties.documentation:
                         continue;
                     case modifiers modifier:
-                        var act = (bool)(c.After ?? false);
+                        var isSet = (bool)(c.After ?? false);
                         switch (modifier)
                         {
                             case modifiers.@abstract:
                                 if (target is EntityModel targetEntity)
                                 {
-                                    if (act)
+                                    if (isSet)
                                         await DeleteEntitiesAsync(targetEntity);
                                     else
                                         await ActivateEntityModelAsync(targetEntity, targetEntity.ParentModel!);
@@ -319,12 +319,12 @@ namespace Valsadex
 
         private async Task<IEnumerable<Entity>> FindEntitiesAsync(EntityModel entityModel)
         {
-            var parents = new List<Entity>();
-            var parentTypes = (await entityModel.FindSelfAndAllDerivedComplexesAsync()).Cast<StorableType>().ToArray();
-            foreach (var p in Deployments)
-                foreach (var e in await p.FindItemsAsync<Entity>(".*", uint.MaxValue, parentTypes))
-                    parents.Add(e);
-            return parents;
+            var entities = new List<Entity>();
+            var entityTypes = (await entityModel.FindSelfAndAllDerivedComplexesAsync()).Cast<StorableType>().ToArray();
+            foreach (var d in Deployments)
+                foreach (var e in await d.FindItemsAsync<Entity>(".*", uint.MaxValue, entityTypes))
+                    entities.Add(e);
+            return entities;
         }
 
         private async Task DeleteEntitiesAsync(EntityModel entityModel)
