@@ -46,7 +46,7 @@ public partial class Parser : ParserBase
 
 		while (context.stack.Count > 0)
 		{
-			if (context.stack.Pop().Item as IModelElement is IModelElement mel)
+			if (context.stack.Pop().Item is IModelElement mel)
 				await context.EndElementParsingAsync(mel).NoSync();
 		}
 
@@ -123,9 +123,9 @@ public partial class Parser : ParserBase
 		internal bool IsValidScopeFor(Enum c)
 		{
 			if (c is Keywords.classifiers.library or Keywords.classifiers.site or Keywords.classifiers.patch)
-				return current.Item2 == Context.tx.Items;
-			return IsValidIn(current.Item2)
-				|| current.Item2 is Modification mod && IsValidIn((Item)mod.Target);
+				return current.Item == Context.tx.Items;
+			return IsValidIn(current.Item)
+				|| current.Item is Modification mod && IsValidIn((Item)mod.Target);
 
 			bool IsValidIn(Item item)
 				=> c switch
@@ -164,7 +164,7 @@ public partial class Parser : ParserBase
 		{
 			try
 			{
-				return new ShallowLink<T>() { Identity = token }.Lookup(current.Item2);
+				return new ShallowLink<T>() { Identity = token }.Lookup(current.Item);
 			}
 			catch (KeyNotFoundException)
 			{
@@ -194,7 +194,7 @@ public partial class Parser : ParserBase
 			try
 			{
 				((IModelElement)item).Name = name;
-				await current.Item2.AddAsync(item, false).NoSync();
+				await current.Item.AddAsync(item, false).NoSync();
 				Context.stack.Push((indent.Length, item));
 				Context.visitor?.Invoke((IModelElement)item);
 				return item;
@@ -207,7 +207,7 @@ public partial class Parser : ParserBase
 		}
 
 		internal String DescribeCurrentItem()
-			=> current.Item2 != Context.tx.Items ? current.Item2.ToString() : "<root>";
+			=> current.Item != Context.tx.Items ? current.Item.ToString() : "<root>";
 	}
 
 	private sealed class ExpressionReader
@@ -218,17 +218,17 @@ public partial class Parser : ParserBase
 		internal async Task<ExprI> ReadInstructionAsync(bool previouslyNonEmpty)
 		{
 			var lines = await ReadLinesAsync(false);
-			var l = new ExprI(lines);
-			if (!l && !previouslyNonEmpty)
+			var expr = new ExprI(lines);
+			if (!expr && !previouslyNonEmpty)
 			{
 				Line.Context.ReportWarning("Empty expression", Line.line.Length);
 			}
 			else
 			{
-				if (l.Body.IndexOf('~') >= 0)
+				if (expr.Body.IndexOf('~') >= 0)
 					Line.Context.ReportError("Invalid expression", Line.line.Length);
 			}
-			if (l.Instruction.IndexOf('~') >= 0)
+			if (expr.Instruction.IndexOf('~') >= 0)
 				Line.Context.ReportError("Invalid instruction", Line.line.Length);
 			return new ExprI(lines);
 		}
@@ -236,14 +236,14 @@ public partial class Parser : ParserBase
 		internal async Task<Expr> ReadExpressionAsync(bool previouslyNonEmpty)
 		{
 			var lines = await ReadLinesAsync(false);
-			var l = new Expr(lines);
-			if (!l && !previouslyNonEmpty)
+			var expr = new Expr(lines);
+			if (!expr && !previouslyNonEmpty)
 			{
 				Line.Context.ReportWarning("Empty expression", Line.line.Length);
 			}
 			else
 			{
-				if (l.Body.IndexOf('~') >= 0)
+				if (expr.Body.IndexOf('~') >= 0)
 					Line.Context.ReportError("Invalid expression", Line.line.Length);
 			}
 			return new Expr(lines);
@@ -279,15 +279,15 @@ public partial class Parser : ParserBase
 				Line.Context.lineCount++;
 				if (start == 0)
 					start = Line.line.Length - Line.line.TrimStart().Length;
-				var l = Line.line;
-				var i = Math.Min(start, Line.line.TakeWhile(c => c == ' ').Count());
-				l = l[i..].TrimEnd();
-				var j = includeEmptiesAndComments ? -1 : l.IndexOf('#');
-				if (j >= 0)
-					l = l[..j].TrimEnd();
-				if (includeEmptiesAndComments || !String.IsNullOrWhiteSpace(l))
+				var part = Line.line;
+				var column = Math.Min(start, Line.line.TakeWhile(c => c == ' ').Count());
+				part = part[column..].TrimEnd();
+				var commentPosition = includeEmptiesAndComments ? -1 : part.IndexOf('#');
+				if (commentPosition >= 0)
+					part = part[..commentPosition].TrimEnd();
+				if (includeEmptiesAndComments || !String.IsNullOrWhiteSpace(part))
 				{
-					if (!take(l))
+					if (!take(part))
 					{
 						Line.Context.ReportError($"{Line.line.Trim()} is not a valid {property} line", Line.line.Length - Line.line.TrimStart().Length);
 					}
@@ -353,9 +353,9 @@ public partial class Parser : ParserBase
 					var lookRight = match.Groups["after"].Value.Trim();
 					if (Char.IsLower(token[0]) && Enum.TryParse<Keywords.modifiers>(token, out var modifier))
 					{
-						if (lookLeft == "on" && lookRight == "off")
+						if (lookLeft == Modification.Change.on && lookRight == Modification.Change.off)
 							ModificationScope.modification.Changes.Add(new Modification.Change(modifier, true, null));
-						else if (lookLeft == "off" && lookRight == "on")
+						else if (lookLeft == Modification.Change.off && lookRight == Modification.Change.on)
 							ModificationScope.modification.Changes.Add(new Modification.Change(modifier, null, true));
 						else
 							return false;
@@ -389,7 +389,7 @@ public partial class Parser : ParserBase
 				line = line.Trim();
 				if (isMultiLineBeforeArrow)
 				{
-					if (line.Trim() == "->")
+					if (line == Modification.Change.Arrow)
 					{
 						isMultiLineBeforeArrow = false;
 						return true;
