@@ -57,13 +57,13 @@ public class ReferencesParser: Parser {
 					_			=> null
 				};
 				if(inModelDeclaration = (newModel is not null)) {
-					(currentModel = newModel!).Name = rhs.ToString();
+					(currentModel = newModel!).Name = rhs;
 					modelsWithReferences.Add(newModel!, null!);
 				}
 			break;
 			case Declarations.PropertyValue:
-				if(Enum.TryParse<Keywords.properties>(token, out var token3)) {
-					switch(token3) {
+				if(Enum.TryParse<Keywords.properties>(token, out var property)) {
+					switch(property) {
 					case Keywords.properties.origin:
 						if(inModelDeclaration) {
 							if(!rhs.IsValidWebFolder()) throw new ArgumentException(Message(@$"'{rhs}' is not a valid origin"));
