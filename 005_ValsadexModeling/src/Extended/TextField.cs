@@ -154,14 +154,14 @@ public sealed class TextField : ReferenceTypeField<string>
                 Str s => s,
                 Memory<char> m => m.ToString (),
                 string s => s,
-                IEnumerable mm => mg (mm, ref success),
+                IEnumerable elements => JoinElements (elements, ref success),
                 _ => value?.ToString ()
             };
 
         return success;
     }
 
-    private string? mg(IEnumerable values, ref bool success)
+    private string? JoinElements(IEnumerable values, ref bool success)
     {
         StringBuilder sb = new ();
         bool first = true;
