@@ -286,10 +286,10 @@ namespace Valsadex
 					return mm;
 			}
 
-			foreach (var imm in complex.GetAllMixInModels())
+			foreach (var mixInModel in complex.GetAllMixInModels())
 			{
-				if (imm.FindMemberByName(caller, memberName) is IMemberModel immm)
-					return immm;
+				if (mixInModel.FindMemberByName(caller, memberName) is IMemberModel mixInMember)
+					return mixInMember;
 			}
 
 			return null;
@@ -378,7 +378,7 @@ namespace Valsadex
 			var em = link.TryLookup(complex as Item);
 
 			if (em == null && context is Item item && item is IModelElement)
-				em = link.TryLookup(context as Item);
+				em = link.TryLookup(item);
 
 			if (em != null)
 			{
