@@ -45,11 +45,11 @@ namespace Valsadex
             if (tr == null)
             {
                var models = Patch.FindReferencedModelsAsync().Await();
-               var models_it = models.GetEnumerator();
-               if (models_it.MoveNext() is false)
+               var enumerator = models.GetEnumerator();
+               if (enumerator.MoveNext() is false)
                   throw new ArgumentException($"Cannot default {this}.target, because no models are referenced.");
-               IModelElement m = models_it.Current;
-               if (models_it.MoveNext())
+               IModelElement m = enumerator.Current;
+               if (enumerator.MoveNext())
                   throw new ArgumentException($"Cannot default {this}.target, because multiple models are referenced: {string.Join(", ", models)}.");
                return m;
             }
@@ -196,7 +196,7 @@ namespace Valsadex
             throw new InvalidOperationException($"Nothing to apply in {this}.");
 
          var target = Target;
-         if ((target as Item) is not Item tgt)
+         if (target is not Item tgt)
             throw new InvalidOperationException($"No valid target on {this}.");
 
          if (IsDeletion)
@@ -318,22 +318,16 @@ namespace Valsadex
 
          public Change(Keywords.modifiers modifier, bool? before, bool? after)
          {
-            object t = modifier;
-            object b = (bool?)before ?? (bool?)null;
-            object a = (bool?)after ?? (bool?)null;
-            Target = t;
-            Before = b;
-            After = a;
+            Target = modifier;
+            Before = before;
+            After = after;
          }
 
          public Change(Keywords.properties property, object before, object after)
          {
-            object t = property;
-            object b = before;
-            object a = after;
-            Target = t;
-            Before = b;
-            After = a;
+            Target = property;
+            Before = before;
+            After = after;
          }
 
          public readonly void ApplyValue<V>(ref V value) where V : struct
@@ -379,11 +373,11 @@ namespace Valsadex
 
             var f = first.GetEnumerator();
             var s = second.GetEnumerator();
-            bool fmn, snm;
-            while ((fmn = f.MoveNext()) & (snm = s.MoveNext()))
+            bool firstMoved, secondMoved;
+            while ((firstMoved = f.MoveNext()) & (secondMoved = s.MoveNext()))
                if (f.Current.Equals(s.Current) is false)
                   return false;
-            return (fmn || snm) is false;
+            return (firstMoved || secondMoved) is false;
          }
 
          public readonly void Apply<T1, T2, T3, T4>(ref T1 v1, ref T2 v2, ref T3 v3, ref T4 v4)
