@@ -11,16 +11,16 @@ namespace Valsadex.Modeling {
 
     public static async Task<IEnumerable<IComplexModel>> FindDirectlyDerivedComplexesAsync(this IComplexModel self) {
       List<IComplexModel> complexModels = [];
-      IEnumerable<Model> enumerable = await self.Model.FindSelfAndReferringModelsAsync().NoSync();
-      foreach (Model m in enumerable)
+      IEnumerable<Model> models = await self.Model.FindSelfAndReferringModelsAsync().NoSync();
+      foreach (Model m in models)
         complexModels.AddRange((await m.FindItemsAsync(".*", Strategy.Deep).NoSync()).OfType<IComplexModel>().Where(cm => cm.Base == self));
       return complexModels;
     }
 
     public static async Task<IEnumerable<IComplexModel>> FindAllDerivedComplexesAsync(this IComplexModel self) {
       List<IComplexModel> complexModels = [];
-      IEnumerable<IComplexModel> enumerable = await self.FindDirectlyDerivedComplexesAsync().NoSync();
-      foreach (IComplexModel cm in enumerable)
+      IEnumerable<IComplexModel> directlyDerived = await self.FindDirectlyDerivedComplexesAsync().NoSync();
+      foreach (IComplexModel cm in directlyDerived)
         complexModels.AddRange(await cm.FindSelfAndAllDerivedComplexesAsync().NoSync());
       return complexModels;
     }
@@ -33,11 +33,11 @@ namespace Valsadex.Modeling {
     public static Task<IComplexModel> GetBaseAsync(this IComplexModel complex) => ((IComplexModelAsync)complex).GetBaseAsync();
 
     public static async Task<bool> IsOrInheritsAsync(this IComplexModel complex, IComplexModel potentialBase) {
-      IComplexModel? b = complex;
-      while (b != null) {
-        if (b == potentialBase)
+      IComplexModel? current = complex;
+      while (current != null) {
+        if (current == potentialBase)
           return true;
-        b = await b.GetBaseAsync().NoSync();
+        current = await current.GetBaseAsync().NoSync();
       }
       return false;
     }
@@ -46,9 +46,9 @@ namespace Valsadex.Modeling {
       IComplexModel? baseComplex = await complex.GetBaseAsync().NoSync();
       if (baseComplex == null)
         return await ((IModelElement)complex).GetChildrenAsync().NoSync();
-      IEnumerable<IModelElement> chain1 = await baseComplex.GetAllChildrenAsync().NoSync();
-      IEnumerable<IModelElement> chain2 = await ((IModelElement)complex).GetChildrenAsync().NoSync();
-      return LinqExtensions.Chain(chain1, chain2);
+      IEnumerable<IModelElement> baseChildren = await baseComplex.GetAllChildrenAsync().NoSync();
+      IEnumerable<IModelElement> ownChildren = await ((IModelElement)complex).GetChildrenAsync().NoSync();
+      return LinqExtensions.Chain(baseChildren, ownChildren);
     }
 
     public static async Task<IEnumerable<IComplexModel>> GetNestedAsync(this IComplexModel complex) => (await complex.GetChildrenAsync().NoSync()).OfType<IComplexModel>();
@@ -57,13 +57,13 @@ namespace Valsadex.Modeling {
       IComplexModel? baseComplex = await complex.GetBaseAsync().NoSync();
       if (baseComplex == null)
         return await complex.GetNestedAsync().NoSync();
-      IEnumerable<IComplexModel> chain1 = await baseComplex.GetAllNestedAsync().NoSync();
-      IEnumerable<IComplexModel> chain2 = await complex.GetNestedAsync().NoSync();
-      return LinqExtensions.Chain(chain1, chain2);
+      IEnumerable<IComplexModel> baseNested = await baseComplex.GetAllNestedAsync().NoSync();
+      IEnumerable<IComplexModel> ownNested = await complex.GetNestedAsync().NoSync();
+      return LinqExtensions.Chain(baseNested, ownNested);
     }
 
     public static async Task<bool> IsAbstractAsync(this IComplexModel complex)
-      => complex.Abstract || (await complex.GetAllMembersAsync().NoSync()).Any(m => m.Abstract) || complex is AssociationModel cm_ && !(await cm_.GetAllMembersAsync().NoSync()).OfType<EndField>().Any();
+      => complex.Abstract || (await complex.GetAllMembersAsync().NoSync()).Any(m => m.Abstract) || complex is AssociationModel association && !(await association.GetAllMembersAsync().NoSync()).OfType<EndField>().Any();
 
     internal static async Task AssertOverridableAsync(IMemberModel baseMember, IMemberModel overrider) {
       string? message = overrider is Field ? baseMember switch {
@@ -163,9 +163,9 @@ namespace Valsadex.Modeling {
         current = await current.GetBaseAsync().NoSync();
       }
       foreach (IComplexModel mixIn in await complex.GetAllMixInModelsAsync().NoSync()) {
-        IMemberModel? overriddenMember = await mixIn.FindMemberByNameAsync(memberName).NoSync();
-        if (overriddenMember != null)
-          return overriddenMember;
+        IMemberModel? mixInMember = await mixIn.FindMemberByNameAsync(memberName).NoSync();
+        if (mixInMember != null)
+          return mixInMember;
       }
       return null;
     }
