@@ -65,11 +65,11 @@ namespace Valsadex
         /// </summary>
         public string Identity
         {
-            get => i;
-            set { i = value; target = null; }
+            get => identity;
+            set { identity = value; target = null; }
         }
 
-        string i;
+        string identity;
 
 
         [Exclude]
@@ -127,8 +127,7 @@ namespace Valsadex
         protected I Lookup<I>(Model model, bool shallowModelReferences) where I : class, IModelElement
         {
             var r = DoLookupFromModel<I>(model, shallowModelReferences);
-            var x = r as I;
-            return x is not null ? x : throw (Exception)r;
+            return r as I ?? throw (Exception)r;
         }
 
         /// <summary>
@@ -212,8 +211,7 @@ namespace Valsadex
         protected I Lookup<I>(Item modelItem, bool shallowModelReferences) where I : class, IModelElement
         {
             var r = DoLookupFromModelItem<I>(modelItem, shallowModelReferences);
-            var x = r as I;
-            return x is not null ? x : throw (Exception)r;
+            return r as I ?? throw (Exception)r;
         }
 
         /// <summary>
@@ -296,7 +294,7 @@ namespace Valsadex
         public object Clone()
         {
             var clone = (ModelLink)System.Activator.CreateInstance(GetType());
-            clone.i = i;
+            clone.identity = identity;
             return clone;
         }
 
