@@ -52,23 +52,23 @@ public static class ShallowLinkExtensions
 
         object? EvaluateCandidates()
         {
-            using var result = candidates.GetEnumerator();
+            using var enumerator = candidates.GetEnumerator();
 
-            if (!result.MoveNext())
+            if (!enumerator.MoveNext())
             {
                 link.Target = null;
                 return new KeyNotFoundException($"Could not resolve '{link.Identity}' as a(n) {typeof(I).TryGetClassifier()?.ToString() ?? "model element"} in the scope of {model}."); 
             }
 
-            var res = (I)result.Current;
-            if (result.MoveNext())
+            var result = (I)enumerator.Current;
+            if (enumerator.MoveNext())
             {
                 link.Target = null;
                 return new AmbiguousMatchException($"'{link.Identity}' is ambiguous in the scope of {model}. " +
                                                    $"Candidates are: {string.Join(", ", candidates.Select(i => i.FullName))}.");   
             }
 
-            return link.Target = res;
+            return link.Target = result;
         }
     }
 
@@ -105,21 +105,21 @@ public static class ShallowLinkExtensions
 
         var candidates = descendants.Where(i => (object)i != avoid).OfType<IModelElement>().Where(mel => mel.Matches(link.Identity));
 
-        using var result = candidates.GetEnumerator();
+        using var enumerator = candidates.GetEnumerator();
 
-        if (!result.MoveNext())
+        if (!enumerator.MoveNext())
         {
-            return await link.DoLookupFromModelItemAsync<I>(scope.Parent, avoid).NoSync() is var result3 && result3 is not Exception ? link.Target = (I)result3 : result3;
+            return await link.DoLookupFromModelItemAsync<I>(scope.Parent, avoid).NoSync() is var inParent && inParent is not Exception ? link.Target = (I)inParent : inParent;
         }
 
-        var res = (I)result.Current;
-        if (result.MoveNext())
+        var result = (I)enumerator.Current;
+        if (enumerator.MoveNext())
         {
             return new AmbiguousMatchException($"'{link.Identity}' is ambiguous in the scope of {scope}. " + 
                                                $"Candidates are: {string.Join(", ", candidates.Select(i => i.FullName))}.");
         }
 
-        return link.Target = res;
+        return link.Target = result;
     }
 
     public static Task<I?> LazyTargetAsync<I>(this ShallowLink<I> link, Model model) where I : class, IModelElement =>
