@@ -16,11 +16,11 @@ public static class MemberModelExtensions
     {
         if (member.Parent == null)
             return null!;
-        IComplexModel? ownerBase = member.Owner;
-        if (ownerBase != null)
+        IComplexModel? owner = member.Owner;
+        if (owner != null)
         {
-            (IComplexModel? c, IComplexModel[] d) = await member.Owner!.GetBaseAndMixInModelsAsync().NoSync();
-            foreach (IComplexModel? super in LinqExtensions.Chain(c, d))
+            (IComplexModel? @base, IComplexModel[] mixIns) = await member.Owner!.GetBaseAndMixInModelsAsync().NoSync();
+            foreach (IComplexModel? super in LinqExtensions.Chain(@base, mixIns))
             {
                 if (super != null)
                 {
