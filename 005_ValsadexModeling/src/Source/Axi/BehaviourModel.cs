@@ -6,7 +6,7 @@ using Valsadex.Modeling;
 namespace Valsadex {public sealed class BehaviourModel : SingleChild {
    public static readonly Str Concurrence = "||", Sequence = ";", Choice = "|";
    public static readonly Str[] Operators = {Concurrence, Choice, Sequence};
-   public override string ToString() => $"{Parent}.{"behaviour"}";
+   public override string ToString() => $"{Parent}.{Keywords.properties.behaviour}";
    public abstract class Node : AutoSortedItem {
       public static readonly BehaviourModel.Nil Nil = BehaviourModel.Nil.CreateInstance();}
    public abstract class Branch : Node {
@@ -19,15 +19,15 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
       public Str Condition;
       public Node Iteratee => FindItemsAsync<Node>(".*", 1).Await().GetSingleOrDefault();
       public override IEnumerable<Node> Children => new[] { Iteratee };
-      public override string ToString() => TxStatus + "while" + " " +  
-         Condition + " " + "do";}
+      public override string ToString() => TxStatus + Tokens.@while + " " +  
+         Condition + " " + Tokens.@do;}
    public abstract class Operation : Branch {public Str Operator;}
    public sealed class IndexedExecution : Operation {
       public Str IndexName, IndexSequence;
       public Node IndexedOperand => FindItemsAsync<Node>(".*", 1).Await().GetSingleOrDefault();
       public override IEnumerable<Node> Children => new[] { IndexedOperand };
-      public override string ToString() => TxStatus + "with" + " " + 
-         IndexName + " " + "in" + " " + IndexSequence + " "+ Operator; }
+      public override string ToString() => TxStatus + Tokens.with + " " + 
+         IndexName + " " + Tokens.@in + " " + IndexSequence + " "+ Operator; }
    public sealed class CombinedExecution : Operation {
       List<Link<Node>> operands; public IEnumerable<Link<Node>> Operands => (IEnumerable<Link<Node>>)operands ?? Array.Empty<Link<Node>>();
       public override IEnumerable<Node> Children => Operands.Select(o => o.Target);
@@ -78,10 +78,10 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
             tokens.Add(await ParseToNodeAsync(parent, subexpr, null, entity).NoSync());}
          else tokens.Add(segments[i]);
       for(var i = 0; i < tokens.Count - 3; i++) //Iterations
-         if(tokens[i].Equals("while")) {
-            var j = i + 2; while(j < tokens.Count - 1 && !tokens[j].Equals("do")) j++;
-            if(!tokens[j].Equals("do")) throw new ArgumentException(
-               $"{"do"} expected after '{"while"}' in '{expression}'.");
+         if(tokens[i].Equals(Tokens.@while)) {
+            var j = i + 2; while(j < tokens.Count - 1 && !tokens[j].Equals(Tokens.@do)) j++;
+            if(!tokens[j].Equals(Tokens.@do)) throw new ArgumentException(
+               $"{Tokens.@do} expected after '{Tokens.@while}' in '{expression}'.");
             var model = new IterativeExecution {Condition = new Str(((Str)tokens[i + 1]).Original,
                ((Str)tokens[i + 1]).Start,
                ((Str)tokens[j - 1]).Start + ((Str)tokens[j - 1]).Length - ((Str)tokens[i + 1]).Start),};
@@ -89,16 +89,16 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
             tokens.RemoveAt(++i); tokens.RemoveAt(i);
             while(j-- > i + 1) tokens.RemoveAt(i);}
       for(var i = 0; i < tokens.Count - 5; i++)
-         if(tokens[i].Equals("with")) {
-         var j = i + 2; while(j < tokens.Count - 1 && !tokens[j].Equals("in")) j++;
-         if(!tokens[j].Equals("in")) throw new ArgumentException($"{"in"} expected after '{"with"}' in '{expression}'.");
+         if(tokens[i].Equals(Tokens.with)) {
+         var j = i + 2; while(j < tokens.Count - 1 && !tokens[j].Equals(Tokens.@in)) j++;
+         if(!tokens[j].Equals(Tokens.@in)) throw new ArgumentException($"{Tokens.@in} expected after '{Tokens.with}' in '{expression}'.");
          var k = j + 2; 
          while(k < tokens.Count - 1) {
             if(tokens[k] is Str str && Operators.Contains(str)) break;
             k++;}
          if(tokens[k] is not Str @operator || !Operators.Contains(@operator))
             throw new ArgumentException(
-               $"{Concurrence} {Choice} or {Sequence} expected after {"with"} in '{expression}'.");
+               $"{Concurrence} {Choice} or {Sequence} expected after {Tokens.with} in '{expression}'.");
          var model = new IndexedExecution {
             IndexName = new Str(((Str)tokens[i + 1]).Original, ((Str)tokens[i + 1]).Start,
                ((Str)tokens[j - 1]).Start + ((Str)tokens[j - 1]).Length - ((Str)tokens[i + 1]).Start),
@@ -114,10 +114,10 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
                var j = expr.IndexOf('(');
                if(j < 0) throw new ArgumentException($"Parentheses mismatch in '{expression}'");
                if((entity ?? parent.FindAncestor<EntityModel>()) is EntityModel scope && await scope.FindMemberByNameAsync(expr[..j]).NoSync() is StepModel stepModel) {
-                  var stepLink = new StepExecution {ModelLink = Link.To(stepModel),
+                  var stepExecution = new StepExecution {ModelLink = Link.To(stepModel),
                      Arguments = ((Str)expr[(j + 1)..(expr.Length - 1)])
                   };
-                  tokens[i] = await parent.AddAsync(stepLink).NoSync();
+                  tokens[i] = await parent.AddAsync(stepExecution).NoSync();
                   continue;}}
             tokens[i] = await parent.AddAsync(new ImperativeExecution {Expression = expr}).NoSync();}
       for(int i = tokens.Count - 2; i >= 0; i--) //Indexations
@@ -126,8 +126,8 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
                if(iterative.Iteratee == null && tokens[i+1] is Node content){
                await content.MoveToAsync(iterative).NoSync(); tokens.RemoveAt(i + 1);}break;
             case IndexedExecution indexed: 
-               if(indexed.IndexedOperand == null && tokens[i+1] is Node content2){
-               await content2.MoveToAsync(indexed).NoSync(); tokens.RemoveAt(i + 1);}break;}
+               if(indexed.IndexedOperand == null && tokens[i+1] is Node operand){
+               await operand.MoveToAsync(indexed).NoSync(); tokens.RemoveAt(i + 1);}break;}
       if(tokens.Count > 2)
          foreach(Str op in Operators) 
             for(var i = 1; i < tokens.Count - 1; i++)
@@ -135,12 +135,12 @@ namespace Valsadex {public sealed class BehaviourModel : SingleChild {
                   var node = (Node)tokens[i + 1];
                   if(tokens[i - 1] is CombinedExecution ce && ce.Operator == op)
                      await ce.AppendAsync(node).NoSync();
-                  else {var ce2 = new CombinedExecution {Operator = op};
-                     await parent.AddAsync(ce2).NoSync();//passing through parent, 
+                  else {var combined = new CombinedExecution {Operator = op};
+                     await parent.AddAsync(combined).NoSync();//passing through parent, 
                      //so CombinedExecutions follow StepExecutions for visualization
                      var lastEntered = (Node)tokens[i - 1];
-                     await ce2.AppendAsync(lastEntered).NoSync();
-                     await ce2.AppendAsync(node).NoSync(); tokens[i - 1] = ce2;}                        
+                     await combined.AppendAsync(lastEntered).NoSync();
+                     await combined.AppendAsync(node).NoSync(); tokens[i - 1] = combined;}                        
                   tokens.RemoveAt(i); tokens.RemoveAt(i-- /*same i*/);}
       if(tokens.Count != 1) throw new ArgumentException($"Cannot parse '{expression}'.");
       return (Node)tokens[0];}
