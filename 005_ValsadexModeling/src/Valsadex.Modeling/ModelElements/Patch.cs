@@ -63,19 +63,19 @@ public sealed class Patch : Model
 	{
 		var sites = new HashSet<SiteModel>(); // no duplicates, please
 
-		async Task mr(Model model) // mutual recursion
+		async Task addReferringSitesAsync(Model model) // mutual recursion
 		{
 			foreach(var m in await model.FindReferringModelsAsync().NoSync())
 			{
 				if(m is SiteModel site) sites.Add(site);
-				if(m is not Patch) await mr(m).NoSync(); // There will be no circular dependency issues, but there will be duplicate scans
+				if(m is not Patch) await addReferringSitesAsync(m).NoSync(); // There will be no circular dependency issues, but there will be duplicate scans
 			}
 		}
 
 		foreach(var m in await this.FindReferencedModelsAsync().NoSync())
 		{
 			if(m is SiteModel site) sites.Add(site);
-			if(m is not Patch) await mr(m).NoSync(); // A patch would refer to the entire assembly, that includes the patch itself, there will be no circular dependency issues, but there will be duplicate scans
+			if(m is not Patch) await addReferringSitesAsync(m).NoSync(); // A patch would refer to the entire assembly, that includes the patch itself, there will be no circular dependency issues, but there will be duplicate scans
 		}
 		return sites;
 	}
@@ -128,19 +128,19 @@ public sealed class Patch : Model
 					IModelElement match = null;
 					foreach(var add in Adds)
 					{
-						var diff2 = await DiffAsync(del, add).NoSync();
-						if(!diff2.IsEmpty && diff2.Entries <= entryThreshold)
-							if(match is null || diff2.IsCloserThan(diff))
-								(diff, match) = (diff2, add);
+						var candidate = await DiffAsync(del, add).NoSync();
+						if(!candidate.IsEmpty && candidate.Entries <= entryThreshold)
+							if(match is null || candidate.IsCloserThan(diff))
+								(diff, match) = (candidate, add);
 					}
 					if(match is not null)
 					{
 						var mod = new Modification{Name = del.Name + "_move", Target = del};
-						var matchpa = ((Item)match).Parent;
-						if(matchpa is EntityModel type) 
+						var matchParent = ((Item)match).Parent;
+						if(matchParent is EntityModel type) 
 							mod.MoveToReference = type.FullName; 
 						else 
-							mod.MoveToReference = ((IModelElement)matchpa).FullName;
+							mod.MoveToReference = ((IModelElement)matchParent).FullName;
 						ChildMods.Add(mod);
 						Adds.Remove(match);
 						Dels.Remove(del);
@@ -191,10 +191,10 @@ public sealed class Patch : Model
 			var diff = Diff.Empty; 
 			IModelElement take = null;
 			var itemId = ((Item)((Item)oldChild).ItemType).Identity;
-			var sameTypeTypeElement = await newItem.Transaction.Types.FindAsync<StorableType>(itemId).NoSync();
-			if(sameTypeTypeElement is not null)
+			var newItemType = await newItem.Transaction.Types.FindAsync<StorableType>(itemId).NoSync();
+			if(newItemType is not null)
 			{
-				var newChildren = await newItem.FindItemsAsync(".*", 1, sameTypeTypeElement).NoSync();
+				var newChildren = await newItem.FindItemsAsync(".*", 1, newItemType).NoSync();
 				foreach(IModelElement newChild in newChildren.Except(taken.Cast<Item>()))
 				{
 					if(oldChild is Field ofieldChild && newChild is Field nfieldChild && ofieldChild.SubType != nfieldChild.SubType) continue;
@@ -205,10 +205,10 @@ public sealed class Patch : Model
 					}
 					else
 					{
-						var diff2 = await DiffAsync(oldChild,newChild).NoSync();
-						if(!diff2.IsEmpty && diff2.Entries <= oldChildren.Count / 3) // 3 is a magic number
-							if(take is null || diff2.IsCloserThan(diff))
-								(diff, take) = (diff2, newChild);
+						var candidate = await DiffAsync(oldChild,newChild).NoSync();
+						if(!candidate.IsEmpty && candidate.Entries <= oldChildren.Count / 3) // 3 is a magic number
+							if(take is null || candidate.IsCloserThan(diff))
+								(diff, take) = (candidate, newChild);
 					}
 				}
 			}
