@@ -86,10 +86,10 @@ namespace Valsadex
 
       private static (int lower, int upper) DoParse(Str text)
       {
-         var ln = text.IndexOf('.');
+         var dot = text.IndexOf('.');
          try
          {
-            if (ln < 0)
+            if (dot < 0)
             {
                if (text.Trim() == Unlimited)
                   return (0, Max);
@@ -99,8 +99,8 @@ namespace Valsadex
                   return (b, b);
                }
             }
-            else if (text[ln + 1] == '.')
-               return (ParseBound(new Str(text, 0, ln)), ParseBound(new Str(text, ln + 2)));
+            else if (text[dot + 1] == '.')
+               return (ParseBound(new Str(text, 0, dot)), ParseBound(new Str(text, dot + 2)));
          }
          catch { }
 
@@ -157,12 +157,12 @@ namespace Valsadex
       {
          if (multiplicities is null)
             return Multiplicity.One;
-         var edr = multiplicities.GetEnumerator();
-         if (edr.MoveNext() is false)
+         var enumerator = multiplicities.GetEnumerator();
+         if (enumerator.MoveNext() is false)
             return Multiplicity.One;
-         var current = edr.Current;
-         while (edr.MoveNext())
-            current = current.Combine(edr.Current);
+         var current = enumerator.Current;
+         while (enumerator.MoveNext())
+            current = current.Combine(enumerator.Current);
          return current;
       }
    }
