@@ -642,10 +642,10 @@ public static partial class KeywordsExtensions
     /// <summary>Gets the <see cref="Regex"/> matching any <see cref="Keywords.permissions"/> enumerations separated by the <c>|</c> character..</summary>
     /// <returns>The compiled <see cref="Regex"/>.</returns>
     [GeneratedRegex(@"[_a-zA-Z][_\da-zA-Z]*(\s*\|[_a-zA-Z][_\da-zA-Z]*)*\s*")]
-    private static partial Regex GetenumerationMatcherRegex();
+    private static partial Regex GetEnumerationMatcherRegex();
 
     /// <summary>The compiled <see cref="Regex"/> matching any <see cref="Keywords.permissions"/> enumerations separated by the <c>|</c> character.</summary>
-    private static readonly Regex enumerationMatcher = GetenumerationMatcherRegex();
+    private static readonly Regex enumerationMatcher = GetEnumerationMatcherRegex();
 
     #endregion
 }
