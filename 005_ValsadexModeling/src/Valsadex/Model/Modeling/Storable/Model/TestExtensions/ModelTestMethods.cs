@@ -30,6 +30,6 @@ namespace Valsadex.TestExtensions {
     }
 
     public static string TestDump(this Model model)    
-    =>    DoTestDumpChildren(new StringBuilder().Append(model.ToString()),model, "    ").ToString();
+    =>    DoTestDumpChildren(new StringBuilder().Append(model.ToString()),model, Indentation.First).ToString();
   }
 }
