@@ -41,9 +41,8 @@ public abstract class ValueField<V> : ValueField where V : struct
     {
         if (value is string s)
         {
-            ValueField<V> vf = this;
             bool quoted =
-                vf is DateTimeField || vf is CharacterField || vf is TimeField;
+                this is DateTimeField || this is CharacterField || this is TimeField;
             value = Serializer.Deserialize<V> (quoted ? '"' + s + '"' : s);
             return true;
         }
