@@ -24,7 +24,7 @@ namespace Valsadex
 
         /// <summary>Merges <paramref name="filter"/> into <paramref name="link"/>. Link fields declare no filter members
         /// (<see cref="Filter"/>), so there is nothing to merge and the link is returned as it is.</summary>
-        public Task<object> MergeLinkAsyncAsync(ClassModel model, Link link, FilterMember[] filter) =>
+        public Task<object> MergeLinkAsync(ClassModel model, Link link, FilterMember[] filter) =>
             Task.FromResult<object>(link);
     }
 }

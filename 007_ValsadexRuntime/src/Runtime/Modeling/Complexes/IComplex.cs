@@ -1192,7 +1192,7 @@ public static class IComplexExtensions
   {
     async Task NavigateIssues(LinkField linkField, ICollection<Issue> issues, Link link, FilterMember[] filter)
     {
-      link = (Link)(await linkField.MergeLinkAsyncAsync(linkField.Class, link, filter).NoSync())!;
+      link = (Link)(await linkField.MergeLinkAsync(linkField.Class, link, filter).NoSync())!;
       if (Issues.GetIssues(complex)?.FirstOrDefault(i => i.Item == link.Target && i.Member == nameof(Entity.IsDeleted)) is Issue issue)
         issues.Add(issue);
     }
