@@ -13,9 +13,9 @@ namespace Valsadex
     {
         public override bool ValidateElement(ref object value)
         {
-            if (value is Item u && u.ItemType is EntityModel m && Targets(m))
+            if (value is Item item && item.ItemType is EntityModel m && Targets(m))
             {
-                value = Link.To(u);
+                value = Link.To(item);
                 return true;
             }
 
@@ -159,12 +159,12 @@ namespace Valsadex
         public string FormatSuffix(Item item)
         {
             if (!(
-                (item.ItemType is EntityModel it) &&
-                it != Entity &&
+                (item.ItemType is EntityModel itemType) &&
+                itemType != Entity &&
                 Entity.SelfAndAllDerivedEntities.Count(em => !em.IsAbstract) > 1))
                 return string.Empty;
 
-            return it.CaptionSuffix;
+            return itemType.CaptionSuffix;
         }
 
         public override bool Abstract
