@@ -124,11 +124,11 @@ namespace Valsadex
 		{
 			if (IsCaching)
 			{
-				var firstChild = FirstChild;
-				while (firstChild is not null)
+				var child = FirstChild;
+				while (child is not null)
 				{
-					yield return firstChild;
-					firstChild = firstChild.Sibling;
+					yield return child;
+					child = child.Sibling;
 				}
 			}
 			else
