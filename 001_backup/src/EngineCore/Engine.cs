@@ -101,8 +101,8 @@ public static partial class Engine
     var issues = new List<Issue>();
     foreach (var model in source.Items.FindItems<Model>(".*", depth: 1))
     {
-      Console.Write($"{"    "}{model}");
-      var m = model as Model;
+      Console.Write($"    {model}");
+      var m = model;
       var existingVersion = deployed.FirstOrDefault(m => m.UnversionedName == model.UnversionedName);
       if (existingVersion != null)
       {
@@ -1266,7 +1266,7 @@ public static partial class Engine
 
   private static void Deploy(Transaction destination, Model model)
   {
-    Console.Write($"{"    "}{model} (");
+    Console.Write($"    {model} (");
     if (model is Library library)
       destination.Deploy(library, Issue.Levels.Warning);
     else if (model is SiteModel site)
