@@ -168,8 +168,8 @@ public static partial class Engine
   private static void ValidateTestSiteData()
   {
     InitializeExistingSite(out var moniker);
-    using var Connection = moniker.Connect();
-    using var tx = Connection.CreateTx();
+    using var connection = moniker.Connect();
+    using var tx = connection.CreateTx();
     ValidateData(tx);
   }
 
@@ -239,8 +239,8 @@ public static partial class Engine
       File.OpenText(dataFile).Close();
 
     Console.WriteLine($"Importing data to {site.Name}...");
-    using var Connection = site.Connect();
-    using var destination = Connection.CreateTx();
+    using var connection = site.Connect();
+    using var destination = connection.CreateTx();
     var runner = Runner.CreateDataImporter();
     foreach (var dataFile in dataFiles)
     {
