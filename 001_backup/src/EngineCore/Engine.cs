@@ -1081,8 +1081,8 @@ public static partial class Engine
           complexTypes.Add(complex);
           sb.Append(outer).Append("public ");
           var parent = ((IModelElement)complex.Parent).Name;
-          var rp = complex.FindAncestor<IComplexModel>();
-          if (rp?.Base is IComplexModel b &&
+          var enclosing = complex.FindAncestor<IComplexModel>();
+          if (enclosing?.Base is IComplexModel b &&
             (b.GetAllNested().Any(n => n.Name == complex.Name) || b.AllMembers.Any(m => m.Name == complex.Name)))
             sb.Append("new ");
           if (complex.IsAbstract())
@@ -1119,11 +1119,10 @@ public static partial class Engine
                 sb.Append(inner).Append("public ").Append((@base as EntityModel)?.CollectionName == null ? string.Empty : "new ").Append("const string CollectionName = \"").Append(collectionName).AppendLine("\";");
             }
           }
-          var third = Indentation.Indent(outer);
           foreach (var m in complex.Members.OfType<Field>().Chain(complex.MixInModels.SelectMany(mm => mm.AllFields)))
           {
             if (m.Fallback != null && m.Name == m.Fallback.Name) continue; // this is a fallback
-            var n =
+            var typeName =
               m is TextField ? "string" :
               m is BooleanField ? "bool" :
               m is CharacterField ? "char" :
@@ -1139,21 +1138,21 @@ public static partial class Engine
               m is ClassField c ? c.Class.Qualify(complex) + "?":
               m is EnumField ? "string" :
               throw new UnreachableException();
-            var t = n;
+            var propertyType = typeName;
             if (m.IsList)
-              t = "IList<" + n + ">";
+              propertyType = "IList<" + typeName + ">";
             else if (m.IsMap)
-              t = "IDictionary<" + (m.MapKeyEnum == null ? m.MapKeyName : "string") + ", " + n + ">";
+              propertyType = "IDictionary<" + (m.MapKeyEnum == null ? m.MapKeyName : "string") + ", " + typeName + ">";
             else if (m is not (TextField or LinkField or ClassField or EnumField))
-              t += "?";
+              propertyType += "?";
             sb.Append(inner).AppendLine($"[DebuggerBrowsable(DebuggerBrowsableState.Never)]");
             sb.Append(inner).Append($"public ");
             if (basetype.GetMember(m.Name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Length > 0)
               sb.Append("new ");
-            sb.Append(t).Append(' ').Append(m.Name).AppendLine(" " +
-              "{ get => (" + t + ")GetVal(); set => SetVal(value); }");
+            sb.Append(propertyType).Append(' ').Append(m.Name).AppendLine(" " +
+              "{ get => (" + propertyType + ")GetVal(); set => SetVal(value); }");
           }
-          visitComplex(third, complex);
+          visitComplex(inner, complex);
           sb.Append(outer).AppendLine("}");
         }
         sb.AppendLine("using System;");
@@ -1183,13 +1182,13 @@ public static partial class Engine
           foreach (var reference in model.References)
             sb.Append(third).Append(reference.ResolvedTarget.Qualify(model)).AppendLine(".Init();");
           sb.Append(third).AppendLine("DataExtensions.RegisterComplexTypeMap(complex => complex switch {");
-          foreach (var cs in complexTypes)
+          foreach (var complexType in complexTypes)
           {
             sb.Append(fourth);
-            var n = cs.Qualify();
-            n = n[(model.Name.Length + 1)..];
-            sb.Append(cs is EntityModel ? "EntityModel" : cs is ClassModel ? "ClassModel" : throw new UnreachableException())
-              .Append(" c when c.FullName == ").Append(n).Append(".FullName => typeof(").Append(n).AppendLine("),");
+            var name = complexType.Qualify();
+            name = name[(model.Name.Length + 1)..];
+            sb.Append(complexType is EntityModel ? "EntityModel" : complexType is ClassModel ? "ClassModel" : throw new UnreachableException())
+              .Append(" c when c.FullName == ").Append(name).Append(".FullName => typeof(").Append(name).AppendLine("),");
           }
           sb.Append(fourth).AppendLine("_ => null });");
           sb.Append(second).AppendLine("}");
