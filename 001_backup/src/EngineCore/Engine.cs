@@ -1250,13 +1250,13 @@ public static partial class Engine
       testTx =>
       {
         using var destination = site.Connect();
-        using (var dbqSource = destination.CreateTx())
-          foreach (var deployed in dbqSource.Items.FindItems<Deployment>(".*", 1))
-            DeployReferringModels(deployed.SiteModel);
-        void DeployReferringModels(Model model)
+        using (var siteTx = destination.CreateTx())
+          foreach (var deployed in siteTx.Items.FindItems<Deployment>(".*", 1))
+            DeployWithReferencedModels(deployed.SiteModel);
+        void DeployWithReferencedModels(Model model)
         {
-          foreach (var referringModel in model.ReferencedModels)
-            DeployReferringModels(referringModel);
+          foreach (var referencedModel in model.ReferencedModels)
+            DeployWithReferencedModels(referencedModel);
           Deploy(testTx, model);
         }
       }
