@@ -272,11 +272,11 @@ public static partial class Engine
     var reader = dotFileInfo.OpenText();
     reader.ReadLine();
     reader.ReadLine();
-    var match = reader.ReadLine();
+    var labelLine = reader.ReadLine();
     reader.Close();
-    return match.StartsWith("    compound=true label=" +
+    return labelLine.StartsWith("    compound=true label=" +
         "<<table border=\"0\"><tr><td>Valsadex CLI v") &&
-      match.Contains(DiagramArgs);
+      labelLine.Contains(DiagramArgs);
   }
 
   private static string DiagramArgs =>
@@ -672,8 +672,8 @@ public static partial class Engine
                   fi.Name.EndsWith(".valsadex-site.bin"));
         if (pattern != null)
         {
-          var patternMatchers = new HashSet<string>(dir.EnumerateFiles(pattern, SearchOption.AllDirectories).Select(f => f.FullName));
-          outputFileInfos = outputFileInfos.Where(o => patternMatchers.Contains(o.FullName));
+          var matchingPaths = new HashSet<string>(dir.EnumerateFiles(pattern, SearchOption.AllDirectories).Select(f => f.FullName));
+          outputFileInfos = outputFileInfos.Where(o => matchingPaths.Contains(o.FullName));
         }
         if (!outputFileInfos.Any())
         {
@@ -1370,12 +1370,12 @@ public static partial class Engine
     }
   }
 
-  private static void RollbackToTransaction(uint tx)
+  private static void RollbackToTransaction(uint txId)
   {
     InitializeExistingSite(out var site);
     using var connection = site.Connect();
-    Console.WriteLine($"Rolling back {site} to tx#:{tx}");
-    connection.CreateTx().RollbackToTxAsync(tx).Await();
+    Console.WriteLine($"Rolling back {site} to tx#:{txId}");
+    connection.CreateTx().RollbackToTxAsync(txId).Await();
   }
 
   public static void WriteUsage(string[] args)
@@ -1420,7 +1420,7 @@ public static partial class Engine
   private static readonly string nolabel = Environment.NewLine +
     "   " + noLabelOption + ": do not render a diagram label at the bottom";
 
-  private static (string options, string cmdText) BuildCommand()
+  private static (string options, string cmdText) CommandUsage()
   {
     string options;
     string cmdText;
@@ -1545,7 +1545,7 @@ public static partial class Engine
 
   public static void WriteCommandUsage()
   {
-    var (options, cmdText) = BuildCommand();
+    var (options, cmdText) = CommandUsage();
     Console.WriteLine($"valsadex {Command} {options}");
     Console.WriteLine(" - " + cmdText);
   }
