@@ -1212,9 +1212,9 @@ public static partial class Engine
   private static void SpitDescriptions(Connection cache)
   {
     Console.WriteLine("Spitting Descriptions:");
-    using var destination = cache.CreateTx();
-    var models = destination.Items.FindItems(".*", uint.MaxValue);
-    foreach (var e in models.OfType<IModelElement>().Where(e => e.Declares(Keywords.properties.description)))
+    using var source = cache.CreateTx();
+    var items = source.Items.FindItems(".*", uint.MaxValue);
+    foreach (var e in items.OfType<IModelElement>().Where(e => e.Declares(Keywords.properties.description)))
     {
       var path = e.Name + ".description";
       try
@@ -1309,10 +1309,10 @@ public static partial class Engine
     {
       using var destination = site.Connect();
       {
-        using var sourceTx = destination.CreateTx();
-        deploy.Invoke(sourceTx);
-        if (sourceTx.IsDirty)
-          sourceTx.Commit();
+        using var deployTx = destination.CreateTx();
+        deploy.Invoke(deployTx);
+        if (deployTx.IsDirty)
+          deployTx.Commit();
       }
 
       var runner = Runner.CreateTestRunner(
