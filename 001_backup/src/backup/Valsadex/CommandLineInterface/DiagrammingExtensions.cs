@@ -44,7 +44,7 @@ internal static class DiagrammingStringBuilderExtensions
 																						{	bool	first = true;
 																							sb.Append('(');
 																							foreach (Parameter param in callable.Parameters)
-																							{	  	if (clipFrom != 0 && sb.Length > clipFrom + 48)
+																							{	  	if (clipFrom != 0 && sb.Length > clipFrom + StringBuilderExtensions.ClipMultilinePropertiesTo)
 																										{	sb.Append('…');
 																											break;
 																										}
@@ -163,8 +163,8 @@ internal static class DiagrammingStringBuilderExtensions
 																							//----------------------------
 																							if (link.ImmediateTargets.Count == 1)
 																							{	EntityModel	target = link.ImmediateTargets[0];
-																								var RoleName = target.GetStereotype()!;
-																								if (link.Name != target.Name && link.Name != RoleName?.Name)
+																								var stereotype = target.GetStereotype();
+																								if (link.Name != target.Name && link.Name != stereotype?.Name)
 																								context.Add(link);
 																								if (!string.IsNullOrWhiteSpace(link.MixIn) && link.MixIn != link.Name && link.MixIn != target.MixIn)
 																								{	context.Add(link.Entity!);
