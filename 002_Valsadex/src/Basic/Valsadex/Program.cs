@@ -20,7 +20,7 @@ namespace Valsadex
                 }
                 catch (Exception ex)
                 {
-                    var throwing = ex.TargetSite.Name == nameof(Engine.Dispatch);
+                    var thrownByDispatch = ex.TargetSite.Name == nameof(Engine.Dispatch);
                     while (ex is AggregateException)
                         ex = ex.InnerException;
 
@@ -32,7 +32,7 @@ namespace Valsadex
                         Console.WriteLine(ex.Message);
                     }
 
-                    if (throwing)
+                    if (thrownByDispatch)
                     {
                         Console.WriteLine("Usage:");
                         Engine.WriteCommandUsage();
