@@ -1080,7 +1080,7 @@ public static partial class Engine
         {
           complexTypes.Add(complex);
           sb.Append(outer).Append("public ");
-          var parent = ((IModelElement)complex.Parent).Name;
+          var parentName = ((IModelElement)complex.Parent).Name;
           var enclosing = complex.FindAncestor<IComplexModel>();
           if (enclosing?.Base is IComplexModel b &&
             (b.GetAllNested().Any(n => n.Name == complex.Name) || b.AllMembers.Any(m => m.Name == complex.Name)))
@@ -1110,7 +1110,7 @@ public static partial class Engine
           sb.AppendLine(" {");
           var inner = Indentation.Indent(outer);
           sb.Append(inner).Append("public ").Append(@base == null ? string.Empty : "new ").Append("const string FullName = ")
-            .Append(parent).Append(".FullName + \"\\\\\" + nameof(").Append(complex.Name).AppendLine(");");
+            .Append(parentName).Append(".FullName + \"\\\\\" + nameof(").Append(complex.Name).AppendLine(");");
           if (complex is EntityModel entity && entity.IsMultiple)
           {
             if (entity.CollectionName is string collectionName)
