@@ -101,8 +101,8 @@ public static partial class Engine
     var issues = new List<Issue>();
     foreach (var model in source.Items.FindItems<Model>(".*", depth: 1))
     {
-      Console.Write($"{"    "}{model}");
-      var m = model as Model;
+      Console.Write($"    {model}");
+      var m = model;
       var existingVersion = deployed.FirstOrDefault(m => m.UnversionedName == model.UnversionedName);
       if (existingVersion != null)
       {
@@ -168,8 +168,8 @@ public static partial class Engine
   private static void ValidateTestSiteData()
   {
     InitializeExistingSite(out var moniker);
-    using var Connection = moniker.Connect();
-    using var tx = Connection.CreateTx();
+    using var connection = moniker.Connect();
+    using var tx = connection.CreateTx();
     ValidateData(tx);
   }
 
@@ -239,8 +239,8 @@ public static partial class Engine
       File.OpenText(dataFile).Close();
 
     Console.WriteLine($"Importing data to {site.Name}...");
-    using var Connection = site.Connect();
-    using var destination = Connection.CreateTx();
+    using var connection = site.Connect();
+    using var destination = connection.CreateTx();
     var runner = Runner.CreateDataImporter();
     foreach (var dataFile in dataFiles)
     {
@@ -272,11 +272,11 @@ public static partial class Engine
     var reader = dotFileInfo.OpenText();
     reader.ReadLine();
     reader.ReadLine();
-    var match = reader.ReadLine();
+    var labelLine = reader.ReadLine();
     reader.Close();
-    return match.StartsWith("    compound=true label=" +
+    return labelLine.StartsWith("    compound=true label=" +
         "<<table border=\"0\"><tr><td>Valsadex CLI v") &&
-      match.Contains(DiagramArgs);
+      labelLine.Contains(DiagramArgs);
   }
 
   private static string DiagramArgs =>
@@ -672,8 +672,8 @@ public static partial class Engine
                   fi.Name.EndsWith(".valsadex-site.bin"));
         if (pattern != null)
         {
-          var patternMatchers = new HashSet<string>(dir.EnumerateFiles(pattern, SearchOption.AllDirectories).Select(f => f.FullName));
-          outputFileInfos = outputFileInfos.Where(o => patternMatchers.Contains(o.FullName));
+          var matchingPaths = new HashSet<string>(dir.EnumerateFiles(pattern, SearchOption.AllDirectories).Select(f => f.FullName));
+          outputFileInfos = outputFileInfos.Where(o => matchingPaths.Contains(o.FullName));
         }
         if (!outputFileInfos.Any())
         {
@@ -1080,9 +1080,9 @@ public static partial class Engine
         {
           complexTypes.Add(complex);
           sb.Append(outer).Append("public ");
-          var parent = ((IModelElement)complex.Parent).Name;
-          var rp = complex.FindAncestor<IComplexModel>();
-          if (rp?.Base is IComplexModel b &&
+          var parentName = ((IModelElement)complex.Parent).Name;
+          var enclosing = complex.FindAncestor<IComplexModel>();
+          if (enclosing?.Base is IComplexModel b &&
             (b.GetAllNested().Any(n => n.Name == complex.Name) || b.AllMembers.Any(m => m.Name == complex.Name)))
             sb.Append("new ");
           if (complex.IsAbstract())
@@ -1110,7 +1110,7 @@ public static partial class Engine
           sb.AppendLine(" {");
           var inner = Indentation.Indent(outer);
           sb.Append(inner).Append("public ").Append(@base == null ? string.Empty : "new ").Append("const string FullName = ")
-            .Append(parent).Append(".FullName + \"\\\\\" + nameof(").Append(complex.Name).AppendLine(");");
+            .Append(parentName).Append(".FullName + \"\\\\\" + nameof(").Append(complex.Name).AppendLine(");");
           if (complex is EntityModel entity && entity.IsMultiple)
           {
             if (entity.CollectionName is string collectionName)
@@ -1119,11 +1119,10 @@ public static partial class Engine
                 sb.Append(inner).Append("public ").Append((@base as EntityModel)?.CollectionName == null ? string.Empty : "new ").Append("const string CollectionName = \"").Append(collectionName).AppendLine("\";");
             }
           }
-          var third = Indentation.Indent(outer);
           foreach (var m in complex.Members.OfType<Field>().Chain(complex.MixInModels.SelectMany(mm => mm.AllFields)))
           {
             if (m.Fallback != null && m.Name == m.Fallback.Name) continue; // this is a fallback
-            var n =
+            var typeName =
               m is TextField ? "string" :
               m is BooleanField ? "bool" :
               m is CharacterField ? "char" :
@@ -1139,21 +1138,21 @@ public static partial class Engine
               m is ClassField c ? c.Class.Qualify(complex) + "?":
               m is EnumField ? "string" :
               throw new UnreachableException();
-            var t = n;
+            var propertyType = typeName;
             if (m.IsList)
-              t = "IList<" + n + ">";
+              propertyType = "IList<" + typeName + ">";
             else if (m.IsMap)
-              t = "IDictionary<" + (m.MapKeyEnum == null ? m.MapKeyName : "string") + ", " + n + ">";
+              propertyType = "IDictionary<" + (m.MapKeyEnum == null ? m.MapKeyName : "string") + ", " + typeName + ">";
             else if (m is not (TextField or LinkField or ClassField or EnumField))
-              t += "?";
+              propertyType += "?";
             sb.Append(inner).AppendLine($"[DebuggerBrowsable(DebuggerBrowsableState.Never)]");
             sb.Append(inner).Append($"public ");
             if (basetype.GetMember(m.Name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Length > 0)
               sb.Append("new ");
-            sb.Append(t).Append(' ').Append(m.Name).AppendLine(" " +
-              "{ get => (" + t + ")GetVal(); set => SetVal(value); }");
+            sb.Append(propertyType).Append(' ').Append(m.Name).AppendLine(" " +
+              "{ get => (" + propertyType + ")GetVal(); set => SetVal(value); }");
           }
-          visitComplex(third, complex);
+          visitComplex(inner, complex);
           sb.Append(outer).AppendLine("}");
         }
         sb.AppendLine("using System;");
@@ -1183,13 +1182,13 @@ public static partial class Engine
           foreach (var reference in model.References)
             sb.Append(third).Append(reference.ResolvedTarget.Qualify(model)).AppendLine(".Init();");
           sb.Append(third).AppendLine("DataExtensions.RegisterComplexTypeMap(complex => complex switch {");
-          foreach (var cs in complexTypes)
+          foreach (var complexType in complexTypes)
           {
             sb.Append(fourth);
-            var n = cs.Qualify();
-            n = n[(model.Name.Length + 1)..];
-            sb.Append(cs is EntityModel ? "EntityModel" : cs is ClassModel ? "ClassModel" : throw new UnreachableException())
-              .Append(" c when c.FullName == ").Append(n).Append(".FullName => typeof(").Append(n).AppendLine("),");
+            var name = complexType.Qualify();
+            name = name[(model.Name.Length + 1)..];
+            sb.Append(complexType is EntityModel ? "EntityModel" : complexType is ClassModel ? "ClassModel" : throw new UnreachableException())
+              .Append(" c when c.FullName == ").Append(name).Append(".FullName => typeof(").Append(name).AppendLine("),");
           }
           sb.Append(fourth).AppendLine("_ => null });");
           sb.Append(second).AppendLine("}");
@@ -1213,9 +1212,9 @@ public static partial class Engine
   private static void SpitDescriptions(Connection cache)
   {
     Console.WriteLine("Spitting Descriptions:");
-    using var destination = cache.CreateTx();
-    var models = destination.Items.FindItems(".*", uint.MaxValue);
-    foreach (var e in models.OfType<IModelElement>().Where(e => e.Declares(Keywords.properties.description)))
+    using var source = cache.CreateTx();
+    var items = source.Items.FindItems(".*", uint.MaxValue);
+    foreach (var e in items.OfType<IModelElement>().Where(e => e.Declares(Keywords.properties.description)))
     {
       var path = e.Name + ".description";
       try
@@ -1251,13 +1250,13 @@ public static partial class Engine
       testTx =>
       {
         using var destination = site.Connect();
-        using (var dbqSource = destination.CreateTx())
-          foreach (var deployed in dbqSource.Items.FindItems<Deployment>(".*", 1))
-            DeployReferringModels(deployed.SiteModel);
-        void DeployReferringModels(Model model)
+        using (var siteTx = destination.CreateTx())
+          foreach (var deployed in siteTx.Items.FindItems<Deployment>(".*", 1))
+            DeployWithReferencedModels(deployed.SiteModel);
+        void DeployWithReferencedModels(Model model)
         {
-          foreach (var referringModel in model.ReferencedModels)
-            DeployReferringModels(referringModel);
+          foreach (var referencedModel in model.ReferencedModels)
+            DeployWithReferencedModels(referencedModel);
           Deploy(testTx, model);
         }
       }
@@ -1266,7 +1265,7 @@ public static partial class Engine
 
   private static void Deploy(Transaction destination, Model model)
   {
-    Console.Write($"{"    "}{model} (");
+    Console.Write($"    {model} (");
     if (model is Library library)
       destination.Deploy(library, Issue.Levels.Warning);
     else if (model is SiteModel site)
@@ -1310,10 +1309,10 @@ public static partial class Engine
     {
       using var destination = site.Connect();
       {
-        using var sourceTx = destination.CreateTx();
-        deploy.Invoke(sourceTx);
-        if (sourceTx.IsDirty)
-          sourceTx.Commit();
+        using var deployTx = destination.CreateTx();
+        deploy.Invoke(deployTx);
+        if (deployTx.IsDirty)
+          deployTx.Commit();
       }
 
       var runner = Runner.CreateTestRunner(
@@ -1371,12 +1370,12 @@ public static partial class Engine
     }
   }
 
-  private static void RollbackToTransaction(uint tx)
+  private static void RollbackToTransaction(uint txId)
   {
     InitializeExistingSite(out var site);
     using var connection = site.Connect();
-    Console.WriteLine($"Rolling back {site} to tx#:{tx}");
-    connection.CreateTx().RollbackToTxAsync(tx).Await();
+    Console.WriteLine($"Rolling back {site} to tx#:{txId}");
+    connection.CreateTx().RollbackToTxAsync(txId).Await();
   }
 
   public static void WriteUsage(string[] args)
@@ -1421,7 +1420,7 @@ public static partial class Engine
   private static readonly string nolabel = Environment.NewLine +
     "   " + noLabelOption + ": do not render a diagram label at the bottom";
 
-  private static (string options, string cmdText) BuildCommand()
+  private static (string options, string cmdText) CommandUsage()
   {
     string options;
     string cmdText;
@@ -1546,7 +1545,7 @@ public static partial class Engine
 
   public static void WriteCommandUsage()
   {
-    var (options, cmdText) = BuildCommand();
+    var (options, cmdText) = CommandUsage();
     Console.WriteLine($"valsadex {Command} {options}");
     Console.WriteLine(" - " + cmdText);
   }
