@@ -702,24 +702,24 @@ public static partial class ExpressionEngine
             var promotion = new Promotion { primitive = primitive };
             object? result = (func, primitive) switch
             {
-                (ListFuncs.sum, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32A).Aggregate(0, (a, b) => checked(a + b)),
-                (ListFuncs.sum, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimalA).Sum(),
-                (ListFuncs.sum, Keywords.primitives.real) => values.Select(promotion.PromoteDoubleA).Sum(),
-                (ListFuncs.min, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32B).Min(),
-                (ListFuncs.min, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimalB).Min(),
-                (ListFuncs.min, Keywords.primitives.real) => values.Select(promotion.PromoteDoubleB).Min(),
-                (ListFuncs.min, Keywords.primitives.date) => values.Select(promotion.PromoteDateOnlyB).Min(),
-                (ListFuncs.min, Keywords.primitives.datetime) => values.Select(promotion.PromoteDateTimeOffsetB).Min(),
-                (ListFuncs.min, Keywords.primitives.time) => values.Select(promotion.PromoteTimeSpanB).Min(),
-                (ListFuncs.max, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32C).Max(),
-                (ListFuncs.max, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimalC).Max(),
-                (ListFuncs.max, Keywords.primitives.real) => values.Select(promotion.PromoteDoubleC).Max(),
-                (ListFuncs.max, Keywords.primitives.date) => values.Select(promotion.PromoteDateOnlyC).Max(),
-                (ListFuncs.max, Keywords.primitives.datetime) => values.Select(promotion.PromoteDateTimeOffsetC).Max(),
-                (ListFuncs.max, Keywords.primitives.time) => values.Select(promotion.PromoteTimeSpanC).Max(),
-                (ListFuncs.avg, Keywords.primitives.integer) => Arithmetic(CharOps.div, values.Select(promotion.PromoteInt32D).Sum(), values.Count, cursor),
-                (ListFuncs.avg, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimalD).Average(),
-                (ListFuncs.avg, Keywords.primitives.real) => values.Select(promotion.PromoteDoubleD).Average(),
+                (ListFuncs.sum, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32).Aggregate(0, (a, b) => checked(a + b)),
+                (ListFuncs.sum, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimal).Sum(),
+                (ListFuncs.sum, Keywords.primitives.real) => values.Select(promotion.PromoteDouble).Sum(),
+                (ListFuncs.min, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32).Min(),
+                (ListFuncs.min, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimal).Min(),
+                (ListFuncs.min, Keywords.primitives.real) => values.Select(promotion.PromoteDouble).Min(),
+                (ListFuncs.min, Keywords.primitives.date) => values.Select(promotion.PromoteDateOnly).Min(),
+                (ListFuncs.min, Keywords.primitives.datetime) => values.Select(promotion.PromoteDateTimeOffset).Min(),
+                (ListFuncs.min, Keywords.primitives.time) => values.Select(promotion.PromoteTimeSpan).Min(),
+                (ListFuncs.max, Keywords.primitives.integer) => values.Select(promotion.PromoteInt32).Max(),
+                (ListFuncs.max, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimal).Max(),
+                (ListFuncs.max, Keywords.primitives.real) => values.Select(promotion.PromoteDouble).Max(),
+                (ListFuncs.max, Keywords.primitives.date) => values.Select(promotion.PromoteDateOnly).Max(),
+                (ListFuncs.max, Keywords.primitives.datetime) => values.Select(promotion.PromoteDateTimeOffset).Max(),
+                (ListFuncs.max, Keywords.primitives.time) => values.Select(promotion.PromoteTimeSpan).Max(),
+                (ListFuncs.avg, Keywords.primitives.integer) => Arithmetic(CharOps.div, values.Select(promotion.PromoteInt32).Sum(), values.Count, cursor),
+                (ListFuncs.avg, Keywords.primitives.@decimal) => values.Select(promotion.PromoteDecimal).Average(),
+                (ListFuncs.avg, Keywords.primitives.real) => values.Select(promotion.PromoteDouble).Average(),
                 (ListFuncs.stdev, Keywords.primitives.integer or Keywords.primitives.@decimal or Keywords.primitives.real) =>
                     values.Count < 2 ? null : StandardDeviation(values.Select(v => Convert.ToDouble(v)).ToList()),
                 (ListFuncs.median, Keywords.primitives.integer or Keywords.primitives.@decimal or Keywords.primitives.real) =>
@@ -800,7 +800,7 @@ public static partial class ExpressionEngine
             switch (promotion.primitive)
             {
                 case Keywords.primitives.integer:
-                    int i = promotion.PromoteInt32A(x!), j = promotion.PromoteInt32A(y!);
+                    int i = promotion.PromoteInt32(x!), j = promotion.PromoteInt32(y!);
                     return op switch
                     {
                         CharOps.plus => checked(i + j),
@@ -812,7 +812,7 @@ public static partial class ExpressionEngine
                             : (double)i / j
                     };
                 case Keywords.primitives.@decimal:
-                    decimal m = promotion.PromoteDecimalA(x!), n = promotion.PromoteDecimalA(y!);
+                    decimal m = promotion.PromoteDecimal(x!), n = promotion.PromoteDecimal(y!);
                     return op switch
                     {
                         CharOps.plus => m + n,
@@ -821,7 +821,7 @@ public static partial class ExpressionEngine
                         _ => n == 0 ? throw cursor.Error<DivideByZeroException>($"Division of {m} by zero") : m / n
                     };
                 default:
-                    double d = promotion.PromoteDoubleA(x!), e = promotion.PromoteDoubleA(y!);
+                    double d = promotion.PromoteDouble(x!), e = promotion.PromoteDouble(y!);
                     return op switch
                     {
                         CharOps.plus => d + e,

@@ -119,27 +119,12 @@ public static partial class ExpressionEngine
     {
         public Keywords.primitives primitive;
 
-        internal int PromoteInt32A(object n) => (int)primitive.Promote(n)!;
-        internal decimal PromoteDecimalA(object d) => (decimal)primitive.Promote(d)!;
-        internal double PromoteDoubleA(object d) => (double)primitive.Promote(d)!;
-
-        internal int PromoteInt32B(object n) => (int)primitive.Promote(n)!;
-        internal decimal PromoteDecimalB(object d) => (decimal)primitive.Promote(d)!;
-        internal double PromoteDoubleB(object d) => (double)primitive.Promote(d)!;
-        internal DateOnly PromoteDateOnlyB(object d) => (DateOnly)primitive.Promote(d)!;
-        internal DateTimeOffset PromoteDateTimeOffsetB(object d) => (DateTimeOffset)primitive.Promote(d)!;
-        internal TimeSpan PromoteTimeSpanB(object d) => (TimeSpan)primitive.Promote(d)!;
-
-        internal int PromoteInt32C(object n) => (int)primitive.Promote(n)!;
-        internal decimal PromoteDecimalC(object d) => (decimal)primitive.Promote(d)!;
-        internal double PromoteDoubleC(object d) => (double)primitive.Promote(d)!;
-        internal DateOnly PromoteDateOnlyC(object d) => (DateOnly)primitive.Promote(d)!;
-        internal DateTimeOffset PromoteDateTimeOffsetC(object d) => (DateTimeOffset)primitive.Promote(d)!;
-        internal TimeSpan PromoteTimeSpanC(object d) => (TimeSpan)primitive.Promote(d)!;
-
-        internal int PromoteInt32D(object n) => (int)primitive.Promote(n)!;
-        internal decimal PromoteDecimalD(object d) => (decimal)primitive.Promote(d)!;
-        internal double PromoteDoubleD(object d) => (double)primitive.Promote(d)!;
+        internal int PromoteInt32(object n) => (int)primitive.Promote(n)!;
+        internal decimal PromoteDecimal(object d) => (decimal)primitive.Promote(d)!;
+        internal double PromoteDouble(object d) => (double)primitive.Promote(d)!;
+        internal DateOnly PromoteDateOnly(object d) => (DateOnly)primitive.Promote(d)!;
+        internal DateTimeOffset PromoteDateTimeOffset(object d) => (DateTimeOffset)primitive.Promote(d)!;
+        internal TimeSpan PromoteTimeSpan(object d) => (TimeSpan)primitive.Promote(d)!;
     }
 
     private sealed partial class FunctionCall
