@@ -25,10 +25,10 @@ public static partial class ExpressionEngine
         internal bool IsNamedAncestorArea(Area a) =>
             a.AreaModel.Name == token || a.AreaModel.FullName.EndsWith($"\\{token}");
 
-        internal void ResolveField(IComplex ipo, Field f)
+        internal void ResolveField(IComplex owner, Field f)
         {
             if (complex != null || @field is not null) throw null!;
-            evaluation.context.value = (complex = ipo).GetValue(@field = f, AdjustedRequest(evaluation.context.request, ipo.FindOwningEntity()));
+            evaluation.context.value = (complex = owner).GetValue(@field = f, AdjustedRequest(evaluation.context.request, owner.FindOwningEntity()));
         }
     }
 
@@ -59,19 +59,19 @@ public static partial class ExpressionEngine
             Transaction? txnInLoop = null;
             foreach (object? next in enumerable)
             {
-                object? f = next is Link link
+                object? element = next is Link link
                     ? await ((LinkBase)link).LazyTargetAsync(txnInLoop ??= resolution.evaluation.context.AsEnteredTransaction()).NoSync()
                     : next;
-                IComplex? ipo = f as IComplex;
-                Observation.Request? sr = ipo != null && request != null
-                    ? await request.AggregateAsync(ipo.FindOwningEntity()).NoSync()
+                IComplex? complex = element as IComplex;
+                Observation.Request? aggregated = complex != null && request != null
+                    ? await request.AggregateAsync(complex.FindOwningEntity()).NoSync()
                     : null;
-                if (request != null && sr == null && ipo != null) continue;
+                if (request != null && aggregated == null && complex != null) continue;
                 object? v = argument.IsNullOrEmpty
-                    ? f
-                    : await EvaluateAsync(f, argument, resolution.evaluation.context.context, resolution.evaluation.context.scope, sr, null).NoSync();
+                    ? element
+                    : await EvaluateAsync(element, argument, resolution.evaluation.context.context, resolution.evaluation.context.scope, aggregated, null).NoSync();
                 object? numeric = AsNumericOrTime(v);
-                if (numeric == null) throw resolution.evaluation.Error<ArgumentException>($"Non-numeric value, '{v}', for {f}");
+                if (numeric == null) throw resolution.evaluation.Error<ArgumentException>($"Non-numeric value, '{v}', for {element}");
                 v = numeric;
                 if (v is Nil) continue;
                 primitive = primitive.CombineWithValue(v);
