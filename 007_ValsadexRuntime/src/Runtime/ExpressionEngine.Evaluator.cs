@@ -116,7 +116,7 @@ public static partial class ExpressionEngine
     /// <summary>
     /// The arguments and parameter names of <see cref="EvaluateArgumentsAsync"/>, named in its errors.
     /// </summary>
-    internal struct ED
+    internal struct ArgumentBinding
     {
         public Str arguments;
         public string[] parameterNames;

@@ -29,8 +29,8 @@ public static partial class ExpressionEngine
         return false;
     }
 
-    internal static ArgumentException Error(string message, ref ED I)
-        => new($"{message} in '{I.arguments}' for parameters: ({I.parameterNames.Join()})");
+    internal static ArgumentException Error(string message, ref ArgumentBinding binding)
+        => new($"{message} in '{binding.arguments}' for parameters: ({binding.parameterNames.Join()})");
 
     private static (IComplex? Callee, Function? Func, IComplexModel? Caller) FindCustomFunc
         (this object? value, Str function, IComplexFront? context, IComplexModel? caller, bool implicitContext = false)

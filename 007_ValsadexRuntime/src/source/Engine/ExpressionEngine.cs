@@ -376,9 +376,9 @@ public static partial class ExpressionEngine
       ScanModes.IncludeEscapes,
       splitters: [',']
     ).ToArray();
-    var ed = new ED { arguments = arguments, parameterNames = parameterNames };
+    var binding = new ArgumentBinding { arguments = arguments, parameterNames = parameterNames };
     if (items.Length > parameterNames.Length)
-      return (Error("Too many arguments", ref ed), null);
+      return (Error("Too many arguments", ref binding), null);
     int pos = 0;
     var names = parameterNames.ToList();
     var values = new object?[parameterNames.Length];
@@ -386,10 +386,10 @@ public static partial class ExpressionEngine
     {
       var (name, tail) = item;
       if (pos < 0 && tail.IsNull)
-        return (Error("Cannot use unnamed arguments after named ones", ref ed), null);
+        return (Error("Cannot use unnamed arguments after named ones", ref binding), null);
       var index = tail.IsNull ? pos : names.IndexOf((string)name);
       if (index < 0)
-        return (Error($"'{name}' is an invalid parameter name", ref ed), null);
+        return (Error($"'{name}' is an invalid parameter name", ref binding), null);
       var arg = tail.IsNull ? name : tail;
       try
       {
@@ -397,7 +397,7 @@ public static partial class ExpressionEngine
       }
       catch (Exception ex)
       {
-        return (Error($"Failed to evaluate '{arg}' for '{names[index]}': {ex.Message}", ref ed), null);
+        return (Error($"Failed to evaluate '{arg}' for '{names[index]}': {ex.Message}", ref binding), null);
       }
       pos = tail.IsNull ? pos + 1 : -1;
     }
