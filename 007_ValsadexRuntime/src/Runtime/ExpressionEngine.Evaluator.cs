@@ -97,7 +97,7 @@ public static partial class ExpressionEngine
     /// <summary>
     /// An invocation in an expression: the function name and its raw argument text.
     /// </summary>
-    internal struct Inv(Str function, Str argument)
+    internal struct Invocation(Str function, Str argument)
     {
         public Str function = function;
         public Str argument = argument;
@@ -595,7 +595,7 @@ public static partial class ExpressionEngine
                 argument = argument, function = name,
                 resolution = new TokenResolution { complex = receiver as IComplex ?? context.context?.Owner, token = name, evaluation = cursor }
             };
-            var invocation = new Inv(name, argument);
+            var invocation = new Invocation(name, argument);
             if (!@implicit)
             {
                 if (IsEnumerable(receiver!, out var enumerable))

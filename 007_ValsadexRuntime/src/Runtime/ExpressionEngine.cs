@@ -84,7 +84,7 @@ public static partial class ExpressionEngine
         throw cursor.Error<ArgumentOutOfRangeException>($"'{index}'(={n}) out of range for '{indexableExpression}'");
     }
 
-    static async Task<object?> NumberFunc(object? v, Inv func, Func<int, object?> nFunc, Func<double, object?> realFunc,
+    static async Task<object?> NumberFunc(object? v, Invocation func, Func<int, object?> nFunc, Func<double, object?> realFunc,
         Func<decimal, object?> decFunc, Cursor cursor)
     {
         object? argument = await EvaluateAsync(v, func.argument, cursor.context.context, cursor.context.scope,
@@ -99,7 +99,7 @@ public static partial class ExpressionEngine
         };
     }
 
-    static async Task<object?> MathFunc(object? v, Inv func, System.Reflection.MethodInfo? mathFunc, Cursor cursor)
+    static async Task<object?> MathFunc(object? v, Invocation func, System.Reflection.MethodInfo? mathFunc, Cursor cursor)
     {
         object? argument = await EvaluateAsync(v, func.argument, cursor.context.context, cursor.context.scope,
             null, null).NoSync();
@@ -111,7 +111,7 @@ public static partial class ExpressionEngine
         return mathFunc!.Invoke(null, new object[] { arg });
     }
 
-    static async Task<object?> TextFunc(object? v, Inv func, TextFuncs textFunc, Cursor cursor)
+    static async Task<object?> TextFunc(object? v, Invocation func, TextFuncs textFunc, Cursor cursor)
     {
         // main
         object? num = null, pattern = null, replacement = null;
@@ -218,7 +218,7 @@ public static partial class ExpressionEngine
         return v;
     }
 
-    static async Task<object?> DateTimeFunc(object? v, Inv func, DateTimeFuncs dtoFunc, Cursor cursor)
+    static async Task<object?> DateTimeFunc(object? v, Invocation func, DateTimeFuncs dtoFunc, Cursor cursor)
     {
         // main
         int num = 0; string? formatArgument = null; TimeSpan offset = default;
