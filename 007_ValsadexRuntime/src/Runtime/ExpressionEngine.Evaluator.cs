@@ -175,7 +175,7 @@ public static partial class ExpressionEngine
                 catch (FormatException e)
                 {
                     context.components = [.. components, new Str(expression, from, expression.Length - from)];
-                    cursor.i = components.Count;
+                    cursor.position = components.Count;
                     throw cursor.Error<ArgumentException>(e.Message);
                 }
                 tokens.Add(new Str(expression, start, p - start));
@@ -189,7 +189,7 @@ public static partial class ExpressionEngine
             var op = await ParseAsync(1, true).NoSync();
             if (next < tokens.Count)
             {
-                cursor.i = next;
+                cursor.position = next;
                 throw cursor.Error<ArgumentException>($"Unexpected '{tokens[next]}'");
             }
             return op;
@@ -285,7 +285,7 @@ public static partial class ExpressionEngine
         {
             if (next >= tokens.Count)
                 throw cursor.Error<ArgumentException>("Missing operand");
-            cursor.i = next;
+            cursor.position = next;
             return tokens[next++];
         }
 
@@ -311,7 +311,7 @@ public static partial class ExpressionEngine
             while (IsInfixOperator(Peek()) && Precedence(Peek()) == level)
             {
                 var op = AsOperator(Take())!;
-                var position = cursor.i;
+                var position = cursor.position;
                 switch (op)
                 {
                     case InfixOps.and or InfixOps.or or InfixOps.@else:
@@ -334,7 +334,7 @@ public static partial class ExpressionEngine
                         var operand = await ParseAsync(level + 1, evaluate).NoSync();
                         if (evaluate)
                         {
-                            cursor.i = position;
+                            cursor.position = position;
                             left = Apply(op, left, operand);
                         }
                         break;

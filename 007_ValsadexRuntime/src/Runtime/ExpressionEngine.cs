@@ -60,7 +60,7 @@ public static partial class ExpressionEngine
 
     sealed class Cursor
     {
-        public int i;
+        public int position;
         public Context context = null!;
 
         internal ArgumentException EvalException(object func, object? target) =>
@@ -68,8 +68,8 @@ public static partial class ExpressionEngine
 
         internal E Error<E>(string message) where E : Exception
         {
-            string location = $"'{string.Join("", context.components.Take(i + 1))}'" +
-                (i < context.components.Length - 1 ? $" of '{context.expression}'" : string.Empty) +
+            string location = $"'{string.Join("", context.components.Take(position + 1))}'" +
+                (position < context.components.Length - 1 ? $" of '{context.expression}'" : string.Empty) +
                 (string.IsNullOrEmpty(context.original?.ToString()) ? string.Empty : $" on {context.original}");
             var text = message.EndsWith(location) ? message : message + " in " + location;
             return (E)(typeof(E) == typeof(ArgumentOutOfRangeException) ? new ArgumentOutOfRangeException(null, text) : Activator.CreateInstance(typeof(E), text)!);

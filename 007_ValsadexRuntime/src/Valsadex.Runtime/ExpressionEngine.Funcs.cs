@@ -135,8 +135,8 @@ namespace Valsadex
                             throw cursor.Error<ArgumentException>("Not a valid case expression");
                         var caseLeft = await EvaluateAsync(complex, argsCase[0], cursor.context.context, cursor.context.scope, cursor.context.request).NoSync();
                         var conds = new (Str, Str)[argsCase.Length - 1];
-                        for (cursor.i = 0; cursor.i < argsCase.Length - 1; cursor.i++)
-                            conds[cursor.i] = argsCase[cursor.i + 1].Separate(':');
+                        for (cursor.position = 0; cursor.position < argsCase.Length - 1; cursor.position++)
+                            conds[cursor.position] = argsCase[cursor.position + 1].Separate(':');
                         bool matched = false;
                         foreach (var (guard, outcome) in conds)
                         {
