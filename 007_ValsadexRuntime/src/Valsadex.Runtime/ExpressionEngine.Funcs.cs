@@ -95,16 +95,13 @@ namespace Valsadex
                             throw cursor.Error<ArgumentException>($"Invalid arguments ({argMin},{argMax})");
 
                     case Funcs.floor:
-                        object? valueFloor = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Floor(d), d => Math.Floor(d), cursor).NoSync();
-                        return valueFloor;
+                        return await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Floor(d), d => Math.Floor(d), cursor).NoSync();
 
                     case Funcs.ceiling:
-                        object? valueCeiling = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Ceiling(d), d => Math.Ceiling(d), cursor).NoSync();
-                        return valueCeiling;
+                        return await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Ceiling(d), d => Math.Ceiling(d), cursor).NoSync();
 
                     case Funcs.round:
-                        object? valueRound = await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Round(d), d => Math.Round(d), cursor).NoSync();
-                        return valueRound;
+                        return await NumberFunc(complex, new(func.ToString(), token.argument), n => n, d => Math.Round(d), d => Math.Round(d), cursor).NoSync();
 
                     case Funcs.min:
                     case Funcs.max:
@@ -319,8 +316,8 @@ namespace Valsadex
                     case Funcs.set:
                         if (complex is IComplex complexSetter)
                         {
-                            var fms = await EvaluateNameValuePairsAsync(complexSetter, token.argument, cursor.context.context, cursor.context.scope).NoSync();
-                            complexSetter.SetValues(fms);
+                            var members = await EvaluateNameValuePairsAsync(complexSetter, token.argument, cursor.context.context, cursor.context.scope).NoSync();
+                            complexSetter.SetValues(members);
                             return complexSetter;
                         }
                         break;
