@@ -94,11 +94,11 @@ public static partial class ExpressionEngine
    value is int intValue ? -intValue :
    value is decimal decimalValue ? -decimalValue :
    value is double doubleValue ? -doubleValue :
-   value is Str str ? negateAsNumeric(str.ToString()) :
-   value is string s ? negateAsNumeric(s) :
+   value is Str str ? NegateAsNumericFromString(str.ToString()) :
+   value is string s ? NegateAsNumericFromString(s) :
    value is null ? Nil.Instance :
    null;
-  static object? negateAsNumeric(string s) =>
+  static object? NegateAsNumericFromString(string s) =>
     int.TryParse(
       s, CultureInfo.InvariantCulture, out var intValue
     ) ? -intValue :
