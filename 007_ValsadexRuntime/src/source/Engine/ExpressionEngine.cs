@@ -357,7 +357,7 @@ public static partial class ExpressionEngine
     }
   }
   public static IComplexModel? AsCaller(object? target) =>
-    target is IComplexModel innie ? innie :
+    target is IComplexModel model ? model :
     target is IComplex complex ? complex.ComplexModel :
     target is Ownership ownership ? ownership.Owner.ComplexModel :
     null;
@@ -406,12 +406,12 @@ public static partial class ExpressionEngine
 
   public static bool AreEqual(object? a, object? b) =>
     a is Item ? ReferenceEquals(a, b) :
-    a is Instance innie1 ? (
-      b is Instance diddle &&
-      innie1.Values.All(kvp => AreEqual(kvp.Value, diddle[kvp.Key]))
+    a is Instance instance ? (
+      b is Instance other &&
+      instance.Values.All(kvp => AreEqual(kvp.Value, other[kvp.Key]))
     ) :
     a is Link link ? (
-      b is Link diddy && link == diddy
+      b is Link otherLink && link == otherLink
     ) :
     Compare(a, b) == 0;
   public static async Task EvaluateAndWriteArgumentsAsync(
