@@ -244,7 +244,7 @@ public static partial class ExpressionEngine
     => Format((long)number, lead, unit);
   public static string Format(this long number, string? lead = null, string? unit = null)
   {
-    var (place, pf, p) =
+    var (decimals, prefix, divisor) =
       number < 1000 ? (0, '\0', 1m) :
       number < 10_000 ? (2, 'k', 1000m) :
       number < 100_000 ? (1, 'k', 1000m) :
@@ -262,8 +262,8 @@ public static partial class ExpressionEngine
       number < 100_000_000_000_000_000 ? (1, 'P', 1000_000_000_000_000m) :
       number < 1000_000_000_000_000_000 ? (0, 'P', 1000_000_000_000_000m) :
       (2, 'E', 1000_000_000_000_000_000m);
-    var p1 = pf == '\0' ? "" : pf.ToString();
-    return string.Format($"{lead}{{0:n{place}}} {p1}{unit}", number / p);
+    var prefixText = prefix == '\0' ? "" : prefix.ToString();
+    return string.Format($"{lead}{{0:n{decimals}}} {prefixText}{unit}", number / divisor);
   }
   // As Complex Expression Evaluator
   public static Task<bool> IsTrueAsync(
