@@ -137,13 +137,13 @@ public static class IComplexExtensions
         return false;
     }
     var transaction = entity?.Transaction ?? Transaction.Current;
-    if (await Do(complex, transaction, refreshed ??= new()).NoSync())
+    if (await ExecuteOnRefreshAsync(complex, transaction, refreshed ??= new()).NoSync())
       anyOnRefreshExecuted = true;
 
     // When complex is an entity, refresh the loaded entities that descend from it or link to it, stopping at already refreshed ones.
     if (complex is Entity e1)
       foreach (var e2 in transaction.GetLoadedItems<Entity>(e2 => e1.IsAnscestor(uint.MaxValue, e2) || e2.Links.Any(link => link.LinksTo(e1))))
-        if (await Do(e2, transaction, refreshed).NoSync())
+        if (await ExecuteOnRefreshAsync(e2, transaction, refreshed).NoSync())
           anyOnRefreshExecuted = true;
     return anyOnRefreshExecuted;
   }
@@ -162,35 +162,35 @@ public static class IComplexExtensions
         yield return item;
   }
 
-  internal static async Task<bool> Do(IComplex c, Transaction tx, HashSet<IComplex> r)
+  internal static async Task<bool> ExecuteOnRefreshAsync(IComplex complex, Transaction tx, HashSet<IComplex> refreshed)
   {
-    if (!r.Add(c))
+    if (!refreshed.Add(complex))
       return false;
 
     // Execute the tree node and annexes.
     var anyExecuted = false;
-    if ((bool)c.ComplexModel.OnRefresh)
+    if ((bool)complex.ComplexModel.OnRefresh)
     {
-      await ExecutionEngine.ActAsync(c, c.ComplexModel.OnRefresh, null, new()).NoSync();
+      await ExecutionEngine.ActAsync(complex, complex.ComplexModel.OnRefresh, null, new()).NoSync();
       anyExecuted = true;
     }
-    foreach (var f in c.ComplexModel.AllFields)
+    foreach (var f in complex.ComplexModel.AllFields)
     {
       if (f is ClassField)
       {
         // Instance fields are annexes
-        var (v, _) = await c.GetValueAsync(f).NoSync();
-        if (v is not Instance ann)
+        var (v, _) = await complex.GetValueAsync(f).NoSync();
+        if (v is not Instance annex)
           continue;
-        if (!await Do(ann, tx, r).NoSync())
+        if (!await ExecuteOnRefreshAsync(annex, tx, refreshed).NoSync())
           continue;
         anyExecuted = true;
       }
       else if (f is LinkField)
       {
-        var (v, _) = await c.GetValueAsync(f).NoSync();
+        var (v, _) = await complex.GetValueAsync(f).NoSync();
         if ((v as Link)?.Target is Entity linkedEntity && linkedEntity.Transaction == tx)
-          if (await Do(linkedEntity, tx, r).NoSync())
+          if (await ExecuteOnRefreshAsync(linkedEntity, tx, refreshed).NoSync())
             anyExecuted = true;
       }
     }
