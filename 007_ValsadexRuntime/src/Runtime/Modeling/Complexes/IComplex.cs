@@ -680,9 +680,9 @@ public static class IComplexExtensions
               current = valueToSet;
 
             // Notify the value set.
-            if (complex.FindOwningEntity() is not Entity eo)
+            if (complex.FindOwningEntity() is not Entity owningEntity)
               break;
-            await eo.NotifyValueSetAsync(complex, fieldToTry, oldValue, valueToSet).NoSync();
+            await owningEntity.NotifyValueSetAsync(complex, fieldToTry, oldValue, valueToSet).NoSync();
             break; // stop at the first invariant-fulfilling value that we can set
           }
           else
@@ -801,9 +801,9 @@ public static class IComplexExtensions
   #region Filters
   public static bool IsMatch(this IComplex complex, params FilterMember[] values)
   {
-    var ie = complex.ComplexModel;
+    var model = complex.ComplexModel;
     foreach (var (name, _, value) in values)
-      if (ie.FindMemberByName(ie, name) is Field field)
+      if (model.FindMemberByName(model, name) is Field field)
       {
         var fieldValue = complex.SafeGet(field);
         bool result;
@@ -823,10 +823,10 @@ public static class IComplexExtensions
 
   public static void SetValues(this IComplex complex, params FilterMember[] values)
   {
-    var ie = complex.ComplexModel;
+    var model = complex.ComplexModel;
     foreach (var (name, _, value) in values)
     {
-      var field = ie.GetField(name);
+      var field = model.GetField(name);
       if ((bool)field.Expression && field.Propagation is null) // can't solve for value
         throw new ArgumentException($"Cannot set {name} on {complex}");
       complex.SetValueInternal(field, value);
@@ -835,10 +835,10 @@ public static class IComplexExtensions
 
   public static void InitValues(this IComplex complex, params FilterMember[] values)
   {
-    var ie = complex.ComplexModel;
+    var model = complex.ComplexModel;
     foreach (var (name, _, value) in values)
     {
-      var field = ie.GetField(name);
+      var field = model.GetField(name);
       if (!(bool)field.Expression)
         complex.InitializeValue(field, value);
     }
@@ -1207,7 +1207,7 @@ public static class IComplexExtensions
 
     // Collect field uniqueness issues for the field that matches the identity constraint.
     if ((bool)complex.ComplexModel.Identity && complex.ComplexModel.Identity.ContainsField(field.Name) &&
-        await complex.GetFieldUniquenessFailureAsync() is Issue fir && fir.Member == field.Name)
+        await complex.GetFieldUniquenessFailureAsync() is Issue uniquenessFailure && uniquenessFailure.Member == field.Name)
       issues.Add(new($"""The {complex.ComplexModel} must be key-wise {complex.ComplexModel.Identity}, so this value duplicates that of another link member defined in a meta-model intersecting this one.""", Severity.Error));
 
     // Collect link issues about the linked target.
