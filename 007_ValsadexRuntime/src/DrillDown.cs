@@ -45,13 +45,13 @@ namespace Valsadex.UI
 					if (columns == null)
 					{
 						var list = new List<Column>();
-						void od(Anchor anchor)
+						void AddColumns(Anchor anchor)
 						{
 							foreach (var dim in anchor.Dimensions)
 							{
 								if (dim is Anchor nested)
 								{
-									od(nested);
+									AddColumns(nested);
 								}
 								else
 								{
@@ -65,14 +65,14 @@ namespace Valsadex.UI
 							}
 							foreach (var inc in anchor.Inclusions!)
 							{
-								od(inc);
+								AddColumns(inc);
 							}
 							foreach (var agg in anchor.Aggregates!)
 							{
-								od(agg);
+								AddColumns(agg);
 							}
 						}
-						od(root);
+						AddColumns(root);
 						columns = list;
 					}
 					return columns;
@@ -119,14 +119,14 @@ namespace Valsadex.UI
 				top = top.Parent;
 			}
 			skipLinks.Add(top.Entity!);
-			if (top.Entity is Association al)
+			if (top.Entity is Association association)
 			{
-				foreach (var end in al.AssociationModel!.AllEnds)
+				foreach (var end in association.AssociationModel!.AllEnds)
 				{
-					if (al.Values!.TryGetValue(end.Name, out var value)
+					if (association.Values!.TryGetValue(end.Name, out var value)
 						&& value is Link link
 						&& !link.IsNull
-						&& await link.LazyTargetAsync(al.Transaction).NoSync() is Entity instance)
+						&& await link.LazyTargetAsync(association.Transaction).NoSync() is Entity instance)
 					{
 						skipLinks.Add(instance);
 					}
@@ -316,25 +316,25 @@ namespace Valsadex.UI
 								if ((await association.SafeGetAsync(me.otherEnd, null).NoSync()).Item1 is Entity sourceEntity
 									&& !skipLinks.Any(l => l.Handle.Value == sourceEntity.Handle.Value))
 								{
-									DimensionAssociate? daa = null;
+									DimensionAssociate? associate = null;
 									foreach (var sibling in anchor.SiblingsAndUp)
 									{
-										if (daa != null)
+										if (associate != null)
 										{
 											break;
 										}
-										daa = (DimensionAssociate?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionAssociate da && da.OtherEnd.UltimateFallback == me.otherEnd.UltimateFallback && da.MyEnd.UltimateFallback == me.myEnd.UltimateFallback && da.Association!.FindCommonBase(me.model) != null);
+										associate = (DimensionAssociate?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionAssociate da && da.OtherEnd.UltimateFallback == me.otherEnd.UltimateFallback && da.MyEnd.UltimateFallback == me.myEnd.UltimateFallback && da.Association!.FindCommonBase(me.model) != null);
 									}
-									if (daa == null)
+									if (associate == null)
 									{
-										daa = new DimensionAssociate { Anchor = anchor, OtherEnd = me.otherEnd, MyEnd = me.myEnd };
+										associate = new DimensionAssociate { Anchor = anchor, OtherEnd = me.otherEnd, MyEnd = me.myEnd };
 									}
 									else
 									{
-										daa.OtherEnd = me.otherEnd;
+										associate.OtherEnd = me.otherEnd;
 									}
-									row[daa] = sourceEntity;
-									await AddDimensionsAsync(daa, sourceEntity, row, skipLinks).NoSync();
+									row[associate] = sourceEntity;
+									await AddDimensionsAsync(associate, sourceEntity, row, skipLinks).NoSync();
 								}
 							}
 						}
@@ -353,25 +353,25 @@ namespace Valsadex.UI
 					{
 						continue;
 					}
-					DimensionLinkee? dlnk = null;
+					DimensionLinkee? linkee = null;
 					foreach (var sibling in anchor.SiblingsAndUp)
 					{
-						if (dlnk != null)
+						if (linkee != null)
 						{
 							break;
 						}
-						dlnk = (DimensionLinkee?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionLinkee dl && dl.Link.UltimateFallback == lf.UltimateFallback);
+						linkee = (DimensionLinkee?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionLinkee dl && dl.Link.UltimateFallback == lf.UltimateFallback);
 					}
-					if (dlnk == null)
+					if (linkee == null)
 					{
-						dlnk = new DimensionLinkee { Anchor = anchor, Link = lf };
+						linkee = new DimensionLinkee { Anchor = anchor, Link = lf };
 					}
 					else
 					{
-						dlnk.Link = lf;
+						linkee.Link = lf;
 					}
-					row[dlnk] = instance;
-					await this.AddDimensionsAsync(dlnk, instance, row, skipLinks).NoSync();
+					row[linkee] = instance;
+					await this.AddDimensionsAsync(linkee, instance, row, skipLinks).NoSync();
 				}
 				else if ((field is INumberField or TextField or GuidField) && field.Name != (complex.ComplexModel as EntityModel)?.IdentityFieldName)
 				{
@@ -390,24 +390,24 @@ namespace Valsadex.UI
 					if (complex.Values!.TryGetValue(field.Name, out var value))
 					{
 						var path = complex.GetClassPath().Chain(new[] { field }).ToArray();
-						DimensionFact? ffact = null;
+						DimensionFact? dimensionFact = null;
 						foreach (var sibling in anchor.SiblingsAndUp)
 						{
-							if (ffact != null)
+							if (dimensionFact != null)
 							{
 								break;
 							}
-							ffact = (DimensionFact?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionFact df && FieldExtensions.FindCommonBase(df.Path, path) != null);
+							dimensionFact = (DimensionFact?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionFact df && FieldExtensions.FindCommonBase(df.Path, path) != null);
 						}
-						if (ffact == null)
+						if (dimensionFact == null)
 						{
-							ffact = new DimensionFact { Anchor = anchor, Path = path };
+							dimensionFact = new DimensionFact { Anchor = anchor, Path = path };
 						}
 						else
 						{
-							ffact.Path = path;
+							dimensionFact.Path = path;
 						}
-						row[ffact] = value;
+						row[dimensionFact] = value;
 					}
 				}
 			}
