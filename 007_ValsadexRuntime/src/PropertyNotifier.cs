@@ -11,20 +11,20 @@ public abstract class PropertyNotifier: INotifyPropertyChanging, INotifyProperty
    public event PropertyChangingEventHandler PropertyChanging;
 
    protected internal void NotifyChanging(params string[] propertyNames){
-      var dlg = PropertyChanging;
-      if(dlg!=null){
-	 if(propertyNames!=null && propertyNames.Any()) foreach(var name in propertyNames) dlg(this, new PropertyChangingEventArgs(name));
-	 else dlg(this, new PropertyChangingEventArgs(null));
+      var handler = PropertyChanging;
+      if(handler!=null){
+	 if(propertyNames!=null && propertyNames.Any()) foreach(var name in propertyNames) handler(this, new PropertyChangingEventArgs(name));
+	 else handler(this, new PropertyChangingEventArgs(null));
       }
    }
 
    public event PropertyChangedEventHandler PropertyChanged;
 
    protected internal void NotifyChanged(params string[] propertyNames){
-      var dlg = PropertyChanged;
-      if(dlg!=null){
-	 if(propertyNames!=null && propertyNames.Any()) foreach(var name in propertyNames) dlg(this, new PropertyChangedEventArgs(name));
-	 else dlg(this, new PropertyChangedEventArgs(null));
+      var handler = PropertyChanged;
+      if(handler!=null){
+	 if(propertyNames!=null && propertyNames.Any()) foreach(var name in propertyNames) handler(this, new PropertyChangedEventArgs(name));
+	 else handler(this, new PropertyChangedEventArgs(null));
       }
    }
 
