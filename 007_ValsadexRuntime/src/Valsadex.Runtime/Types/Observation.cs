@@ -325,7 +325,7 @@ public partial class Observation
 
 	public string ValuesAsString
 		=> (values?.Select( kv => $"{string.Join( '.', kv.Key.Select( f => f.Name ) )}:{ExpressionEngine.FormatValue( kv.Value )}" ))
-		.Chain( namedValues?.Select( kv => $"{kv.Key}{nu( kv.Value )}" ) )
+		.Chain( namedValues?.Select( kv => $"{kv.Key}{FormatNamedValue( kv.Value )}" ) )
 		.Join( ';' );
 
 	private void CollectValue( IComplex complex, Field field, object value )
@@ -410,7 +410,7 @@ public partial class Observation
 		return aggregations!.GetSingle( a => a.Entity == entity );
 	}
 
-	internal static string nu( object value )
+	internal static string FormatNamedValue( object value )
 		=> value is IEnumerable<Entity> collection
 		? $"[{collection.Count()}]"
 		: value is Entity
