@@ -341,8 +341,7 @@ public partial class Observation
 		if (path.Any( f => f.IsHidden ))
 			return;
 
-		var refVals = values ??= new Dictionary<Field[], object>( PathEqualityComparer.Instance );
-		refVals[path] = value;
+		(values ??= new Dictionary<Field[], object>( PathEqualityComparer.Instance ))[path] = value;
 	}
 
 	private void CollectNamedValue( Str identifier, object value )

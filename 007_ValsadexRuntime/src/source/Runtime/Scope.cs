@@ -22,8 +22,7 @@ public class Scope
 
     public string? DumpValues(string delimiter)
     {
-        Dictionary<string, object>? values = this.namedValues;
-        return values?.Where(kv => kv.Key != BaseExpression).Select(kv => $"{kv.Key}: {kv.Value.FormatValue()} ({kv.Value.FormatTypeName()})").Join(delimiter);
+        return namedValues?.Where(kv => kv.Key != BaseExpression).Select(kv => $"{kv.Key}: {kv.Value.FormatValue()} ({kv.Value.FormatTypeName()})").Join(delimiter);
     }
 
     public Scope AddBaseExpressionGetter(Func<(IComplexModel, Str)> getter)
