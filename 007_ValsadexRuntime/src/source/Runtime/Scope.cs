@@ -8,13 +8,13 @@ namespace Valsadex;
 
 public class Scope
 {
-    private Scope? ml;
+    private Scope? outer;
     private readonly Dictionary<string, object> namedValues;
     private const string BaseExpression = "@base";
 
     public Scope(Scope? outer)
     {
-        ml = outer;
+        this.outer = outer;
         namedValues = new();
     }
 
@@ -57,7 +57,7 @@ public class Scope
     public bool TryGetNamedValue(string name, out object value)
     {
         if (!namedValues.TryGetValue(name, out value))
-            return ml?.TryGetNamedValue(name, out value) ?? false;
+            return outer?.TryGetNamedValue(name, out value) ?? false;
         return true;
     }
 
