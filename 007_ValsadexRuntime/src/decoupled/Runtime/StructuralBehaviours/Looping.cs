@@ -18,7 +18,7 @@ namespace Valsadex
 
         protected internal override async Task<bool> OnAdvanceAsync(Scope scope)
         {
-            var c = (await (this as Item).FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
+            var c = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
             if (c != null)
                 return c.IsInProgress && await c.AdvanceAsync(scope).NoSync();
 
@@ -33,7 +33,7 @@ namespace Valsadex
 
         protected internal override async Task<bool> OnChildAdvancedAsync(Orchestrating child, Scope scope)
         {
-            var c = (await (this as Item).FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
+            var c = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
             if (c != null)
                 return await Entity.Behaviour.AdvanceAsync(scope).NoSync();
 

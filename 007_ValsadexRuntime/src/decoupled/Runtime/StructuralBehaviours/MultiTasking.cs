@@ -9,7 +9,7 @@ namespace Valsadex
         {
             get
             {
-                var children = (this as Item).FindItemsAsync<Orchestrating>().Await().ToArray();
+                var children = FindItemsAsync<Orchestrating>().Await().ToArray();
                 if (children.All(c => c.State == States.Completed))
                     return States.Completed;
                 if (children.Any(c => c.State == States.Failed))
@@ -22,7 +22,7 @@ namespace Valsadex
 
         protected internal override async Task<bool> OnAdvanceAsync(Scope scope)
         {
-            var children = (await (this as Item).FindItemsAsync<Orchestrating>().NoSync()).ToArray();
+            var children = (await FindItemsAsync<Orchestrating>().NoSync()).ToArray();
 
             if (children.All(c => c.State == States.Completed)) {
                 if (!IsDeleted)
