@@ -18,9 +18,9 @@ namespace Valsadex
 
         protected internal override async Task<bool> OnAdvanceAsync(Scope scope)
         {
-            var c = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
-            if (c != null)
-                return c.IsInProgress && await c.AdvanceAsync(scope).NoSync();
+            var iteration = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
+            if (iteration != null)
+                return iteration.IsInProgress && await iteration.AdvanceAsync(scope).NoSync();
 
             if (await ExpressionEngine.IsTrueAsync(Behaviour, Node.Condition, new Scope()).NoSync()) {
                 var iterator = await Valsadex.Behaviour.InstantiateAsync(this, Node.Iteratee, scope).NoSync();
@@ -33,8 +33,8 @@ namespace Valsadex
 
         protected internal override async Task<bool> OnChildAdvancedAsync(Orchestrating child, Scope scope)
         {
-            var c = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
-            if (c != null)
+            var iteration = (await FindItemsAsync<Orchestrating>().NoSync()).GetSingleOrDefault();
+            if (iteration != null)
                 return await Entity.Behaviour.AdvanceAsync(scope).NoSync();
 
             if (await ExpressionEngine.IsTrueAsync(Behaviour, Node.Condition, new Scope()).NoSync()) {
