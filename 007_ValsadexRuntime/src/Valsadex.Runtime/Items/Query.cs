@@ -32,11 +32,11 @@ public readonly struct Query
     async Task<object> ExecuteAsync(Item owner, bool reverse = false, uint? count = null)
     {
         var resolution = await ExpressionEngine.EvaluateAsync(owner, model.Entities, null, new()).NoSync();
-        var ems = resolution is IEnumerable<EntityModel> e ? e :
+        var models = resolution is IEnumerable<EntityModel> e ? e :
                   resolution is EntityModel em ? new[] { em } : Array.Empty<EntityModel>();
         var items = new List<Item>();
         foreach (Item item in await owner.FindItemsAsync(depth: model.Depth).NoSync())
-            if (ems.Any(p => p is AnyModel || item.ItemType == p))
+            if (models.Any(p => p is AnyModel || item.ItemType == p))
             {
                 if (model.Filter)
                 {
