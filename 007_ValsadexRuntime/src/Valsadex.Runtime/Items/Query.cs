@@ -56,13 +56,12 @@ public readonly struct Query
 
         if (model.Descending ^ reverse) result = result.Reverse();
 
-        resolution = count switch
+        return count switch
         {
             null => result,
             0 => false,
             1 => result.FirstOrDefault(),
             _ => result.Take((int)count.Value)
         };
-        return resolution;
     }
 }

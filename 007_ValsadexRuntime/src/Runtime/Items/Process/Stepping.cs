@@ -115,8 +115,7 @@ public partial class Stepping : Orchestrating<BehaviourModel.StepExecution>
             case StepStages.Waiting:
                 if (Entry == null && Model.Entry)
                 {
-                    var r = await EvaluateAsync(Model.Entry.Body).NoSync();
-                    this["entry"] = r;
+                    this["entry"] = await EvaluateAsync(Model.Entry.Body).NoSync();
                     entryUpdated = true;
                 }
                 if (Entry != null && DateTimeOffset.Now < Entry.Value) return entryUpdated;
