@@ -25,19 +25,19 @@ namespace Valsadex {
         }
         
         [Serializer.Exclude]
-        private Ownership? os;
+        private Ownership? ownership;
 
         public Ownership? Ownership {
-            get => os;
-            internal set => os = value;
+            get => ownership;
+            internal set => ownership = value;
         }
 
         [Serializer.Exclude]
-        private bool s;
+        private bool isSynthesized;
 
         public bool IsSynthesized {
-            get { return s; }
-            set { s = value; }
+            get { return isSynthesized; }
+            set { isSynthesized = value; }
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Valsadex {
         public void Realize() {
             if (!IsSynthesized)
                 return;
-            s = false;
+            isSynthesized = false;
             if (Ownership != null) {
                 Ownership.Value.SetValue(this);
                 Ownership.Value.Owner?.Realize();
