@@ -41,7 +41,7 @@ public static class DataExtensions
 		IComplexModel complex, string name,
 		object target, Str args, IComplexFront context, Scope scope, Observation.Request request )
 	{
-		// EXP-1 Only builtin methods for now
+		// Only builtin methods for now
 		var mi = complex.MapComplexToType().GetMethod( BuiltInPrefix + name + AsyncPostfix );
 		if( mi == null )
 			return default;
