@@ -42,25 +42,25 @@ public static class DataExtensions
 		object target, Str args, IComplexFront context, Scope scope, Observation.Request request )
 	{
 		// Only builtin methods for now
-		var mi = complex.MapComplexToType().GetMethod( BuiltInPrefix + name + AsyncPostfix );
-		if( mi == null )
+		var method = complex.MapComplexToType().GetMethod( BuiltInPrefix + name + AsyncPostfix );
+		if( method == null )
 			return default;
 
 		// Collect argument values
-		var ( e, values ) = await ExpressionEngine.EvaluateArgumentsAsync( target, args, context, scope, request, mi.GetParameters().Select( pi => pi.Name ).ToArray() )
+		var ( error, values ) = await ExpressionEngine.EvaluateArgumentsAsync( target, args, context, scope, request, method.GetParameters().Select( pi => pi.Name ).ToArray() )
 			.NoSync();
-		return (e != null) ? default : (mi, values);
+		return (error != null) ? default : (method, values);
 	}
 
 	public static async Task<bool> ExecuteBuiltInActionAsync( this IComplex complex, string action,
 		Str args, IComplexFront context, Scope scope )
 	{
-		var ( mi, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex.ComplexModel, action, complex, args, context, scope, null )
+		var ( method, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex.ComplexModel, action, complex, args, context, scope, null )
 			.NoSync();
-		if( mi != null )
+		if( method != null )
 		{
 			// Invoke c# built-in action
-			await ( (Task)mi.Invoke( complex, values ) ).NoSync();
+			await ( (Task)method.Invoke( complex, values ) ).NoSync();
 			return true;
 		}
 		return false;
@@ -69,12 +69,12 @@ public static class DataExtensions
 	public static async Task<(bool, object)> CallBuiltInFunctionAsync( this IComplex complex, string function,
 		Str args, IComplexFront context, Scope scope, Observation.Request request = null )
 	{
-		var ( mi, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex.ComplexModel, function, complex, args, context, scope, request )
+		var ( method, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex.ComplexModel, function, complex, args, context, scope, request )
 			.NoSync();
-		if( mi != null )
+		if( method != null )
 		{
 			// Invoke c# built-in function
-			var value = await ( (Task<object>)mi.Invoke( complex, values ) ).NoSync();
+			var value = await ( (Task<object>)method.Invoke( complex, values ) ).NoSync();
 			return (true, value);
 		}
 		return default;
@@ -83,12 +83,12 @@ public static class DataExtensions
 	public static async Task<(bool, object)> CallBuiltInStaticFunctionAsync( this IComplexModel complex, string function,
 		Str args, IComplexFront context, Scope scope, Observation.Request request = null )
 	{
-		var ( mi, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex, function, null, args, context, scope, request )
+		var ( method, values ) = await GetBuiltInMethodAndParameterValuesAsync( complex, function, null, args, context, scope, request )
 			.NoSync();
-		if( mi != null )
+		if( method != null )
 		{
 			// Invoke c# built-in function
-			var value = await ( (Task<object>)mi.Invoke( complex, values ) ).NoSync();
+			var value = await ( (Task<object>)method.Invoke( complex, values ) ).NoSync();
 			return (true, value);
 		}
 		return default;
