@@ -185,13 +185,13 @@ namespace Valsadex
                 if (axis.IsMultiple)
                 {
                     owning = true;
-                    yield return (UInt32)((this.SafeGet(axis.Name) as Item)?.Handle.Value ?? default);
+                    yield return (this.SafeGet(axis.Name) as Item)?.Handle.Value ?? default;
                 }
             }
 
             if (!owning)
             {
-                yield return (UInt32)((this.SafeGet(AssociationModel.AllEnds.First().Name) as Item)?.Handle.Value ?? default);
+                yield return (this.SafeGet(AssociationModel.AllEnds.First().Name) as Item)?.Handle.Value ?? default;
             }
         }
 
