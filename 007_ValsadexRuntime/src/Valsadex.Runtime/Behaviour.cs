@@ -62,9 +62,9 @@ namespace Valsadex
 
                     return await parent.AddAsync(new Looping { Node = iter, Index = index }, false).NoSync();
 
-                case BehaviourModel.IndexedExecution spann:
+                case BehaviourModel.IndexedExecution indexed:
 
-                    return await parent.AddAsync(new Spanning { Node = spann, Index = index }, false).NoSync();
+                    return await parent.AddAsync(new Spanning { Node = indexed, Index = index }, false).NoSync();
 
                 case BehaviourModel.CombinedExecution comb:
 
