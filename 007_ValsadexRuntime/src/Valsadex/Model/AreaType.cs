@@ -32,7 +32,7 @@ public class AreaType : ContainerType, IEquatable<AreaType>
     if (base.PrintMembers(builder))
       builder.Append(", ");
     builder.Append("Model = ");
-    builder.Append((object) this.Model);
+    builder.Append(this.Model);
     return true;
   }
 
@@ -43,7 +43,7 @@ public class AreaType : ContainerType, IEquatable<AreaType>
 
   public static bool operator ==(AreaType left, AreaType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -63,7 +63,7 @@ public class AreaType : ContainerType, IEquatable<AreaType>
 
   public virtual bool Equals(AreaType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ContainerType) other) && EqualityComparer<ModelType>.Default.Equals(model, other.model);
+    return object.ReferenceEquals(this, other) || base.Equals(other) && EqualityComparer<ModelType>.Default.Equals(model, other.model);
   }
 
   public override AreaType Clone()
@@ -71,7 +71,7 @@ public class AreaType : ContainerType, IEquatable<AreaType>
     return new AreaType(this);
   }
 
-  protected AreaType(AreaType original) : base((ContainerType) original)
+  protected AreaType(AreaType original) : base(original)
   {
     model = original.model;
   }

@@ -33,7 +33,7 @@ public class AssociationType : EntityType, IEquatable<AssociationType>
 
   public static bool operator ==(AssociationType left, AssociationType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,7 +53,7 @@ public class AssociationType : EntityType, IEquatable<AssociationType>
 
   public virtual bool Equals(AssociationType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((EntityType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public override AssociationType Clone()
@@ -61,7 +61,7 @@ public class AssociationType : EntityType, IEquatable<AssociationType>
     return new AssociationType(this);
   }
 
-  protected AssociationType(AssociationType original) : base((EntityType) original)
+  protected AssociationType(AssociationType original) : base(original)
   {
   }
 

@@ -33,7 +33,7 @@ public class ClassType : ComplexType, IEquatable<ClassType>
 
   public static bool operator ==(ClassType left, ClassType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,7 +53,7 @@ public class ClassType : ComplexType, IEquatable<ClassType>
 
   public virtual bool Equals(ClassType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ComplexType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public override ClassType Clone()
@@ -61,7 +61,7 @@ public class ClassType : ComplexType, IEquatable<ClassType>
     return new ClassType(this);
   }
 
-  protected ClassType(ClassType original) : base((ComplexType) original)
+  protected ClassType(ClassType original) : base(original)
   {
   }
 

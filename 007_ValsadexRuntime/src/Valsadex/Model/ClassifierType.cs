@@ -33,7 +33,7 @@ public abstract class ClassifierType : ElementType, IEquatable<ClassifierType>
 
   public static bool operator ==(ClassifierType left, ClassifierType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,12 +53,12 @@ public abstract class ClassifierType : ElementType, IEquatable<ClassifierType>
 
   public virtual bool Equals(ClassifierType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ElementType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public abstract override ClassifierType Clone();
 
-  protected ClassifierType(ClassifierType original) : base((ElementType) original)
+  protected ClassifierType(ClassifierType original) : base(original)
   {
   }
 

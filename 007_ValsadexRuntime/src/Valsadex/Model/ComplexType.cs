@@ -33,7 +33,7 @@ public abstract class ComplexType : ClassifierType, IEquatable<ComplexType>
 
   public static bool operator ==(ComplexType left, ComplexType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,12 +53,12 @@ public abstract class ComplexType : ClassifierType, IEquatable<ComplexType>
 
   public virtual bool Equals(ComplexType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ClassifierType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public abstract override ComplexType Clone();
 
-  protected ComplexType(ComplexType original) : base((ClassifierType) original)
+  protected ComplexType(ComplexType original) : base(original)
   {
   }
 

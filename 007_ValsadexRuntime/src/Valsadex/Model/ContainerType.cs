@@ -33,7 +33,7 @@ public class ContainerType : EntityType, IEquatable<ContainerType>
 
   public static bool operator ==(ContainerType left, ContainerType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,7 +53,7 @@ public class ContainerType : EntityType, IEquatable<ContainerType>
 
   public virtual bool Equals(ContainerType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((EntityType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public override ContainerType Clone()
@@ -61,7 +61,7 @@ public class ContainerType : EntityType, IEquatable<ContainerType>
     return new ContainerType(this);
   }
 
-  protected ContainerType(ContainerType original) : base((EntityType) original)
+  protected ContainerType(ContainerType original) : base(original)
   {
   }
 

@@ -38,9 +38,9 @@ public abstract class ElementType : IEquatable<ElementType>
   {
     RuntimeHelpers.EnsureSufficientExecutionStack();
     builder.Append("Name = ");
-    builder.Append((object) Name);
+    builder.Append(Name);
     builder.Append(", Parent = ");
-    builder.Append((object) Parent);
+    builder.Append(Parent);
     return true;
   }
 
@@ -51,7 +51,7 @@ public abstract class ElementType : IEquatable<ElementType>
 
   public static bool operator ==(ElementType left, ElementType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -66,7 +66,7 @@ public abstract class ElementType : IEquatable<ElementType>
 
   public virtual bool Equals(ElementType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || (object) other != null && this.EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(name, other.name) && EqualityComparer<ElementType>.Default.Equals(parent, other.parent);
+    return object.ReferenceEquals(this, other) || (object) other != null && this.EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(name, other.name) && EqualityComparer<ElementType>.Default.Equals(parent, other.parent);
   }
 
   protected ElementType(ElementType original)

@@ -33,7 +33,7 @@ public class EntityType : ComplexType, IEquatable<EntityType>
 
   public static bool operator ==(EntityType left, EntityType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -53,7 +53,7 @@ public class EntityType : ComplexType, IEquatable<EntityType>
 
   public virtual bool Equals(EntityType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ComplexType) other);
+    return object.ReferenceEquals(this, other) || base.Equals(other);
   }
 
   public override EntityType Clone()
@@ -61,7 +61,7 @@ public class EntityType : ComplexType, IEquatable<EntityType>
     return new EntityType(this);
   }
 
-  protected EntityType(EntityType original) : base((ComplexType) original)
+  protected EntityType(EntityType original) : base(original)
   {
   }
 

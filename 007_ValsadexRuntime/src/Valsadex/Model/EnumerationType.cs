@@ -32,7 +32,7 @@ public class EnumerationType : ClassifierType, IEquatable<EnumerationType>
     if (base.PrintMembers(builder))
       builder.Append(", ");
     builder.Append("Options = ");
-    builder.Append((object) Options);
+    builder.Append(Options);
     return true;
   }
 
@@ -43,7 +43,7 @@ public class EnumerationType : ClassifierType, IEquatable<EnumerationType>
 
   public static bool operator ==(EnumerationType left, EnumerationType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -63,7 +63,7 @@ public class EnumerationType : ClassifierType, IEquatable<EnumerationType>
 
   public virtual bool Equals(EnumerationType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ClassifierType) other) && EqualityComparer<string[]>.Default.Equals(options, other.options);
+    return object.ReferenceEquals(this, other) || base.Equals(other) && EqualityComparer<string[]>.Default.Equals(options, other.options);
   }
 
   public override EnumerationType Clone()
@@ -71,7 +71,7 @@ public class EnumerationType : ClassifierType, IEquatable<EnumerationType>
     return new EnumerationType(this);
   }
 
-  protected EnumerationType(EnumerationType original) : base((ClassifierType) original)
+  protected EnumerationType(EnumerationType original) : base(original)
   {
     options = original.options;
   }

@@ -32,7 +32,7 @@ public class FilterType : MemberType, IEquatable<FilterType>
     if (base.PrintMembers(builder))
       builder.Append(", ");
     builder.Append("Entity = ");
-    builder.Append((object) this.Entity);
+    builder.Append(this.Entity);
     return true;
   }
 
@@ -43,7 +43,7 @@ public class FilterType : MemberType, IEquatable<FilterType>
 
   public static bool operator ==(FilterType left, FilterType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -63,7 +63,7 @@ public class FilterType : MemberType, IEquatable<FilterType>
 
   public virtual bool Equals(FilterType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((MemberType) other) && EqualityComparer<EntityType>.Default.Equals(entity, other.entity);
+    return object.ReferenceEquals(this, other) || base.Equals(other) && EqualityComparer<EntityType>.Default.Equals(entity, other.entity);
   }
 
   public override FilterType Clone()
@@ -71,7 +71,7 @@ public class FilterType : MemberType, IEquatable<FilterType>
     return new FilterType(this);
   }
 
-  protected FilterType(FilterType original) : base((MemberType) original)
+  protected FilterType(FilterType original) : base(original)
   {
     entity = original.entity;
   }

@@ -38,7 +38,7 @@ public abstract class ModelType : ElementType, IEquatable<ModelType>
     if (base.PrintMembers(builder))
       builder.Append(", ");
     builder.Append("Location = ");
-    builder.Append((object) Location);
+    builder.Append(Location);
     builder.Append(", Version = ");
     builder.Append(Version.ToString());
     return true;
@@ -51,7 +51,7 @@ public abstract class ModelType : ElementType, IEquatable<ModelType>
 
   public static bool operator ==(ModelType left, ModelType right)
   {
-    return object.ReferenceEquals((object) left, (object) right) || (object) left != null && left.Equals(right);
+    return object.ReferenceEquals(left, right) || (object) left != null && left.Equals(right);
   }
 
   public override int GetHashCode()
@@ -71,10 +71,10 @@ public abstract class ModelType : ElementType, IEquatable<ModelType>
 
   public virtual bool Equals(ModelType other)
   {
-    return object.ReferenceEquals((object) this, (object) other) || base.Equals((ElementType) other) && EqualityComparer<string>.Default.Equals(location, other.location) && EqualityComparer<SemanticVersion>.Default.Equals(version, other.version);
+    return object.ReferenceEquals(this, other) || base.Equals(other) && EqualityComparer<string>.Default.Equals(location, other.location) && EqualityComparer<SemanticVersion>.Default.Equals(version, other.version);
   }
 
-  protected ModelType(ModelType original) : base((ElementType) original)
+  protected ModelType(ModelType original) : base(original)
   {
     location = original.location;
     version = original.version;
