@@ -43,11 +43,11 @@ namespace Valsadex {
 			var indent4 = indent3.Indent();
 			var indent5 = indent4.Indent();
 
-			using (var c = await moniker.ConnectAsync().NoSync()) {
-				using (var tx = await c.CreateTransactionAsync().NoSync()) {
+			using (var connection = await moniker.ConnectAsync().NoSync()) {
+				using (var tx = await connection.CreateTransactionAsync().NoSync()) {
 					
-					var dps = await tx.Items.FindItemsAsync<Deployment>().NoSync();
-					foreach (var d in dps) {
+					var deployments = await tx.Items.FindItemsAsync<Deployment>().NoSync();
+					foreach (var d in deployments) {
 						sb.AppendLine($"{Tokens.constructs.dataset} {d.SiteModel.Name}");
 						sb.AppendLine($"{indent1}{Tokens.attributes.deployment}: {d.Identity}");
 
@@ -114,14 +114,14 @@ namespace Valsadex {
 										sb.Append($"{indent2}{Tokens.attributes.template}: ");
 										if (tabularizedFields.Any()) {
 											var firstField = true;
-											foreach (var cm in tabularizedFields) {
+											foreach (var tabularizedField in tabularizedFields) {
 												if (firstField) {
 													firstField = false;
 												}
 												else {
 													sb.Append(';');
 												}
-												await AppendFieldListingAsync(cm).NoSync();
+												await AppendFieldListingAsync(tabularizedField).NoSync();
 											}
 											sb.AppendLine();
 										}
@@ -148,14 +148,14 @@ namespace Valsadex {
 									if (tabularizedFields.Any()) {
 										if (em.IdentifiesByHandle) { sb.Append(';'); }
 										var firstField = true;
-										foreach (var cm in tabularizedFields) {
+										foreach (var tabularizedField in tabularizedFields) {
 											if (firstField) {
 												firstField = false;
 											}
 											else {
 												sb.Append(';');
 											}
-											await AppendFieldValueAsync(e, cm).NoSync();
+											await AppendFieldValueAsync(e, tabularizedField).NoSync();
 										}
 										sb.AppendLine();
 									}
@@ -163,8 +163,8 @@ namespace Valsadex {
 										sb.AppendLine();
 									}
 
-									foreach (var ep in extraFields) {
-										await AppendFieldAsync(indent4, e, ep).NoSync();
+									foreach (var extraField in extraFields) {
+										await AppendFieldAsync(indent4, e, extraField).NoSync();
 									}
 								}
 							}
@@ -183,10 +183,10 @@ namespace Valsadex {
 										sb.Append(link.Target.GetRelativeIdentity(d));
 									}
 								}
-								else if (field is ClassField { Class: var cl } cf && v is Instance instance) {
+								else if (field is ClassField { Class: var cl } && v is Instance instance) {
 									sb.Append('{');
 									var firstChildField = true;
-									foreach (var ep in cl.AllFields) {
+									foreach (var childField in cl.AllFields) {
 										if (firstChildField) {
 											firstChildField = false;
 										}
@@ -194,7 +194,7 @@ namespace Valsadex {
 											sb.Append(';');
 										}
 
-										await AppendFieldValueAsync(instance, ep).NoSync();
+										await AppendFieldValueAsync(instance, childField).NoSync();
 									}
 									sb.Append('}');
 								}
@@ -213,17 +213,17 @@ namespace Valsadex {
 			async Task AppendFieldListingAsync(Field field) {
 
 				sb.Append(field.Name);
-				if (field is ClassField { Class: var cl } cf) {
+				if (field is ClassField { Class: var cl }) {
 					sb.Append('{');
 					var firstChildField = true;
-					foreach (var cm in cl.AllFields) {
+					foreach (var childField in cl.AllFields) {
 						if (firstChildField) {
 							firstChildField = false;
 						}
 						else {
 							sb.Append(';');
 						}
-						await AppendFieldListingAsync(cm).NoSync();
+						await AppendFieldListingAsync(childField).NoSync();
 					}
 					sb.Append('}');
 				}
@@ -238,22 +238,22 @@ namespace Valsadex {
 						sb.AppendLine($"{indent}{field.Name} =");
 						var segmentIndent = indent.Indent();
 						var i = 0;
-						foreach (var ep in (IEnumerable)value) {
-							await AppendFieldAsync(segmentIndent, complex, field, (i++).ToString(), ep).NoSync();
+						foreach (var item in (IEnumerable)value) {
+							await AppendFieldAsync(segmentIndent, complex, field, (i++).ToString(), item).NoSync();
 						}
 					}
 					else if (field.IsMap && key == null) {
 						sb.AppendLine($"{indent}{field.Name} =");
 						var segmentIndent = indent.Indent();
-						foreach (DictionaryEntry ep in (IDictionary)value) {
-							await AppendFieldAsync(segmentIndent, complex, field, ep.Key.ToString(), ep.Value).NoSync();
+						foreach (DictionaryEntry entry in (IDictionary)value) {
+							await AppendFieldAsync(segmentIndent, complex, field, entry.Key.ToString(), entry.Value).NoSync();
 						}
 					}
-					else if (field is ClassField { Class: var cl } cf1) {
+					else if (field is ClassField { Class: var cl }) {
 						sb.AppendLine($"{indent}{key ?? field.Name} =");
 						var segmentIndent = indent.Indent();
-						foreach (var ep in cl.AllFields) {
-							await AppendFieldAsync(segmentIndent, (Instance)value, ep).NoSync();
+						foreach (var childField in cl.AllFields) {
+							await AppendFieldAsync(segmentIndent, (Instance)value, childField).NoSync();
 						}
 					}
 					else if (field is TextField { IsMultiline: true }) {
@@ -263,8 +263,8 @@ namespace Valsadex {
 							new[] { NewLine, "\r", "\n" }, StringSplitOptions.None);
 
 						for (int i = 0; i < lines.Length; i++) {
-							string ep = lines[i];
-							sb.AppendLine($"{segmentIndent}{ep}");
+							string line = lines[i];
+							sb.AppendLine($"{segmentIndent}{line}");
 						}
 					}
 					else {
