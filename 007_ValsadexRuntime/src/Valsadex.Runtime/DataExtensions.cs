@@ -96,7 +96,7 @@ public static class DataExtensions
 
 	// Deployment
 
-	private static async Task<M> InstallAsync<M>( Transaction destination, M model, Issue.Levels acceptedIssueLevel = 0 )
+	private static async Task<M> InstallAsync<M>( Transaction destination, M model, Issue.Levels acceptedIssueLevel = Issue.Levels.Information )
 		where M : Model
 	{
 		model = await model.InstallAsync<M>( destination, acceptedIssueLevel ).NoSync();
@@ -116,7 +116,7 @@ public static class DataExtensions
 		return model;
 	}
 
-	public static Task DeployAsync( this Transaction destination, Model model, Issue.Levels acceptedIssueLevel = 0 )
+	public static Task DeployAsync( this Transaction destination, Model model, Issue.Levels acceptedIssueLevel = Issue.Levels.Information )
 	{
 		return model switch
 		{
@@ -125,12 +125,12 @@ public static class DataExtensions
 		};
 	}
 
-	public static Task<Library> DeployAsync( this Transaction destination, Library libraryModel, Issue.Levels acceptedIssueLevel = 0 )
+	public static Task<Library> DeployAsync( this Transaction destination, Library libraryModel, Issue.Levels acceptedIssueLevel = Issue.Levels.Information )
 	{
 		return InstallAsync( destination, libraryModel, acceptedIssueLevel );
 	}
 
-	public static async Task<Deployment> DeployAsync( this Transaction destination, SiteModel siteModel, Issue.Levels acceptedIssueLevel = 0 )
+	public static async Task<Deployment> DeployAsync( this Transaction destination, SiteModel siteModel, Issue.Levels acceptedIssueLevel = Issue.Levels.Information )
 	{
 		var installedSiteModel = await InstallAsync( destination, siteModel, acceptedIssueLevel ).NoSync();
 
