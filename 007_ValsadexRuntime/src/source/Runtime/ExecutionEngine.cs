@@ -31,13 +31,13 @@ public static partial class ExecutionEngine
     public static string FormatError(string message, Scope? scope, CollectRequest request, uint dumpValueLevel)
     {
         string indentation = Indentation.Indent("    ");
-        var s = new StringBuilder(message);
+        var builder = new StringBuilder(message);
         if (dumpValueLevel > 0u)
         {
             string text = scope?.DumpValues(";" + Environment.NewLine + indentation);
             if (!string.IsNullOrWhiteSpace(text))
             {
-                s.AppendLine().Append("    ").Append("Named values")
+                builder.AppendLine().Append("    ").Append("Named values")
                     .Append(':').AppendLine().Append(indentation).Append(text);
             }
 
@@ -53,15 +53,15 @@ public static partial class ExecutionEngine
                         if (first)
                         {
                             first = false;
-                            s.AppendLine().Append("    ").Append("Observed values:");
+                            builder.AppendLine().Append("    ").Append("Observed values:");
                         }
-                        s.AppendLine().Append("    ").Append(observation.Entity)
+                        builder.AppendLine().Append("    ").Append(observation.Entity)
                             .Append(':').Append(" { ").Append(text).Append(" }");
                     }
                 }
             }
         }
-        return s.ToString();
+        return builder.ToString();
     }
 
     public static async Task<bool> IsTrueAsync(object value, Str condition, IComplexFront? context, 
