@@ -1,4 +1,3 @@
-using Valsadex.Json;
 using System.Collections;
 using System.Globalization;
 using System.Reflection;

@@ -1,4 +1,3 @@
-using Valsadex.Json;
 using System;
 using System.Net;
 
