@@ -773,8 +773,8 @@ public static class IComplexExtensions
       return null;
     if (complex.FindOwningEntity()?.EntityModel.IsDefaulted ?? false)
       return null;
-    if (!(bool)field.Initialization && field.DefaultInitialization is Expr dci)
-      return await ExpressionEngine.EvaluateAsync(complex, dci, context, new()).NoSync();
+    if (!(bool)field.Initialization && field.DefaultInitialization is Expr defaultInitialization)
+      return await ExpressionEngine.EvaluateAsync(complex, defaultInitialization, context, new()).NoSync();
     return (bool)field.Initialization ? await complex.EvaluateAsync(field, f => new(f.ComplexModel, f.Initialization), context).NoSync() : null;
   }
 
@@ -906,7 +906,7 @@ public static class IComplexExtensions
 
   public static async Task<bool> IsReadOnlyAsync(this IComplex complex, Field field) =>
     field.IsReadOnly || !(bool)field.ReadOnly && (await complex.IsReadOnlyAsync().NoSync() ||
-      (field is ClassField g && (bool)g.Class.ReadOnly && await ExpressionEngine.IsTrueAsync(g.Class, g.Class.ReadOnly, (IComplexFront?)null, new()).NoSync())) ||
+      (field is ClassField classField && (bool)classField.Class.ReadOnly && await ExpressionEngine.IsTrueAsync(classField.Class, classField.Class.ReadOnly, (IComplexFront?)null, new()).NoSync())) ||
       (bool)field.ReadOnly && await ExpressionEngine.IsTrueAsync(complex, field.ReadOnly, new()).NoSync();
 
   public static bool HasValue(this IComplex complex, string fieldName) => complex.Values.ContainsKey(fieldName);
