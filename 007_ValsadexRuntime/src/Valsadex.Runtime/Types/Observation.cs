@@ -157,8 +157,8 @@ public partial class Observation
 	{
 		public delegate (bool solved, object? valueToSet) TrySolveHandler( object? result );
 
-		Field? f;
-		public Field? Field { get => f ?? (Previous as SolveForResultRequest)?.Field; set => f = value; }
+		Field? solvedField;
+		public Field? Field { get => solvedField ?? (Previous as SolveForResultRequest)?.Field; set => solvedField = value; }
 
 		public IComplex? Owner { get; init; }
 
