@@ -311,9 +311,9 @@ namespace Valsadex.UI
 					{
 						if (sourceInstance is Association association)
 						{
-							foreach (var me in list.Where(s => s.model == association.AssociationModel))
+							foreach (var incoming in list.Where(s => s.model == association.AssociationModel))
 							{
-								if ((await association.SafeGetAsync(me.otherEnd, null).NoSync()).Item1 is Entity sourceEntity
+								if ((await association.SafeGetAsync(incoming.otherEnd, null).NoSync()).Item1 is Entity sourceEntity
 									&& !skipLinks.Any(l => l.Handle.Value == sourceEntity.Handle.Value))
 								{
 									DimensionAssociate? associate = null;
@@ -323,15 +323,15 @@ namespace Valsadex.UI
 										{
 											break;
 										}
-										associate = (DimensionAssociate?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionAssociate da && da.OtherEnd.UltimateFallback == me.otherEnd.UltimateFallback && da.MyEnd.UltimateFallback == me.myEnd.UltimateFallback && da.Association!.FindCommonBase(me.model) != null);
+										associate = (DimensionAssociate?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionAssociate da && da.OtherEnd.UltimateFallback == incoming.otherEnd.UltimateFallback && da.MyEnd.UltimateFallback == incoming.myEnd.UltimateFallback && da.Association!.FindCommonBase(incoming.model) != null);
 									}
 									if (associate == null)
 									{
-										associate = new DimensionAssociate { Anchor = anchor, OtherEnd = me.otherEnd, MyEnd = me.myEnd };
+										associate = new DimensionAssociate { Anchor = anchor, OtherEnd = incoming.otherEnd, MyEnd = incoming.myEnd };
 									}
 									else
 									{
-										associate.OtherEnd = me.otherEnd;
+										associate.OtherEnd = incoming.otherEnd;
 									}
 									row[associate] = sourceEntity;
 									await AddDimensionsAsync(associate, sourceEntity, row, skipLinks).NoSync();
@@ -346,7 +346,7 @@ namespace Valsadex.UI
 			var t = complex.FindOwningEntity().Transaction ?? Transaction.Current;
 			foreach (var field in complex.ComplexModel!.AllFields.Where(f => f.IsScalar && !(bool)f.Expression!))
 			{
-				if (field is LinkField lf)
+				if (field is LinkField linkField)
 				{
 					if (!(complex.Values!.TryGetValue(field.Name, out var value1) && value1 is Link { IsNull: false } link && !skipLinks.Any(s => s.Handle == link.Handle))
 						|| await link.LazyTargetAsync(t).NoSync() is not Entity instance)
@@ -360,15 +360,15 @@ namespace Valsadex.UI
 						{
 							break;
 						}
-						linkee = (DimensionLinkee?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionLinkee dl && dl.Link.UltimateFallback == lf.UltimateFallback);
+						linkee = (DimensionLinkee?)sibling.Dimensions.GetSingleOrDefault(d => d is DimensionLinkee dl && dl.Link.UltimateFallback == linkField.UltimateFallback);
 					}
 					if (linkee == null)
 					{
-						linkee = new DimensionLinkee { Anchor = anchor, Link = lf };
+						linkee = new DimensionLinkee { Anchor = anchor, Link = linkField };
 					}
 					else
 					{
-						linkee.Link = lf;
+						linkee.Link = linkField;
 					}
 					row[linkee] = instance;
 					await this.AddDimensionsAsync(linkee, instance, row, skipLinks).NoSync();
