@@ -54,8 +54,8 @@ public class Pivot{
 
    public async IAsyncEnumerable<(int rowIx, int columnIx)> FillInAsync(Session session){
       entity = await(session.RefreshAsync(entity)).NoSync();
-      var columnLookup = (Str)columnizer.LookupExpression;
-      var rowLookup = (Str)rowizer.LookupExpression;
+      var columnLookup = columnizer.LookupExpression;
+      var rowLookup = rowizer.LookupExpression;
       var pivotModel = rowizer.LookupModel;
       var totalColumn = (Pillar)columns[0];
       var subTotalColumn = columnValues.Count>1? (Pillar)columns[columnValues.Count+1] : null;
@@ -64,15 +64,15 @@ public class Pivot{
          for(int columnIx=1; columnIx<=columnValues.Count; ++columnIx){
             var byColumn = ((Pillar)columns[columnIx]).Value;
             var filter = async (Entity e, int _) => {
-               if(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync((string)columnLookup).NoSync(), byColumn)) return false;
-               if(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync((string)rowLookup).NoSync(), byRow)) return false;
+               if(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync(columnLookup).NoSync(), byColumn)) return false;
+               if(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync(rowLookup).NoSync(), byRow)) return false;
                return true;
             };
             rows[rowIx][columns[columnIx]] = await ExpressionEngine.EvaluateAsync(entity, (Str)field.Expression, new(), new CollectRequest(entity){AsyncFilter = filter}).NoSync();
             yield return (rowIx, columnIx);
          }
          if(subTotalColumn!=null){
-            var filter = async (Entity e, int _) => { return !(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync((string)rowLookup).NoSync(), byRow)); };
+            var filter = async (Entity e, int _) => { return !(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync(rowLookup).NoSync(), byRow)); };
             rows[rowIx][subTotalColumn] = await ExpressionEngine.EvaluateAsync(entity, (Str)field.Expression,
                   new(), new CollectRequest(entity){AsyncFilter = filter}).NoSync();
             yield return (rowIx, columnValues.Count+1);
@@ -82,7 +82,7 @@ public class Pivot{
          var rowIx = rowValues.Count;
          for(int columnIx=1; columnIx<=columnValues.Count; ++columnIx) {
             var byColumn = ((Pillar)columns[columnIx]).Value;
-            var filter = async (Entity e, int _) => { return !(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync((string)columnLookup).NoSync(), byColumn)); };
+            var filter = async (Entity e, int _) => { return !(e.EntityModel.IsOrInherits(pivotModel) && !ExpressionEngine.AreEqual(await e.EvaluateAsync(columnLookup).NoSync(), byColumn)); };
             rows[rowIx][columns[columnIx]] = await ExpressionEngine.EvaluateAsync(entity, (Str)field.Expression,
                   new(), new CollectRequest(entity){AsyncFilter = filter}).NoSync();
             yield return (rowIx, columnIx);
