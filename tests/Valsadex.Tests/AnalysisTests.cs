@@ -5,7 +5,7 @@ using Valsadex.UI;
 namespace Valsadex.Tests;
 
 /// <summary>
-/// A client app's analysis of a computed value (007 <see cref="DrillDown"/>, <see cref="Pivot"/>, <see cref="ColumnExtensions"/>) on the
+/// A client app's analysis of a computed value (<see cref="DrillDown"/>, <see cref="Pivot"/>, <see cref="ColumnExtensions"/>) on the
 /// demo data, with an aggregate <c>Revenue</c> on area Sales and an association <c>Referral</c> added to Shop: deployed and imported by
 /// the program into the data home of this process, then read here as the app reads it.
 /// </summary>
